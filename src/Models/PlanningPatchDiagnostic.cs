@@ -1,0 +1,23 @@
+namespace Bribenia.Models;
+
+public enum PlanningPatchDiagnosticKind
+{
+    CalendarRejectedWholePatch,
+    UnknownStableId,
+    UnknownPredecessorToken,
+    OutsideStartRange,
+    OutsideFinishRange,
+    DurationCannotFit,
+    DependencyCycle,
+    AmbiguousNormalizedCodeHiddenFromPlanning
+}
+
+/// <summary>
+/// Defaults of empty string and -1 mark a diagnostic that carries no stable id, item index or
+/// token.
+/// </summary>
+public sealed record PlanningPatchDiagnostic(
+    PlanningPatchDiagnosticKind Kind,
+    string StableId = "",
+    int ItemIndex = -1,
+    string Token = "");

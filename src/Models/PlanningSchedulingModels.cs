@@ -1,0 +1,17 @@
+namespace Bribenia.Models;
+
+public enum PlanningTaskKind
+{
+    Summary,
+    Task,
+    Milestone
+}
+
+public enum ProgressStatementStatus
+{
+    /// <summary>
+    /// Explicit numbers keep stored statuses stable if members are reordered.
+    /// </summary>
+    Draft = 0,
+    Issued = 1
+}

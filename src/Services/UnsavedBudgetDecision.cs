@@ -1,0 +1,8 @@
+namespace Bribenia.Services;
+
+public enum UnsavedBudgetDecision
+{
+    Save,
+    Discard,
+    Cancel
+}
