@@ -1,17 +1,5 @@
 namespace Bribenia.Models;
 
-public enum PlanningPatchDiagnosticKind
-{
-    CalendarRejectedWholePatch,
-    UnknownStableId,
-    UnknownPredecessorToken,
-    OutsideStartRange,
-    OutsideFinishRange,
-    DurationCannotFit,
-    DependencyCycle,
-    AmbiguousNormalizedCodeHiddenFromPlanning
-}
-
 /// <summary>
 /// Defaults of empty string and -1 mark a diagnostic that carries no stable id, item index or
 /// token.

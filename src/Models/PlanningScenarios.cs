@@ -98,7 +98,8 @@ public enum PlanningPatchDiagnosticKind
     InvalidPatchValue,
     InvalidBaseDependency,
     CalendarHorizonExceeded,
-    ScheduleCalculationFailed
+    ScheduleCalculationFailed,
+    UnknownPredecessor
 }
 
 /// <summary>

@@ -13,5 +13,6 @@ public enum ProgressStatementStatus
     /// Explicit numbers keep stored statuses stable if members are reordered.
     /// </summary>
     Draft = 0,
-    Issued = 1
+    Issued = 1,
+    Rectified = 2
 }

@@ -2,13 +2,6 @@ using Bribenia.Services;
 
 namespace Bribenia.Models;
 
-public enum ProgressStatementStatus
-{
-    Draft,
-    Issued,
-    Rectified
-}
-
 public sealed class ProgressStatement
 {
     /// <summary>

@@ -4,25 +4,6 @@ using Bribenia.Models;
 
 namespace Bribenia.Services;
 
-public enum StableCellValueFailure
-{
-    None,
-    ModelMismatch,
-    MissingSchedule,
-    ScheduleNotItemized,
-    MaterialTakeoff,
-    InvalidReference,
-    MissingBody,
-    MissingDataCells,
-    IncompleteRead,
-    MissingFieldIdentity,
-    AmbiguousColumn,
-    MissingColumn,
-    AmbiguousElement,
-    MissingElement,
-    InvalidValue,
-}
-
 public readonly record struct StableCellValueResult(
     double? Value,
     StableCellValueFailure Failure)
