@@ -93,6 +93,7 @@ public static class BudgetTreeBatchMoveService
             // first would shift the later positions.
             for(int index=indices.Length-1;index>=0;index--)source.RemoveAt(indices[index]);
             for(int index=0;index<ordered.Length;index++)target.Insert(insertion+index,ordered[index]);
+            foreach(var chapter in ordered.OfType<BudgetChapter>())chapter.IsRoot=ReferenceEquals(target,roots);
         });
     }
 

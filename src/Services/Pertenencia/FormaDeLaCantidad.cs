@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices.ComTypes;
 using Bribenia.Services;
 
 namespace Bribenia.Services.Pertenencia;
