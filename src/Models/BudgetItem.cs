@@ -61,7 +61,7 @@ public sealed class BudgetItem : INotifyPropertyChanged
     public List<ElementProgressRecord> ElementProgressHistory { get; set; } = new();
     public string? ElementProgressModelKey { get; set; }
     public string? ElementProgressMedidoSobre { get; set; }
-    public bool HasElementProgress => ElementProgress.Count > 0 || ElementProgressHistory.Count > 0;
+    public bool HasElementProgress => ElementProgress.Count > 0;
 
     // Procedencia del enlace con la tabla de planificación.
     public string SourceModelKey { get; set; } = "";
