@@ -1,3 +1,5 @@
+using System.Globalization;
+using Bribenia.Helpers;
 using Bribenia.Models;
 using Bribenia.Services;
 using Xunit;
@@ -129,5 +131,20 @@ public class BudgetModelTests
         Assert.Equal(key, ResourceUnitCoherence.ClaveRecurso(Res("hormigon h-25", ResourceType.Material, 1, 1, "m3.")));
         Assert.NotEqual(key, ResourceUnitCoherence.ClaveRecurso(Res("hormigon h-25", ResourceType.Subcontract, 1, 1, "m3")));
         Assert.NotEqual(key, ResourceUnitCoherence.ClaveRecurso(Res("hormigon h-25", ResourceType.Material, 1, 1, "m2")));
+    }
+
+    // B8 rules: thousands only in groups of three, integer columns take no fraction, the keypad's
+    // decimal key types the culture's separator.
+    [Fact]
+    public void NumericCellEntryChecksThousandsAndTheKeypadDecimal()
+    {
+        var es = CultureInfo.GetCultureInfo("es-ES");
+        Assert.Equal(new BudgetNumericEditResult(true, true, "1.234,5"), BudgetNumericEdit.Normalize(" 1.234,5 ", typeof(double), es));
+        Assert.False(BudgetNumericEdit.Normalize("12.34", typeof(double), es).IsValid);
+        Assert.False(BudgetNumericEdit.Normalize("2,5", typeof(int?), es).IsValid);
+        Assert.Equal(new BudgetNumericEditResult(false, true, "abc"), BudgetNumericEdit.Normalize("abc", typeof(string), es));
+        Assert.Equal(",", TeclaDecimalDelNumpad.Sustituto(".", true, es));
+        Assert.Null(TeclaDecimalDelNumpad.Sustituto(".", false, es));
+        Assert.Null(TeclaDecimalDelNumpad.Sustituto(".", true, CultureInfo.InvariantCulture));
     }
 }
