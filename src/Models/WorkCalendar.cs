@@ -63,39 +63,4 @@ public sealed class WorkCalendar
             ? CountWorkDaysInclusive(a.AddDays(1), b)
             : -CountWorkDaysInclusive(b.AddDays(1), a);
     }
-
-    /// <summary>The first work day on or after <paramref name="date"/>.</summary>
-    internal DateTime NextWorkDay(DateTime date)
-    {
-        date = date.Date;
-        if (WorkDays.Count == 0) return date;
-        while (!IsWorkDay(date)) date = date.AddDays(1);
-        return date;
-    }
-
-    /// <summary>The last work day on or before <paramref name="date"/>.</summary>
-    internal DateTime PreviousWorkDay(DateTime date)
-    {
-        date = date.Date;
-        if (WorkDays.Count == 0) return date;
-        while (!IsWorkDay(date)) date = date.AddDays(-1);
-        return date;
-    }
-
-    /// <summary>
-    /// Moves <paramref name="days"/> work days from <paramref name="date"/> (forward when positive,
-    /// back when negative), landing on a work day.
-    /// </summary>
-    internal DateTime AddWorkDays(DateTime date, int days)
-    {
-        date = days >= 0 ? NextWorkDay(date) : PreviousWorkDay(date);
-        if (WorkDays.Count == 0) return date.AddDays(days);
-        var step = Math.Sign(days);
-        for (var left = Math.Abs(days); left > 0; left--)
-        {
-            date = date.AddDays(step);
-            while (!IsWorkDay(date)) date = date.AddDays(step);
-        }
-        return date;
-    }
 }
