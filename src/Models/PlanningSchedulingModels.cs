@@ -4,7 +4,10 @@ public enum PlanningTaskKind
 {
     Summary,
     Task,
-    Milestone
+    Milestone,
+    VirtualRoot,
+    BudgetDerived,
+    Unsupported
 }
 
 public enum ProgressStatementStatus

@@ -184,7 +184,7 @@ public static class PlanningExchangeExcelCodec {
                 var part = $"xl/worksheets/sheet{Array.IndexOf(Sheets, name) + 1}.xml";
                 var entry = archive.GetEntry(part) ?? throw new InvalidDataException("Missing worksheet part.");
                 XDocument document;
-                using (var stream = entry.Open()) document = XDocument.Load(stream, LoadOptions.PreserveWhitespace);
+                using (var stream = entry.Open()) document = XDocument.Load(stream, System.Xml.Linq.LoadOptions.PreserveWhitespace);
                 foreach (var element in document.Descendants(ns + "c")) {
                     if (!cells.TryGetValue((string?)element.Attribute("r") ?? "", out var text)) continue;
                     // Child elements are removed first so a shared string index or value left by
@@ -291,7 +291,7 @@ public static class PlanningExchangeExcelCodec {
             MaxCharactersInDocument = MaxExpandedBytes,
             IgnoreWhitespace = false
         });
-        return XDocument.Load(reader, LoadOptions.PreserveWhitespace);
+        return XDocument.Load(reader, System.Xml.Linq.LoadOptions.PreserveWhitespace);
     }
 
     /// <summary>

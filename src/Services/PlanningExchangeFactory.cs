@@ -171,7 +171,7 @@ public static class PlanningExchangeFactory
             AutoHolidayPolicy = calendar.AutoHolidayPolicy.ToString(),
             ExceptionRangeStart = calendar.HorizonStart,
             ExceptionRangeEnd = calendar.HorizonEnd,
-            AutoHolidayRuleVersion = calendar.AutoHolidayPolicy == PlanningAutoHolidayPolicy.Off ? "None" : "Bribenia.ChileanHolidays.v1"
+            AutoHolidayRuleVersion = calendar.AutoHolidayPolicy == PlanningAutoHolidayPolicy.Disabled ? "None" : "Bribenia.ChileanHolidays.v1"
         };
     }
 

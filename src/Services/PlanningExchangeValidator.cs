@@ -111,7 +111,7 @@ public static class PlanningExchangeValidator
             if (!capabilities.Add(capability.Name))
                 diagnostics.Add(new(PlanningExchangeDiagnosticKind.InvalidValue, "Manifest.Capabilities", $"Duplicate capability: {capability.Name}", true));
             if (!KnownCapabilities.Contains(capability.Name))
-                diagnostics.Add(new(capability.Required ? PlanningExchangeDiagnosticKind.UnsupportedRequiredCapability : PlanningExchangeDiagnosticKind.UnsupportedOptionalCapability, "Manifest.Capabilities", capability.Name, capability.Required));
+                diagnostics.Add(new(capability.Required ? PlanningExchangeDiagnosticKind.UnsupportedRequiredCapability : PlanningExchangeDiagnosticKind.UnknownOptionalCapability, "Manifest.Capabilities", capability.Name, capability.Required));
             // CSV rejects the calendar patch capability even when it is optional. It also rejects
             // a required materialized calendar, because CSV carries only the hash.
             if (csv && ((capability.Name == CalendarPatchCapability) || (capability.Name == "MaterializedCalendar" && capability.Required)))

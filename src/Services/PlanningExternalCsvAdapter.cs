@@ -148,7 +148,7 @@ public static partial class PlanningExternalCsvAdapter
         if (table.Rows.Count == 0) { diagnostics.Add(new(PlanningExchangeDiagnosticKind.MissingValue, "Rows", "At least one source record is required.", true)); }
         // Summary tasks are excluded, so a mapping that points at a summary task is reported as
         // invalid.
-        var targets = current.Tasks.Where(task => task.Kind != PlanningTaskSnapshotKind.Summary).ToDictionary(task => task.StableId, StringComparer.Ordinal);
+        var targets = current.Tasks.Where(task => task.Kind != PlanningTaskKind.Summary).ToDictionary(task => task.StableId, StringComparer.Ordinal);
         var sourceIds = table.Rows.Select(row => row.SourceId).ToHashSet(StringComparer.Ordinal);
         if (mappings.Count == 0 && table.Rows.Count > 0) { diagnostics.Add(new(PlanningExchangeDiagnosticKind.MappingRequired, "Mapping", "Every CSV record requires an explicit mapping to an existing task.", true)); }
         // Mappings must form a one-to-one match between every source ID and a distinct non-summary

@@ -135,8 +135,8 @@ public static class PlanningPatchApplier
         // Base links the snapshot could not read are errors unless the patch replaces that task's
         // whole predecessor list, which discards them.
         foreach (PlanningSnapshotDiagnostic discarded in snapshot.Diagnostics.Where(diagnostic =>
-                     diagnostic.Kind is PlanningSnapshotDiagnosticKind.UnknownDependency or
-                         PlanningSnapshotDiagnosticKind.UnsupportedDependency &&
+                     diagnostic.Kind is PlanningSnapshotDiagnosticKind.MissingPredecessor or
+                         PlanningSnapshotDiagnosticKind.InvalidDependencyToken &&
                      !patchedPredecessors.Contains(diagnostic.TaskStableId)))
             diagnostics.Add(new PlanningPatchDiagnostic(
                 PlanningPatchDiagnosticKind.InvalidBaseDependency,
@@ -260,7 +260,7 @@ public static class PlanningPatchApplier
                     "target-duration-overflow"));
             // Milestones must end with zero duration, zero workers, no manual flag and zero HH.
             if (!Enum.IsDefined(constraint) ||
-                (constraint != PlanningDateConstraint.AsSoonAsPossible && date == null))
+                (constraint != PlanningDateConstraint.Automatic && date == null))
                 diagnostics.Add(new PlanningPatchDiagnostic(
                     PlanningPatchDiagnosticKind.InvalidPatchValue,
                     task.StableId));

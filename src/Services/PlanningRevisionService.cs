@@ -164,7 +164,7 @@ public static class PlanningRevisionService
                 date.Date, false, PlanningCalendarExceptionOrigin.Explicit))
             .ToList();
         var autoHolidayPolicy = calendar.DisableAutoHolidays
-            ? PlanningAutoHolidayPolicy.None
+            ? PlanningAutoHolidayPolicy.Disabled
             : PlanningAutoHolidayPolicy.ChileanLegalHolidays;
         if (autoHolidayPolicy == PlanningAutoHolidayPolicy.ChileanLegalHolidays)
         {

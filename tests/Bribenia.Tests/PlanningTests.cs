@@ -81,4 +81,33 @@ public class PlanningTests
         Assert.Equal(new[] { "x3", "2ZZ", "0" }, parsed.InvalidTokens);
         Assert.Equal(new[] { 4, 7, 5, 2, 0 }, PredecessorLink.MentionedRowIds("4FC+2; x3; 7;2ZZ;5cc-1;0"));
     }
+
+    // P11: a zone assigned to two tasks; a change prepared against old values is refused.
+    [Fact]
+    public void ZoneAssignmentAppliesAndRefusesStaleChanges()
+    {
+        var rows = new[] { Row(1, 1), Row(2, 1), Row(3, 1) };
+        var zone = PlanningClassificationService.ResolveOrCreate(rows, PlanningClassificationKind.Zone, " Norte ");
+        var ids = new HashSet<string> { "t1", "t2" };
+        var changes = PlanningClassificationService.PrepareAssignment(rows, ids, PlanningClassificationEdit.Set(zone), PlanningClassificationEdit.Keep);
+        Assert.Equal(2, PlanningClassificationService.Apply(rows, changes));
+        Assert.Equal(("Norte", null), (rows[1].Zone?.Label, rows[2].Zone));
+        Assert.Same(zone, PlanningClassificationService.ResolveOrCreate(rows, PlanningClassificationKind.Zone, "norte"));
+        Assert.True(PlanningClassificationService.InspectSelection(rows, new HashSet<string> { "t2", "t3" }, PlanningClassificationKind.Zone).IsMixed);
+        var stale = PlanningClassificationService.PrepareAssignment(rows, ids, PlanningClassificationEdit.Clear, PlanningClassificationEdit.Keep);
+        rows[0].SetClassification(null, null);
+        Assert.Throws<InvalidOperationException>(() => PlanningClassificationService.Apply(rows, stale));
+    }
+
+    // P14: a critical-only filter keeps the matching task and the summary above it.
+    [Fact]
+    public void WindowFilterKeepsMatchesAndTheirSummaries()
+    {
+        var p = Plan(new WorkCalendar { ProjectStart = Mon }, new PlanningEntry { RowId = 9, IsSummary = true, Depth = 0 },
+            Row(1, 3), Row(2, 1), new PlanningEntry { RowId = 8, IsSummary = true, Depth = 0 }, Row(3, 1, "", 1));
+        var visible = PlanningWindowFilterService.ComputeVisibility(p, null, true, false, false, PlanningExecutionState.All, 0, Mon);
+        Assert.Equal(new[] { true, true, false, false, false }, visible);
+        Assert.Equal(new[] { false, false, false, true, true },
+            PlanningWindowFilterService.ComputeVisibility(p, "TASK 3", false, false, false, PlanningExecutionState.All, 2, Mon));
+    }
 }
