@@ -134,10 +134,10 @@ public sealed class PlanningReviewSnapshot
         Calendar = calendar;
         // Tasks keep the caller's order; task positions are read as given and not checked.
         Tasks = Array.AsReadOnly(tasks.ToArray());
-        // Non-root tasks must have unique StableIds, or ToDictionary throws; virtual roots are
-        // left out, so only they may share an id.
+        // Non-root tasks must have unique StableIds, or ToDictionary throws; virtual roots and
+        // summary rows (captured with a blank id) are left out, so only they may share an id.
         var taskPosition = Tasks
-            .Where(task => task.Kind != PlanningTaskKind.VirtualRoot)
+            .Where(task => task.Kind is not (PlanningTaskKind.VirtualRoot or PlanningTaskKind.Summary))
             .ToDictionary(task => task.StableId, task => task.Position, StringComparer.Ordinal);
         // Dependencies follow their successor's task position, so the order does not depend on
         // input order; a successor that is missing or a virtual root gets int.MaxValue and sorts

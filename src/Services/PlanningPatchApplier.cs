@@ -111,7 +111,7 @@ public static class PlanningPatchApplier
         if (diagnostics.Count > 0)
             return diagnostics;
         Dictionary<string, PlanningTaskSnapshot> byId = snapshot.Tasks
-            .Where(task => task.Kind != PlanningTaskKind.Unsupported)
+            .Where(task => task.Kind is not (PlanningTaskKind.Unsupported or PlanningTaskKind.Summary))
             .ToDictionary(task => task.StableId, StringComparer.Ordinal);
         // Duplicates are reported, but the first patch per id is still used below so the remaining
         // checks can go on.
@@ -306,12 +306,12 @@ public static class PlanningPatchApplier
                 -1,
                 "snapshot-contract"));
         // Positions must run 0, 1, 2 and so on without gaps, because later code indexes rows by
-        // position; supported rows need unique, non-blank ids.
+        // position; supported rows other than summaries need unique, non-blank ids.
         if (!snapshot.Tasks.Select(task => task.Position).SequenceEqual(Enumerable.Range(0, snapshot.Tasks.Count)) ||
             snapshot.Tasks.Any(task => !Enum.IsDefined(task.Kind)) ||
-            snapshot.Tasks.Where(task => task.Kind != PlanningTaskKind.Unsupported)
+            snapshot.Tasks.Where(task => task.Kind is not (PlanningTaskKind.Unsupported or PlanningTaskKind.Summary))
                 .Any(task => string.IsNullOrWhiteSpace(task.StableId)) ||
-            snapshot.Tasks.Where(task => task.Kind != PlanningTaskKind.Unsupported)
+            snapshot.Tasks.Where(task => task.Kind is not (PlanningTaskKind.Unsupported or PlanningTaskKind.Summary))
                 .GroupBy(task => task.StableId, StringComparer.Ordinal)
                 .Any(group => group.Count() > 1))
             diagnostics.Add(new PlanningPatchDiagnostic(
