@@ -56,7 +56,8 @@ public class Element
 
     public GeometryElement? get_Geometry(Options options)
     {
-        var level = options.DetailLevel == ViewDetailLevel.Undefined ? ViewDetailLevel.Medium : options.DetailLevel;
+        var level = options.View?.DetailLevel ?? options.DetailLevel;
+        if (level == ViewDetailLevel.Undefined) level = ViewDetailLevel.Medium;
         var best = _geometry.Keys.Where(k => k <= level).DefaultIfEmpty(ViewDetailLevel.Undefined).Max();
         return _geometry.TryGetValue(best, out var objects) ? new GeometryElement(objects) : null;
     }
@@ -82,12 +83,14 @@ public sealed class RevitLinkInstance : Instance
 
 public sealed class Category
 {
-    public Category(long id, string name, bool allowsBoundParameters = true)
+    public Category(long id, string name, bool allowsBoundParameters = true, CategoryType type = CategoryType.Model)
     {
         Id = new ElementId(id);
         Name = name;
         AllowsBoundParameters = allowsBoundParameters;
+        CategoryType = type;
     }
+    public CategoryType CategoryType { get; }
     public ElementId Id { get; }
     public string Name { get; }
     public bool AllowsBoundParameters { get; }
@@ -162,12 +165,13 @@ public sealed class Document
     }
     public override int GetHashCode() => _m.GetHashCode();
 
-    /// <summary>Stand-in: puts an element into the model (no transaction needed) and gives it its ids.</summary>
-    public T Add<T>(T element) where T : Element
+    /// <summary>Stand-in: puts an element into the model (no transaction needed) and gives it its ids;
+    /// a copy of another model keeps that model's UniqueId.</summary>
+    public T Add<T>(T element, string? uniqueId = null) where T : Element
     {
         var id = _m.NextId++;
         element.Id = new ElementId(id);
-        element.UniqueId = $"{Guid.NewGuid()}-{id:x8}";
+        element.UniqueId = uniqueId ?? $"{Guid.NewGuid()}-{id:x8}";
         element.Document = this;
         _m.Elements[id] = element;
         if (_m.OpenTransactions > 0) _m.Journal.Add(() => _m.Elements.Remove(id));
@@ -363,5 +367,7 @@ public enum BuiltInParameter : long
     INVALID = -1,
     ALL_MODEL_INSTANCE_COMMENTS = -1010106,
 }
+
+public enum CategoryType { Invalid, Model, Annotation, AnalyticalModel, Internal }
 
 public enum StorageType { None, Integer, Double, String, ElementId }

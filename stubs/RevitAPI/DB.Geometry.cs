@@ -37,6 +37,8 @@ public sealed class Options
     public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Undefined;
     public bool ComputeReferences { get; set; }
     public bool IncludeNonVisibleObjects { get; set; }
+    /// <summary>Read the geometry as this view shows it (at the view's detail level).</summary>
+    public View? View { get; set; }
 }
 
 public abstract class GeometryObject { }

@@ -128,9 +128,10 @@ public sealed class Parameter
         _ => null,
     };
 
-    public bool Set(string value) => SetValue(StorageType == StorageType.String ? value : throw new InvalidOperationException("Not a text parameter."));
-    public bool Set(double value) => SetValue(value);
-    public bool Set(int value) => SetValue((long)value);
+    /// <summary>A value of another storage type is refused (false).</summary>
+    public bool Set(string value) => StorageType == StorageType.String && SetValue(value);
+    public bool Set(double value) => StorageType == StorageType.Double && SetValue(value);
+    public bool Set(int value) => StorageType == StorageType.Integer && SetValue((long)value);
 
     private bool SetValue(object? value)
     {

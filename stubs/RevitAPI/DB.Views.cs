@@ -67,14 +67,25 @@ public class ViewFamilyType : ElementType
 public class View : Element
 {
     private readonly Dictionary<long, OverrideGraphicSettings> _overrides = new();
+    private readonly HashSet<long> _hidden = new();
     private DisplayStyle _style = DisplayStyle.Wireframe;
     public bool IsTemplate { get; set; }
     public bool CanBePrinted { get; set; } = true;
+    public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Coarse;
     public DisplayStyle DisplayStyle { get => _style; set { var old = _style; Document?.Modify(() => _style = old); _style = value; } }
 
-    /// <summary>What the view shows: every model element (with a category) of its document.</summary>
+    /// <summary>What the view shows: every element with a category not hidden in it.</summary>
     internal virtual IEnumerable<Element> ElementsShown()
-        => Document.AllElements.Where(e => e.Category is not null && e is not ElementType && e is not View);
+        => Document.AllElements.Where(e => e.Category is { } c && !_hidden.Contains(c.Id.Value) && e is not ElementType && e is not View);
+
+    public bool CanCategoryBeHidden(ElementId categoryId) => true;
+    public bool GetCategoryHidden(ElementId categoryId) => _hidden.Contains(categoryId.Value);
+    public void SetCategoryHidden(ElementId categoryId, bool hide)
+    {
+        var was = _hidden.Contains(categoryId.Value);
+        Document.Modify(() => { if (was) _hidden.Add(categoryId.Value); else _hidden.Remove(categoryId.Value); });
+        if (hide) _hidden.Add(categoryId.Value); else _hidden.Remove(categoryId.Value);
+    }
 
     public void SetElementOverrides(ElementId id, OverrideGraphicSettings settings)
     {
