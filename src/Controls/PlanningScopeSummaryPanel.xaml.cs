@@ -331,7 +331,7 @@ namespace Bribenia.Controls
             };
             notices.AddRange(r.ScopedIdentityOmissions.Select(o => T("L_Scope5D_OmittedItem",
                 Origin(o.Identity.ItemPath),
-                T(o.Identity.Problem == PlanningResourceIdentityProblem.Missing
+                T(o.Identity.Problem == PlanningResourceIdentityProblem.MissingItemId
                     ? "L_Scope5D_MissingId"
                     : "L_Scope5D_DuplicateId"),
                 Money(o.ResourceCost), Money(o.CostWithoutResources))));

@@ -32,7 +32,7 @@ public static class PlanningResourceScopeService
         var counts = items.GroupBy(v => v.Id, StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.Count(), StringComparer.Ordinal);
         // Blank ids and every copy of a repeated id are reported, so two items sharing "A" yield
         // two Duplicate issues, one per path.
-        var identityIssues = items.Where(v => string.IsNullOrWhiteSpace(v.Id) || counts[v.Id] > 1).Select(v => new PlanningResourceIdentityIssue(v.Id, v.Path, string.IsNullOrWhiteSpace(v.Id) ? PlanningResourceIdentityProblem.Missing : PlanningResourceIdentityProblem.Duplicate)).ToArray();
+        var identityIssues = items.Where(v => string.IsNullOrWhiteSpace(v.Id) || counts[v.Id] > 1).Select(v => new PlanningResourceIdentityIssue(v.Id, v.Path, string.IsNullOrWhiteSpace(v.Id) ? PlanningResourceIdentityProblem.MissingItemId : PlanningResourceIdentityProblem.DuplicateItemId)).ToArray();
         var issueByPath = identityIssues.ToDictionary(v => v.ItemPath, StringComparer.Ordinal);
         // Scope resolution sees every distinct id, including the blank one; a null TaskIds means
         // no limit and every item passes the filter below.

@@ -112,7 +112,7 @@ public static class PlanningScopeDistributionService
         {
             // Any identity other than Classified goes to UnknownIdentity before zone or stage is
             // read. A null zone or stage on a classified item goes to Unassigned instead.
-            Bucket bucket = item.Identity != PlanningClassificationIdentity.Classified
+            Bucket bucket = item.Identity != PlanningScopeIdentity.Unique
                 ? ForKind(PlanningScopeDistributionKind.UnknownIdentity)
                 : ForClassification(dimension == PlanningClassificationKind.Zone
                     ? item.Zone

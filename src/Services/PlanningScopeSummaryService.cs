@@ -89,15 +89,15 @@ public static class PlanningScopeSummaryService
         // found. An item whose id appears twice in the budget is reported as a duplicate even when
         // the planning has no match for it.
         var identity =
-            string.IsNullOrWhiteSpace(id) ? PlanningScopeIdentity.EmptyIdentifier
-            : budgetIds[id].Length != 1 ? PlanningScopeIdentity.DuplicateBudgetIdentifier
-            : !planningIds.TryGetValue(id, out var matches) ? PlanningScopeIdentity.MissingPlanningMatch
-            : matches.Length != 1 ? PlanningScopeIdentity.DuplicatePlanningIdentifier
-            : matches[0].IsSummary || matches[0].IsMilestone ? PlanningScopeIdentity.NonWorkPlanningItem
-            : PlanningScopeIdentity.Matched;
+            string.IsNullOrWhiteSpace(id) ? PlanningScopeIdentity.MissingBudgetId
+            : budgetIds[id].Length != 1 ? PlanningScopeIdentity.DuplicateBudgetId
+            : !planningIds.TryGetValue(id, out var matches) ? PlanningScopeIdentity.MissingPlanning
+            : matches.Length != 1 ? PlanningScopeIdentity.DuplicatePlanningId
+            : matches[0].IsSummary || matches[0].IsMilestone ? PlanningScopeIdentity.NotTask
+            : PlanningScopeIdentity.Unique;
         // Only a Matched item carries a task. Every other identity leaves both the scheduled and
         // the recorded percent null.
-        var task = identity == PlanningScopeIdentity.Matched ? planningIds[id][0] : null;
+        var task = identity == PlanningScopeIdentity.Unique ? planningIds[id][0] : null;
         // Scheduled progress is computed only for a task with a positive duration, both dates set,
         // an end not before its start, and a calendar with at least one work day. Otherwise the
         // value stays null rather than being forced to zero.
@@ -163,9 +163,7 @@ public static class PlanningScopeSummaryService
             ? documents.Where(d => d.Number == number.Value).ToArray()
             : documents.Where(d => d.IsIssued && d.Kind == PaymentStateKind.Avance && d.Date.Date <= date)
                 .OrderByDescending(d => d.Date.Date).ThenByDescending(d => d.Number).ToArray();
-        if (selectedDocuments.Length == 0) return Empty(number.HasValue
-            ? PlanningCertificateStatus.MissingSelected
-            : PlanningCertificateStatus.MissingCurrent);
+        if (selectedDocuments.Length == 0) return Empty(PlanningCertificateStatus.NoEligibleDocument);
         var doc = selectedDocuments[0];
         // A document chosen by number that is not issued, not an Avance, or dated after the status
         // date yields no amounts, only the IneligibleSelection status.
@@ -190,11 +188,11 @@ public static class PlanningScopeSummaryService
             // appears once in the budget.
             var matched = !string.IsNullOrWhiteSpace(id) && occurrences[id] == 1 &&
                           budgetIds.TryGetValue(id, out var matches) && matches.Length == 1 ? matches[0] : null;
-            var identityIssue = string.IsNullOrWhiteSpace(id) ? PlanningCertificateIdentityIssue.EmptyIdentifier
-                : occurrences[id] != 1 ? PlanningCertificateIdentityIssue.DuplicateCertificateIdentifier
-                : !budgetIds.ContainsKey(id) ? PlanningCertificateIdentityIssue.MissingBudgetMatch
-                : budgetIds[id].Length != 1 ? PlanningCertificateIdentityIssue.DuplicateBudgetIdentifier
-                : PlanningCertificateIdentityIssue.Matched;
+            var identityIssue = string.IsNullOrWhiteSpace(id) ? PlanningCertificateIdentityIssue.MissingDocumentId
+                : occurrences[id] != 1 ? PlanningCertificateIdentityIssue.DuplicateDocumentId
+                : !budgetIds.ContainsKey(id) ? PlanningCertificateIdentityIssue.MissingCurrentItem
+                : budgetIds[id].Length != 1 ? PlanningCertificateIdentityIssue.DuplicateCurrentItem
+                : PlanningCertificateIdentityIssue.None;
             var attribution = matched == null ? PlanningCertificateAttribution.Unmatched
                 : selected == null || selected.Contains(id) ? PlanningCertificateAttribution.Scope
                 : PlanningCertificateAttribution.OutsideScope;
@@ -234,7 +232,7 @@ public static class PlanningScopeSummaryService
         // certificate rows.
         var complete = knownSelection && ignored.Length == 0 &&
                        !rows.Any(r => r.Attribution == PlanningCertificateAttribution.Unmatched);
-        return new(PlanningCertificateStatus.Current, doc.Number, doc.Date.Date, scope, outside, foreign,
+        return new(PlanningCertificateStatus.Verified, doc.Number, doc.Date.Date, scope, outside, foreign,
             unidentified, Freeze(rows), Freeze(ignored),
             complete, complete ? Ratio(outside.Accumulated, outside.Basis) : null);
     }

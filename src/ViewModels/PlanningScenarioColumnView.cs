@@ -12,7 +12,6 @@ using Bribenia.Helpers;
 using Bribenia.Models;
 using Bribenia.Services;
 using Bribenia.Views;
-using SystemFonts = System.Drawing.SystemFonts;
 using System.Windows;
 using System.Windows.Controls;
 
