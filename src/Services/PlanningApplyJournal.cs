@@ -1,7 +1,5 @@
 using System.Text.Json;
-using Bribenia.Legacy;
 using Bribenia.Models;
-using Res = Bribenia.Properties.Resources;
 
 namespace Bribenia.Services;
 

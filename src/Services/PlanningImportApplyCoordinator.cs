@@ -69,7 +69,7 @@ public static class PlanningImportApplyCoordinator
         {
             var firstValidation = PlanningReviewGuard.Validate(
                 token, session.CaptureCurrent(), alternative);
-            if (firstValidation.Status != Bribenia.Models.PlanningReviewValidationStatus.Valid)
+            if (firstValidation.Status != Bribenia.Models.PlanningReviewStatus.Ready)
                 return Result(PlanningApplyStatus.Rejected, firstValidation.Diagnostic);
 
             // Captured before the pending record so a failure here needs no journal cleanup.
@@ -107,7 +107,7 @@ public static class PlanningImportApplyCoordinator
                 Failure("FinalReviewFailed", error));
         }
 
-        if (finalValidation.Status != Bribenia.Models.PlanningReviewValidationStatus.Valid)
+        if (finalValidation.Status != Bribenia.Models.PlanningReviewStatus.Ready)
             return CancelUnapplied(journal, token, PlanningApplyStatus.Rejected,
                 finalValidation.Diagnostic);
 
