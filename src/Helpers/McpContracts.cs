@@ -88,6 +88,9 @@ namespace Bribenia.Helpers
     /// </summary>
     public sealed class McpBudgetSummaryReadException : InvalidOperationException
     {
+        public McpBudgetSummaryReadException(string field)
+            : base($"No se pudo leer el campo '{field}' del resumen del presupuesto.") => Field = field;
+
         public string Field { get; }
     }
 

@@ -68,8 +68,8 @@ internal static class FilasDelAsistenteEmbebido
                 Rationale = just,
                 Accepted = true, // idem: viene del propio asistente
             };
-            // esDeBaja marks the capture as belonging to a chapter deletion.
-            var rechazoDeEscritura = CapturaDeDestino.DeCapitulo(roots, chapter, pc, esDeBaja: true);
+            // baja marks the capture as belonging to a chapter deletion.
+            var rechazoDeEscritura = CapturaDeDestino.DeCapitulo(roots, chapter, pc, baja: true);
             return rechazoDeEscritura == null ? pc : Rechazo(rechazoDeEscritura);
         }
         return Rechazo("no existe esa partida ni capítulo.");

@@ -43,8 +43,8 @@ public sealed record ContextoDelVinculo(
         // null.
         var formula = item.QuantityFormula ?? "";
         var forma = string.IsNullOrWhiteSpace(formula)
-            ? FormaDeLaCantidad.Vacia
-            : item.IsAbsoluteFormula ? FormaDeLaCantidad.Absoluta : FormaDeLaCantidad.Relativa;
+            ? FormaDeLaCantidad.SinFormula
+            : item.IsAbsoluteFormula ? FormaDeLaCantidad.Absoluta : FormaDeLaCantidad.DeltaSobreLaBase;
 
         StableCellReference? celda = null;
         if (forma == FormaDeLaCantidad.Absoluta)

@@ -1,7 +1,5 @@
-using Bribenia.Data.Models;
 using Bribenia.Models;
 using Bribenia.Services;
-using TConcepto = Bribenia.Data.Models.Concepto;
 
 namespace Bribenia.Services.Pertenencia;
 

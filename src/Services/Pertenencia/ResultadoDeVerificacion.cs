@@ -78,7 +78,7 @@ internal sealed class Comprobacion
 /// </summary>
 internal static class HuellasDePertenencia
 {
-    internal static string Hash(IEnumerable<string> valores) =>
+    internal static string Hash(params IEnumerable<string> valores) =>
         Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(valores))));
 
     /// <summary>

@@ -62,7 +62,7 @@ namespace Bribenia.Services.Pertenencia
                 // refused here rather than serialized.
                 case NaturalezaDelVinculo.FilaAgrupada:
                     return new CreacionDeSello.Rechazado(MotivoDeSelloInvalido.SinAgrupadores);
-                case NaturalezaDelVinculo.FilaDeDato:
+                case NaturalezaDelVinculo.FilaIndividual:
                 case NaturalezaDelVinculo.PieDeGrupo:
                 case NaturalezaDelVinculo.TablaEntera:
                     if (tabla is null) return new CreacionDeSello.Rechazado(MotivoDeSelloInvalido.TablaAusente);
@@ -83,7 +83,7 @@ namespace Bribenia.Services.Pertenencia
             {
                 // Whether the table is itemized decides between a data-row sello and a grouped
                 // sello. Only the grouped one needs FilaAgrupada with groupers.
-                case LinkKind.DataRow: return tablaItemizada ? NaturalezaDelVinculo.FilaDeDato : NaturalezaDelVinculo.FilaAgrupada;
+                case LinkKind.DataRow: return tablaItemizada ? NaturalezaDelVinculo.FilaIndividual : NaturalezaDelVinculo.FilaAgrupada;
                 case LinkKind.Subtotal: return NaturalezaDelVinculo.PieDeGrupo;
                 case LinkKind.WholeTable: return NaturalezaDelVinculo.TablaEntera;
                 default: return null;
