@@ -111,7 +111,7 @@ public static class PlanningPatchApplier
         if (diagnostics.Count > 0)
             return diagnostics;
         Dictionary<string, PlanningTaskSnapshot> byId = snapshot.Tasks
-            .Where(task => task.Kind != PlanningTaskKind.Unsupported)
+            .Where(task => task.Kind is not (PlanningTaskKind.Unsupported or PlanningTaskKind.Summary))
             .ToDictionary(task => task.StableId, StringComparer.Ordinal);
         // Duplicates are reported, but the first patch per id is still used below so the remaining
         // checks can go on.
@@ -135,8 +135,8 @@ public static class PlanningPatchApplier
         // Base links the snapshot could not read are errors unless the patch replaces that task's
         // whole predecessor list, which discards them.
         foreach (PlanningSnapshotDiagnostic discarded in snapshot.Diagnostics.Where(diagnostic =>
-                     diagnostic.Kind is PlanningSnapshotDiagnosticKind.UnknownDependency or
-                         PlanningSnapshotDiagnosticKind.UnsupportedDependency &&
+                     diagnostic.Kind is PlanningSnapshotDiagnosticKind.MissingPredecessor or
+                         PlanningSnapshotDiagnosticKind.InvalidDependencyToken &&
                      !patchedPredecessors.Contains(diagnostic.TaskStableId)))
             diagnostics.Add(new PlanningPatchDiagnostic(
                 PlanningPatchDiagnosticKind.InvalidBaseDependency,
@@ -260,7 +260,7 @@ public static class PlanningPatchApplier
                     "target-duration-overflow"));
             // Milestones must end with zero duration, zero workers, no manual flag and zero HH.
             if (!Enum.IsDefined(constraint) ||
-                (constraint != PlanningDateConstraint.AsSoonAsPossible && date == null))
+                (constraint != PlanningDateConstraint.Automatic && date == null))
                 diagnostics.Add(new PlanningPatchDiagnostic(
                     PlanningPatchDiagnosticKind.InvalidPatchValue,
                     task.StableId));
@@ -306,12 +306,12 @@ public static class PlanningPatchApplier
                 -1,
                 "snapshot-contract"));
         // Positions must run 0, 1, 2 and so on without gaps, because later code indexes rows by
-        // position; supported rows need unique, non-blank ids.
+        // position; supported rows other than summaries need unique, non-blank ids.
         if (!snapshot.Tasks.Select(task => task.Position).SequenceEqual(Enumerable.Range(0, snapshot.Tasks.Count)) ||
             snapshot.Tasks.Any(task => !Enum.IsDefined(task.Kind)) ||
-            snapshot.Tasks.Where(task => task.Kind != PlanningTaskKind.Unsupported)
+            snapshot.Tasks.Where(task => task.Kind is not (PlanningTaskKind.Unsupported or PlanningTaskKind.Summary))
                 .Any(task => string.IsNullOrWhiteSpace(task.StableId)) ||
-            snapshot.Tasks.Where(task => task.Kind != PlanningTaskKind.Unsupported)
+            snapshot.Tasks.Where(task => task.Kind is not (PlanningTaskKind.Unsupported or PlanningTaskKind.Summary))
                 .GroupBy(task => task.StableId, StringComparer.Ordinal)
                 .Any(group => group.Count() > 1))
             diagnostics.Add(new PlanningPatchDiagnostic(
