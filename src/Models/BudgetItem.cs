@@ -57,6 +57,7 @@ public sealed class BudgetItem : INotifyPropertyChanged
     public bool SuppressRefresh { get; set; }
 
     // Planificación y avance por elemento.
+    public PlanningEntry? PlanningData { get; set; }
     public Dictionary<long, double> ElementProgress { get; set; } = new();
     public List<ElementProgressRecord> ElementProgressHistory { get; set; } = new();
     public string? ElementProgressModelKey { get; set; }
@@ -119,6 +120,8 @@ public sealed class BudgetItem : INotifyPropertyChanged
         var copy = (BudgetItem)MemberwiseClone();
         copy.PropertyChanged = null;
         copy.Id = Guid.NewGuid().ToString();
+        // La copia es una partida nueva: no comparte la fila de planificación del original.
+        copy.PlanningData = null;
         copy.Resources = new ObservableCollection<BudgetResource>();
         copy.Resources.CollectionChanged += copy.OnResourcesChanged;
         copy.ElementProgress = new(ElementProgress);
