@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Autodesk.Revit.DB;
 using Bribenia.Services;
 
 namespace Bribenia.Helpers;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
-using Autodesk.Revit.DB;
 using ClosedXML.Excel;
 using Bribenia.Helpers;
 using Bribenia.Models;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Autodesk.Revit.DB;
 using Bribenia.Models;
 
 namespace Bribenia.Services;

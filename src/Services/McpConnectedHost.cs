@@ -1,6 +1,5 @@
 using System.Net.Sockets;
 using System.Text.Json;
-using Autodesk.Revit.DB;
 using Bribenia.Helpers;
 using Bribenia.Models;
 using System.Windows;

@@ -34,6 +34,18 @@ namespace Bribenia.Services
             _docDeLosSospechosos = new WeakReference<Document>(doc);
         }
 
+        private WeakReference<Document>? _docDelCache;
+
+        // Los cuerpos guardados son de un solo documento (igualdad nativa, no el envoltorio).
+        private void OlvidarCacheSiCambioElDocumento(Document doc)
+        {
+            if (_docDelCache is not null && _docDelCache.TryGetTarget(out var visto)
+                && RevitDocumentContext.IsSameInApiContext(visto, doc))
+                return;
+            _cache.Clear();
+            _docDelCache = new WeakReference<Document>(doc);
+        }
+
         // ═════ parámetro dedicado ══════════════════════════════════════
 
         private static ElementId CrearYAtarElParametro(Document doc,
@@ -459,6 +471,7 @@ namespace Bribenia.Services
 
             // El nombre de cada columna visible.
             var headers = new List<string>();
+            var fieldIds = new List<int>();
             int myCol = -1;
             var def = vs.Definition;
             // Only visible fields get a header, in field order, so a header's index matches its
@@ -472,6 +485,8 @@ namespace Bribenia.Services
                 string nm = "";
                 try { nm = f.GetName(); } catch { }
                 headers.Add(nm);
+                // The identifier column carries -1; every other column its schedule field id.
+                fieldIds.Add(headers.Count - 1 == myCol ? -1 : fid.IntegerValue);
             }
 
             var rows = new List<string[]>();
@@ -497,7 +512,7 @@ namespace Bribenia.Services
                     for (int c = 0; c < cols; c++) v[c] = Safe(r, c);
                 rows.Add(v);
             }
-            return new ScheduleBody(rows, myCol, headers, conCeldasDeFilasDeDatos);
+            return new ScheduleBody(rows, myCol, headers, conCeldasDeFilasDeDatos, ColumnFieldIds: fieldIds);
         }
 
         private static string NombreVisibleDeTransaccion(string clave, string fallback)

@@ -64,6 +64,9 @@ namespace Bribenia.Services
             // fits this request. An entry without a body marks the table as unreadable and returns
             // null whatever cells are asked for. A stale entry is removed so the full read below
             // runs.
+            // The cache is keyed by the schedule's UniqueId, which another open document (a copy
+            // of the same model) can repeat: bodies read from another document are forgotten.
+            OlvidarCacheSiCambioElDocumento(doc);
             if (_cache.TryGetValue(schedule.UniqueId, out var cached))
             {
                 // PORTAL-6-1: cache revalidado por tamaño y por lo que pide el

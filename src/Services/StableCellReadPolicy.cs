@@ -1,4 +1,5 @@
 using System;
+using Bribenia.Helpers;
 using Bribenia.Models;
 
 namespace Bribenia.Services;

@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
-using Autodesk.Revit.DB;
 using Bribenia.Models;
 using Bribenia.Handlers;
 using PlanningCanvasControl = Bribenia.Controls.PlanningCanvasControl;
