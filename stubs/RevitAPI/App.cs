@@ -30,6 +30,15 @@ namespace Autodesk.Revit.Creation
 
 namespace Autodesk.Revit.DB
 {
+    public sealed class ElementSet : IEnumerable
+    {
+        private readonly List<Element> _items = new();
+        public bool IsEmpty => _items.Count == 0;
+        public int Size => _items.Count;
+        public void Insert(Element element) => _items.Add(element);
+        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+    }
+
     public sealed class DocumentSet : IEnumerable
     {
         private readonly List<Document> _docs;
@@ -66,6 +75,20 @@ namespace Autodesk.Revit.UI
     }
 
     public enum ExternalEventRequest { Accepted, Pending, Denied, TimedOut }
+
+    public enum Result { Failed = -1, Succeeded = 0, Cancelled = 1 }
+
+    /// <summary>What the host hands a command it runs.</summary>
+    public sealed class ExternalCommandData
+    {
+        public ExternalCommandData(UIApplication application) => Application = application;
+        public UIApplication Application { get; }
+    }
+
+    public interface IExternalCommand
+    {
+        Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements);
+    }
 
     /// <summary>Raise queues the handler once; the host (here: a test) runs it later with Run.</summary>
     public sealed class ExternalEvent : IDisposable
