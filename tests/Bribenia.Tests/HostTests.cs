@@ -209,6 +209,16 @@ public class HostTests
         Assert.All(o.Muro, m => Assert.Null(m.get_Parameter(IdentityStampPolicy.GuidParametro)));
         Assert.Equal("/usuario/params.txt", o.App.SharedParametersFilename);
         Assert.Equal(2, o.Tabla.Definition.GetFieldCount());
+
+        // A refused request takes its job back: it never runs on a later event.
+        var handler = new StableCellEventHandler();
+        var ev = ExternalEvent.Create(handler);
+        bool ran = false;
+        ev.Refusing = true;
+        Assert.False(handler.TryEnqueue(ev, _ => ran = true));
+        ev.Refusing = false;
+        Assert.NotNull(ReadThroughHandler(o, true, handler));
+        Assert.False(ran);
     }
 
     // The short read keeps only the id cell of stamped rows; the cache serves it again until the
