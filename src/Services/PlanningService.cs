@@ -210,7 +210,7 @@ public sealed class PlanningService
         ArgumentNullException.ThrowIfNull(entry);
         return basis switch
         {
-            CurveWeightBasis.Cost => 0.0, //TEMPMODEL
+            CurveWeightBasis.Cost => entry.BudgetReference is BudgetItem item ? item.TotalCost : 0.0,
             CurveWeightBasis.HH => entry.HH,
             CurveWeightBasis.Days => entry.IsMilestone ? 0.0 : Math.Max(0, entry.Duration),
             _ => 0.0
