@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Bribenia.Data.Repositories;
 using Bribenia.Models;
 using Bribenia.Services;
 

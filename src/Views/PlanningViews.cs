@@ -4,8 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Autodesk.Revit.DB;
 using Bribenia.Models;
-using Bribenia.Handlers;
-using PlanningCanvasControl = Bribenia.Controls.PlanningCanvasControl;
 using Bribenia.Helpers;
 using System.Windows.Threading;
 using Bribenia.Controls;
