@@ -3,8 +3,6 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using Bribenia.Models;
-using Bribenia.Handlers;
-using PlanningCanvasControl = Bribenia.Controls.PlanningCanvasControl;
 using Bribenia.Helpers;
 using System.Windows.Threading;
 using Bribenia.Controls;
