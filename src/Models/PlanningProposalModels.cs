@@ -33,9 +33,9 @@ public sealed record PlanningProposal(
     IReadOnlyList<PlanningPatchDiagnostic> Diagnostics,
     PlanningPatchCoverage Coverage,
     PlanningProposalStatus Status,
-    PlanningReviewToken PendingReviewToken,
-    PlanningReviewToken AppliedReviewToken,
-    IReadOnlyList<PlanningScenarioDiagnostic> ComparisonDiagnostics)
+    PlanningReviewToken PendingReviewToken = null,
+    PlanningReviewToken AppliedReviewToken = null,
+    IReadOnlyList<PlanningScenarioDiagnostic> ComparisonDiagnostics = null)
 {
     public PlanningImportProvenance Import { get; init; }
 
