@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
 using Bribenia.Models;
 
 namespace Bribenia.Services;
@@ -15,6 +16,7 @@ namespace Bribenia.Services;
 public sealed class PlanningProposalStore
 {
     private const int FormatVersion = 1;
+    private static readonly JsonSerializerOptions Json = new() { Converters = { new CalendarSnapshotConverter() } };
     private readonly string _path;
     private List<PlanningProposal>? _proposals;
     private readonly PlanningProposalStoreException? _loadFailure;
@@ -51,7 +53,7 @@ public sealed class PlanningProposalStore
         var root = new JsonObject
         {
             ["version"] = FormatVersion,
-            ["proposals"] = JsonSerializer.SerializeToNode(proposals.ToList())
+            ["proposals"] = JsonSerializer.SerializeToNode(proposals.ToList(), Json)
         };
         var bytes = System.Text.Encoding.UTF8.GetBytes(root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
         var temp = _path + ".tmp";
@@ -154,9 +156,9 @@ public sealed class PlanningProposalStore
             if (number != FormatVersion)
                 throw new PlanningProposalStoreException(PlanningProposalStoreFailure.UnsupportedVersion,
                     "Unsupported planning proposal file version " + number + ".");
-            proposals = root["proposals"]?.Deserialize<List<PlanningProposal>>();
+            proposals = root["proposals"]?.Deserialize<List<PlanningProposal>>(Json);
         }
-        catch (JsonException error)
+        catch (Exception error) when (error is JsonException or InvalidOperationException or NotSupportedException)
         {
             throw new PlanningProposalStoreException(PlanningProposalStoreFailure.Corrupt,
                 "The planning proposal file is not valid JSON.", error);
@@ -186,4 +188,27 @@ public sealed class PlanningProposalStore
 
     private static PlanningProposalStoreException Invalid(string message)
         => new(PlanningProposalStoreFailure.InvalidData, message);
+
+    /// <summary>
+    /// The calendar snapshot takes its lists as sequences in its constructor, which the serializer
+    /// cannot bind by itself: it goes through a plain shape of the same fields.
+    /// </summary>
+    private sealed class CalendarSnapshotConverter : JsonConverter<PlanningCalendarSnapshot>
+    {
+        private sealed record Shape(DateTime ProjectStart, int HoursPerDay, DayOfWeek[] WorkDays,
+            DateTime HorizonStart, DateTime HorizonEnd, PlanningAutoHolidayPolicy AutoHolidayPolicy,
+            PlanningCalendarExceptionSnapshot[] Exceptions);
+
+        public override PlanningCalendarSnapshot Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+        {
+            var s = JsonSerializer.Deserialize<Shape>(ref reader, options)
+                ?? throw new JsonException("A calendar snapshot is empty.");
+            return new PlanningCalendarSnapshot(s.ProjectStart, s.HoursPerDay, s.WorkDays ?? [], s.HorizonStart,
+                s.HorizonEnd, s.AutoHolidayPolicy, s.Exceptions ?? []);
+        }
+
+        public override void Write(Utf8JsonWriter writer, PlanningCalendarSnapshot value, JsonSerializerOptions options)
+            => JsonSerializer.Serialize(writer, new Shape(value.ProjectStart, value.HoursPerDay, value.WorkDays.ToArray(),
+                value.HorizonStart, value.HorizonEnd, value.AutoHolidayPolicy, value.Exceptions.ToArray()), options);
+    }
 }
