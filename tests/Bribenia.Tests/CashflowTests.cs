@@ -91,6 +91,9 @@ public class CashflowTests
         var summary = PlanningScopeSummaryService.Build([chapter], [a.PlanningData!], Cal(), new DateTime(2025, 5, 5), documents: documents);
         Assert.Equal((PlanningCertificateStatus.Verified, (int?)1), (summary.Certification.Status, summary.Certification.DocumentNumber));
         Assert.Equal(400, summary.Certification.Scope.Accumulated, 6);
+        var byZone = PlanningScopeDistributionService.Build(summary, PlanningClassificationKind.Zone);
+        Assert.Equal(new[] { (PlanningScopeDistributionKind.Unassigned, 1000.0, 400.0), (PlanningScopeDistributionKind.UnknownIdentity, 200.0, 0.0) },
+            byZone.Groups.Where(g => g.Items.Count > 0).Select(g => (g.Key.Kind, g.Budget.Direct, g.Certificate!.Accumulated)));
         var draft = PlanningScopeSummaryService.Build([chapter], [a.PlanningData!], Cal(), new DateTime(2025, 5, 5), documents: documents, selectedDocumentNumber: 2);
         Assert.Equal(PlanningCertificateStatus.IneligibleSelection, draft.Certification.Status);
     }
