@@ -1,0 +1,168 @@
+using System.Collections.ObjectModel;
+using System.Text;
+using System.Text.Json;
+using Bribenia.Models;
+using Bribenia.Services;
+using Xunit;
+
+namespace Bribenia.Tests;
+
+public class PlanningExchangeTests
+{
+    private static readonly DateTime Mon = new(2025, 3, 3);
+
+    private static (List<PlanningEntry> Entries, WorkCalendar Calendar) Sample()
+    {
+        var cal = new WorkCalendar { ProjectStart = Mon };
+        var rows = new ObservableCollection<PlanningEntry>
+        {
+            new() { RowId = 1, IsSummary = true, Name = "Obra gruesa" },
+            new() { RowId = 2, StableId = "a", Name = "Excavación", Depth = 1, Duration = 3 },
+            new() { RowId = 3, StableId = "b", Name = "Hormigón", Depth = 1, Duration = 2, Predecessors = "2" },
+            new() { RowId = 4, IsSummary = true, Name = "Terminaciones" },
+            new() { RowId = 5, StableId = "c", Name = "Pintura", Depth = 1, Duration = 2, Predecessors = "3FC+1;9;zz" },
+        };
+        new PlanningService(cal).RecalculateDates(rows);
+        return (rows.ToList(), cal);
+    }
+
+    private static PlanningReviewSnapshot Snapshot(List<PlanningEntry> rows, WorkCalendar cal) =>
+        PlanningRevisionService.CaptureForHorizon("p1", rows, cal, null, Mon, Mon.AddDays(60));
+
+    // P2: two summary rows are captured; the fingerprint follows content and the bad links become diagnostics.
+    [Fact]
+    public void SnapshotFingerprintFollowsContent()
+    {
+        var (rows, cal) = Sample();
+        var snapshot = Snapshot(rows, cal);
+        Assert.Equal(2, snapshot.Dependencies.Count);
+        Assert.Equal(new[] { PlanningSnapshotDiagnosticKind.InvalidDependencyToken, PlanningSnapshotDiagnosticKind.MissingPredecessor },
+            snapshot.Diagnostics.Select(d => d.Kind).OrderBy(k => k));
+        var hash = PlanningRevisionService.Compute(snapshot).Sha256;
+        Assert.Equal(hash, PlanningRevisionService.Compute(Snapshot(rows, cal)).Sha256);
+        rows[2].Workers = 4;
+        Assert.NotEqual(hash, PlanningRevisionService.Compute(Snapshot(rows, cal)).Sha256);
+    }
+
+    // P3 and P4: the exchange document validates; an edited copy previews its differences as patches.
+    [Fact]
+    public void ExchangeDocumentValidatesAndImportPreviewReportsDifferences()
+    {
+        var (rows, cal) = Sample();
+        rows[4].Predecessors = "3FC+1";
+        var snapshot = Snapshot(rows, cal);
+        var document = PlanningExchangeFactory.Create(snapshot, "1.0", Mon, "e1");
+        Assert.True(PlanningExchangeValidator.Validate(document).IsValid);
+        Assert.Equal(new[] { "a", "b", "c" }, document.Tasks.Select(t => t.StableId));
+        var edited = document with { Tasks = document.Tasks.Select(t => t.StableId == "b" ? t with { DurationWorkDays = 5 } : t).ToList() };
+        var preview = PlanningImportService.Preview(edited, snapshot);
+        Assert.True(preview.IsValid);
+        var change = Assert.Single(preview.Differences, d => d.Editable);
+        Assert.Equal(("b", "DurationWorkDays", "2", "5"), (change.TargetStableId, change.Field, change.Before, change.After));
+        Assert.Equal(5, Assert.Single(preview.Patches).Duration.Value);
+        // The engine's dates for the change differ from the file's, so they are flagged too.
+        Assert.Contains(preview.Diagnostics, d => d.Kind == PlanningExchangeDiagnosticKind.DerivedDateMismatch);
+    }
+
+    // P5: a third-party CSV mapped to tasks; a column the options do not name is listed as ignored.
+    [Fact]
+    public void ExternalCsvPreviewsMappedRowsAndListsUnknownColumns()
+    {
+        var (rows, cal) = Sample();
+        rows[4].Predecessors = "3";
+        var snapshot = Snapshot(rows, cal);
+        var options = new PlanningExternalCsvSourceOptions
+        {
+            Delimiter = ";", UseCurrentCalendar = true,
+            Columns = new Dictionary<string, int> { ["SourceId"] = 0, ["Duration"] = 1 }
+        };
+        var table = PlanningExternalCsvAdapter.Parse(Encoding.UTF8.GetBytes("Id;Dur;Color\nX1;4;red\nX2;2;blue\n"), options);
+        var maps = new Dictionary<string, string> { ["X1"] = "a", ["X2"] = "b" };
+        var preview = PlanningExternalCsvAdapter.Preview(table, options, snapshot, "ext", maps);
+        Assert.True(preview.IsValid);
+        Assert.Equal("a", Assert.Single(preview.Patches).StableId);
+        Assert.Contains(preview.Differences, d => d.Field == "IgnoredColumn[3]:Color" && d.IgnoredReason == "UnmappedColumnNotImported");
+        var bad = PlanningExternalCsvAdapter.Preview(table, options, snapshot, "ext", new Dictionary<string, string> { ["X1"] = "a" });
+        Assert.Contains(bad.Diagnostics, d => d.Kind == PlanningExchangeDiagnosticKind.InvalidMapping);
+    }
+
+    // P6: the connector's calendar change becomes a validated patch; a stale revision is refused.
+    [Fact]
+    public void CalendarChangeFromConnectorBuildsAPatchAndRefusesStaleRevision()
+    {
+        var (rows, cal) = Sample();
+        var snapshot = Snapshot(rows, cal);
+        var original = AiCalendarChangeService.CaptureConfiguration(snapshot.Calendar);
+        var revision = AiCalendarChangeService.ComputeHash(original);
+        using var json = JsonDocument.Parse($$"""{"revision_calendario":"{{revision}}","motivo":"sábados","dias_laborables":[1,2,3,4,5,6],"agregar_feriados":["2025-03-10"]}""");
+        var (change, reason) = McpCalendarContract.Parse(json.RootElement, original);
+        Assert.Equal("sábados", reason);
+        var patch = AiCalendarChangeService.BuildPatch(change, snapshot);
+        Assert.True(PlanningCalendarPatchService.Validate(patch).IsValid);
+        var rebuilt = PlanningCalendarPatchService.RebuildPersistentCalendar(patch);
+        Assert.Contains(DayOfWeek.Saturday, rebuilt.WorkDays);
+        Assert.Equal(new[] { new DateTime(2025, 3, 10) }, rebuilt.CustomHolidays);
+
+        using var stale = JsonDocument.Parse("""{"revision_calendario":"0000","motivo":"x","horas_dia":9}""");
+        var refused = Assert.Throws<McpCalendarRequestException>(() => McpCalendarContract.Parse(stale.RootElement, original));
+        Assert.Equal((409, "stale_calendar"), (refused.Status, refused.Code));
+    }
+
+    // P8: a patch is simulated on a clone and the engine moves the successor; the source rows stay.
+    [Fact]
+    public void PatchSimulationRecalculatesACloneOnly()
+    {
+        var (rows, cal) = Sample();
+        rows[4].Predecessors = "3";
+        var snapshot = Snapshot(rows, cal);
+        var patch = new PlanningTaskPatch("a", FieldChange<int>.Set(5), FieldChange<bool>.Set(true), default, default, default, default, default);
+        var result = PlanningPatchApplier.ApplyToClone(snapshot, new[] { patch });
+        Assert.True(result.IsValid, string.Join(",", result.Diagnostics.Select(d => d.Kind + d.Token)));
+        var b = result.Entries.Single(e => e.StableId == "b");
+        Assert.Equal((Mon.AddDays(7), 3), (b.StartDate, rows[1].Duration));
+        Assert.Equal(Mon.AddDays(8), result.Entries[0].EndDate);
+        Assert.Equal(2, PlanningDurationCalculator.CalculateWorkDays(30, 2, 8));
+        var cycle = new PlanningTaskPatch("a", default, default, default,
+            FieldChange<IReadOnlyList<StableDependency>>.Set(new[] { new StableDependency("c", PredecessorType.FC, 0) }), default, default, default);
+        Assert.False(PlanningPatchApplier.ApplyToClone(snapshot, new[] { cycle }).IsValid);
+    }
+
+    // P16: edit, structure and calendar snapshots tell a change and put the old values back.
+    [Fact]
+    public void UndoSnapshotsRestoreEntryAndCalendar()
+    {
+        var (rows, cal) = Sample();
+        var entry = rows[2];
+        var edit = PlanningEditSnapshot.Capture(entry);
+        var calendar = WorkCalendarSnapshot.Capture(cal);
+        entry.Duration = 9;
+        entry.Predecessors = "";
+        cal.CustomHolidays.Add(Mon.AddDays(1));
+        Assert.True(edit.DiffersFrom(entry) && calendar.DiffersFrom(cal));
+        edit.ApplyTo(entry);
+        calendar.ApplyTo(cal);
+        Assert.Equal((2, "2"), (entry.Duration, entry.Predecessors));
+        Assert.False(calendar.DiffersFrom(cal));
+        rows.Insert(2, new PlanningEntry { RowId = 6, StableId = "m", IsMilestone = true, Name = "Hito" });
+        var structure = PlanningStructureSnapshot.Capture(rows);
+        rows[2].Name = "Otro";
+        Assert.True(structure.DiffersFrom(rows));
+    }
+
+    // P17: view preferences are saved to the data folder and read back; a later schema is not overwritten.
+    [Fact]
+    public void ViewPreferencesRoundTripAndKeepAFutureFile()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var prefs = new CronogramaViewPreferences { LeftPanelWidthDip = 420, DurationUnit = "hours" };
+        prefs.Columns["Name"] = new CronogramaColumnPreference { WidthDip = 200, Visible = false };
+        Assert.True(CronogramaViewPreferencesService.Save(prefs, folder));
+        var loaded = CronogramaViewPreferencesService.Load(folder);
+        Assert.True(loaded.CanSave);
+        Assert.Equal((420d, "hours", false), (loaded.Preferences.LeftPanelWidthDip, loaded.Preferences.DurationUnit, loaded.Preferences.Columns["Name"].Visible));
+        var file = Directory.GetFiles(folder, "cronograma-view.json", SearchOption.AllDirectories).Single();
+        File.WriteAllText(file, """{"Version":99}""");
+        Assert.False(CronogramaViewPreferencesService.Load(folder).CanSave);
+        Assert.False(CronogramaViewPreferencesService.Save(prefs, folder));
+    }
+}
