@@ -232,7 +232,7 @@ public static class PlanningPatchApplier
         }
 
         // This pass checks the merged state of every supported task, patched or not, so a
-        // constraint change that leaves a required date missing is caught. Only AsSoonAsPossible
+        // constraint change that leaves a required date missing is caught. Only Automatic
         // may have no constraint date.
         foreach (PlanningTaskSnapshot task in byId.Values)
         {

@@ -105,14 +105,14 @@ public static class PlanningPatchResolver
                 var impact = budgetImpacts != null
                     && budgetImpacts.TryGetValue(index, out var explicitImpact)
                     ? explicitImpact
-                    : PlanningLegacyBudgetImpact.NotProvided;
+                    : PlanningLegacyBudgetImpact.Unknown;
                 // Enum.IsDefined catches out-of-range values that were cast into the enum.
                 if (!Enum.IsDefined(impact))
                     diagnostics.Add(new PlanningPatchDiagnostic(
                         PlanningPatchDiagnosticKind.InvalidPatchValue,
                         target.StableId,
                         index));
-                else if (impact == PlanningLegacyBudgetImpact.NotProvided)
+                else if (impact == PlanningLegacyBudgetImpact.Unknown)
                     diagnostics.Add(new PlanningPatchDiagnostic(
                         PlanningPatchDiagnosticKind.UnknownBudgetImpact, target.StableId, index));
                 else if (impact == PlanningLegacyBudgetImpact.Changed)
