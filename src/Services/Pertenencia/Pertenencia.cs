@@ -184,7 +184,7 @@ public sealed class AvanceAutorizado
         // Presentar otro conjunto de partidas (añadir, sustituir o retirar) no forma parte de lo
         // firmado pese a que todas las presentadas pasen la revisión anterior.
         if (presentadas.Length != _partidas.Length ||
-            !presentadas.SequenceEqual(_partidas, ReferenceEqualityComparer.Instance))
+            !presentadas.AsEnumerable().SequenceEqual(_partidas, ReferenceEqualityComparer.Instance))
         {
             // Every item from either set is reported, each reference once, so a caller sees both
             // the items added and the items removed.

@@ -270,9 +270,9 @@ public sealed class SesionDeComprobacion
         bool EstructuraIntacta()
         {
             var actuales = capitulos.ToArray();
-            if (!actuales.SequenceEqual(raices, ReferenceEqualityComparer.Instance)) return false;
+            if (!actuales.AsEnumerable().SequenceEqual(raices, ReferenceEqualityComparer.Instance)) return false;
             var items = actuales.SelectMany(c => c.GetAllItems()).ToArray();
-            if (!items.SequenceEqual(partidas, ReferenceEqualityComparer.Instance) || !PartidasValidas(items)) return false;
+            if (!items.AsEnumerable().SequenceEqual(partidas, ReferenceEqualityComparer.Instance) || !PartidasValidas(items)) return false;
             return items.Select(HuellaDePartida).SequenceEqual(huellas, StringComparer.Ordinal);
         }
 

@@ -1,0 +1,247 @@
+using Bribenia.Helpers;
+using Bribenia.Models;
+using Bribenia.Services;
+using Bribenia.Services.Pertenencia;
+using Xunit;
+
+namespace Bribenia.Tests;
+
+public class PertenenciaTests
+{
+    internal const string Model = "M";
+    internal const string Suid = "0b3c1f2e-1234-4a5b-8c9d-0123456789ab-0001e240";
+    internal const string U1 = "1a2b3c4d-0000-4000-8000-000000000001-00000101";
+    internal const string U2 = "1a2b3c4d-0000-4000-8000-000000000002-00000102";
+    const string U3 = "1a2b3c4d-0000-4000-8000-000000000003-00000103";
+    static readonly ClaveDeTabla Tabla = ClaveDeTabla.Crear(Model, Suid)!;
+    static readonly EstadoDelDocumento Doc = new(Guid.NewGuid(), 1);
+
+    // A grouped schedule: field 10 is the level it groups by, field 30 the volume.
+    internal static VistaDeTabla Vista(string[][]? filas = null, bool itemizada = false, int[]? agrupadores = null,
+        int[]? visibles = null, int[]? calculados = null)
+    {
+        var def = ((CreacionDeDefinicion.Creada)DefinicionViva.Crear(
+            itemizada, false, visibles ?? [10, 30], agrupadores ?? [10], calculados ?? [])).Definicion;
+        filas ??= [["Nivel 1", "12.5"], ["Nivel 2", "7"]];
+        var creada = VistaDeTabla.Desde(Tabla, def, filas.Select(f => new FilaCruda(f, new BudgetItem())).ToList());
+        return ((CreacionDeVista.Creada)creada).Vista;
+    }
+
+    // The elements under the groups, one per row, with their UniqueId column.
+    internal static ScheduleBody Cuerpo() => new(
+        [[U1, "Nivel 1", "5"], [U2, "Nivel 1", "7.5"], [U3, "Nivel 2", "7"]], 0, ["Id", "Nivel", "Volumen"], true, 0, [-1, 10, 30], 0);
+
+    internal static SelloDeEnlace SelloNivel1()
+        => ((CreacionDeSello.Creado)SelloDeEnlace.FilaAgrupada(Tabla, [ValorDeAgrupador.Crear(10, "Nivel 1")!])).Sello;
+
+    static BudgetItem Partida() => new()
+    {
+        Code = "1.1", SourceModelKey = Model, SourceScheduleUniqueId = Suid, SourceScheduleIdValue = 7,
+        SourceColumnFieldId = 30, LinkedBaseQuantity = 12.5, SourceLinkSeal = SelloNivel1().Serializar(),
+        PlanningData = new PlanningEntry(),
+    };
+
+    sealed class Consulta : IConsultaDeElementos
+    {
+        public string ModelKey => Model;
+        public EstadoDelDocumento Documento => Doc;
+        public ConsultaDeElemento Consultar(string uniqueId) => new(EstadoDeConsulta.Vivo, 100 + uniqueId[^1] - '0', "Muro");
+    }
+
+    static (SesionDeComprobacion Sesion, ContextoVigente Contexto, CapturaDeTabla Captura) Capturar(
+        BudgetItem item, SesionDeComprobacion? sesion = null)
+    {
+        sesion ??= new SesionDeComprobacion();
+        var leidas = PlanDeLectura.Crear([item]).Ejecutar(sesion,
+            (t, pasada) => pasada.RecibirCaptura(t, Vista(), Cuerpo(), Doc, Doc, new Consulta(), true));
+        return (sesion, sesion.Ahora(new Dictionary<string, EstadoDelDocumento> { [Model] = Doc }), leidas[Tabla].Captura!);
+    }
+
+    // Publishes the members, opens a progress ticket and prepares 50% / 100% on the two elements.
+    static (BudgetItem Item, SesionDeComprobacion Sesion, ContextoVigente Contexto, TicketDeAvance Ticket,
+        List<ElementProgressEntry> Entradas, ResultadoDeVerificacion Fresca, CambioDeAvance Cambio) Preparado()
+    {
+        var item = Partida();
+        var (sesion, contexto, captura) = Capturar(item);
+        Assert.True(sesion.Publicar([sesion.Verificar(item, captura, contexto)], contexto, () => { }));
+        var ticket = sesion.AbrirAvance(item, contexto, out _)!;
+        var entradas = ticket.CrearEntradas();
+        entradas.Single(e => e.UniqueId == U1).ProgressPercent = 50;
+        entradas.Single(e => e.UniqueId == U2).ProgressPercent = 100;
+        // Without a fresh reading no change is prepared.
+        Assert.Null(sesion.PrepararAvance(ticket, item, entradas, contexto, out _));
+        var fresca = sesion.Verificar(item, Capturar(item, sesion).Captura, contexto);
+        var cambio = sesion.PrepararAvance(ticket, item, entradas, fresca, contexto, out _)!;
+        return (item, sesion, contexto, ticket, entradas, fresca, cambio);
+    }
+
+    // R1: a seal is written in one canonical form and read back equal.
+    [Fact]
+    public void SealRoundTripsInItsCanonicalForm()
+    {
+        var sello = SelloNivel1();
+        string texto = sello.Serializar();
+        Assert.Equal("qtk-link/1;{\"n\":1,\"m\":\"M\",\"s\":\"" + Suid + "\",\"g\":[[10,\"Nivel 1\"]]}", texto);
+        Assert.Equal(sello, Assert.IsType<LecturaDeSello.Vigente>(LecturaDeSello.Leer(texto)).Sello);
+        // The data-row kind keeps the number 2 that stored seals carry.
+        Assert.Equal(NaturalezaDelVinculo.FilaIndividual, SelloDeEnlace.NaturalezaDelPreflight(LinkKind.DataRow, true));
+        var fila = ((CreacionDeSello.Creado)SelloDeEnlace.NoAgrupada(NaturalezaDelVinculo.FilaIndividual, Tabla)).Sello;
+        Assert.StartsWith("qtk-link/1;{\"n\":2,", fila.Serializar());
+    }
+
+    [Fact]
+    public void SealChangedByOneByteIsNotComparable()
+    {
+        string texto = SelloNivel1().Serializar();
+        (string, MotivoNoCotejable)[] casos =
+        [
+            (texto.Replace("\"n\":1", "\"n\":5"), MotivoNoCotejable.Malformado),
+            (texto.Replace(",\"m\"", ", \"m\""), MotivoNoCotejable.Malformado),
+            (texto + " ", MotivoNoCotejable.Malformado),
+            (texto.Replace("/1;", "/2;"), MotivoNoCotejable.VersionDesconocida),
+            ("x" + texto[1..], MotivoNoCotejable.NoEsUnSello),
+        ];
+        foreach (var (cambiado, motivo) in casos)
+            Assert.Equal(motivo, Assert.IsType<LecturaDeSello.NoCotejable>(LecturaDeSello.Leer(cambiado)).Motivo);
+    }
+
+    // R2: the line's link is classified from its seal, its table and a leading stable cell.
+    [Fact]
+    public void LinkIsClassifiedBySealTableAndStableCell()
+    {
+        var item = Partida();
+        var ctx = ContextoDelVinculo.DesdePartida(item);
+        Assert.Equal((OrigenDelVinculo.EnlaceMcp, FormaDeLaCantidad.SinFormula), (ctx.Origen, ctx.Forma));
+        var decision = LocalizadorDeGrupo.Decidir(ctx, LecturaDeSello.DesdePartida(item), new CreacionDeVista.Creada(Vista()));
+        Assert.Equal(0, Assert.IsType<DecisionDeLocalizacion.PorIdentidad>(decision).Fila.Indice);
+        var otra = ((CreacionDeSello.Creado)SelloDeEnlace.NoAgrupada(NaturalezaDelVinculo.TablaEntera, ClaveDeTabla.Crear("N", Suid)!)).Sello;
+        Assert.Equal(MotivoDeAbstencion.SelloDeOtroVinculo,
+            Assert.IsType<ClasificacionDelVinculo.Desconocido>(ClasificadorDeVinculo.Clasificar(ctx, new LecturaDeSello.Vigente(otra), null)).Motivo);
+        Assert.Equal(MotivoDeAbstencion.SinIdentidadDeGrupo,
+            Assert.IsType<ClasificacionDelVinculo.Desconocido>(ClasificadorDeVinculo.Clasificar(ctx, new LecturaDeSello.Ausente(), null)).Motivo);
+        // Unsealed, an absolute formula that starts with a stable cell of this table and field delegates to it.
+        item.QuantityFormula = "=" + StableCellToken.Build(new StableCellReference(Model, Suid, 30, U1, "Muros", "Volumen", "Nivel 1")) + "*2";
+        var conCelda = ContextoDelVinculo.DesdePartida(item);
+        Assert.Equal(FormaDeLaCantidad.Absoluta, conCelda.Forma);
+        Assert.Equal(Delegacion.CeldaEstablePrimaria,
+            Assert.IsType<ClasificacionDelVinculo.NoAgrupado>(ClasificadorDeVinculo.Clasificar(conCelda, new LecturaDeSello.Ausente(), null)).Delegacion);
+    }
+
+    // R3: re-sync publishes the located group row with its live quantity.
+    [Fact]
+    public void GroupResyncPublishesTheLocatedRow()
+    {
+        var item = Partida();
+        var r = Assert.IsType<ResultadoDeSyncDeGrupo.Fila>(SyncDeGrupo.Resolver(item,
+            () => new CreacionDeVista.Creada(Vista([["Nivel 2", "7"], ["Nivel 1", "13,25 m³"]]))));
+        Assert.Equal((1, 13.25, 13.25), (r.Localizada.Indice, r.BaseViva, r.FilaPublicada.Quantity));
+        // Several sources and no formula: it abstains before any capture.
+        item.MergedScheduleIds = [9];
+        var abstencion = SyncDeGrupo.Resolver(item, () => throw new InvalidOperationException());
+        Assert.Equal(MotivoDeAbstencion.MultiAporteSinTerminoBase, Assert.IsType<ResultadoDeSyncDeGrupo.Abstencion>(abstencion).Motivo);
+    }
+
+    [Fact]
+    public void GroupRowIsLocatedOnlyUnderTheSealedGrouping()
+    {
+        var sello = SelloNivel1();
+        MotivoDeAbstencion Motivo(VistaDeTabla v) => Assert.IsType<DecisionDeLocalizacion.Abstenerse>(
+            LocalizadorDeGrupo.Localizar(sello, new CreacionDeVista.Creada(v))).Motivo;
+        // A group row that matches twice is not told apart by position.
+        Assert.Equal(MotivoDeAbstencion.ClaveRepetida, Motivo(Vista([["Nivel 1", "5"], [" Nivel 1", "7"]])));
+        Assert.Equal(MotivoIdentidad.Ambiguo,
+            McpGroupedRowIdentityResolver.Resolve(Cuerpo(), Vista([["Nivel 1", "5"], ["Nivel 1", "7"]]), 0).Motivo);
+        Assert.Equal(MotivoDeAbstencion.GrupoNoEncontrado, Motivo(Vista([["nivel 1", "5"]])));
+        Assert.Equal(MotivoDeAbstencion.TablaAhoraItemizada, Motivo(Vista(itemizada: true)));
+        Assert.Equal(MotivoDeAbstencion.AgrupacionCambio, Motivo(Vista(agrupadores: [10, 20])));
+        Assert.Equal(MotivoDeAbstencion.AgrupadorConValorCalculado, Motivo(Vista(calculados: [10])));
+        Assert.Equal(MotivoDeAbstencion.AgrupadorOculto, Motivo(Vista([["12.5"]], visibles: [30])));
+    }
+
+    // R4: a snapshot is one reading, copied, and refused whole when a row does not fit.
+    [Fact]
+    public void ScheduleSnapshotIsACopyOfOneReading()
+    {
+        var def = ((CreacionDeDefinicion.Creada)DefinicionViva.Crear(false, false, [10, 30], [10], [])).Definicion;
+        var celdas = new List<string> { "Nivel 1", "12.5" };
+        var vista = ((CreacionDeVista.Creada)VistaDeTabla.Desde(Tabla, def, [new FilaCruda(celdas, new BudgetItem())])).Vista;
+        celdas[0] = "Nivel 9";
+        Assert.Equal(("Nivel 1", "12.5"), (vista.Celda(0, 10), vista.Celda(0, 30)));
+        Assert.NotEqual(Vista([["Nivel 9", "12.5"]]).HashDeFila(0), vista.HashDeFila(0));
+        Assert.Equal(MotivoDeCapturaInvalida.AnchoDistinto, Assert.IsType<CreacionDeVista.Rechazada>(
+            VistaDeTabla.Desde(Tabla, def, [new FilaCruda(celdas, new BudgetItem()), new FilaCruda(["x"], new BudgetItem())])).Motivo);
+        Assert.IsType<CreacionDeDefinicion.Rechazada>(DefinicionViva.Crear(false, false, [10, 10], [10], []));
+        Assert.Null(ClaveDeTabla.Crear(Model, " "));
+        Assert.Equal(ValorDeAgrupador.Crear(10, " Nivel 1 "), ValorDeAgrupador.Crear(10, "Nivel 1"));
+        Assert.NotEqual(ValorDeAgrupador.Crear(10, "nivel 1"), ValorDeAgrupador.Crear(10, "Nivel 1"));
+    }
+
+    // R5: the plan reads each sealed table once; a pass takes one capture per table.
+    [Fact]
+    public void ReadingPlanTakesOneCapturePerTable()
+    {
+        var plan = PlanDeLectura.Crear([Partida(), Partida(), new BudgetItem { Code = "manual" }]);
+        Assert.Equal([Tabla], plan.Tablas);
+        var sesion = new SesionDeComprobacion();
+        var pasada = sesion.NuevaPasada();
+        Assert.NotNull(pasada.RecibirCaptura(Tabla, Vista(), Cuerpo(), Doc, Doc, new Consulta(), true).Captura);
+        Assert.Equal(MotivoDePertenencia.CapturaRepetida, pasada.RecibirCaptura(Tabla, Vista(), Cuerpo(), Doc, Doc, new Consulta(), true).Motivo);
+        Assert.Equal(MotivoDePertenencia.ContextoCambio, sesion.NuevaPasada()
+            .RecibirCaptura(Tabla, Vista(), Cuerpo(), Doc, Doc with { Generacion = 2 }, new Consulta(), true).Motivo);
+        Assert.Equal(MotivoDePertenencia.CapturaIncompleta, sesion.NuevaPasada()
+            .RecibirCaptura(Tabla, Vista(), Cuerpo() with { CeldasNoLeidas = 1 }, Doc, Doc, new Consulta(), true).Motivo);
+        Assert.Equal(MotivoDePertenencia.ConsultaFallida, plan.Ejecutar(sesion, (_, _) => throw new IOException())[Tabla].Motivo);
+    }
+
+    // R6: verified members of the located group are published into the line.
+    [Fact]
+    public void VerifiedMembersArePublishedIntoTheLine()
+    {
+        var item = Partida();
+        var (sesion, contexto, captura) = Capturar(item);
+        var r = sesion.Verificar(item, captura, contexto);
+        Assert.True(r.Exito);
+        Assert.Equal(12.5, r.CantidadViva);
+        Assert.True(sesion.Publicar([r], contexto, () => { }));
+        Assert.Equal([U1, U2], item.LinkedElementUniqueIds);
+        Assert.Equal([101L, 102L], item.LinkedElementIds);
+        Assert.True(item.IdentityResolved);
+        var otroDocumento = sesion.Ahora(new Dictionary<string, EstadoDelDocumento> { [Model] = Doc with { Generacion = 2 } });
+        Assert.Equal(MotivoDePertenencia.ContextoCambio, sesion.Verificar(item, captura, otroDocumento).Motivo);
+        Assert.False(sesion.Publicar([r], otroDocumento, () => { }));
+    }
+
+    // R7: a ticket's change writes the weighted per-element progress, once.
+    [Fact]
+    public void ProgressTicketAppliesTheWeightedPercentOnce()
+    {
+        var (item, sesion, contexto, ticket, entradas, fresca, cambio) = Preparado();
+        Assert.Equal(80, cambio.Porcentaje, 9); // (5 x 50 + 7.5 x 100) / 12.5
+        Assert.True(sesion.AplicarAvance(cambio, item, contexto, () => { }));
+        Assert.Equal(80, item.PlanningData!.ProgressPercent, 9);
+        Assert.Equal(2, item.ElementProgressHistory.Count);
+        // Applied twice, or prepared again from the spent ticket: refused.
+        Assert.False(sesion.AplicarAvance(cambio, item, contexto, () => { }));
+        Assert.Null(sesion.PrepararAvance(ticket, item, entradas, fresca, contexto, out _));
+    }
+
+    // R8: progress is authorized for every line or for none.
+    [Fact]
+    public void ProgressAuthorizationCoversEveryLineOrNone()
+    {
+        var (item, sesion, contexto, _, _, _, cambio) = Preparado();
+        Assert.True(sesion.AplicarAvance(cambio, item, contexto, () => { }));
+        var capitulo = new BudgetChapter { Code = "1" };
+        capitulo.Items.Add(item);
+        capitulo.Items.Add(new BudgetItem { Code = "1.2" });
+        var autorizado = AvanceAutorizado.Prevalidar([capitulo], sesion, () => contexto, out var bloqueos);
+        Assert.Empty(bloqueos);
+        Assert.Equal(80, autorizado.Porcentajes[item.Id], 9);
+        Assert.True(autorizado.TryValidar([capitulo], out _));
+        Assert.Null(AvanceAutorizado.PrevalidarManuales([capitulo], out bloqueos));
+        Assert.Equal(MotivoDePertenencia.Pendiente, Assert.Single(bloqueos).Motivo);
+        item.PlanningData!.ProgressPercent = 10;
+        Assert.False(autorizado.TryValidar([capitulo], out bloqueos));
+        Assert.Equal(MotivoDePertenencia.AvanceDesalineado, Assert.Single(bloqueos).Motivo);
+    }
+}
