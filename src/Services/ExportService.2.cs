@@ -1,11 +1,6 @@
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
 using NPOI.XSSF.UserModel;
-using Bribenia.Commands;
 using Bribenia.Helpers;
 using Bribenia.Models;
-using Bribenia.Models.Certificado;
 using Bribenia.Services.Publicacion;
 using System;
 using System.Collections;

@@ -6,7 +6,6 @@ using System.Text.Json;
 using ClosedXML.Excel;
 using Bribenia.Helpers;
 using Bribenia.Models;
-using Bribenia.Services.LinkedModels;
 using Bribenia.Services.Publicacion;
 
 namespace Bribenia.Services
@@ -208,11 +207,11 @@ namespace Bribenia.Services
                 ivaAmountOverride,
                 ivaScopeNote,
                 customFactors: factors,
-                notes: budgetNotes,
-                ivaOverheadProfitNote: ivaOverheadProfitNote);
+                budgetNotes: budgetNotes,
+                taxOnDirectCostFormula: ivaOverheadProfitNote);
 
             // Abrir con ClosedXML e inyectar metadatos
-            using (var wb = new XLWorkbook(filePath))
+            using (var wb = OpenWorkbook(filePath))
             {
                 // These sheets are written into the workbook that ExportToExcel just produced.
                 // They only reach disk through the Save at the end of this block.
@@ -226,7 +225,7 @@ namespace Bribenia.Services
                 if (meta.CoverEnabled)
                 {
                     CompanyProfile company = CoverPageService.LoadCompanyProfile();
-                    CoverPageData data = CoverPageService.BuildCoverData(
+                    CoverPageService.CoverData data = CoverPageService.BuildCoverData(
                         meta,
                         company,
                         meta.CoverLogoOverrideBytes,
@@ -408,6 +407,8 @@ namespace Bribenia.Services
                 for (int c = 0; c < chapList.Count; c++)
                     SaveProgressRecursive(chapList[c], "c" + c);
                 progWs.Hide();
+                // Historial de avance por elemento: columnas del índice y hoja propia.
+                ElementProgressHistorySheet.Write(wb, chapList);
 
                 void SaveProgressRecursive(BudgetChapter div, string parentPath)
                 {
@@ -1032,7 +1033,10 @@ namespace Bribenia.Services
 
                     // The workbook is saved over filePath, replacing the file ExportToExcel wrote.
                     // linkRow - 2 is the number of link rows written.
-                    wb.Save();
+                    // Registro de identidad de capítulos y manifiesto de hojas internas.
+                    ChapterIdSheet.Write(wb, chapList);
+                    WorkbookCompatibilityGuard.DeclareWrittenSheets(wb);
+                    SaveWorkbook(wb, filePath);
                     Logger.Log($"[SaveToFile] Saved with metadata + {linkRow - 2} links to: {filePath}");
                 }
             }

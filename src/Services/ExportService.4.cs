@@ -4,7 +4,6 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using System.Windows;
-using Bribenia.Services.Exporters;
 
 namespace Bribenia.Services
 {
@@ -19,7 +18,7 @@ namespace Bribenia.Services
             var baselines = new List<BudgetBaseline>();
             try
             {
-                using var workbook = new XLWorkbook(filePath);
+                using var workbook = OpenWorkbook(filePath);
                 if (!workbook.Worksheets.Contains("_Baseline")) return baselines;
 
                 var ws = workbook.Worksheet("_Baseline");

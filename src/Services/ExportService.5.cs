@@ -7,9 +7,6 @@ using System.Linq;
 using ClosedXML.Excel;
 using Bribenia.Models;
 using Bribenia.Helpers;
-using MigraDoc.DocumentObjectModel.Tables;
-using PdfSharp.Drawing;
-using PdfSharp.Pdf;
 
 namespace Bribenia.Services
 {
@@ -167,7 +164,7 @@ namespace Bribenia.Services
                 {
                     var row = sheet.GetRow(r);
                     if (row == null) continue;
-                    for (int c = 0; c < Math.Min(row.LastCellNum, 10); c++)
+                    for (int c = 0; c < Math.Min((int)row.LastCellNum, 10); c++)
                     {
                         string val = GetNpoiCellString(row.GetCell(c));
                         if (val.Equals("Nat", StringComparison.OrdinalIgnoreCase))
@@ -396,7 +393,7 @@ namespace Bribenia.Services
                 {
                     NPOI.SS.UserModel.CellType.Numeric => cell.NumericCellValue,
                     NPOI.SS.UserModel.CellType.Formula => cell.NumericCellValue,
-                    NPOI.SS.UserModel.CellType.String => double.TryParse(cell.StringCellValue?.Replace(",", ""), NumberStyles.Any, CultureInfo.InvariantCulture, out var v) ? v : 0,
+                    NPOI.SS.UserModel.CellType.String => TryParseNumero(cell.StringCellValue, out var v) ? v : 0,
                     _ => 0
                 };
             }

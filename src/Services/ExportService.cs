@@ -32,7 +32,7 @@ namespace Bribenia.Services
 
             void WriteCsvChapter(BudgetChapter chapter)
             {
-                sb.AppendLine($"--- {EscapeCsv(chapter.DisplayName)} ---,,,,,,,{chapter.Subtotal.ToString("F2", System.Globalization.CultureInfo.InvariantCulture)},");
+                sb.AppendLine($"--- {EscapeCsv(chapter.DisplayName)} ---,,,,,,,,{chapter.Subtotal.ToString("F2", System.Globalization.CultureInfo.InvariantCulture)},");
                 // Sub-chapters are written before the chapter's own items here, the reverse of the
                 // Excel export, which puts items first.
                 foreach (var sub in chapter.SubChapters)
@@ -426,7 +426,7 @@ namespace Bribenia.Services
             if (cover != null)
                 CoverPageService.WriteCoverSheet(wb, cover);
             WriteBribeniaExportMark(wb, DateTime.Now);
-            wb.SaveAs(filePath);
+            SaveWorkbook(wb, filePath);
 
             // Writes one Excel chapter row plus its items, resources and child chapters.
             // Returns the row index written for this chapter (used in the root-level SUM).
@@ -442,8 +442,7 @@ namespace Bribenia.Services
                 ws.Cell(row, 7).Style.NumberFormat.Format = "#,##0.00";
                 ws.Row(row).Style.Font.FontSize = 11;
                 // Toda fila de capítulo va colapsada para que la hoja abra plegada.
-                ws.Row(row).OutlineLevel = 0;
-                ws.Row(row).Collapsed = true;
+                ws.Row(row).Group(0, true);
                 row++;
 
                 // Track first child row explicitly (items written first, then sub-chapters)
@@ -454,10 +453,11 @@ namespace Bribenia.Services
                 foreach (var item in items)
                 {
                     ws.Cell(row, 1).Value = item.Code;
+                    ws.Cell(row, 3).Value = item.Unit;
                     ws.Cell(row, 4).Value = item.CustomName;
                     ws.Cell(row, 5).Value = item.Quantity;
                     ws.Cell(row, 6).Value = item.ComputedUnitCost; ws.Cell(row, 6).Style.NumberFormat.Format = "#,##0.00";
-                    ws.Cell(row, 6).FormulaA1 = ItemPuFormula(ws, item, row);
+                    if (showResources) ws.Cell(row, 6).FormulaA1 = ItemPuFormula(ws, item, row);
                     // COSTO as live formula (unit price × quantity).
                     ws.Cell(row, 7).FormulaA1 = $"ROUND(E{row}*F{row},0)";
                     ws.Cell(row, 1).Style.Font.FontColor = XLColor.FromHtml("#0066CC");
@@ -471,15 +471,16 @@ namespace Bribenia.Services
                         foreach (var res in item.Resources)
                         {
                             // Cada recurso va colapsado por defecto; el "+" junto a su partida lo despliega.
-                            ws.Row(chapterRow).Collapsed = true;
+                            ws.Row(chapterRow).Group(0, true);
                             ws.Cell(row, 2).Value = res.IndentedClassLabel;
+                            ws.Cell(row, 3).Value = res.Unit;
                             ws.Cell(row, 4).Value = res.NameWithClassSuffix;
                             ws.Cell(row, 4).Style.Font.Italic = true;
                             ws.Cell(row, 5).Value = res.Quantity;
                             ws.Cell(row, 6).Value = res.UnitPrice; ws.Cell(row, 6).Style.NumberFormat.Format = "#,##0.00";
                             ws.Cell(row, 7).Value = res.TotalPrice; ws.Cell(row, 7).Style.NumberFormat.Format = "#,##0.00";
                             ws.Row(row).OutlineLevel = 1;
-                            ws.Row(row).Collapsed = true;
+                            ws.Row(row).Collapse();
                             ws.Row(row).Style.Font.FontSize = 9;
                             ws.Row(row).Style.Font.FontColor = XLColor.FromHtml("#666666");
                             row++;
@@ -487,11 +488,11 @@ namespace Bribenia.Services
                     }
                 }
 
-                int lastChildRow = row - 1; // last item row
-
                 if (showSubChapters)
                     foreach (var sub in chapter.SubChapters)
                         WriteExcelChapter(sub, ref row, isTopLevel: false);
+
+                int lastChildRow = row - 1; // last item or sub-chapter row
 
                 // Chapters with children get a live SUBTOTAL formula so edits propagate;
                 // leaf chapters keep the static value.
@@ -501,9 +502,8 @@ namespace Bribenia.Services
                 if (row > firstOverallChildRow)
                 {
                     // SUBTOTAL with function 109 sums the range, skipping hidden rows and cells
-                    // that already hold a SUBTOTAL. The range ends at lastChildRow, which was
-                    // taken before the sub-chapters were written. ROUND then drops the decimals,
-                    // so 1234.6 becomes 1235.
+                    // that already hold a SUBTOTAL, so the sub-chapter rows inside it are not
+                    // counted twice. ROUND then drops the decimals, so 1234.6 becomes 1235.
                     ws.Cell(chapterRow, 7).FormulaA1 = $"ROUND(SUBTOTAL(109,G{firstOverallChildRow}:G{lastChildRow}),0)";
                     // Chapter rows never get a quantity in column E here, so the empty cell
                     // compares equal to 0 and F shows 0 instead of #DIV/0!.

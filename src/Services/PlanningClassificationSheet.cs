@@ -196,9 +196,9 @@ public static class PlanningClassificationSheet
             throw Invalid("Missing planning row");
         var sheet = workbook.Worksheet("_Planning");
         if (entries[index].RowId != rowId ||
-            entries[index].StableId != stableId ||
+            (entries[index].StableId ?? "") != (stableId ?? "") ||
             Integer(sheet.Cell(physical, 1)) != rowId ||
-            Text(sheet.Cell(physical, 13)) != stableId)
+            Text(sheet.Cell(physical, 13)) != (stableId ?? ""))
             throw Invalid("Planning identity mismatch");
     }
 

@@ -1,9 +1,9 @@
 using ClosedXML.Excel;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
-using PdfSharp.Drawing;
-using PdfSharp.Pdf;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
+using PdfSharpCore.Drawing;
+using PdfSharpCore.Pdf;
 using Bribenia.Helpers;
 using Bribenia.Models;
 using System.IO;
@@ -120,7 +120,7 @@ namespace Bribenia.Services
             var normal = pdf.Styles["Normal"]; normal.Font.Name = "Arial"; normal.Font.Size = 8.5;
             var section = pdf.AddSection();
             section.PageSetup.PageFormat = PageFormat.A4;
-            section.PageSetup.Orientation = MigraDoc.DocumentObjectModel.Orientation.Landscape;
+            section.PageSetup.Orientation = MigraDocCore.DocumentObjectModel.Orientation.Landscape;
             section.PageSetup.LeftMargin = Unit.FromCentimeter(1.3); section.PageSetup.RightMargin = Unit.FromCentimeter(1.3); section.PageSetup.TopMargin = Unit.FromCentimeter(1.5); section.PageSetup.BottomMargin = Unit.FromCentimeter(1.5);
             section.Headers.Primary.AddParagraph($"{Title(document)} · {document.ProjectName}").Format.Font.Size = 8;
             var footer = section.Footers.Primary.AddParagraph(); footer.AddText($"{T(document, "Page")} "); footer.AddPageField();
@@ -221,7 +221,7 @@ namespace Bribenia.Services
             if (!string.IsNullOrWhiteSpace(document.Comments)) AddNote("Comments", document.Comments);
         }
 
-        private static void AppendCurvePages(PdfSharp.Pdf.PdfDocument pdf, ProgressStatement document)
+        private static void AppendCurvePages(PdfSharpCore.Pdf.PdfDocument pdf, ProgressStatement document)
         {
             var selected = SelectedCurves(document);
             var observed = selected.Where(c => c.ReferenceTotal is > 0).ToList();
@@ -229,16 +229,16 @@ namespace Bribenia.Services
             // ordinal comparison. The numbering comes from the order of first appearance, and the
             // per-series note column refers to these numbers through IndexOf + 1.
             var notes = selected.SelectMany(c => Localize(document, c.Note).Split('\n')).Where(n => !string.IsNullOrWhiteSpace(n)).Distinct(StringComparer.Ordinal).ToList();
-            var font = new XFont("Arial", 7.5); var headingFont = new XFont("Arial", 8, XFontStyleEx.Bold);
+            var font = new XFont("Arial", 7.5); var headingFont = new XFont("Arial", 8, XFontStyle.Bold);
             PdfPage page = null!; XGraphics graphics = null!; double y = 0;
             void NewPage()
             {
                 // The previous page's graphics are disposed before the next page is added. The
                 // finally block below disposes the last one.
                 graphics?.Dispose();
-                page = pdf.AddPage(); page.Size = PdfSharp.PageSize.A4; page.Orientation = PdfSharp.PageOrientation.Landscape;
+                page = pdf.AddPage(); page.Size = PdfSharpCore.PageSize.A4; page.Orientation = PdfSharpCore.PageOrientation.Landscape;
                 graphics = XGraphics.FromPdfPage(page);
-                y = DrawWrapped(graphics, $"{Title(document)} · {document.ProjectName}", new XFont("Arial", 11, XFontStyleEx.Bold), XBrushes.Black, 36, 20, page.Width.Point - 72) + 9;
+                y = DrawWrapped(graphics, $"{Title(document)} · {document.ProjectName}", new XFont("Arial", 11, XFontStyle.Bold), XBrushes.Black, 36, 20, page.Width.Point - 72) + 9;
                 // The page number comes from the total page count, which includes the pages
                 // MigraDoc has already rendered, so numbering carries on from them.
                 graphics.DrawString($"{T(document, "Page")} {pdf.PageCount}", font, XBrushes.DimGray, 36, page.Height.Point - 18);
@@ -393,7 +393,7 @@ namespace Bribenia.Services
             yield return (T(d, "Comments"), d.Comments);
         }
 
-        private static string Title(ProgressStatement d) => $"{T(d, "Title")} {(d.Status == ProgressStatus.Draft ? T(d, "Draft") : "#" + d.Number + (d.Revision > 0 ? " · " + T(d, "Revision") + " " + d.Revision : ""))}";
+        private static string Title(ProgressStatement d) => $"{T(d, "Title")} {(d.Status == ProgressStatementStatus.Draft ? T(d, "Draft") : "#" + d.Number + (d.Revision > 0 ? " · " + T(d, "Revision") + " " + d.Revision : ""))}";
         /// <summary>
         /// Any language other than en falls back to the es-CL formats.
         /// </summary>
