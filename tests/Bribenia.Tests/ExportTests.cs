@@ -305,7 +305,8 @@ public class ExportTests
         Assert.Equal("UnreadableTarget", Assert.Throws<WorkbookExportTargetException>(() => WorkbookExportTargetGuard.AssertCanExport(report)).Reason);
     }
 
-    // E10: baselines with their frozen resources are read back from the saved budget.
+    // E10: baselines with their frozen resources are read back from the saved budget (saved beside
+    // payment states, a clamped progress history and a capped diary text).
     [Fact]
     public void BaselinesReadBackWithTheirResources()
     {
@@ -314,7 +315,16 @@ public class ExportTests
         entry.Resources.Add(new BaselineResource { Code = "R1", Name = "Ladrillo", Quantity = 2, UnitPrice = 5, Total = 10, Type = "Material", IsCalculated = true });
         var bl = new BudgetBaseline { Name = "Oferta", Timestamp = new DateTime(2026, 1, 2, 3, 4, 5) };
         bl.Entries.Add(entry);
-        new ExportService().SaveToFile(Budget(), path, new ExportService.BudgetFileMetadata(), baselines: new[] { bl });
+        var edp = new PaymentState { Number = 1, Date = new DateTime(2026, 6, 1), Lines = { new PaymentStateLine { ItemCode = "1.1", AccumulatedPercent = 50, FrozenQuantity = 10 } } };
+        new ExportService().SaveToFile(Budget(), path, new ExportService.BudgetFileMetadata(), paymentStates: new[] { edp }, baselines: new[] { bl },
+            progressHistory: new[] { new ProgressSnapshot { Date = new DateTime(2026, 5, 1), ByItemCode = { ["1.1"] = 140 } } },
+            diaryEntries: new[] { new DiaryEntry { DateUtc = "2026-05-02", Text = new string('x', 30001) } });
+        using (var wb = new XLWorkbook(new MemoryStream(File.ReadAllBytes(path))))
+        {
+            Assert.Equal(50, wb.Worksheet("_PaymentLines").Cell(2, 3).GetDouble());
+            Assert.Equal(100, wb.Worksheet("_ProgressHistory").Cell(2, 3).GetDouble());
+            Assert.Equal(30000, wb.Worksheet("_Diary").Cell(2, 4).GetString().Length);
+        }
         var read = Assert.Single(new ExportService().ReadBaselines(path));
         Assert.Equal(("Oferta", bl.Timestamp), (read.Name, read.Timestamp));
         var e = Assert.Single(read.Entries);
