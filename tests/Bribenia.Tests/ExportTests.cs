@@ -81,7 +81,7 @@ public class ExportTests
         chapters[0].Items[0].Resources[0].CodeNumber = 12;
         chapters[0].Items[0].QuantityFormula = "=2*5";
         var ids = chapters.SelectMany(c => c.GetAllChapters()).Select(c => c.Id).ToList();
-        var meta = new ExportService.BudgetFileMetadata { ProjectName = "Casa", ProjectGuid = "g-1", OverheadPercent = 12.5, IvaApplyLabor = false, TaxPercent = 19, Cover3DImageBytes = new byte[] { 1, 2, 3 } };
+        var meta = new ExportService.BudgetFileMetadata { ProjectName = "Casa", ProjectGuid = "g-1", OverheadPercent = 12.5, IvaApplyLabor = false, TaxPercent = 19, Cover3DImageBytes = new byte[] { 1, 2, 3 }, CoverEnabled = true, ClientName = "Ana" };
         var plan = new List<PlanningEntry> { new() { RowId = 1, ItemCode = "1.1", StableId = "s1", Workers = 2, IsManualDates = true } };
         var cal = new WorkCalendar { HoursPerDay = 9, ProjectStart = new DateTime(2026, 3, 2), CustomHolidays = { new DateTime(2026, 3, 9) } };
         new ExportService().SaveToFile(chapters, path, meta, new[] { new AccountingAccount { Code = "A1", Name = "Obra", Cost = 5 } },
@@ -108,6 +108,8 @@ public class ExportTests
         Assert.Equal((9, new DateTime(2026, 3, 2), true), (calendar!.HoursPerDay, calendar.ProjectStart, show5D));
         Assert.Equal(new DateTime(2026, 3, 9), calendar.CustomHolidays.Single());
         Assert.Equal(new[] { "ladrillo" }, new ExportService().ReadMateriales(path).Select(e => e.Clave));
+        using var wb = new XLWorkbook(new MemoryStream(File.ReadAllBytes(path)));
+        Assert.Equal(("Portada", "Ana"), (wb.Worksheet(1).Name, wb.Worksheet(1).Cell(7, 2).GetString()));
     }
 
     // Partial IVA scope: only the taxed categories enter the base of the saved budget's IVA row.
