@@ -80,6 +80,12 @@ public class ExportTests
         chapters[0].Items[0].Resources[0].EnSetDeMateriales = true;
         chapters[0].Items[0].Resources[0].CodeNumber = 12;
         chapters[0].Items[0].QuantityFormula = "=2*5";
+        var linked = chapters[1].SubChapters[0].Items[0];
+        linked.SourceScheduleIdValue = 42;
+        linked.LinkedElementIds = Enumerable.Range(1_000_000, 5000).Select(i => (long)i).ToList(); // past one cell
+        linked.LinkedElementUniqueIds = linked.LinkedElementIds.Select(i => "u" + i).ToList();
+        linked.LinkedElementBreakdown = new() { new LinkedElementDetail { ElementId = 1_000_001, Quantity = 2.5 } };
+        linked.AcceptedRefValues = new() { ["k"] = 4 };
         var ids = chapters.SelectMany(c => c.GetAllChapters()).Select(c => c.Id).ToList();
         var meta = new ExportService.BudgetFileMetadata { ProjectName = "Casa", ProjectGuid = "g-1", OverheadPercent = 12.5, IvaApplyLabor = false, TaxPercent = 19, Cover3DImageBytes = new byte[] { 1, 2, 3 }, CoverEnabled = true, ClientName = "Ana" };
         var plan = new List<PlanningEntry> { new() { RowId = 1, ItemCode = "1.1", StableId = "s1", Workers = 2, IsManualDates = true } };
@@ -98,6 +104,9 @@ public class ExportTests
         Assert.Equal(new[] { ("Ladrillo", "u", ResourceType.Material), ("Albañil", "hh", ResourceType.Labor) },
             wall.Resources.Select(r => (r.Name, r.Unit, r.ResourceType)));
         Assert.Equal(12, wall.Resources[0].CodeNumber);
+        var link = back[1].SubChapters[0].Items[0];
+        Assert.Equal((42L, 5000, "u1004999", 4.0), (link.SourceScheduleIdValue, link.LinkedElementIds.Count, link.LinkedElementUniqueIds[^1], link.AcceptedRefValues["k"]));
+        Assert.Equal(("u1000001", 2.5), (link.LinkedElementBreakdown.Single().UniqueId, link.LinkedElementBreakdown.Single().Quantity));
         Assert.True(MaterialSetTilde.EstaTildado(back, "ladrillo"));
         Assert.Equal(("nota cap", "nota partida"), (back[0].Note, back[0].SubChapters[0].Items[0].Notes));
         Assert.Equal(ids, back.SelectMany(c => c.GetAllChapters()).Select(c => c.Id));
