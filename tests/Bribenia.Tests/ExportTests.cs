@@ -219,7 +219,8 @@ public class ExportTests
         Assert.Throws<InvalidDataException>(() => ProgressStatementExporter.ExportExcel(bad, path));
         if (!OperatingSystem.IsWindows())
         {
-            Assert.ThrowsAny<Exception>(() => ProgressStatementExporter.ExportExcel(Statement(), path));
+            var gdi = Assert.ThrowsAny<Exception>(() => ProgressStatementExporter.ExportExcel(Statement(), path));
+            Assert.IsType<PlatformNotSupportedException>(gdi.InnerException);
             Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(path)!));
             return;
         }
