@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Text;
 using System.Text.Json;
+using ClosedXML.Excel;
 using Bribenia.Models;
 using Bribenia.Services;
 using Xunit;
@@ -164,5 +165,53 @@ public class PlanningExchangeTests
         File.WriteAllText(file, """{"Version":99}""");
         Assert.False(CronogramaViewPreferencesService.Load(folder).CanSave);
         Assert.False(CronogramaViewPreferencesService.Save(prefs, folder));
+    }
+
+    // P3: the exchange file is written as xlsx and csv and read back to the same tasks and links.
+    [Fact]
+    public void ExchangeFileIsWrittenAndReadBack()
+    {
+        var (rows, cal) = Sample();
+        rows[4].Predecessors = "3CC+1";
+        var document = PlanningExchangeFactory.Create(Snapshot(rows, cal), "1.0", Mon, "e1", includeCalendar: true);
+        var fromXlsx = PlanningExchangeExcelCodec.Read(PlanningExchangeExcelCodec.Write(document));
+        Assert.Equal(document.Tasks, fromXlsx.Tasks);
+        Assert.Equal(document.Dependencies, fromXlsx.Dependencies);
+        Assert.Equal(document.CalendarExceptions, fromXlsx.CalendarExceptions);
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "plan.csv");
+        PlanningExchangeCsvCodec.WriteAtomic(document, path);
+        var fromCsv = PlanningExchangeCsvCodec.Read(path);
+        Assert.Equal(document.Tasks, fromCsv.Tasks);
+        Assert.Equal(new[] { "FC", "CC" }, fromCsv.Dependencies.Select(d => d.Type));
+        Assert.True(PlanningExchangeValidator.ValidateCsv(fromCsv).IsValid);
+    }
+
+    // P12: zones, stages, constraints and deadlines go to hidden sheets beside _Planning and come back;
+    // a record whose row identity no longer matches is refused.
+    [Fact]
+    public void ClassificationAndConstraintSheetsRoundTrip()
+    {
+        var (rows, _) = Sample();
+        using var book = new XLWorkbook();
+        var planning = book.Worksheets.Add("_Planning");
+        for (var i = 0; i < rows.Count; i++)
+        {
+            planning.Cell(i + 2, 1).Value = rows[i].RowId;
+            planning.Cell(i + 2, 13).Value = rows[i].StableId;
+        }
+        var zone = PlanningClassification.Create("Torre A");
+        rows[2].SetClassification(zone, PlanningClassification.Create("Etapa 1"));
+        rows[4].SetDateConstraint(PlanningDateConstraint.StartNoEarlierThan, Mon.AddDays(14));
+        rows[4].DeadlineDate = Mon.AddDays(30);
+        PlanningClassificationSheet.Write(book, rows);
+        PlanningConstraintSheet.Write(book, rows);
+        var fresh = rows.Select(e => new PlanningEntry { RowId = e.RowId, StableId = e.StableId, IsSummary = e.IsSummary }).ToList();
+        PlanningClassificationSheet.Apply(book, fresh);
+        PlanningConstraintSheet.Apply(book, fresh);
+        Assert.Equal((zone, "Etapa 1"), (fresh[2].Zone, fresh[2].Stage?.Label));
+        Assert.Equal((PlanningDateConstraint.StartNoEarlierThan, Mon.AddDays(14), Mon.AddDays(30)),
+            (fresh[4].DateConstraint, fresh[4].ConstraintDate, fresh[4].DeadlineDate));
+        fresh[2].StableId = "other";
+        Assert.Throws<PlanningClassificationFormatException>(() => PlanningClassificationSheet.Apply(book, fresh));
     }
 }
