@@ -24,7 +24,6 @@ public class PlanningTests
     public void CpmGivesDatesFloatAndCriticalPath()
     {
         var summary = new PlanningEntry { RowId = 10, IsSummary = true, Depth = 0 };
-        summary.ProgressPercent = 0;
         var p = Plan(new WorkCalendar { ProjectStart = Mon }, summary,
             Row(1, 3), Row(2, 2, "1"), Row(3, 1, "1"), Row(4, 0, "2;3", milestone: true));
         Assert.Equal((Mon, Mon.AddDays(2)), (p[1].StartDate, p[1].EndDate));
