@@ -1,10 +1,8 @@
 using Microsoft.Win32;
 using Bribenia.Models;
 using Bribenia.Commands;
-using Bribenia.Data;
 using Bribenia.Helpers;
 using Bribenia.ViewModels;
-using QuestPDF.Infrastructure;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
