@@ -93,7 +93,7 @@ namespace Bribenia.Views
             var format = save.FilterIndex == 2 ? PlanningScheduleExportFormat.ExchangeCsv : PlanningScheduleExportFormat.ExchangeExcel;
             try
             {
-                ExportSchedule(Vm, format, save.FileName);
+                PlanningScheduleExport.Write(Vm, format, save.FileName);
                 Vm.StatusMessage = string.Format(L10n.Get("L_Sta_Exportado"), System.IO.Path.GetFileName(save.FileName));
             }
             catch (Exception ex)
@@ -101,14 +101,6 @@ namespace Bribenia.Views
                 Logger.LogError("[Cronograma]", ex);
                 Dialogs.Show(string.Format(L10n.Get("L_Sta_Error"), ex.Message), Title, MessageBoxButton.OK, MessageBoxImage.Error);
             }
-        }
-
-        internal static void ExportSchedule(BudgetViewModel vm, PlanningScheduleExportFormat format, string path)
-        {
-            var document = PlanningExchangeFactory.Create(PlanningReviewCapture.Capture(vm),
-                typeof(BudgetWindow).Assembly.GetName().Version?.ToString() ?? "", includeCalendar: true);
-            if (format == PlanningScheduleExportFormat.ExchangeCsv) PlanningExchangeCsvCodec.WriteAtomic(document, path);
-            else PlanningExchangeExcelCodec.WriteAtomic(document, path);
         }
 
         private void ShowCoverPage_Click(object sender, RoutedEventArgs e) => new CoverPageDialog(Vm) { Owner = this }.ShowDialog();
@@ -475,5 +467,17 @@ namespace Bribenia.Views
         private void ShowItemHistory_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void LinkQuantity_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void UnlinkQuantity_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
+    }
+
+    /// <summary>El cronograma de la alternativa en curso, escrito en el formato de intercambio elegido.</summary>
+    internal static class PlanningScheduleExport
+    {
+        internal static void Write(BudgetViewModel vm, PlanningScheduleExportFormat format, string path)
+        {
+            var document = PlanningExchangeFactory.Create(PlanningReviewCapture.Capture(vm),
+                typeof(PlanningScheduleExport).Assembly.GetName().Version?.ToString() ?? "", includeCalendar: true);
+            if (format == PlanningScheduleExportFormat.ExchangeCsv) PlanningExchangeCsvCodec.WriteAtomic(document, path);
+            else PlanningExchangeExcelCodec.WriteAtomic(document, path);
+        }
     }
 }
