@@ -1,0 +1,86 @@
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Bribenia.Models;
+using Bribenia.Services;
+using Bribenia.ViewModels;
+using ClosedXML.Excel;
+using Xunit;
+using RevitApp = Autodesk.Revit.ApplicationServices.Application;
+
+namespace Bribenia.Tests;
+
+/// <summary>The main window's jobs, through the code its handlers call (no window opens here).</summary>
+public class WindowTests
+{
+    private static BudgetViewModel Budget()
+    {
+        string folder = Directory.CreateTempSubdirectory().FullName;
+        var app = new RevitApp();
+        var doc = new Document(app, "Casa", Path.Combine(folder, "Casa.rvt"));
+        app.ActiveUIDocument = new UIDocument(doc, doc.Add(new View3D()));
+        var vm = new BudgetViewModel(doc, new UIApplication(app));
+        var item = vm.CreateChildInChapter(vm.Chapters[0])!;
+        item.CustomName = "Muro";
+        item.Quantity = 10;
+        item.Resources.Add(new BudgetResource { Name = "Cemento", Unit = "kg", ResourceType = ResourceType.Material, Quantity = 2, UnitPrice = 95 });
+        item.RefreshCosts();
+        return vm;
+    }
+
+    // S5: the resource search groups twins by the resource key and matches every term, accents aside.
+    [Fact]
+    public void ResourceSearchGroupsTwinsAndMatchesAllTerms()
+    {
+        var a = new BudgetResource { Name = "Cemento gris", Unit = "kg", ResourceType = ResourceType.Material };
+        var b = new BudgetResource { Name = "Cemento gris", Unit = "kg", ResourceType = ResourceType.Material };
+        var c = new BudgetResource { Name = "Cemento gris", Unit = "saco", ResourceType = ResourceType.Material };
+        Assert.Equal(ResourceUnitCoherence.ClaveRecurso(a), ResourceUnitCoherence.ClaveRecurso(b));
+        Assert.NotEqual(ResourceUnitCoherence.ClaveRecurso(a), ResourceUnitCoherence.ClaveRecurso(c));
+
+        var hits = new List<ResourceSearchHit>
+        {
+            new() { Name = "Cemento gris", Unit = "kg", ResourceType = ResourceType.Material, UsageCount = 3 },
+            new() { Name = "Albañil", Unit = "hr", ResourceType = ResourceType.Labor, UsageCount = 2 },
+            new() { Name = "Grúa torre", Unit = "mes", ResourceType = ResourceType.Equipment, UsageCount = 1 },
+        };
+        Assert.Equal(new[] { "Albañil" }, BudgetElementCatalog.SearchResources(hits, "albanil HR").Select(h => h.Name));
+        Assert.Equal(new[] { "Grúa torre" }, BudgetElementCatalog.SearchResources(hits, "GRUA").Select(h => h.Name));
+        Assert.Empty(BudgetElementCatalog.SearchResources(hits, "cemento hr"));
+        Assert.Equal(3, BudgetElementCatalog.SearchResources(hits, " ").Count);
+    }
+
+    // S10: the export dialog's choices (chapters only, another currency) drive the Excel export.
+    [Fact]
+    public void ExportOptionsShapeTheWorkbook()
+    {
+        var vm = Budget();
+        string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "p.xlsx");
+        new ExportService().ExportToExcel(vm.Chapters, vm.ProjectDocTitle, path, level: "Chapters",
+            moneyDivisor: 950, bodyCurrencySymbol: "USD", customFactors: vm.CustomFactors);
+        using var wb = new XLWorkbook(path);
+        var cells = wb.Worksheet(1).CellsUsed().Select(x => x.GetString()).ToList();
+        Assert.DoesNotContain(cells, t => t.Contains("Muro") || t.Contains("Cemento"));
+        Assert.Contains(cells, t => t.Contains("1 USD = 950"));
+        Assert.Contains(wb.Worksheet(1).CellsUsed(), x => x.DataType == XLDataType.Number && Math.Abs(x.GetDouble() - 1900.0 / 950) < 1e-9);
+    }
+
+    // S11: the schedule export writes the current alternative in the exchange format, which reads back.
+    [Fact]
+    public void ScheduleExportWritesTheExchangeFiles()
+    {
+        var vm = Budget();
+        var item = vm.Chapters[0].Items[0];
+        var entry = new PlanningEntry { RowId = 1, StableId = "t1", ItemCode = item.Code, Name = "Muro", Duration = 5,
+            StartDate = new DateTime(2026, 3, 2), EndDate = new DateTime(2026, 3, 6), BudgetReference = item };
+        item.PlanningData = entry;
+        vm.PlanningEntries.Add(entry);
+        vm.CurrentProjectId = "obra-1";
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        Views.PlanningScheduleExport.Write(vm, Views.PlanningScheduleExportFormat.ExchangeExcel, Path.Combine(dir, "c.xlsx"));
+        Views.PlanningScheduleExport.Write(vm, Views.PlanningScheduleExportFormat.ExchangeCsv, Path.Combine(dir, "c.csv"));
+        var xlsx = PlanningExchangeExcelCodec.Read(Path.Combine(dir, "c.xlsx"));
+        var csv = PlanningExchangeCsvCodec.Read(Path.Combine(dir, "c.csv"));
+        foreach (var task in new[] { Assert.Single(xlsx.Tasks), Assert.Single(csv.Tasks) })
+            Assert.Equal(("t1", "Muro", 5), (task.StableId, task.Name, task.DurationWorkDays));
+    }
+}
