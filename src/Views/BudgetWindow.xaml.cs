@@ -47,6 +47,7 @@ namespace Bribenia.Views
             AvailableGrid.Columns.Add(new DataGridTextColumn { Header = "Cantidad", Binding = new System.Windows.Data.Binding(nameof(LinkedElementDetail.Quantity)) { StringFormat = "N2" }, IsReadOnly = true });
             vm.FocusSearchRequested += FocusSearch;
             Abiertas.Add(this);
+            Loaded += (_, _) => ShowLicenseNotice();
             Closed += (_, _) => { vm.FocusSearchRequested -= FocusSearch; Abiertas.Remove(this); };
         }
 
@@ -56,6 +57,16 @@ namespace Bribenia.Views
         {
             BudgetSearchTextBox.Focus();
             BudgetSearchTextBox.SelectAll();
+        }
+
+        /// <summary>En modo prueba, el aviso de licencia con la dirección del panel para recuperar la clave.</summary>
+        private void ShowLicenseNotice()
+        {
+            var r = LicenseService.Comprobar();
+            if (r.Valid) return;
+            LicenseNoticeLines.Children.Add(new TextBlock { Text = string.Format(L10n.Get("L_Lic_Prueba"), r.Message), FontWeight = FontWeights.Bold, TextWrapping = TextWrapping.Wrap });
+            LicenseNoticeLines.Children.Add(new TextBlock { Text = L10n.Get(RecuperacionDeClave.ClaveDelTexto) + " " + RecuperacionDeClave.UrlVisible });
+            LicenseNoticeBanner.Visibility = Visibility.Visible;
         }
 
         /// <summary>Lo que esta versión no incluye: un único aviso, con el nombre del menú pulsado.</summary>
