@@ -129,4 +129,35 @@ public static class RevitMeshHarvester
         }
         return (0, "detalle", null);
     }
+
+    /// <summary>
+    /// Un documento a cosechar para el 3D del export HTML: su ubicación en el marco del dueño, el
+    /// prefijo de sus ids, su etiqueta y nombre, y por partida los elementos a leer.
+    /// </summary>
+    public sealed class HarvestDoc
+    {
+        public HarvestDoc(Document doc, RigidoRevit ubicacion, string prefijo, string etiqueta, string nombre,
+            IReadOnlyList<(string Label, IReadOnlyList<long> ElementIds)> targets)
+        {
+            Doc = doc; Ubicacion = ubicacion; Prefijo = prefijo; Etiqueta = etiqueta; Nombre = nombre; Targets = targets;
+        }
+
+        public Document Doc { get; }
+        public RigidoRevit Ubicacion { get; }
+        public string Prefijo { get; }
+        public string Etiqueta { get; }
+        public string Nombre { get; }
+        public IReadOnlyList<(string Label, IReadOnlyList<long> ElementIds)> Targets { get; }
+    }
+
+    /// <summary>Cómo llega el documento a coordenadas compartidas; null si no se puede leer.</summary>
+    public static RigidoRevit? TransformadaCompartida(Document doc)
+    {
+        try
+        {
+            var t = doc.ActiveProjectLocation?.GetTotalTransform();
+            return t == null ? null : RigidoRevit.De(t);
+        }
+        catch { return null; }
+    }
 }

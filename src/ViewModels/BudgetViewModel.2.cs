@@ -13,16 +13,8 @@ using Microsoft.Win32;
 using Bribenia.Helpers;
 using Bribenia.Models;
 using Bribenia.Services;
-using Autodesk.Revit.DB.Architecture;
-using Autodesk.Revit.DB.Structure;
-using Autodesk.Revit.DB.Mechanical;
-using Autodesk.Revit.DB.Electrical;
-using Autodesk.Revit.DB.Plumbing;
-using Autodesk.Revit.DB.PointClouds;
 using Autodesk.Revit.UI;
-using Autodesk.Revit.Exceptions;
 using MessageBox = System.Windows.MessageBox;
-using RevitHelper = Bribenia.Services.RevitHelper;
 
 namespace Bribenia.ViewModels;
 
@@ -305,11 +297,12 @@ public partial class BudgetViewModel : INotifyPropertyChanged
         try
         {
             // Quantities are zeroed so the template is written without quantities, and the saved
-            // values are put back afterwards. The dictionary is keyed by item reference.
+            // values are put back afterwards, even when the export fails. The dictionary is keyed
+            // by item reference.
             var savedQuantities = new Dictionary<BudgetItem, double>();
             foreach (var ch in Chapters) foreach (var item in ch.GetAllItems()) { savedQuantities[item] = item.Quantity; item.Quantity = 0; }
-            _exportService.ExportToExcel(Chapters, _doc?.Title ?? "Plantilla", fileDialog.FileName, 0, 0, 0);
-            foreach (var kvp in savedQuantities) kvp.Key.Quantity = kvp.Value;
+            try { _exportService.ExportToExcel(Chapters, _doc?.Title ?? "Plantilla", fileDialog.FileName, 0, 0, 0); }
+            finally { foreach (var kvp in savedQuantities) kvp.Key.Quantity = kvp.Value; }
             StatusMessage = string.Format(L10n.Get("L_Sta_PlantillaGuardada"), Path.GetFileName(fileDialog.FileName));
         }
         catch (Exception ex) { StatusMessage = string.Format(L10n.Get("L_Sta_ErrorGuardarPlantilla"), ex.Message); Bribenia.Helpers.Logger.LogError("[Template] Error saving", ex); }
@@ -402,10 +395,10 @@ public partial class BudgetViewModel : INotifyPropertyChanged
         // Only the last root chapter is protected. A subchapter can still be removed when a single
         // root remains, because Contains checks roots only.
         if (Chapters.Count <= 1 && Chapters.Contains(SelectedChapter)) { StatusMessage = L10n.Get("L_Sta_NoEliminarUltimoCap"); return; }
-        _undoManager.SaveState(Chapters, "ExecuteRemoveChapter");
         if (SelectedChapter.ItemCount > 0 &&
             Dialogs.Show(string.Format(L10n.Get("L_Msg_CapituloTiene"), SelectedChapter.DisplayName, SelectedChapter.ItemCount),
                 L10n.Get("L_Msg_Confirmar"), MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
+        _undoManager.SaveState(Chapters, "ExecuteRemoveChapter");
         var name = SelectedChapter.DisplayName;
         // A removed root moves the selection to the first root. A removed subchapter moves it to
         // the chapter that held it. If the chapter is found nowhere, the selection stays and

@@ -57,6 +57,8 @@ namespace Autodesk.Revit.UI
         public UIApplication(Autodesk.Revit.ApplicationServices.Application application) => Application = application;
         public Autodesk.Revit.ApplicationServices.Application Application { get; }
         public UIDocument? ActiveUIDocument => Application.ActiveUIDocument is { Document.IsValidObject: true } ui ? ui : null;
+        /// <summary>Stand-in: the handle of the host's main window, set by whoever plays the host.</summary>
+        public IntPtr MainWindowHandle { get; set; }
         public void Dispose() { }
     }
 

@@ -134,6 +134,7 @@ public sealed class Document
         PathName = other.PathName;
         IsLinked = other.IsLinked;
         ProjectInformation = other.ProjectInformation;
+        ActiveProjectLocation = other.ActiveProjectLocation;
     }
 
     /// <summary>Stand-in: another wrapper of the same open model, as the host hands out per callback.</summary>
@@ -155,6 +156,8 @@ public sealed class Document
     public bool IsFamilyDocument { get; set; }
     public bool IsValidObject => !_m.Closed && !_released;
     public ProjectInfo ProjectInformation { get; }
+    /// <summary>Stand-in: the model's position in shared coordinates (identity unless set).</summary>
+    public ProjectLocation? ActiveProjectLocation { get; set; } = new(Transform.Identity);
     public BindingMap ParameterBindings => _m.Bindings;
     public override bool Equals(object? obj)
     {
