@@ -94,10 +94,9 @@ public static class HtmlMoneyPresets
 public sealed record CoberturaDelExport(
     IReadOnlyList<string> Con3D,
     IReadOnlyList<string> SinAbrir,
-    IReadOnlyList<string> Ambiguos,
-    int PartidasSin3D)
+    IReadOnlyList<string> Ambiguos)
 {
-    public static CoberturaDelExport Vacia { get; } = new([], [], [], 0);
+    public static CoberturaDelExport Vacia { get; } = new([], [], []);
 }
 
 public static class ExportModelCoverage
@@ -111,18 +110,15 @@ public static class ExportModelCoverage
         IReadOnlyList<string> modelosVivos, IReadOnlyDictionary<string, string> etiquetas, bool accionesSeguras,
         IReadOnlyList<string> modelosConVinculosCandidatos)
     {
-        var lista = items.ToList();
         var con = new List<string>(); var sin = new List<string>(); var amb = new List<string>();
         string Nombre(string m) => etiquetas.TryGetValue(m, out var t) && t.Length > 0 ? t : m;
-        foreach (var m in LinkAttribution.ModelosDeLosVinculos(lista, duenio))
+        foreach (var m in LinkAttribution.ModelosDeLosVinculos(items, duenio))
         {
             bool vivo = modelosVivos.Contains(m, StringComparer.Ordinal) && (accionesSeguras || m != duenio);
             if (vivo) con.Add(Nombre(m));
             else if (modelosConVinculosCandidatos.Contains(m, StringComparer.Ordinal)) amb.Add(Nombre(m));
             else sin.Add(Nombre(m));
         }
-        int sin3D = lista.Count(i => i.LinkedElementIds.Count == 0
-            || !con.Contains(Nombre(string.IsNullOrEmpty(i.SourceModelKey) ? duenio : i.SourceModelKey)));
-        return new CoberturaDelExport(con, sin, amb, sin3D);
+        return new CoberturaDelExport(con, sin, amb);
     }
 }
