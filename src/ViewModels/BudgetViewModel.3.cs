@@ -507,6 +507,14 @@ public partial class BudgetViewModel
     {
         if (chapters == null) return;
         Chapters = new ObservableCollection<BudgetChapter>(chapters);
+        // Las copias conservan el Id: la planificación vuelve a apuntar a las partidas restauradas.
+        var porId = Chapters.SelectMany(c => c.GetAllItems()).GroupBy(i => i.Id).ToDictionary(g => g.Key, g => g.First());
+        foreach (var e in PlanningEntries)
+            if (e.BudgetReference is BudgetItem b && porId.TryGetValue(b.Id, out var restaurada))
+            {
+                e.BudgetReference = restaurada;
+                restaurada.PlanningData = e;
+            }
         SelectedBudgetItem = null;
         SelectedChapter = Chapters.FirstOrDefault();
         RefreshBudgetTotals();

@@ -97,18 +97,21 @@ public class ViewModelTests
         Assert.Equal(("01.02", "01.03"), (losa.Code, vm.Chapters[0].Items[2].Code));
     }
 
-    // S4: undo after a tree edit restores the tree; redo brings the edit back.
+    // S4: undo after a tree edit restores the tree (planning follows the restored item); redo brings the edit back.
     [Fact]
     public void UndoRestoresTheTreeAndRedoReappliesIt()
     {
         var (doc, uiApp, _) = Modelo();
         var vm = new BudgetViewModel(doc, uiApp);
         var first = Partida(vm, "Excavación", 3, 100);
+        var entry = new PlanningEntry { ItemCode = first.Code, BudgetReference = first };
+        vm.PlanningEntries.Add(entry);
         Partida(vm, "Relleno", 2, 50);
 
         vm.UndoCommand.Execute(null);
         var kept = Assert.Single(Items(vm));
         Assert.Equal((first.Id, "Excavación", 300.0), (kept.Id, kept.DisplayName, vm.DirectCost));
+        Assert.Same(kept, entry.BudgetReference);
         vm.RedoCommand.Execute(null);
         Assert.Equal(new[] { "Excavación", "Relleno" }, Items(vm).Select(i => i.DisplayName));
         Assert.False(vm.RedoCommand.CanExecute(null));
