@@ -124,21 +124,16 @@ public class BudgetModelTests
         Assert.False(new CodigoCruzado { Caras = new[] { new CaraDeCodigo { Nombre = "Arena" }, new CaraDeCodigo { Nombre = "Grava" } } }.SoloDifiereLaUnidad);
     }
 
+    // B8: a typed formula (comma decimals too) becomes its value, a broken one is refused; thousands
+    // only in groups of three, integer columns take no fraction, the keypad's decimal key types the
+    // culture's separator.
     [Fact]
-    public void SameResourceKeyIgnoresCaseAccentsAndUnitSpellingButNotType()
-    {
-        var key = ResourceUnitCoherence.ClaveRecurso(Res("Hormigón  H-25", ResourceType.Material, 1, 1, "M³"));
-        Assert.Equal(key, ResourceUnitCoherence.ClaveRecurso(Res("hormigon h-25", ResourceType.Material, 1, 1, "m3.")));
-        Assert.NotEqual(key, ResourceUnitCoherence.ClaveRecurso(Res("hormigon h-25", ResourceType.Subcontract, 1, 1, "m3")));
-        Assert.NotEqual(key, ResourceUnitCoherence.ClaveRecurso(Res("hormigon h-25", ResourceType.Material, 1, 1, "m2")));
-    }
-
-    // B8 rules: thousands only in groups of three, integer columns take no fraction, the keypad's
-    // decimal key types the culture's separator.
-    [Fact]
-    public void NumericCellEntryChecksThousandsAndTheKeypadDecimal()
+    public void NumericCellEntryEvaluatesFormulasAndChecksThousandsAndTheKeypadDecimal()
     {
         var es = CultureInfo.GetCultureInfo("es-ES");
+        Assert.Equal(new BudgetNumericEditResult(true, true, "8"), BudgetNumericEdit.Normalize("=2*3,5+1", typeof(double), es));
+        Assert.False(BudgetNumericEdit.Normalize("=2*", typeof(double?), es).IsValid);
+        Assert.False(BudgetNumericEdit.Normalize("=1/0", typeof(double), es).IsValid);
         Assert.Equal(new BudgetNumericEditResult(true, true, "1.234,5"), BudgetNumericEdit.Normalize(" 1.234,5 ", typeof(double), es));
         Assert.False(BudgetNumericEdit.Normalize("12.34", typeof(double), es).IsValid);
         Assert.False(BudgetNumericEdit.Normalize("2,5", typeof(int?), es).IsValid);

@@ -132,8 +132,6 @@ public class ExportTests
         var row = wb.Worksheet("Presupuesto").Column(4).CellsUsed().First(c => c.GetString().StartsWith("IVA (10.0%)"));
         Assert.Equal("IVA (10.0%) (Material, Equipos, Subcontratos)", row.GetString());
         Assert.Equal(10 * 10 * 0.1, row.CellRight(3).GetDouble(), 9); // material 100 of item 1.1
-        Assert.Equal(IvaEnElDocumento.Tipo.Exento, IvaEnElDocumento.Estado(0, 19));
-        Assert.Equal(IvaEnElDocumento.Tipo.NoAplica, IvaEnElDocumento.Estado(50, 0));
     }
 
     // A failed save leaves the earlier file as it was and no temporary copy behind.

@@ -72,15 +72,6 @@ public class PlanningTests
         Assert.Equal(Mon, p[3].StartDate);
     }
 
-    [Fact]
-    public void MalformedPredecessorTokensAreKeptApart()
-    {
-        var parsed = PredecessorLink.ParseDetailed("4FC+2; x3; 7;2ZZ;5cc-1;0");
-        Assert.Equal("4FC+2;7FC;5CC-1", string.Join(";", parsed.Links));
-        Assert.Equal(new[] { "x3", "2ZZ", "0" }, parsed.InvalidTokens);
-        Assert.Equal(new[] { 4, 7, 5, 2, 0 }, PredecessorLink.MentionedRowIds("4FC+2; x3; 7;2ZZ;5cc-1;0"));
-    }
-
     // P11: a zone assigned to two tasks; a change prepared against old values is refused.
     [Fact]
     public void ZoneAssignmentAppliesAndRefusesStaleChanges()

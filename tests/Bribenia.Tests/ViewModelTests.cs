@@ -77,9 +77,12 @@ public class ViewModelTests
         muro.Resources.Add(cemento);
         muro.RefreshCosts();
         var losa = vm.CreateNewRowAfter(muro)!;
-        var twin = new BudgetResource { Name = "Cemento", Unit = "saco", ResourceType = ResourceType.Material, Quantity = 1, UnitPrice = 5000 };
+        var twin = new BudgetResource { Name = " CEMÉNTO", Unit = "Saco.", ResourceType = ResourceType.Material, Quantity = 1, UnitPrice = 5000 };
         vm.AssignResourceCodeIfNeeded(twin);
         Assert.Equal((cemento.CodePrefix, cemento.CodeNumber), (twin.CodePrefix, twin.CodeNumber));
+        var bolsa = new BudgetResource { Name = "Cemento", Unit = "kg", ResourceType = ResourceType.Material };
+        vm.AssignResourceCodeIfNeeded(bolsa);
+        Assert.NotEqual(cemento.CodeNumber, bolsa.CodeNumber);
 
         Assert.Equal(new[] { "01.01", "01.02" }, vm.Chapters[0].Items.Select(i => i.Code));
         vm.ConvertRowType(cemento, "Par");
@@ -131,8 +134,8 @@ public class ViewModelTests
         Assert.Equal("General", Assert.Single(vm.Chapters).Name);
     }
 
-    // S7: the licence server stand-in refuses every key, so the add-in runs in trial mode: no premium
-    // and duplication stops at the trial limit.
+    // S7: the licence server stand-in refuses every key, so the add-in runs in trial mode: no premium,
+    // duplication stops at the trial limit and the 5D columns do not reopen.
     [Fact]
     public void LicenceRefusedSoTrialLimitsHold()
     {
@@ -148,9 +151,8 @@ public class ViewModelTests
         {
             if (had) File.WriteAllText(LicenseService.KeyFile, before!); else File.Delete(LicenseService.KeyFile);
         }
-        Assert.False(LicenseServerClient.Validate("", "pc").Valid);
 
-        var (doc, uiApp, _) = Modelo();
+        var (doc, uiApp, folder) = Modelo();
         var vm = new BudgetViewModel(doc, uiApp);
         Assert.False(vm.IsPremium);
         var item = Partida(vm, "Pintura", 1, 10);
@@ -164,7 +166,13 @@ public class ViewModelTests
         vm.SelectedBudgetItem = item;
         vm.DuplicateItemCommand.Execute(null);
         Assert.Equal(BudgetViewModel.LimiteDePartidasEnPrueba, vm.Chapters[0].ItemCount);
-        Assert.False(RestauracionAlAbrir.Columnas5DAlAbrir(true, vm.IsPremium));
+        // A budget saved with the 5D columns open reopens without them.
+        vm.Show5DCols = true;
+        vm.CurrentFilePath = Path.Combine(folder, "Casa.xlsx");
+        vm.SaveBudgetCommand.Execute(null);
+        var reopened = new BudgetViewModel(doc.NewWrapper(), uiApp);
+        reopened.OpenLinkedFile(vm.CurrentFilePath);
+        Assert.Equal((BudgetViewModel.LimiteDePartidasEnPrueba, false), (reopened.Chapters[0].ItemCount, reopened.Show5DCols));
     }
 
     // S9: overhead, profit, IVA with an exempt category and custom factors give the totals.

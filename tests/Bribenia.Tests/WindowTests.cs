@@ -1,5 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using Bribenia.Helpers;
 using Bribenia.Models;
 using Bribenia.Services;
 using Bribenia.ViewModels;
@@ -27,16 +28,10 @@ public class WindowTests
         return vm;
     }
 
-    // S5: the resource search groups twins by the resource key and matches every term, accents aside.
+    // S5: the resource search matches every term, accents and case aside.
     [Fact]
-    public void ResourceSearchGroupsTwinsAndMatchesAllTerms()
+    public void ResourceSearchMatchesAllTerms()
     {
-        var a = new BudgetResource { Name = "Cemento gris", Unit = "kg", ResourceType = ResourceType.Material };
-        var b = new BudgetResource { Name = "Cemento gris", Unit = "kg", ResourceType = ResourceType.Material };
-        var c = new BudgetResource { Name = "Cemento gris", Unit = "saco", ResourceType = ResourceType.Material };
-        Assert.Equal(ResourceUnitCoherence.ClaveRecurso(a), ResourceUnitCoherence.ClaveRecurso(b));
-        Assert.NotEqual(ResourceUnitCoherence.ClaveRecurso(a), ResourceUnitCoherence.ClaveRecurso(c));
-
         var hits = new List<ResourceSearchHit>
         {
             new() { Name = "Cemento gris", Unit = "kg", ResourceType = ResourceType.Material, UsageCount = 3 },
@@ -49,19 +44,21 @@ public class WindowTests
         Assert.Equal(3, BudgetElementCatalog.SearchResources(hits, " ").Count);
     }
 
-    // S10: the export dialog's choices (chapters only, another currency) drive the Excel export.
+    // S10: the export dialog's choices (chapters only, another currency at a typed rate) drive the
+    // Excel export; the dialog reads the rate with PriceInput, where "1.520" is 1520.
     [Fact]
     public void ExportOptionsShapeTheWorkbook()
     {
         var vm = Budget();
         string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "p.xlsx");
+        Assert.True(PriceInput.TryParse("1.520", out double rate));
         new ExportService().ExportToExcel(vm.Chapters, vm.ProjectDocTitle, path, level: "Chapters",
-            moneyDivisor: 950, bodyCurrencySymbol: "USD", customFactors: vm.CustomFactors);
+            moneyDivisor: rate, bodyCurrencySymbol: "USD", customFactors: vm.CustomFactors);
         using var wb = new XLWorkbook(path);
         var cells = wb.Worksheet(1).CellsUsed().Select(x => x.GetString()).ToList();
         Assert.DoesNotContain(cells, t => t.Contains("Muro") || t.Contains("Cemento"));
-        Assert.Contains(cells, t => t.Contains("1 USD = 950"));
-        Assert.Contains(wb.Worksheet(1).CellsUsed(), x => x.DataType == XLDataType.Number && Math.Abs(x.GetDouble() - 1900.0 / 950) < 1e-9);
+        Assert.Contains(cells, t => t.Contains($"1 USD = {1520:N0} CLP"));
+        Assert.Contains(wb.Worksheet(1).CellsUsed(), x => x.DataType == XLDataType.Number && Math.Abs(x.GetDouble() - 1900.0 / 1520) < 1e-9);
     }
 
     // S11: the schedule export writes the current alternative in the exchange format, which reads back.
