@@ -193,7 +193,7 @@ public class ViewModelTests
         Assert.True(vm.IvaHasExemptions);
         Assert.Equal((1000.0, 100.0, 50.0, 20.0), (vm.DirectCost, vm.OverheadAmount, vm.ProfitAmount, vm.CustomFactorsBeforeTaxTotal));
         Assert.Equal(vm.DirectCost + 170 + vm.TaxAmount, vm.GrandTotal, 6);
-        Assert.True(vm.TaxAmount > 0 && vm.TaxAmount < 1170 * 0.19);
+        Assert.Equal((600 + 20) * 0.19, vm.TaxAmount, 6);   // labour exempt: IVA on the material and the pre-tax factor
     }
 
     // S12: the linked-models audit reads the model's RVT links and the items' schedule links.
