@@ -302,7 +302,7 @@ public class HostTests
         Assert.Equal(StableCellValueFailure.ScheduleNotItemized, StableCellReadPolicy.Leer(cell, "obra", tabla with { Itemizada = false }, cuerpo).Failure);
         Assert.Equal(StableCellValueFailure.MissingColumn, StableCellReadPolicy.Leer(cell with { FieldId = 7 }, "obra", tabla, cuerpo).Failure);
         Assert.Equal(StableCellValueFailure.InvalidValue, StableCellReadPolicy.Leer(cell with { FieldId = 0 }, "obra", tabla, cuerpo).Failure);
-        var shortBody = reader.ReadBody(o.Tabla, o.Doc) with { CeldasDeFilasDeDatos = false };
+        var shortBody = reader.ReadBody(o.Tabla, o.Doc)! with { CeldasDeFilasDeDatos = false };
         Assert.Equal(StableCellValueFailure.MissingDataCells, StableCellValueResolver.Resolve(shortBody, cell).Failure);
 
         Assert.True(StableCellFormulaPolicy.CanStoreProspective("=" + token, new Dictionary<string, string> { ["x"] = new string('m', 40_000) }));
