@@ -44,6 +44,22 @@ public class McpTests
         Assert.True(state.Capture().Available);
     }
 
+    // M5: a proposal is sealed by its window's owner and classified against the current one.
+    [Fact]
+    public void ProposalSealNamesItsOwner()
+    {
+        var owner = new McpProposalOwner(Guid.NewGuid(), Guid.NewGuid());
+        var proposal = new AiProposal();
+        Assert.Equal(McpProposalOwnershipClass.Legacy, McpProposalOwnership.Classify(proposal, owner));
+        McpProposalOwnership.Stamp(proposal, owner);
+        Assert.Equal(McpProposalOwnershipClass.Owned, McpProposalOwnership.Classify(proposal, owner));
+        Assert.Equal(McpProposalOwnershipClass.ForeignOrStale,
+            McpProposalOwnership.Classify(proposal, owner with { ContextId = Guid.NewGuid() }));
+        Assert.Equal(McpProposalOwnershipClass.ContextUnavailable, McpProposalOwnership.Classify(proposal, null));
+        proposal.McpOwnerContextId = proposal.McpOwnerContextId!.ToUpperInvariant();
+        Assert.Equal(McpProposalOwnershipClass.Invalid, McpProposalOwnership.Classify(proposal, owner));
+    }
+
     // M7: a budget line is addressed by its path, or by a code only one line has.
     [Fact]
     public void BudgetLineIsAddressedByPathOrUniqueCode()
@@ -99,5 +115,79 @@ public class McpTests
         Assert.Equal("Nivel 1", Assert.Single(r.ClaveDeGrupo).Valor);
         Assert.Equal(MotivoIdentidad.SinCeldasDeFilasDeDatos,
             McpGroupedRowIdentityResolver.Resolve(Cuerpo() with { CeldasNoLeidas = 1 }, Vista(), 0).Motivo);
+    }
+
+    // M11: an AI link writes its provenance, seal and a formula on the taken cell.
+    [Fact]
+    public void AiLinkWritesProvenanceAndTokenFormula()
+    {
+        var item = new BudgetItem { Quantity = 3, UnitCost = 10 };
+        var cell = new McpCellSelection(Model, Suid, "Muros", 30, "Volumen", 0, "Nivel 1", "hash", 12.5);
+        string token = StableCellToken.Build(new StableCellReference(Model, Suid, 30, U1, "Muros", "Volumen", "Nivel 1"));
+        var prepared = new EnlaceIaPreparado(cell, 1, 7, 1, "rowhash", ["Nivel 1", "12.5"], [U1], [101], token, 13.125, [], "", SelloNivel1());
+        Assert.Equal(token, EscritorDeEnlaceIa.Escribir(item, prepared, new ProposedLink { QuantityFormula = "*1.05" }));
+        Assert.Equal("=" + token + "*1.05", item.QuantityFormula);
+        Assert.Equal((12.5, 13.125, 12.5), (item.AcceptedRefValues[token], item.Quantity, item.LinkedBaseQuantity));
+        Assert.Equal(ItemEventType.Linked, item.QuantityHistory.Last().EventType);
+        Assert.Equal(SelloNivel1(), Assert.IsType<LecturaDeSello.Vigente>(LecturaDeSello.DesdePartida(item)).Sello);
+        Assert.Null(EscritorDeEnlaceIa.Escribir(item, prepared, new ProposedLink { QuantityFormula = "=5" }));
+        Assert.Equal("=5", item.QuantityFormula);
+    }
+
+    // M12: an assistant delete row captures its target; the guard refuses it once the target moved.
+    [Fact]
+    public void AssistantDeleteRowCapturesItsTargetForTheGuard()
+    {
+        var root = new BudgetChapter { Code = "1", Name = "Obra gruesa" };
+        var item = new BudgetItem { Code = "1.1", TypeName = "Muro" };
+        root.Items.Add(item);
+        BudgetChapter[] roots = [root, new BudgetChapter { Code = "2" }];
+        var rejections = new List<(string, string)>();
+        var line = FilasDelAsistenteEmbebido.FilaDeBaja(roots, "1.1", "sobra", rejections)!;
+        Assert.Equal((item.Id, root.Id), (line.TargetItemId, line.TargetOwnerChapterId));
+        var chapter = FilasDelAsistenteEmbebido.FilaDeBaja(roots, "1", "sobra", rejections)!;
+        Assert.True(chapter.DeleteIsChapter);
+        Assert.Null(FilasDelAsistenteEmbebido.FilaDeBaja(roots, "9", "sobra", rejections));
+        Assert.Equal("9", Assert.Single(rejections).Item1);
+
+        var change = new SyncChange
+        {
+            IsDelete = true, DeleteIsChapter = true, TargetChapterId = chapter.TargetChapterId,
+            DeleteCode = "1", ExpectedChapterName = chapter.DeleteOldName, ExpectedChapterMembers = chapter.DeleteChapterMembers,
+        };
+        Assert.False(ProposalTargetGuard.Prepare(roots, [change], false).Rejected);
+        root.Items.Add(new BudgetItem { Code = "1.2" });
+        Assert.Equal("ChapterMembersChanged", ProposalTargetGuard.Prepare(roots, [change], false).ReasonCode);
+        root.Items.Add(new BudgetItem { Code = "1.2" });
+        Assert.Null(FilasDelAsistenteEmbebido.FilaDeBaja(roots, "1.2", "sobra"));
+    }
+
+    // M13: scheduling changes in a batch must name existing tasks by unique codes.
+    [Fact]
+    public void PlanningBatchNeedsExistingUniqueCodes()
+    {
+        PlanningEntry[] entries =
+        [
+            new() { RowId = 1, ItemCode = "A1" }, new() { RowId = 2, ItemCode = "B1" },
+            new() { RowId = 3, ItemCode = "H1", IsMilestone = true },
+        ];
+        SyncChange Milestone(string after, string predecessors)
+            => new() { IsMilestone = true, MilestoneName = "Hito", MilestoneAfterCode = after, MilestonePredecessors = predecessors };
+        Assert.Null(McpPlanningApplyGuard.Validate([Milestone("A1", "a1FC+2; B1")], entries));
+        Assert.Null(McpPlanningApplyGuard.Validate([new SyncChange { IsMilestoneEdit = true, MilestoneEditCode = "h1" }], entries));
+        Assert.NotNull(McpPlanningApplyGuard.Validate([Milestone("A1", "C9")], entries));
+        Assert.NotNull(McpPlanningApplyGuard.Validate([Milestone("Z9", "")], entries));
+        Assert.NotNull(McpPlanningApplyGuard.Validate([new SyncChange { IsMilestoneEdit = true, MilestoneEditCode = "A1" }], entries));
+        SyncChange Task(PlanningEntry row, string predecessors) => new()
+        {
+            Item = new BudgetItem { Code = row.ItemCode, PlanningData = row },
+            PlanningChange = new ProposedPlanningChange { Predecessors = predecessors },
+        };
+        Assert.Null(McpPlanningApplyGuard.Validate([Task(entries[1], "A1CC-1d")], entries));
+        Assert.NotNull(McpPlanningApplyGuard.Validate([Task(entries[1], "B1")], entries));
+        // A task row from an older read of the schedule is stale.
+        Assert.NotNull(McpPlanningApplyGuard.Validate([Task(new PlanningEntry { RowId = 2, ItemCode = "B1" }, "A1")], entries));
+        // A code two tasks share names neither of them.
+        Assert.NotNull(McpPlanningApplyGuard.Validate([Milestone("A1", "")], [.. entries, new() { RowId = 4, ItemCode = "a1" }]));
     }
 }
