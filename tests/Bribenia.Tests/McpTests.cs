@@ -10,6 +10,22 @@ namespace Bribenia.Tests;
 
 public class McpTests
 {
+    // M3: a request passes only with the session's token and id; server options take an absolute folder.
+    [Fact]
+    public void RequestNeedsTheSessionTokenAndId()
+    {
+        string session = Guid.NewGuid().ToString("N");
+        Assert.Null(McpRequestAuth.Check("tok", session, "tok", session));
+        var refused = McpRequestAuth.Check("tok", session.ToUpperInvariant(), "tok", session)!;
+        Assert.Equal((401, "unauthorized"), (refused.Status, refused.Code));
+        Assert.NotNull(McpRequestAuth.Check("tok2", session, "tok", session));
+        Assert.NotNull(McpRequestAuth.Check("", session, "", session));
+        Assert.Equal(Enumerable.Range(5000, 11), McpServerOptions.Default().Ports);
+        Assert.Throws<ArgumentException>(() => new McpServerOptions("sessions", [5000]));
+        Assert.Throws<ArgumentException>(() => new McpServerOptions(Path.GetTempPath(), [0]));
+    }
+
+
     // M4: a window's token resolves only in its own session and generation.
     [Fact]
     public void WindowTokenResolvesOnlyInItsSessionAndGeneration()
@@ -58,6 +74,28 @@ public class McpTests
         Assert.Equal(McpProposalOwnershipClass.ContextUnavailable, McpProposalOwnership.Classify(proposal, null));
         proposal.McpOwnerContextId = proposal.McpOwnerContextId!.ToUpperInvariant();
         Assert.Equal(McpProposalOwnershipClass.Invalid, McpProposalOwnership.Classify(proposal, owner));
+    }
+
+    // M6: the budget summary is a finite read model whose revision follows its content.
+    [Fact]
+    public void BudgetSummaryRevisionFollowsItsContent()
+    {
+        BudgetMoneySnapshot Money(double total) => new()
+        {
+            CostoDirecto = 100, Total = total, IvaCategorias = ["Material"], FactoresPre = [],
+            FactoresPost = [new HtmlFactorLine { Nombre = "Seguro", Pct = 1, Monto = 1 }],
+        };
+        var context = new McpBudgetSummaryContext("USD", 950, true, 120);
+        var summary = McpBudgetSummaryReader.Build(Money(119), " CLP ", context);
+        Assert.Equal("CLP", summary.CurrencyCode);
+        Assert.Equal(950, summary.Conversion.BaseCurrencyUnitsPerUnit);
+        Assert.Equal(64, summary.Revision.Length);
+        Assert.Equal(summary.Revision, McpBudgetSummaryReader.Build(Money(119), "CLP", context).Revision);
+        Assert.NotEqual(summary.Revision, McpBudgetSummaryReader.Build(Money(120), "CLP", context).Revision);
+        Assert.Equal("totals.total", Assert.Throws<McpBudgetSummaryReadException>(
+            () => McpBudgetSummaryReader.Build(Money(double.NaN), "CLP", context)).Field);
+        Assert.Equal("conversion.selectedForPerSquareMeter", Assert.Throws<McpBudgetSummaryReadException>(
+            () => McpBudgetSummaryReader.Build(Money(119), "CLP", context with { AlternativeCurrencyFactor = 0 })).Field);
     }
 
     // M7: a budget line is addressed by its path, or by a code only one line has.
