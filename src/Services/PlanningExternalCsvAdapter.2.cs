@@ -1,16 +1,7 @@
-using System.Globalization;
-
 namespace Bribenia.Services;
 
 public static partial class PlanningExternalCsvAdapter
 {
-    /// <summary>Invariant text for a difference: dates as yyyy-MM-dd, null as empty.</summary>
-    private static string Display<T>(T value) => value switch
-    {
-        null => "",
-        DateTime date => date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
-        double number => number.ToString("R", CultureInfo.InvariantCulture),
-        IFormattable formattable => formattable.ToString(null, CultureInfo.InvariantCulture),
-        _ => value.ToString() ?? ""
-    };
+    /// <summary>Invariant text for a difference, as the import preview writes it.</summary>
+    private static string Display<T>(T value) => PlanningImportService.Display(value);
 }

@@ -5,7 +5,7 @@ namespace Bribenia.Services;
 public static partial class PlanningImportService
 {
     /// <summary>Invariant text for a difference: dates as yyyy-MM-dd, null as empty.</summary>
-    private static string Display<T>(T value) => value switch
+    internal static string Display<T>(T value) => value switch
     {
         null => "",
         DateTime date => date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
