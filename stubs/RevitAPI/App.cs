@@ -33,9 +33,6 @@ namespace Autodesk.Revit.DB
     public sealed class ElementSet : IEnumerable
     {
         private readonly List<Element> _items = new();
-        public bool IsEmpty => _items.Count == 0;
-        public int Size => _items.Count;
-        public void Insert(Element element) => _items.Add(element);
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
@@ -43,7 +40,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Document> _docs;
         internal DocumentSet(IEnumerable<Document> docs) => _docs = docs.ToList();
-        public int Size => _docs.Count;
         public IEnumerator GetEnumerator() => _docs.GetEnumerator();
     }
 }
@@ -73,12 +69,11 @@ namespace Autodesk.Revit.UI
     public interface IExternalEventHandler
     {
         void Execute(UIApplication app);
-        string GetName();
     }
 
     public enum ExternalEventRequest { Accepted, Pending, Denied, TimedOut }
 
-    public enum Result { Failed = -1, Succeeded = 0, Cancelled = 1 }
+    public enum Result { Failed = -1, Succeeded = 0 }
 
     /// <summary>What the host hands a command it runs.</summary>
     public sealed class ExternalCommandData

@@ -33,7 +33,6 @@ public class Element
     /// <summary>Stand-in: the model bounding box a test gives the element.</summary>
     public BoundingBoxXYZ? BoundingBox { get; set; }
     public ElementId GetTypeId() => TypeId;
-    public IEnumerable<Parameter> GetParameters() => Parameters;
 
     /// <summary>Stand-in: adds a parameter with its value (no transaction needed).</summary>
     public Parameter AddParameter(Definition definition, object? value, bool readOnly = false)
@@ -111,7 +110,6 @@ public sealed class Document
     }
 
     private readonly Model _m;
-    private bool _released;
 
     public Document(Autodesk.Revit.ApplicationServices.Application application, string title, string pathName = "",
         bool isLinked = false)
@@ -139,8 +137,6 @@ public sealed class Document
 
     /// <summary>Stand-in: another wrapper of the same open model, as the host hands out per callback.</summary>
     public Document NewWrapper() => new(this);
-    /// <summary>Stand-in: this wrapper goes stale while the model stays open.</summary>
-    public void ReleaseWrapper() => _released = true;
     /// <summary>Stand-in: closes the model; every wrapper of it stops being valid.</summary>
     public void Close()
     {
@@ -154,7 +150,7 @@ public sealed class Document
     public bool IsLinked { get; }
     public bool IsReadOnly { get; set; }
     public bool IsFamilyDocument { get; set; }
-    public bool IsValidObject => !_m.Closed && !_released;
+    public bool IsValidObject => !_m.Closed;
     public ProjectInfo ProjectInformation { get; }
     /// <summary>Stand-in: the model's position in shared coordinates (identity unless set).</summary>
     public ProjectLocation? ActiveProjectLocation { get; set; } = new(Transform.Identity);
@@ -196,9 +192,6 @@ public sealed class Document
         _m.Journal.Add(() => _m.Elements[id.Value] = element);
         return new List<ElementId> { id };
     }
-
-    /// <summary>Stand-in: posts a failure that the next commit hands to the failure preprocessor.</summary>
-    public void PostFailure(FailureSeverity severity, string text) => _m.Failures.Add((severity, text));
 
     public void ExportImage(ImageExportOptions options) => ImageWriter.Export(this, options);
 
@@ -246,9 +239,9 @@ public class FilteredElementCollector : IEnumerable<Element>
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
-public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending, Error, Proposed }
-public enum FailureSeverity { None, Warning, Error, DocumentCorruption }
-public enum FailureProcessingResult { Continue, ProceedWithRollBack, ProceedWithCommit, WaitForUserInput }
+public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed }
+public enum FailureSeverity { Warning }
+public enum FailureProcessingResult { Continue, ProceedWithRollBack }
 
 public interface IFailuresPreprocessor
 {
@@ -349,12 +342,6 @@ public sealed class TransactionGroup : IDisposable
         return Status = TransactionStatus.Started;
     }
 
-    public TransactionStatus Assimilate()
-    {
-        if (Status != TransactionStatus.Started) throw new InvalidOperationException("The group has not started.");
-        return Status = TransactionStatus.Committed;
-    }
-
     public TransactionStatus RollBack()
     {
         if (Status != TransactionStatus.Started) throw new InvalidOperationException("The group has not started.");
@@ -371,6 +358,6 @@ public enum BuiltInParameter : long
     ALL_MODEL_INSTANCE_COMMENTS = -1010106,
 }
 
-public enum CategoryType { Invalid, Model, Annotation, AnalyticalModel, Internal }
+public enum CategoryType { Model, Annotation }
 
-public enum StorageType { None, Integer, Double, String, ElementId }
+public enum StorageType { Integer, Double, String, ElementId }

@@ -20,7 +20,6 @@ public sealed class XYZ
     public XYZ Multiply(double f) => new(X * f, Y * f, Z * f);
     public XYZ Normalize() => IsZeroLength() ? this : Multiply(1 / GetLength());
     public XYZ CrossProduct(XYZ o) => new(Y * o.Z - Z * o.Y, Z * o.X - X * o.Z, X * o.Y - Y * o.X);
-    public double DotProduct(XYZ o) => X * o.X + Y * o.Y + Z * o.Z;
     public static XYZ operator +(XYZ a, XYZ b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static XYZ operator -(XYZ a, XYZ b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static XYZ operator *(XYZ a, double f) => a.Multiply(f);
@@ -71,7 +70,6 @@ public sealed class FaceArray : IEnumerable<Face>
 {
     private readonly Face[] _faces;
     internal FaceArray(Face[] faces) => _faces = faces;
-    public int Size => _faces.Length;
     public IEnumerator<Face> GetEnumerator() => ((IEnumerable<Face>)_faces).GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
@@ -92,8 +90,7 @@ public sealed class GeometryInstance : GeometryObject
 
 public enum ElementReferenceType
 {
-    REFERENCE_TYPE_NONE, REFERENCE_TYPE_LINEAR, REFERENCE_TYPE_SURFACE, REFERENCE_TYPE_FOREIGN,
-    REFERENCE_TYPE_INSTANCE, REFERENCE_TYPE_CUT_EDGE, REFERENCE_TYPE_MESH, REFERENCE_TYPE_SUBELEMENT,
+    REFERENCE_TYPE_NONE, REFERENCE_TYPE_SUBELEMENT,
 }
 
 /// <summary>A reference to a whole element, or through a link instance to an element of the linked model.
@@ -115,10 +112,6 @@ public sealed class Reference
     public ElementId ElementId { get; }
     public ElementId LinkedElementId { get; }
     public ElementReferenceType ElementReferenceType => ElementReferenceType.REFERENCE_TYPE_NONE;
-
-    /// <summary>Stand-in for the link reference of an element picked in a linked model.</summary>
-    public static Reference ToLinkedElement(RevitLinkInstance link, Element linked)
-        => new(link.Id, linked.Id, link.GetLinkDocument());
 
     public Reference CreateReferenceInLink()
         => _linkDoc is null ? throw new InvalidOperationException("Not a link reference.") : new(LinkedElementId, ElementId.InvalidElementId, null);

@@ -6,8 +6,6 @@ public sealed class Transform
 {
     public XYZ Origin { get; set; } = XYZ.Zero;
     public XYZ BasisX { get; set; } = XYZ.BasisX;
-    public XYZ BasisY { get; set; } = XYZ.BasisY;
-    public XYZ BasisZ { get; set; } = XYZ.BasisZ;
     public static Transform Identity => new();
 }
 

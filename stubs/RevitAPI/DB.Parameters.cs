@@ -21,7 +21,6 @@ public static class SpecTypeId
     public static ForgeTypeId Length { get; } = new("autodesk.spec.aec:length-2.0.0");
     public static ForgeTypeId Area { get; } = new("autodesk.spec.aec:area-2.0.0");
     public static ForgeTypeId Volume { get; } = new("autodesk.spec.aec:volume-2.0.0");
-    public static ForgeTypeId Number { get; } = new("autodesk.spec.aec:number-2.0.0");
     public static class String
     {
         public static ForgeTypeId Text { get; } = new("autodesk.spec:spec.string-2.0.0");
@@ -130,8 +129,6 @@ public sealed class Parameter
 
     /// <summary>A value of another storage type is refused (false).</summary>
     public bool Set(string value) => StorageType == StorageType.String && SetValue(value);
-    public bool Set(double value) => StorageType == StorageType.Double && SetValue(value);
-    public bool Set(int value) => StorageType == StorageType.Integer && SetValue((long)value);
 
     private bool SetValue(object? value)
     {
@@ -174,7 +171,6 @@ public sealed class CategorySet : IEnumerable<Category>, IDisposable
 {
     private readonly List<Category> _items = new();
     public bool IsEmpty => _items.Count == 0;
-    public int Size => _items.Count;
     public bool Contains(Category category) => _items.Any(c => c.Id == category.Id);
     public bool Insert(Category category) { if (Contains(category)) return false; _items.Add(category); return true; }
     public IEnumerator<Category> GetEnumerator() => _items.GetEnumerator();

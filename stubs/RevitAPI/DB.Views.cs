@@ -5,16 +5,16 @@ using System.IO.Compression;
 namespace Autodesk.Revit.DB;
 
 public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
-public enum ViewFamily { Invalid, ThreeDimensional, FloorPlan, Schedule }
-public enum DisplayStyle { Undefined, Wireframe, HLR, Shading, ShadingWithEdges, Rendering, Realistic, FlatColors, RealisticWithEdges }
-public enum ViewDuplicateOption { Duplicate, AsDependent, WithDetailing }
-public enum SectionType { None = -1, Header, Body, Summary, Footer }
-public enum ExportRange { VisibleRegionOfCurrentView, CurrentView, SetOfViews }
-public enum ImageFileType { BMP, JPEGLossless, JPEGMedium, JPEGSmooth, PNG, TARGA, TIFF }
-public enum ImageResolution { DPI_72, DPI_150, DPI_300, DPI_600 }
-public enum ZoomFitType { FitToPage, Zoom }
-public enum FitDirectionType { Horizontal, Vertical }
-public enum ScheduleFieldType { Instance, ElementType }
+public enum ViewFamily { ThreeDimensional }
+public enum DisplayStyle { Wireframe, HLR }
+public enum ViewDuplicateOption { Duplicate }
+public enum SectionType { Header, Body }
+public enum ExportRange { SetOfViews }
+public enum ImageFileType { PNG }
+public enum ImageResolution { DPI_150 }
+public enum ZoomFitType { FitToPage }
+public enum FitDirectionType { Horizontal }
+public enum ScheduleFieldType { Instance }
 
 public sealed class Color
 {
@@ -79,7 +79,6 @@ public class View : Element
         => Document.AllElements.Where(e => e.Category is { } c && !_hidden.Contains(c.Id.Value) && e is not ElementType && e is not View);
 
     public bool CanCategoryBeHidden(ElementId categoryId) => true;
-    public bool GetCategoryHidden(ElementId categoryId) => _hidden.Contains(categoryId.Value);
     public void SetCategoryHidden(ElementId categoryId, bool hide)
     {
         var was = _hidden.Contains(categoryId.Value);
@@ -138,9 +137,7 @@ public sealed class View3D : View
 
     public bool IsSectionBoxActive { get => _boxActive; set { var old = _boxActive; Document.Modify(() => _boxActive = old); _boxActive = value; } }
     public void SetSectionBox(BoundingBoxXYZ box) { var old = _box; Document.Modify(() => _box = old); _box = box; }
-    public BoundingBoxXYZ? GetSectionBox() => _box;
     public void SetOrientation(ViewOrientation3D o) { var old = _orientation; Document.Modify(() => _orientation = old); _orientation = o; }
-    public ViewOrientation3D? GetOrientation() => _orientation;
 
     /// <summary>With an active section box only the elements whose box meets it are shown.</summary>
     internal override IEnumerable<Element> ElementsShown()
