@@ -11,9 +11,6 @@ public interface IScheduleIdentityReader
 {
     ScheduleBody? ReadBody(ViewSchedule schedule, Document doc, bool conCeldasDeFilasDeDatos = false);
     void InvalidateCache();
-    void InvalidarTabla(string scheduleUniqueId);
-    bool TieneEnCache(string scheduleUniqueId, int elementosDeLaTabla, bool conCeldasDeFilasDeDatos = false);
-    IdentityResidueReport? UltimoResiduo { get; }
 }
 
 /// <summary>
