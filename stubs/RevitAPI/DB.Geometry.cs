@@ -12,7 +12,6 @@ public sealed class XYZ
     public double Z { get; }
     public static XYZ Zero { get; } = new(0, 0, 0);
     public static XYZ BasisX { get; } = new(1, 0, 0);
-    public static XYZ BasisY { get; } = new(0, 1, 0);
     public static XYZ BasisZ { get; } = new(0, 0, 1);
     public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
     public bool IsZeroLength() => GetLength() < 1e-9;
