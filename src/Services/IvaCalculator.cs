@@ -7,7 +7,7 @@ namespace Bribenia.Services;
 /// </summary>
 public static class IvaCalculator
 {
-    public sealed record Resultado(double Base, double Monto);
+    public sealed record Resultado(double Monto);
 
     public static Resultado Compute(double costoDirecto,
         double material, double labor, double equipment, double subcontract,
@@ -19,6 +19,6 @@ public static class IvaCalculator
                              + (applyEquipment ? equipment : 0) + (applySubcontract ? subcontract : 0)
                              + factorsBeforeTaxTotal
                              + (includeOverheadProfit ? overheadAmount + profitAmount : 0);
-        return new Resultado(baseImponible, baseImponible * taxPercent / 100.0);
+        return new Resultado(baseImponible * taxPercent / 100.0);
     }
 }

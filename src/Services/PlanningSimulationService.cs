@@ -8,7 +8,7 @@ namespace Bribenia.Services;
 /// </summary>
 public static class PlanningSimulationService
 {
-    public sealed record CrewPeak(int Pico, DateTime Fecha);
+    public sealed record CrewPeak(int Pico);
 
     /// <summary>
     /// Field-by-field copy of every row; the budget link is shared, the predecessor links are new.
@@ -97,7 +97,7 @@ public static class PlanningSimulationService
         {
             if (!calendar.IsWorkDay(day)) continue;
             int total = crews.Where(c => c.start <= day && day <= c.end).Sum(c => c.workers);
-            if (peak is null || total > peak.Pico) peak = new CrewPeak(total, day);
+            if (peak is null || total > peak.Pico) peak = new CrewPeak(total);
         }
         return peak;
     }
