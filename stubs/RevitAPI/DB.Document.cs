@@ -285,8 +285,7 @@ public sealed class Transaction : IDisposable
     private readonly Document _doc;
     private int _mark;
     private FailureHandlingOptions _options = new();
-    public Transaction(Document document, string name) { _doc = document; Name = name; }
-    public string Name { get; }
+    public Transaction(Document document, string name) => _doc = document;
     public TransactionStatus Status { get; private set; } = TransactionStatus.Uninitialized;
     public FailureHandlingOptions GetFailureHandlingOptions() => _options;
     public void SetFailureHandlingOptions(FailureHandlingOptions options) => _options = options;
@@ -331,8 +330,7 @@ public sealed class TransactionGroup : IDisposable
 {
     private readonly Document _doc;
     private int _mark;
-    public TransactionGroup(Document document, string name) { _doc = document; Name = name; }
-    public string Name { get; }
+    public TransactionGroup(Document document, string name) => _doc = document;
     public TransactionStatus Status { get; private set; } = TransactionStatus.Uninitialized;
 
     public TransactionStatus Start()

@@ -26,8 +26,7 @@ public sealed class Color
 
 public sealed class FillPattern
 {
-    public FillPattern(string name, bool isSolidFill) { Name = name; IsSolidFill = isSolidFill; }
-    public string Name { get; }
+    public FillPattern(string name, bool isSolidFill) => IsSolidFill = isSolidFill;
     public bool IsSolidFill { get; }
 }
 
@@ -159,8 +158,7 @@ public sealed class ScheduleFieldId : IEquatable<ScheduleFieldId>
 
 public sealed class SchedulableField
 {
-    public SchedulableField(ScheduleFieldType fieldType, ElementId parameterId) { FieldType = fieldType; ParameterId = parameterId; }
-    public ScheduleFieldType FieldType { get; }
+    public SchedulableField(ScheduleFieldType fieldType, ElementId parameterId) => ParameterId = parameterId;
     public ElementId ParameterId { get; }
 }
 
