@@ -100,10 +100,22 @@ public partial class BudgetViewModel
 
     private void ExecuteLoadBudget()
     {
+        // Abrir otro presupuesto reemplaza el árbol: los cambios sin guardar se deciden antes.
+        if (!UnsavedBudgetChanges.CanContinue(HasUnsavedChanges, PreguntarPorCambiosSinGuardar,
+                () => { SaveToCurrentFile(false); return !HasUnsavedChanges; })) return;
         var dlg = new OpenFileDialog { Filter = "Excel Presupuesto (*.xlsx)|*.xlsx", InitialDirectory = DefaultBudgetFolder };
         if (dlg.ShowDialog() != true) return;
         OpenLinkedFile(dlg.FileName);
     }
+
+    private static UnsavedBudgetDecision PreguntarPorCambiosSinGuardar()
+        => Dialogs.Show(L10n.Get("L_Msg_CambiosSinGuardar"), L10n.Get("L_Msg_AbrirPpto"),
+                MessageBoxButton.YesNoCancel, MessageBoxImage.Warning) switch
+        {
+            MessageBoxResult.Yes => UnsavedBudgetDecision.Save,
+            MessageBoxResult.No => UnsavedBudgetDecision.Discard,
+            _ => UnsavedBudgetDecision.Cancel,
+        };
 
     /// <summary>
     /// ¿El archivo es de este modelo? Con el GUID guardado, se compara; sin él, las partidas
