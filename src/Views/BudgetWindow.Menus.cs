@@ -34,6 +34,8 @@ namespace Bribenia.Views
             if (save.ShowDialog(this) != true) return;
             try
             {
+                // Un reporte nunca se escribe sobre el presupuesto abierto ni sobre otro presupuesto editable.
+                WorkbookExportTargetGuard.AssertCanExport(save.FileName, vm.CurrentFilePath);
                 bool convertir = dlg.ExportCurrencyFactor > 0;
                 var analysis = dlg.IncludeAnalysis ? new ExportService.AnalysisExportData
                 {
