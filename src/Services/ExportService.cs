@@ -32,7 +32,7 @@ namespace Bribenia.Services
 
             void WriteCsvChapter(BudgetChapter chapter)
             {
-                sb.AppendLine($"--- {EscapeCsv(chapter.DisplayName)} ---,,,,,,,,{chapter.Subtotal.ToString("F2", System.Globalization.CultureInfo.InvariantCulture)},");
+                sb.AppendLine($"{EscapeCsv($"--- {chapter.DisplayName} ---")},,,,,,,,{chapter.Subtotal.ToString("F2", System.Globalization.CultureInfo.InvariantCulture)},");
                 // Sub-chapters are written before the chapter's own items here, the reverse of the
                 // Excel export, which puts items first.
                 foreach (var sub in chapter.SubChapters)
@@ -131,8 +131,10 @@ namespace Bribenia.Services
             ws.Cell(row, 4).Value = DateTime.Now; ws.Cell(row, 4).Style.NumberFormat.Format = "dd-mm-yyyy";
             row++;
             // A divisor of zero, a negative one, or one within 1e-9 of 1 means no conversion. The
-            // same test guards the division pass further down. Keep both alike, or the rate line
-            // and the divided figures would disagree.
+            // same test guards the rounding digits and the division pass further down. Keep them
+            // alike, or the rate line and the divided figures would disagree.
+            // Totals round to whole pesos, but to cents in a conversion currency: 0.17 UF stays 0.17.
+            int roundDigits = moneyDivisor > 0 && Math.Abs(moneyDivisor - 1.0) > 1e-9 ? 2 : 0;
             if (moneyDivisor > 0 && Math.Abs(moneyDivisor - 1.0) > 1e-9)
             {
                 ws.Cell(row, 1).Value = $"Valor {bodyCurrencySymbol}:"; ws.Cell(row, 1).Style.Font.Bold = true;
@@ -459,7 +461,7 @@ namespace Bribenia.Services
                     ws.Cell(row, 6).Value = item.ComputedUnitCost; ws.Cell(row, 6).Style.NumberFormat.Format = "#,##0.00";
                     if (showResources) ws.Cell(row, 6).FormulaA1 = ItemPuFormula(ws, item, row);
                     // COSTO as live formula (unit price × quantity).
-                    ws.Cell(row, 7).FormulaA1 = $"ROUND(E{row}*F{row},0)";
+                    ws.Cell(row, 7).FormulaA1 = $"ROUND(E{row}*F{row},{roundDigits})";
                     ws.Cell(row, 1).Style.Font.FontColor = XLColor.FromHtml("#0066CC");
                     if (item.Quantity != 1 && item.ComputedUnitCost != 0)
                         ws.Cell(row, 7).Style.NumberFormat.Format = "#,##0.00";
@@ -494,20 +496,21 @@ namespace Bribenia.Services
 
                 int lastChildRow = row - 1; // last item or sub-chapter row
 
-                // Chapters with children get a live SUBTOTAL formula so edits propagate;
-                // leaf chapters keep the static value.
+                // Chapters with items written below them get a live formula so edits propagate;
+                // the others keep the static value, which holds their own items too.
                 int firstOverallChildRow = noChildrenYet ? firstChildRow : chapterRow + 1;
                 // True only when at least one row was written below the chapter. An empty chapter
                 // keeps the static Subtotal written on its own row.
-                if (row > firstOverallChildRow)
+                if (showItems && row > firstOverallChildRow)
                 {
-                    // SUBTOTAL with function 109 sums the range, skipping hidden rows and cells
-                    // that already hold a SUBTOTAL, so the sub-chapter rows inside it are not
-                    // counted twice. ROUND then drops the decimals, so 1234.6 becomes 1235.
-                    ws.Cell(chapterRow, 7).FormulaA1 = $"ROUND(SUBTOTAL(109,G{firstOverallChildRow}:G{lastChildRow}),0)";
+                    // SUMIF adds the rows with nothing in column B, the items, and leaves out the
+                    // sub-chapter rows (their level) and the resource rows (their class), so
+                    // nothing is counted twice, folded or not. ROUND then drops the decimals in
+                    // pesos, so 1234.6 becomes 1235.
+                    ws.Cell(chapterRow, 7).FormulaA1 = $"ROUND(SUMIF(B{firstOverallChildRow}:B{lastChildRow},\"\",G{firstOverallChildRow}:G{lastChildRow}),{roundDigits})";
                     // Chapter rows never get a quantity in column E here, so the empty cell
                     // compares equal to 0 and F shows 0 instead of #DIV/0!.
-                    ws.Cell(chapterRow, 6).FormulaA1 = $"IF(E{chapterRow}=0,0,ROUND(G{chapterRow}/E{chapterRow},0))";
+                    ws.Cell(chapterRow, 6).FormulaA1 = $"IF(E{chapterRow}=0,0,ROUND(G{chapterRow}/E{chapterRow},{roundDigits}))";
                 }
 
                 ws.Row(chapterRow).OutlineLevel = 0;

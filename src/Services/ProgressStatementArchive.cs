@@ -156,7 +156,7 @@ public static class ProgressStatementArchive
                     throw Invalid("Corrupt");
                 var document = JsonSerializer.Deserialize<ProgressStatement>(envelope.PayloadJson);
                 if (document == null || document.Id != envelope.DocumentId ||
-                    document.Status != ProgressStatementStatus.Issued)
+                    document.Status is not (ProgressStatementStatus.Issued or ProgressStatementStatus.Rectified))
                     throw Invalid("Corrupt");
                 ProgressStatementService.Validate(document);
                 // Re-serialising must reproduce the stored payload exactly. A payload with extra

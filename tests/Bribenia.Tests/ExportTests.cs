@@ -52,6 +52,21 @@ public class ExportTests
         Assert.All(rows, r => Assert.Equal(rows[0].Length, r.Length));
     }
 
+    // E1: a chapter name holding a comma stays one field in its banner row.
+    [Fact]
+    public void CsvQuotesAChapterBannerHoldingAComma()
+    {
+        var path = Tmp("p.csv");
+        var chapters = Budget();
+        chapters[1].Name = "Techumbre, hojalatería";
+        new ExportService().ExportToCsv(chapters, path);
+        using var csv = new Microsoft.VisualBasic.FileIO.TextFieldParser(path) { Delimiters = new[] { "," } };
+        var rows = new List<string[]>();
+        while (!csv.EndOfData) rows.Add(csv.ReadFields()!);
+        Assert.All(rows, r => Assert.Equal(10, r.Length));
+        Assert.Equal("10.00", rows.Single(r => r[0] == "--- 02 Techumbre, hojalatería ---")[8]);
+    }
+
     // E2 + the SUBTOTAL mend: a chapter's live total covers its sub-chapters once, and a chapter
     // holding only sub-chapters is no circular reference.
     [Fact]
@@ -69,6 +84,45 @@ public class ExportTests
         Assert.Equal("m2", ws.Column(1).CellsUsed().First(c => c.GetString() == "1.1").CellRight(2).GetString());
         var total = ws.Column(4).CellsUsed().First(c => c.GetString() == "TOTAL PRESUPUESTO");
         Assert.Equal(231 * 1.1 * 1.19, total.CellRight(3).GetDouble(), 6);
+    }
+
+    private static double ExcelTotal(XLWorkbook wb, string code)
+    {
+        wb.RecalculateAllFormulas();
+        return wb.Worksheet("Presupuesto").Column(1).CellsUsed().First(c => c.GetString() == code).CellRight(6).GetDouble();
+    }
+
+    // E2: at level "SubChapters" a chapter total keeps its own (unshown) items, and so does the project.
+    [Fact]
+    public void ExcelSubChaptersLevelKeepsTheChaptersOwnItems()
+    {
+        var path = Tmp("p.xlsx");
+        new ExportService().ExportToExcel(Budget(), "Casa", path, level: "SubChapters");
+        using var wb = new XLWorkbook(path);
+        Assert.Equal(221, ExcelTotal(wb, "01"));
+        Assert.Equal(231, ExcelTotal(wb, "Casa"));
+    }
+
+    // E2: opening the resources' "+" leaves the chapter total as it was.
+    [Fact]
+    public void ExcelChapterTotalLeavesOutShownResources()
+    {
+        var path = Tmp("p.xlsx");
+        new ExportService().ExportToExcel(Budget(), "Casa", path);
+        using var wb = new XLWorkbook(path);
+        wb.Worksheet("Presupuesto").Rows().Unhide();
+        Assert.Equal(221, ExcelTotal(wb, "01"));
+    }
+
+    // E2: in a conversion currency the totals are not rounded to whole units of that currency.
+    [Fact]
+    public void ExcelInAConversionCurrencyKeepsTheCents()
+    {
+        var path = Tmp("p.xlsx");
+        new ExportService().ExportToExcel(Budget(), "Casa", path, moneyDivisor: 100, bodyCurrencySymbol: "UF");
+        using var wb = new XLWorkbook(path);
+        Assert.Equal(0.21, ExcelTotal(wb, "1.2"), 9);
+        Assert.Equal(2.31, ExcelTotal(wb, "Casa"), 9);
     }
 
     // E3: the editable budget keeps its ".qtk" name and reopens with what it was saved with.
@@ -260,6 +314,18 @@ public class ExportTests
         Assert.Equal("L_ProgressArchive_Corrupt",
             Assert.Throws<InvalidDataException>(() => ProgressStatementArchive.Recover(project, Array.Empty<ProgressStatement>())).Message);
         Directory.Delete(Path.GetDirectoryName(file)!, true);
+    }
+
+    // E7: a rectified statement, written by the save, is read back by recovery and later saves.
+    [Fact]
+    public void ArchiveReadsBackRectifiedStatements()
+    {
+        var project = Guid.NewGuid().ToString();
+        var rectified = Statement(ProgressStatementStatus.Rectified);
+        ProgressStatementArchive.SaveCommitted(project, new[] { rectified });
+        Assert.Equal(rectified.Id, Assert.Single(ProgressStatementArchive.Recover(project, Array.Empty<ProgressStatement>()).MissingIssued).Id);
+        ProgressStatementArchive.SaveCommitted(project, new[] { rectified, Statement(number: 2) });
+        Directory.Delete(CarpetaDeDatos.En("progress-statements", Guid.Parse(project).ToString("N")), true);
     }
 
     // E8: chapter ids and the per-element progress history come back through the saved workbook;
