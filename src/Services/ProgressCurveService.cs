@@ -301,8 +301,8 @@ public static class ProgressCurveService
         bool auditable(PaymentState state) =>
             !duplicateNumbers.Contains(state.Number)
             && PaymentStateService.HasFinancialSnapshot(state);
-        // The reference comes from the first auditable state in that order.
-        var latest = states.FirstOrDefault(auditable);
+        // The reference comes from the latest auditable state in that order.
+        var latest = states.LastOrDefault(auditable);
         double? reference = latest is null ? null
             : PositiveReference(PaymentStateService.DocumentContractTotals(latest, [], coefficients).GrossTotal);
         var series = NewSeries("certified-gross", "L_Curves_CertifiedGross", "currency",

@@ -115,4 +115,18 @@ public class CashflowTests
         // Only the issued statement: 400 + 10 % + 5 % + 19 % IVA on 400.
         Assert.Equal(536, series["certified-gross"].Samples.Single().Value!.Value, 6);
     }
+
+    // P15: the certified curve's reference is the latest statement's contract, here grown from 1000 to 1600 direct.
+    [Fact]
+    public void CertifiedCurveTakesTheLatestStatementsContract()
+    {
+        var (chapter, a) = Budget();
+        var grown = Edp(2, new DateTime(2025, 4, 30), 100, a.Id);
+        grown.Lines[0].FrozenMaterial = 1200;
+        var series = ProgressCurveService.Build(new ObservableCollection<PlanningEntry> { a.PlanningData! }, [], Cal(), [chapter],
+            new[] { Edp(1, new DateTime(2025, 3, 31), 40, a.Id), grown }, new PaymentCoefficients(), new CashflowParams(),
+            new CashflowFinance(0, 0, 0, 0, 0, 0), null, CurveGranularity.Week).Single(s => s.Id == "certified-gross");
+        // 1600 + 10 % + 5 % + 19 % IVA on 1600.
+        Assert.Equal(2144, series.ReferenceTotal!.Value, 6);
+    }
 }
