@@ -166,7 +166,7 @@ namespace Bribenia.Controls
                     new AmountRow(T("L_Scope5D_Undistributed"), Money(summary.Budget.Undistributed))
                 };
                 BudgetCoverageText.Text = T("L_Scope5D_BudgetCoverage", summary.Items.Count,
-                    summary.Items.Count(i => i.Identity != default), summary.UnknownTaskIds.Count)
+                    summary.Items.Count(i => i.Identity == PlanningScopeIdentity.Unique), summary.UnknownTaskIds.Count)
                     + MilestoneNotice(summary.IgnoredMilestoneIds.Count);
 
                 ScheduledTitleText.Text = T("L_Scope5D_ScheduledAt", Date(summary.StatusDate));
