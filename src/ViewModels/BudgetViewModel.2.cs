@@ -77,6 +77,11 @@ public partial class BudgetViewModel : INotifyPropertyChanged
             if (!ConfirmOpenIfNoBudgetMeta(meta)) { SuspendPresetHandler = false; return; }
             // Los estados de pago se cargan ANTES de RefreshBudgetTotals: el orden importa.
             LoadPaymentStatesFrom(filePath, meta, chapters);
+            // Líneas base del archivo (_Baseline y _BaselineAPU): el próximo guardado las reescribe.
+            _baselines.Clear();
+            _baselines.AddRange(_exportService.ReadBaselines(filePath));
+            _activeBaseline = null;
+            OnPropertyChanged(nameof(HasBaselines));
             CurrentProjectId = ProjectIdentityService.Resolve(meta.BribeniaProjectId, filePath);
             AiStoreMigration.AdoptLegacy(CurrentProjectId, filePath);
             Chapters = new ObservableCollection<BudgetChapter>(chapters);

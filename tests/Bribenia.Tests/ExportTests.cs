@@ -2,6 +2,7 @@ using System.Text.Json;
 using Bribenia.Helpers;
 using Bribenia.Models;
 using Bribenia.Services;
+using Bribenia.ViewModels;
 using ClosedXML.Excel;
 using Xunit;
 
@@ -14,6 +15,16 @@ public class ExportTests
         var dir = Path.Combine(Path.GetTempPath(), "bribenia-exports-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         return Path.Combine(dir, name);
+    }
+
+    // Opens a saved budget through the view-model, as the window does, and saves it again.
+    private static BudgetViewModel OpenAndSave(string path)
+    {
+        var vm = new BudgetViewModel(null!);
+        vm.OpenLinkedFile(path);
+        vm.SaveBudgetCommand.Execute(null);
+        Assert.False(vm.HasUnsavedChanges);
+        return vm;
     }
 
     private static BudgetResource Res(string name, ResourceType type, double qty, double price, string unit = "u")
@@ -340,6 +351,9 @@ public class ExportTests
         var e = Assert.Single(read.Entries);
         Assert.Equal((200.0, "c0"), (e.Total, e.ChapterPath));
         Assert.Equal(("Ladrillo", true), (e.Resources.Single().Name, e.Resources.Single().IsCalculated));
+        // Opened through the view-model and saved again, the file keeps them.
+        Assert.True(OpenAndSave(path).HasBaselines);
+        Assert.Equal("Ladrillo", new ExportService().ReadBaselines(path).Single().Entries.Single().Resources.Single().Name);
         Assert.Empty(new ExportService().ReadBaselines(Tmp("none.qtk")));
     }
 
