@@ -827,6 +827,9 @@ public partial class BudgetViewModel
     /// </summary>
     public bool PuedeActualizarElementosGuardados(BudgetItem item)
         => item != null && IsModelActionSafe && item.LinkedElementUniqueIds.Count > 0;
+
+    /// <summary>Un view-model nuevo, con su presupuesto nuevo, para el mismo modelo (otra ventana).</summary>
+    public BudgetViewModel ParaElMismoModelo() => new(_doc, _uiApp);
 }
 
 /// <summary>Una nota del presupuesto.</summary>

@@ -107,6 +107,25 @@ namespace Bribenia.Views
 
         private void ShowCoverPage_Click(object sender, RoutedEventArgs e) => new CoverPageDialog(Vm) { Owner = this }.ShowDialog();
 
+        /// <summary>Abre otro presupuesto del mismo modelo (el diálogo de abrir del view-model) en una ventana nueva.</summary>
+        private void OpenInNewWindow_Click(object sender, RoutedEventArgs e)
+        {
+            var vm = Vm.ParaElMismoModelo();
+            vm.ExecuteLoadBudgetPublic();
+            if (vm.CurrentFilePath != null) ShowInNewWindow(vm);
+        }
+
+        private void NewWindow_Click(object sender, RoutedEventArgs e) => ShowInNewWindow(Vm.ParaElMismoModelo());
+
+        /// <summary>Otra ventana de presupuesto, con el mismo dueño que esta; queda en el menú "Ventanas".</summary>
+        private void ShowInNewWindow(BudgetViewModel vm)
+        {
+            var window = new BudgetWindow(vm);
+            var interop = new System.Windows.Interop.WindowInteropHelper(window);
+            interop.Owner = new System.Windows.Interop.WindowInteropHelper(this).Owner;
+            window.Show();
+        }
+
         // =====================================================================
         // AJUSTES
         // =====================================================================
@@ -436,8 +455,6 @@ namespace Bribenia.Views
         // LO QUE ESTA VERSIÓN NO INCLUYE (README: "Main window: parts not in this build")
         // =====================================================================
 
-        private void OpenInNewWindow_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
-        private void NewWindow_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void SetMateriales_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void SeleccionCliente_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void CargarBaseCompras_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);

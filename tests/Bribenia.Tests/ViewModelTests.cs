@@ -65,6 +65,27 @@ public class ViewModelTests
         Assert.Null(new BudgetViewModel(other, otherUi).FindLinkedFile());
     }
 
+    // S2 in a second window: "Nueva ventana" gives a view-model of the same model with a new budget;
+    // "Abrir en nueva ventana" opens a saved budget in it (ExecuteLoadBudget's OpenLinkedFile), and
+    // the first window keeps its own.
+    [Fact]
+    public void SecondWindowHoldsItsOwnBudgetOfTheSameModel()
+    {
+        var (doc, uiApp, folder) = Modelo();
+        var saved = new BudgetViewModel(doc, uiApp);
+        Partida(saved, "Radier", 2, 100);
+        saved.CurrentFilePath = Path.Combine(folder, "Casa.xlsx");
+        saved.SaveBudgetCommand.Execute(null);
+        var first = new BudgetViewModel(doc, uiApp);
+        Partida(first, "Muro", 1, 50);
+
+        var second = first.ParaElMismoModelo();
+        Assert.Equal(("General", 0, (string?)null), (second.Chapters.Single().Name, second.Chapters[0].ItemCount, second.CurrentFilePath));
+        second.OpenLinkedFile(saved.CurrentFilePath);
+        Assert.Equal(("Radier", "Casa", false), (Items(second).Single().DisplayName, second.ProjectDocTitle, second.IsModelMismatch));
+        Assert.Equal("Muro", Items(first).Single().DisplayName);
+    }
+
     // S3 + S5: inserting, converting a resource into an item, moving; a reused resource takes its twin's code.
     [Fact]
     public void TreeEditsKeepCodesAndTotals()
