@@ -1,6 +1,9 @@
+using System.Windows;
 using System.Windows.Interop;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using Bribenia.Helpers;
+using Bribenia.Services;
 using Bribenia.ViewModels;
 using Bribenia.Views;
 
@@ -21,6 +24,8 @@ public sealed class ShowBudgetCommand : IExternalCommand
         var vm = new BudgetViewModel(doc, uiApp);
         // El presupuesto enlazado al modelo; si no hay, queda el presupuesto nuevo con que arranca el view-model.
         var linked = vm.FindLinkedFile();
+        // Sin presupuesto del modelo, se ofrecen los que enlazan un modelo abierto en la sesión.
+        linked ??= Elegir(vm.BuscarPresupuestosQueEnlazanUnModeloAbierto(""));
         if (linked != null) vm.OpenLinkedFile(linked);
 
         var window = new BudgetWindow(vm);
@@ -28,4 +33,9 @@ public sealed class ShowBudgetCommand : IExternalCommand
         window.Show();
         return Result.Succeeded;
     }
+
+    /// <summary>Ofrece los presupuestos uno a uno; abre el primero que se acepta (null si ninguno).</summary>
+    private static string? Elegir(IReadOnlyList<PresupuestoQueEnlaza> ofertas)
+        => ofertas.FirstOrDefault(o => Dialogs.Show(string.Format(L10n.Get("L_Msg_AbrirPresupuestoQueEnlaza"), o.Nombre, o.TituloModeloAbierto),
+               L10n.Get("L_Msg_AbrirPpto"), MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)?.Ruta;
 }

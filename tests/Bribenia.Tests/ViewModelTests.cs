@@ -241,6 +241,26 @@ public class ViewModelTests
         Assert.Single(vm.CoberturaDeModelosParaExport().Con3D);
     }
 
+    // S12 at the start: with no budget for the active model, the budgets that link a model open in
+    // the session are offered, and the offered one opens.
+    [Fact]
+    public void StartOffersTheBudgetOfAnotherOpenModel()
+    {
+        var (oficinas, uiApp, folder) = Modelo("Oficinas " + Guid.NewGuid().ToString("N")[..8]);
+        var owner = new BudgetViewModel(oficinas, uiApp);
+        Partida(owner, "Tabiques", 3, 10);
+        owner.CurrentFilePath = Path.Combine(folder, "Oficinas.xlsx");
+        owner.SaveBudgetCommand.Execute(null);
+        var galpon = new Document(oficinas.Application, "Galpón", Path.Combine(Directory.CreateTempSubdirectory().FullName, "Galpón.rvt"));
+
+        var start = new BudgetViewModel(galpon, uiApp);
+        Assert.Null(start.FindLinkedFile());
+        var offer = Assert.Single(start.BuscarPresupuestosQueEnlazanUnModeloAbierto(""));
+        Assert.Equal((owner.CurrentFilePath, true), (offer.Ruta, offer.AbiertoEsElDuenio));
+        start.OpenLinkedFile(offer.Ruta);
+        Assert.Equal("Tabiques", Items(start).Single().DisplayName);
+    }
+
     // S13: the interactive HTML export carries the tree to the chosen depth, with the 3D badge
     // for items whose elements are in an open model.
     [Fact]
