@@ -830,6 +830,45 @@ public partial class BudgetViewModel
 
     /// <summary>Un view-model nuevo, con su presupuesto nuevo, para el mismo modelo (otra ventana).</summary>
     public BudgetViewModel ParaElMismoModelo() => new(_doc, _uiApp);
+
+    /// <summary>
+    /// Agrega a las líneas base una foto del presupuesto: cada partida con su ruta de capítulos, sus
+    /// cifras y sus recursos (lo que guardan las hojas _Baseline y _BaselineAPU).
+    /// </summary>
+    public void GuardarLineaBase(string nombre)
+    {
+        var linea = new BudgetBaseline { Name = nombre, Timestamp = DateTime.Now };
+        void Recorrer(BudgetChapter ch, string ruta)
+        {
+            ruta = ruta.Length == 0 ? ch.DisplayName : ruta + " / " + ch.DisplayName;
+            foreach (var i in ch.Items)
+                linea.Entries.Add(new BaselineEntry
+                {
+                    Code = i.Code, Name = i.DisplayName, Unit = i.Unit, ChapterPath = ruta,
+                    Quantity = i.Quantity, UnitCost = i.ComputedUnitCost, Total = i.TotalCost,
+                    Resources = i.Resources.Select(r => new BaselineResource
+                    {
+                        Code = r.DisplayCode, Name = r.Name, Unit = r.Unit, Type = r.ResourceType.ToString(),
+                        Quantity = r.Quantity, UnitPrice = r.UnitPrice, Total = r.TotalPrice, IsCalculated = r.IsCalculated
+                    }).ToList()
+                });
+            foreach (var sub in ch.SubChapters) Recorrer(sub, ruta);
+        }
+        foreach (var ch in Chapters) Recorrer(ch, "");
+        _baselines.Add(linea);
+        OnPropertyChanged(nameof(HasBaselines));
+        HasUnsavedChanges = true;
+    }
+
+    /// <summary>La línea base más reciente pasa a ser la activa; false si no hay ninguna.</summary>
+    public bool CompararConUltimaLineaBase()
+    {
+        RefreshBudgetTotals();
+        _activeBaseline = _baselines.OrderBy(b => b.Timestamp).LastOrDefault();
+        OnPropertyChanged(nameof(ActiveBaseline));
+        OnPropertyChanged(nameof(BaselineComparisonSummary));
+        return _activeBaseline != null;
+    }
 }
 
 /// <summary>Una nota del presupuesto.</summary>

@@ -237,6 +237,21 @@ namespace Bribenia.Views
             Dialogs.Show(JsonSerializer.Serialize(audit, new JsonSerializerOptions { WriteIndented = true }), Title, MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
+        /// <summary>Guarda una versión (línea base) del presupuesto tal como está; viaja con el archivo.</summary>
+        private void SaveBaselineVersion_Click(object sender, RoutedEventArgs e)
+        {
+            CommitFocusedEdit();
+            var nombre = Ask(Label(sender), $"{L10n.Get("L_Pi_Version")} {DateTime.Now:yyyy-MM-dd HH:mm}");
+            if (!string.IsNullOrWhiteSpace(nombre)) Vm.GuardarLineaBase(nombre.Trim());
+        }
+
+        private void CompareBaseline_Click(object sender, RoutedEventArgs e)
+        {
+            CommitFocusedEdit();
+            Dialogs.Show(Vm.CompararConUltimaLineaBase() ? Vm.BaselineComparisonSummary : L10n.Get("L_Msg_SinLineaBase"),
+                Title, MessageBoxButton.OK, MessageBoxImage.Information);
+        }
+
         // =====================================================================
         // INTELIGENCIA ARTIFICIAL
         // =====================================================================
@@ -481,8 +496,6 @@ namespace Bribenia.Views
         private void ShowAiProposals_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void ShowApuBank_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void ShowDiary_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
-        private void SaveBaselineVersion_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
-        private void CompareBaseline_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void ShowItemHistory_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void LinkQuantity_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void UnlinkQuantity_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);

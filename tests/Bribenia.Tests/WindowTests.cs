@@ -80,4 +80,27 @@ public class WindowTests
         foreach (var task in new[] { Assert.Single(xlsx.Tasks), Assert.Single(csv.Tasks) })
             Assert.Equal(("t1", "Muro", 5), (task.StableId, task.Name, task.DurationWorkDays));
     }
+
+    // Baselines ("Guardar versión", "Comparar con última versión"): the versions are saved with the
+    // budget; reopened, the latest is compared with the current direct cost.
+    [Fact]
+    public void BaselineSavedReopenedAndCompared()
+    {
+        var vm = Budget();
+        Assert.False(vm.CompararConUltimaLineaBase());
+        vm.GuardarLineaBase("Oferta");
+        vm.Chapters[0].Items[0].Quantity = 20;
+        vm.GuardarLineaBase("Contrato");
+        vm.CurrentFilePath = Path.Combine(Directory.CreateTempSubdirectory().FullName, "Casa.xlsx");
+        vm.SaveBudgetCommand.Execute(null);
+
+        var reopened = new BudgetViewModel(null!);
+        reopened.OpenLinkedFile(vm.CurrentFilePath);
+        reopened.Chapters[0].Items[0].Quantity = 30;
+        Assert.True(reopened.CompararConUltimaLineaBase());
+        var entry = reopened.ActiveBaseline!.Entries.Single();
+        Assert.Equal(("Contrato", "Muro", "01 General", 3800.0), (reopened.ActiveBaseline.Name, entry.Name, entry.ChapterPath, entry.Total));
+        Assert.Equal(("Cemento", "Material", 190.0), (entry.Resources.Single().Name, entry.Resources.Single().Type, entry.Resources.Single().Total));
+        Assert.Equal($"Contrato: {3800:N0} → {5700:N0}", reopened.BaselineComparisonSummary);
+    }
 }
