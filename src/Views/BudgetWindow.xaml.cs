@@ -42,6 +42,8 @@ namespace Bribenia.Views
             L10n.Attach(this);
             DataContext = vm;
             WindowStateRestoreHelper.Track(this);
+            RestoreSavedBounds();
+            Closing += (_, _) => WindowBoundsStore.Save(WindowStateRestoreHelper.CaptureBounds(this));
             AvailableGrid.Columns.Add(new DataGridTextColumn { Header = "UniqueId", Binding = new System.Windows.Data.Binding(nameof(LinkedElementDetail.UniqueId)), IsReadOnly = true });
             AvailableGrid.Columns.Add(new DataGridTextColumn { Header = "Id", Binding = new System.Windows.Data.Binding(nameof(LinkedElementDetail.ElementId)), IsReadOnly = true });
             AvailableGrid.Columns.Add(new DataGridTextColumn { Header = "Cantidad", Binding = new System.Windows.Data.Binding(nameof(LinkedElementDetail.Quantity)) { StringFormat = "N2" }, IsReadOnly = true });
@@ -292,6 +294,15 @@ namespace Bribenia.Views
                 mi.Click += (_, _) => { WindowStateRestoreHelper.RestoreIfMinimized(w); w.Activate(); };
                 WindowsMenu.Items.Add(mi);
             }
+        }
+
+        /// <summary>La ventana abre donde y del tamaño que tenía la última que se cerró.</summary>
+        private void RestoreSavedBounds()
+        {
+            if (WindowBoundsStore.Load() is not { } b) return;
+            WindowStartupLocation = WindowStartupLocation.Manual;
+            (Left, Top, Width, Height) = (b.Left, b.Top, b.Width, b.Height);
+            if (b.Maximized) WindowState = WindowState.Maximized;
         }
 
         private void CommitWorkspaceEdit_Click(object sender, RoutedEventArgs e)

@@ -103,4 +103,16 @@ public class WindowTests
         Assert.Equal(("Cemento", "Material", 190.0), (entry.Resources.Single().Name, entry.Resources.Single().Type, entry.Resources.Single().Total));
         Assert.Equal($"Contrato: {3800:N0} → {5700:N0}", reopened.BaselineComparisonSummary);
     }
+
+    // S14: the bounds captured when the window closes come back when it opens; an unreadable file gives none.
+    [Fact]
+    public void WindowBoundsComeBackOnOpen()
+    {
+        WindowBoundsStore.Save(new WindowBoundsData { Left = 40, Top = 30, Width = 900, Height = 600, Maximized = true });
+        WindowBoundsStore.Save(null);
+        var b = WindowBoundsStore.Load()!;
+        Assert.Equal((40.0, 30.0, 900.0, 600.0, true), (b.Left, b.Top, b.Width, b.Height, b.Maximized));
+        File.WriteAllText(WindowBoundsStore.FilePath, "{");
+        Assert.Null(WindowBoundsStore.Load());
+    }
 }
