@@ -267,8 +267,18 @@ namespace Bribenia.Views
         private void ShowAiContext_Click(object sender, RoutedEventArgs e)
         {
             var vm = Vm;
-            var summary = McpBudgetSummaryReader.Build(vm.FotoDeDinero(), vm.CurrencyCode,
-                new McpBudgetSummaryContext(vm.ConversionCurrencyName, vm.ConversionCurrencyFactor, vm.ShowInConversionCurrency, vm.ProjectSquareMeters));
+            McpBudgetSummary summary;
+            // Un resumen que no se puede leer (p. ej. otra moneda con tasa 0) muestra el error del lector.
+            try
+            {
+                summary = McpBudgetSummaryReader.Build(vm.FotoDeDinero(), vm.CurrencyCode,
+                    new McpBudgetSummaryContext(vm.ConversionCurrencyName, vm.ConversionCurrencyFactor, vm.ShowInConversionCurrency, vm.ProjectSquareMeters));
+            }
+            catch (McpBudgetSummaryReadException ex)
+            {
+                Dialogs.Show(string.Format(L10n.Get("L_Sta_Error"), ex.Message), Title, MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             var json = JsonSerializer.Serialize(summary, new JsonSerializerOptions { WriteIndented = true });
             Clipboard.SetText(json);
             Dialogs.Show(json, Title, MessageBoxButton.OK, MessageBoxImage.Information);
