@@ -107,6 +107,25 @@ namespace Bribenia.Views
 
         private void ShowCoverPage_Click(object sender, RoutedEventArgs e) => new CoverPageDialog(Vm) { Owner = this }.ShowDialog();
 
+        /// <summary>Abre otro presupuesto del mismo modelo (el diálogo de abrir del view-model) en una ventana nueva.</summary>
+        private void OpenInNewWindow_Click(object sender, RoutedEventArgs e)
+        {
+            var vm = Vm.ParaElMismoModelo();
+            vm.ExecuteLoadBudgetPublic();
+            if (vm.CurrentFilePath != null) ShowInNewWindow(vm);
+        }
+
+        private void NewWindow_Click(object sender, RoutedEventArgs e) => ShowInNewWindow(Vm.ParaElMismoModelo());
+
+        /// <summary>Otra ventana de presupuesto, con el mismo dueño que esta; queda en el menú "Ventanas".</summary>
+        private void ShowInNewWindow(BudgetViewModel vm)
+        {
+            var window = new BudgetWindow(vm);
+            var interop = new System.Windows.Interop.WindowInteropHelper(window);
+            interop.Owner = new System.Windows.Interop.WindowInteropHelper(this).Owner;
+            window.Show();
+        }
+
         // =====================================================================
         // AJUSTES
         // =====================================================================
@@ -218,6 +237,21 @@ namespace Bribenia.Views
             Dialogs.Show(JsonSerializer.Serialize(audit, new JsonSerializerOptions { WriteIndented = true }), Title, MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
+        /// <summary>Guarda una versión (línea base) del presupuesto tal como está; viaja con el archivo.</summary>
+        private void SaveBaselineVersion_Click(object sender, RoutedEventArgs e)
+        {
+            CommitFocusedEdit();
+            var nombre = Ask(Label(sender), $"{L10n.Get("L_Pi_Version")} {DateTime.Now:yyyy-MM-dd HH:mm}");
+            if (!string.IsNullOrWhiteSpace(nombre)) Vm.GuardarLineaBase(nombre.Trim());
+        }
+
+        private void CompareBaseline_Click(object sender, RoutedEventArgs e)
+        {
+            CommitFocusedEdit();
+            Dialogs.Show(Vm.CompararConUltimaLineaBase() ? Vm.BaselineComparisonSummary : L10n.Get("L_Msg_SinLineaBase"),
+                Title, MessageBoxButton.OK, MessageBoxImage.Information);
+        }
+
         // =====================================================================
         // INTELIGENCIA ARTIFICIAL
         // =====================================================================
@@ -233,8 +267,18 @@ namespace Bribenia.Views
         private void ShowAiContext_Click(object sender, RoutedEventArgs e)
         {
             var vm = Vm;
-            var summary = McpBudgetSummaryReader.Build(vm.FotoDeDinero(), vm.CurrencyCode,
-                new McpBudgetSummaryContext(vm.ConversionCurrencyName, vm.ConversionCurrencyFactor, vm.ShowInConversionCurrency, vm.ProjectSquareMeters));
+            McpBudgetSummary summary;
+            // Un resumen que no se puede leer (p. ej. otra moneda con tasa 0) muestra el error del lector.
+            try
+            {
+                summary = McpBudgetSummaryReader.Build(vm.FotoDeDinero(), vm.CurrencyCode,
+                    new McpBudgetSummaryContext(vm.ConversionCurrencyName, vm.ConversionCurrencyFactor, vm.ShowInConversionCurrency, vm.ProjectSquareMeters));
+            }
+            catch (McpBudgetSummaryReadException ex)
+            {
+                Dialogs.Show(string.Format(L10n.Get("L_Sta_Error"), ex.Message), Title, MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             var json = JsonSerializer.Serialize(summary, new JsonSerializerOptions { WriteIndented = true });
             Clipboard.SetText(json);
             Dialogs.Show(json, Title, MessageBoxButton.OK, MessageBoxImage.Information);
@@ -436,8 +480,6 @@ namespace Bribenia.Views
         // LO QUE ESTA VERSIÓN NO INCLUYE (README: "Main window: parts not in this build")
         // =====================================================================
 
-        private void OpenInNewWindow_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
-        private void NewWindow_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void SetMateriales_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void SeleccionCliente_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void CargarBaseCompras_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
@@ -464,8 +506,6 @@ namespace Bribenia.Views
         private void ShowAiProposals_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void ShowApuBank_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void ShowDiary_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
-        private void SaveBaselineVersion_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
-        private void CompareBaseline_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void ShowItemHistory_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void LinkQuantity_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void UnlinkQuantity_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);

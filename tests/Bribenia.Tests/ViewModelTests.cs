@@ -65,6 +65,27 @@ public class ViewModelTests
         Assert.Null(new BudgetViewModel(other, otherUi).FindLinkedFile());
     }
 
+    // S2 in a second window: "Nueva ventana" gives a view-model of the same model with a new budget;
+    // "Abrir en nueva ventana" opens a saved budget in it (ExecuteLoadBudget's OpenLinkedFile), and
+    // the first window keeps its own.
+    [Fact]
+    public void SecondWindowHoldsItsOwnBudgetOfTheSameModel()
+    {
+        var (doc, uiApp, folder) = Modelo();
+        var saved = new BudgetViewModel(doc, uiApp);
+        Partida(saved, "Radier", 2, 100);
+        saved.CurrentFilePath = Path.Combine(folder, "Casa.xlsx");
+        saved.SaveBudgetCommand.Execute(null);
+        var first = new BudgetViewModel(doc, uiApp);
+        Partida(first, "Muro", 1, 50);
+
+        var second = first.ParaElMismoModelo();
+        Assert.Equal(("General", 0, (string?)null), (second.Chapters.Single().Name, second.Chapters[0].ItemCount, second.CurrentFilePath));
+        second.OpenLinkedFile(saved.CurrentFilePath);
+        Assert.Equal(("Radier", "Casa", false), (Items(second).Single().DisplayName, second.ProjectDocTitle, second.IsModelMismatch));
+        Assert.Equal("Muro", Items(first).Single().DisplayName);
+    }
+
     // S3 + S5: inserting, converting a resource into an item, moving; a reused resource takes its twin's code.
     [Fact]
     public void TreeEditsKeepCodesAndTotals()
@@ -218,6 +239,26 @@ public class ViewModelTests
         Assert.Contains(audit.Modelos, m => m.Origen == ModelOrigen.Activo && m.ElementUniqueIds.Contains(wall.UniqueId));
         Assert.False(vm.IsModelMismatch);
         Assert.Single(vm.CoberturaDeModelosParaExport().Con3D);
+    }
+
+    // S12 at the start: with no budget for the active model, the budgets that link a model open in
+    // the session are offered, and the offered one opens.
+    [Fact]
+    public void StartOffersTheBudgetOfAnotherOpenModel()
+    {
+        var (oficinas, uiApp, folder) = Modelo("Oficinas " + Guid.NewGuid().ToString("N")[..8]);
+        var owner = new BudgetViewModel(oficinas, uiApp);
+        Partida(owner, "Tabiques", 3, 10);
+        owner.CurrentFilePath = Path.Combine(folder, "Oficinas.xlsx");
+        owner.SaveBudgetCommand.Execute(null);
+        var galpon = new Document(oficinas.Application, "Galpón", Path.Combine(Directory.CreateTempSubdirectory().FullName, "Galpón.rvt"));
+
+        var start = new BudgetViewModel(galpon, uiApp);
+        Assert.Null(start.FindLinkedFile());
+        var offer = Assert.Single(start.BuscarPresupuestosQueEnlazanUnModeloAbierto(""));
+        Assert.Equal((owner.CurrentFilePath, true), (offer.Ruta, offer.AbiertoEsElDuenio));
+        start.OpenLinkedFile(offer.Ruta);
+        Assert.Equal("Tabiques", Items(start).Single().DisplayName);
     }
 
     // S13: the interactive HTML export carries the tree to the chosen depth, with the 3D badge
