@@ -82,6 +82,7 @@ public partial class BudgetViewModel : INotifyPropertyChanged
             _baselines.AddRange(_exportService.ReadBaselines(filePath));
             _activeBaseline = null;
             OnPropertyChanged(nameof(HasBaselines));
+            LoadDiaryAndProgressHistoryFrom(filePath);
             CurrentProjectId = ProjectIdentityService.Resolve(meta.BribeniaProjectId, filePath);
             AiStoreMigration.AdoptLegacy(CurrentProjectId, filePath);
             Chapters = new ObservableCollection<BudgetChapter>(chapters);

@@ -458,6 +458,34 @@ public partial class BudgetViewModel
         }
         return grupos;
     }
+
+    /// <summary>
+    /// La bitácora (_Diary) y el historial de avance (_ProgressHistory) del archivo reemplazan a los
+    /// del presupuesto anterior. Las filas del historial van a la foto de su fecha: por actividad si
+    /// traen RowId, si no por código de partida.
+    /// </summary>
+    private void LoadDiaryAndProgressHistoryFrom(string filePath)
+    {
+        static string Celda(IReadOnlyList<string> fila, int i) => i < fila.Count ? fila[i] : "";
+        var inv = System.Globalization.CultureInfo.InvariantCulture;
+        DiaryEntries.Clear();
+        foreach (var f in LeerHoja(filePath, "_Diary").Skip(1))
+            DiaryEntries.Add(new DiaryEntry { DateUtc = Celda(f, 0), Kind = Celda(f, 1), Origin = Celda(f, 2), Text = Celda(f, 3) });
+        DiaryChanged?.Invoke();
+        ProgressHistory.Clear();
+        foreach (var f in LeerHoja(filePath, "_ProgressHistory").Skip(1))
+        {
+            if (!DateTime.TryParse(Celda(f, 0), inv, System.Globalization.DateTimeStyles.None, out var fecha)) continue;
+            var foto = ProgressHistory.LastOrDefault();
+            if (foto?.Date != fecha) ProgressHistory.Add(foto = new ProgressSnapshot { Date = fecha });
+            double.TryParse(Celda(f, 2), System.Globalization.NumberStyles.Float, inv, out double pct);
+            if (!int.TryParse(Celda(f, 3), System.Globalization.NumberStyles.Integer, inv, out int rowId)) { foto!.ByItemCode[Celda(f, 1)] = pct; continue; }
+            foto!.ByRowId[rowId] = pct;
+            foto.RowCode[rowId] = Celda(f, 1);
+            foto.RowStableId[rowId] = Celda(f, 4);
+            foto.RowWorkers[rowId] = int.TryParse(Celda(f, 5), System.Globalization.NumberStyles.Integer, inv, out int w) ? w : 0;
+        }
+    }
 }
 
 /// <summary>Las partidas de un modelo, con el documento donde se leen.</summary>

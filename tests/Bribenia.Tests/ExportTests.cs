@@ -338,7 +338,8 @@ public class ExportTests
         bl.Entries.Add(entry);
         var edp = new PaymentState { Number = 1, Date = new DateTime(2026, 6, 1), Lines = { new PaymentStateLine { ItemCode = "1.1", AccumulatedPercent = 50, FrozenQuantity = 10 } } };
         new ExportService().SaveToFile(Budget(), path, new ExportService.BudgetFileMetadata(), paymentStates: new[] { edp }, baselines: new[] { bl },
-            progressHistory: new[] { new ProgressSnapshot { Date = new DateTime(2026, 5, 1), ByItemCode = { ["1.1"] = 140 } } },
+            progressHistory: new[] { new ProgressSnapshot { Date = new DateTime(2026, 5, 1), ByItemCode = { ["1.1"] = 140 } },
+                new ProgressSnapshot { Date = new DateTime(2026, 5, 8), ByRowId = { [3] = 40 }, RowCode = { [3] = "1.1" }, RowWorkers = { [3] = 2 } } },
             diaryEntries: new[] { new DiaryEntry { DateUtc = "2026-05-02", Text = new string('x', 30001) } });
         using (var wb = new XLWorkbook(new MemoryStream(File.ReadAllBytes(path))))
         {
@@ -351,9 +352,14 @@ public class ExportTests
         var e = Assert.Single(read.Entries);
         Assert.Equal((200.0, "c0"), (e.Total, e.ChapterPath));
         Assert.Equal(("Ladrillo", true), (e.Resources.Single().Name, e.Resources.Single().IsCalculated));
-        // Opened through the view-model and saved again, the file keeps them.
-        Assert.True(OpenAndSave(path).HasBaselines);
+        // Opened through the view-model and saved again, the file keeps them, the diary and the history.
+        OpenAndSave(path);
+        var vm = OpenAndSave(path);
+        Assert.True(vm.HasBaselines);
         Assert.Equal("Ladrillo", new ExportService().ReadBaselines(path).Single().Entries.Single().Resources.Single().Name);
+        Assert.Equal(("2026-05-02", 30000), (vm.DiaryEntries.Single().DateUtc, vm.DiaryEntries.Single().Text!.Length));
+        Assert.Equal((100.0, 40.0, "1.1", 2), (vm.ProgressHistory[0].ByItemCode["1.1"], vm.ProgressHistory[1].ByRowId[3],
+            vm.ProgressHistory[1].RowCode[3], vm.ProgressHistory[1].RowWorkers[3]));
         Assert.Empty(new ExportService().ReadBaselines(Tmp("none.qtk")));
     }
 
