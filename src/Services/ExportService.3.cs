@@ -591,6 +591,10 @@ namespace Bribenia.Services
                         plWs.Hide();
                     }
                 }
+                // Zonas y etapas, restricciones de fecha y plazos: hojas ocultas junto a _Planning.
+                var planList = planningEntries?.ToList() ?? new List<PlanningEntry>();
+                PlanningClassificationSheet.Write(wb, planList);
+                PlanningConstraintSheet.Write(wb, planList);
 
                 // Hoja oculta: código, cuenta, base de cálculo, grupo y fecha del precio de
                 // cada recurso del APU. Solo se escribe si algún recurso tiene alguno de

@@ -446,6 +446,8 @@ namespace Bribenia.Services
                 }
             }
             var planning = wb.Worksheets.Contains("_Planning") ? ParsePlanningSheet(wb.Worksheet("_Planning")) : new List<PlanningEntry>();
+            PlanningClassificationSheet.Apply(wb, planning);
+            PlanningConstraintSheet.Apply(wb, planning);
 
             WorkCalendar? calendar = null;
             bool show5D = false;

@@ -204,6 +204,8 @@ public partial class BudgetViewModel
             {
                 e.BudgetReference = item;
                 item.PlanningData = e;
+                // _Planning guarda el nombre solo de los hitos: la fila enlazada toma el de su partida.
+                if (string.IsNullOrEmpty(e.Name)) e.Name = item.DisplayName;
             }
         PlanningEntries = new ObservableCollection<PlanningEntry>(loaded);
         if (recalcular) new PlanningService(WorkCalendar).RecalculateDates(PlanningEntries);

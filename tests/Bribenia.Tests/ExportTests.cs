@@ -18,7 +18,7 @@ public class ExportTests
     }
 
     // Opens a saved budget through the view-model, as the window does, and saves it again.
-    private static BudgetViewModel OpenAndSave(string path)
+    internal static BudgetViewModel OpenAndSave(string path)
     {
         var vm = new BudgetViewModel(null!);
         vm.OpenLinkedFile(path);

@@ -213,5 +213,22 @@ public class PlanningExchangeTests
             (fresh[4].DateConstraint, fresh[4].ConstraintDate, fresh[4].DeadlineDate));
         fresh[2].StableId = "other";
         Assert.Throws<PlanningClassificationFormatException>(() => PlanningClassificationSheet.Apply(book, fresh));
+
+        // The budget's own save writes them and its open reads them back through the view-model;
+        // a row linked to an item takes the item's name.
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "plan.qtk");
+        var chapter = new BudgetChapter { Code = "01", Name = "Obra" };
+        chapter.Items.Add(new BudgetItem { Code = "1.1", CustomName = "Muros", TypeName = "Muro", Unit = "m2", Quantity = 1, UnitCost = 10 });
+        var muros = new PlanningEntry { RowId = 1, StableId = "a", ItemCode = "1.1", Duration = 5 };
+        muros.SetClassification(zone, PlanningClassification.Create("Etapa 1"));
+        muros.SetDateConstraint(PlanningDateConstraint.FixedStart, Mon.AddDays(14));
+        muros.DeadlineDate = Mon.AddDays(30);
+        new ExportService().SaveToFile(new[] { chapter }, path, new ExportService.BudgetFileMetadata(),
+            planningEntries: new[] { muros }, workCalendar: new WorkCalendar { ProjectStart = Mon });
+        ExportTests.OpenAndSave(path);
+        var back = ExportTests.OpenAndSave(path).PlanningEntries.Single();
+        Assert.Equal(("Muros", zone, "Etapa 1", PlanningDateConstraint.FixedStart, Mon.AddDays(30)),
+            (back.Name, back.Zone, back.Stage?.Label, back.DateConstraint, back.DeadlineDate));
+        Assert.Equal((Mon.AddDays(14), Mon.AddDays(18)), (back.StartDate, back.EndDate));
     }
 }
