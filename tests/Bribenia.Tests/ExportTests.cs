@@ -89,6 +89,7 @@ public class ExportTests
         var path = Tmp("casa.qtk");
         var chapters = Budget();
         chapters[0].Items[0].Resources[0].EnSetDeMateriales = true;
+        chapters[0].Items[0].Resources[0].CodePrefix = "MA";
         chapters[0].Items[0].Resources[0].CodeNumber = 12;
         chapters[0].Items[0].QuantityFormula = "=2*5";
         var linked = chapters[1].SubChapters[0].Items[0];
@@ -128,8 +129,11 @@ public class ExportTests
         Assert.Equal((9, new DateTime(2026, 3, 2), true), (calendar!.HoursPerDay, calendar.ProjectStart, show5D));
         Assert.Equal(new DateTime(2026, 3, 9), calendar.CustomHolidays.Single());
         Assert.Equal(new[] { "ladrillo" }, new ExportService().ReadMateriales(path).Select(e => e.Clave));
-        using var wb = new XLWorkbook(new MemoryStream(File.ReadAllBytes(path)));
-        Assert.Equal(("Portada", "Ana"), (wb.Worksheet(1).Name, wb.Worksheet(1).Cell(7, 2).GetString()));
+        using (var wb = new XLWorkbook(new MemoryStream(File.ReadAllBytes(path))))
+            Assert.Equal(("Portada", "Ana"), (wb.Worksheet(1).Name, wb.Worksheet(1).Cell(7, 2).GetString()));
+        // Through the view-model and a second save, resource codes keep their class prefix.
+        OpenAndSave(path);
+        Assert.Equal(new[] { "MA0012", "MO0001" }, OpenAndSave(path).Chapters[0].Items[0].Resources.Select(r => r.DisplayCode));
     }
 
     // Partial IVA scope: only the taxed categories enter the base of the saved budget's IVA row.
