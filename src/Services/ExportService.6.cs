@@ -413,6 +413,8 @@ namespace Bribenia.Services
         public (List<BudgetChapter> Chapters, BudgetFileMetadata Meta, List<AccountingAccount> Accounts,
             List<PlanningEntry> Planning, WorkCalendar? Calendar, bool Show5D) OpenFromFile(string filePath)
         {
+            // Un libro con datos internos que esta versión no conoce no se abre: el próximo guardado los borraría.
+            WorkbookCompatibilityGuard.AssertSupported(filePath);
             using var wb = OpenWorkbook(filePath);
             var chapters = ReadBudgetSheet(wb);
             var meta = ReadMetadataSheet(wb);

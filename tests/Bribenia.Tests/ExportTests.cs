@@ -129,11 +129,23 @@ public class ExportTests
         Assert.Equal((9, new DateTime(2026, 3, 2), true), (calendar!.HoursPerDay, calendar.ProjectStart, show5D));
         Assert.Equal(new DateTime(2026, 3, 9), calendar.CustomHolidays.Single());
         Assert.Equal(new[] { "ladrillo" }, new ExportService().ReadMateriales(path).Select(e => e.Clave));
+        var future = Tmp("futuro.qtk");
         using (var wb = new XLWorkbook(new MemoryStream(File.ReadAllBytes(path))))
+        {
             Assert.Equal(("Portada", "Ana"), (wb.Worksheet(1).Name, wb.Worksheet(1).Cell(7, 2).GetString()));
+            wb.AddWorksheet("_Presupuesto5D");
+            WorkbookCompatibilityGuard.DeclareWrittenSheets(wb);
+            using var fs = File.Create(future);
+            wb.SaveAs(fs);
+        }
         // Through the view-model and a second save, resource codes keep their class prefix.
         OpenAndSave(path);
         Assert.Equal(new[] { "MA0012", "MO0001" }, OpenAndSave(path).Chapters[0].Items[0].Resources.Select(r => r.DisplayCode));
+        // A workbook declaring data this version does not know is not opened, so no save can drop it.
+        var vm = new BudgetViewModel(null!);
+        vm.OpenLinkedFile(future);
+        Assert.Equal((null, "General"), (vm.CurrentFilePath, vm.Chapters.Single().Name));
+        Assert.Contains("_Presupuesto5D", vm.StatusMessage);
     }
 
     // Partial IVA scope: only the taxed categories enter the base of the saved budget's IVA row.
