@@ -544,6 +544,8 @@ namespace Bribenia.Services
             public string WorkingModelKey { get; set; } = string.Empty;
             public string ModelsSchemaVersion { get; set; } = string.Empty;
             public string BribeniaExportMarkText { get; set; }
+            /// <summary>Al abrir: cómo volvieron las identidades de los capítulos (no se guarda).</summary>
+            public ChapterIdSheet.Resultado? ChapterIds { get; set; }
         }
         // ============================================================
 

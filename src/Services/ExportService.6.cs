@@ -434,7 +434,7 @@ namespace Bribenia.Services
             LeerNotas(wb, chapters, Partida);
             var tildadas = MaterialSetSheet.Read(wb).Where(e => e.EnElSet).Select(e => e.Clave).ToHashSet(StringComparer.Ordinal);
             foreach (var clave in tildadas) MaterialSetTilde.Aplicar(chapters, clave, true);
-            ChapterIdSheet.Apply(chapters, ChapterIdSheet.Read(wb));
+            meta.ChapterIds = ChapterIdSheet.Apply(chapters, ChapterIdSheet.Read(wb));
             ChapterTreeNormalizer.NormalizeIsRoot(chapters);
 
             var accounts = new List<AccountingAccount>();

@@ -186,7 +186,8 @@ public partial class BudgetViewModel : INotifyPropertyChanged
             else
                 Bribenia.Helpers.Logger.LogWarning("[OpenLinked] Reparación/diagnóstico de vínculos SALTADOS: el archivo no es de este modelo (ver el aviso de recaptura de arriba).");
 
-            StatusMessage = string.Format(L10n.Get("L_Sta_AbiertoVinculado"), Path.GetFileName(filePath));
+            StatusMessage = ChapterIdSheet.EstadoAlTerminarDeAbrir(string.Format(L10n.Get("L_Sta_AbiertoVinculado"), Path.GetFileName(filePath)),
+                meta.ChapterIds, (clave, args) => string.Format(L10n.Get(clave), args));
             // Planning and its undo stack are emptied before the restore, so entries and
             // adjustments from another budget never mix with the loaded ones.
             PlanningEntries = new ObservableCollection<PlanningEntry>();

@@ -306,6 +306,22 @@ public class ExportTests
         Assert.Equal(chapters[1].SubChapters[0].Id, back[1].SubChapters[0].Id);
         Assert.Equal(50, back[0].Items[0].ElementProgress[7]);
         Assert.Equal("u-7", Assert.Single(back[0].Items[0].ElementProgressHistory).UniqueId);
+        // Through the view-model and a second save both stay; a chapter renamed in the file gets a
+        // new identity, and the open tells the window.
+        OpenAndSave(path);
+        var vm = OpenAndSave(path);
+        Assert.Equal(chapters[1].SubChapters[0].Id, vm.Chapters[1].SubChapters[0].Id);
+        Assert.Equal("u-7", Assert.Single(vm.Chapters[0].Items[0].ElementProgressHistory).UniqueId);
+        using (var book = new XLWorkbook(new MemoryStream(File.ReadAllBytes(path))))
+        {
+            var cell = book.Worksheet("Presupuesto").CellsUsed().First(c => c.GetString().EndsWith("Pinturas"));
+            cell.Value = cell.GetString().Replace("Pinturas", "Otra");
+            using var fs = File.Create(path);
+            book.SaveAs(fs);
+        }
+        var reopened = new BudgetViewModel(null!);
+        reopened.OpenLinkedFile(path);
+        Assert.StartsWith(string.Format(L10n.Get(ChapterIdSheet.ClaveAviso), 1, 4), reopened.StatusMessage);
 
         using var wb = new XLWorkbook(new MemoryStream(File.ReadAllBytes(path)));
         wb.Worksheet("_ElementProgressHistory").Cell(2, 4).Value = "60";
