@@ -145,11 +145,11 @@ public partial class BudgetViewModel : INotifyPropertyChanged
                 foreach (var item in ch.GetAllItems())
                     item.RefreshCosts();
 
+            // _ResourceCodes guarda solo el número: el prefijo (MA, MO, EQ, SC) sale de la clase del recurso.
+            foreach (var r in AllResources().Where(r => r.CodeNumber > 0 && r.CodePrefix.Length == 0)) r.CodePrefix = PrefixFor(r);
             // Order: code counters are rebuilt from the loaded items before missing codes are
             // assigned. Duplicates and code/name conflicts are resolved next, and totals are
             // computed last, after every item's costs were refreshed.
-            // _ResourceCodes guarda solo el número: el prefijo (MA, MO, EQ, SC) sale de la clase del recurso.
-            foreach (var r in AllResources().Where(r => r.CodeNumber > 0 && r.CodePrefix.Length == 0)) r.CodePrefix = PrefixFor(r);
             RebuildResourceCodeCounters();
             AssignAllMissingResourceCodes();
             DeduplicateResourceCodes();
