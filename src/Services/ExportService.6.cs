@@ -413,6 +413,8 @@ namespace Bribenia.Services
         public (List<BudgetChapter> Chapters, BudgetFileMetadata Meta, List<AccountingAccount> Accounts,
             List<PlanningEntry> Planning, WorkCalendar? Calendar, bool Show5D) OpenFromFile(string filePath)
         {
+            // Un libro con datos internos que esta versión no conoce no se abre: el próximo guardado los borraría.
+            WorkbookCompatibilityGuard.AssertSupported(filePath);
             using var wb = OpenWorkbook(filePath);
             var chapters = ReadBudgetSheet(wb);
             var meta = ReadMetadataSheet(wb);
@@ -432,7 +434,7 @@ namespace Bribenia.Services
             LeerNotas(wb, chapters, Partida);
             var tildadas = MaterialSetSheet.Read(wb).Where(e => e.EnElSet).Select(e => e.Clave).ToHashSet(StringComparer.Ordinal);
             foreach (var clave in tildadas) MaterialSetTilde.Aplicar(chapters, clave, true);
-            ChapterIdSheet.Apply(chapters, ChapterIdSheet.Read(wb));
+            meta.ChapterIds = ChapterIdSheet.Apply(chapters, ChapterIdSheet.Read(wb));
             ChapterTreeNormalizer.NormalizeIsRoot(chapters);
 
             var accounts = new List<AccountingAccount>();
@@ -446,6 +448,8 @@ namespace Bribenia.Services
                 }
             }
             var planning = wb.Worksheets.Contains("_Planning") ? ParsePlanningSheet(wb.Worksheet("_Planning")) : new List<PlanningEntry>();
+            PlanningClassificationSheet.Apply(wb, planning);
+            PlanningConstraintSheet.Apply(wb, planning);
 
             WorkCalendar? calendar = null;
             bool show5D = false;

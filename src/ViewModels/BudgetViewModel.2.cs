@@ -82,6 +82,7 @@ public partial class BudgetViewModel : INotifyPropertyChanged
             _baselines.AddRange(_exportService.ReadBaselines(filePath));
             _activeBaseline = null;
             OnPropertyChanged(nameof(HasBaselines));
+            LoadDiaryAndProgressHistoryFrom(filePath);
             CurrentProjectId = ProjectIdentityService.Resolve(meta.BribeniaProjectId, filePath);
             AiStoreMigration.AdoptLegacy(CurrentProjectId, filePath);
             Chapters = new ObservableCollection<BudgetChapter>(chapters);
@@ -144,6 +145,8 @@ public partial class BudgetViewModel : INotifyPropertyChanged
                 foreach (var item in ch.GetAllItems())
                     item.RefreshCosts();
 
+            // _ResourceCodes guarda solo el número: el prefijo (MA, MO, EQ, SC) sale de la clase del recurso.
+            foreach (var r in AllResources().Where(r => r.CodeNumber > 0 && r.CodePrefix.Length == 0)) r.CodePrefix = PrefixFor(r);
             // Order: code counters are rebuilt from the loaded items before missing codes are
             // assigned. Duplicates and code/name conflicts are resolved next, and totals are
             // computed last, after every item's costs were refreshed.
@@ -183,7 +186,8 @@ public partial class BudgetViewModel : INotifyPropertyChanged
             else
                 Bribenia.Helpers.Logger.LogWarning("[OpenLinked] Reparación/diagnóstico de vínculos SALTADOS: el archivo no es de este modelo (ver el aviso de recaptura de arriba).");
 
-            StatusMessage = string.Format(L10n.Get("L_Sta_AbiertoVinculado"), Path.GetFileName(filePath));
+            StatusMessage = ChapterIdSheet.EstadoAlTerminarDeAbrir(string.Format(L10n.Get("L_Sta_AbiertoVinculado"), Path.GetFileName(filePath)),
+                meta.ChapterIds, (clave, args) => string.Format(L10n.Get(clave), args));
             // Planning and its undo stack are emptied before the restore, so entries and
             // adjustments from another budget never mix with the loaded ones.
             PlanningEntries = new ObservableCollection<PlanningEntry>();

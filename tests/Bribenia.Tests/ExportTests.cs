@@ -18,7 +18,7 @@ public class ExportTests
     }
 
     // Opens a saved budget through the view-model, as the window does, and saves it again.
-    private static BudgetViewModel OpenAndSave(string path)
+    internal static BudgetViewModel OpenAndSave(string path)
     {
         var vm = new BudgetViewModel(null!);
         vm.OpenLinkedFile(path);
@@ -143,6 +143,7 @@ public class ExportTests
         var path = Tmp("casa.qtk");
         var chapters = Budget();
         chapters[0].Items[0].Resources[0].EnSetDeMateriales = true;
+        chapters[0].Items[0].Resources[0].CodePrefix = "MA";
         chapters[0].Items[0].Resources[0].CodeNumber = 12;
         chapters[0].Items[0].QuantityFormula = "=2*5";
         var linked = chapters[1].SubChapters[0].Items[0];
@@ -182,8 +183,23 @@ public class ExportTests
         Assert.Equal((9, new DateTime(2026, 3, 2), true), (calendar!.HoursPerDay, calendar.ProjectStart, show5D));
         Assert.Equal(new DateTime(2026, 3, 9), calendar.CustomHolidays.Single());
         Assert.Equal(new[] { "ladrillo" }, new ExportService().ReadMateriales(path).Select(e => e.Clave));
-        using var wb = new XLWorkbook(new MemoryStream(File.ReadAllBytes(path)));
-        Assert.Equal(("Portada", "Ana"), (wb.Worksheet(1).Name, wb.Worksheet(1).Cell(7, 2).GetString()));
+        var future = Tmp("futuro.qtk");
+        using (var wb = new XLWorkbook(new MemoryStream(File.ReadAllBytes(path))))
+        {
+            Assert.Equal(("Portada", "Ana"), (wb.Worksheet(1).Name, wb.Worksheet(1).Cell(7, 2).GetString()));
+            wb.AddWorksheet("_Presupuesto5D");
+            WorkbookCompatibilityGuard.DeclareWrittenSheets(wb);
+            using var fs = File.Create(future);
+            wb.SaveAs(fs);
+        }
+        // Through the view-model and a second save, resource codes keep their class prefix.
+        OpenAndSave(path);
+        Assert.Equal(new[] { "MA0012", "MO0001" }, OpenAndSave(path).Chapters[0].Items[0].Resources.Select(r => r.DisplayCode));
+        // A workbook declaring data this version does not know is not opened, so no save can drop it.
+        var vm = new BudgetViewModel(null!);
+        vm.OpenLinkedFile(future);
+        Assert.Equal((null, "General"), (vm.CurrentFilePath, vm.Chapters.Single().Name));
+        Assert.Contains("_Presupuesto5D", vm.StatusMessage);
     }
 
     // Partial IVA scope: only the taxed categories enter the base of the saved budget's IVA row.
@@ -356,6 +372,22 @@ public class ExportTests
         Assert.Equal(chapters[1].SubChapters[0].Id, back[1].SubChapters[0].Id);
         Assert.Equal(50, back[0].Items[0].ElementProgress[7]);
         Assert.Equal("u-7", Assert.Single(back[0].Items[0].ElementProgressHistory).UniqueId);
+        // Through the view-model and a second save both stay; a chapter renamed in the file gets a
+        // new identity, and the open tells the window.
+        OpenAndSave(path);
+        var vm = OpenAndSave(path);
+        Assert.Equal(chapters[1].SubChapters[0].Id, vm.Chapters[1].SubChapters[0].Id);
+        Assert.Equal("u-7", Assert.Single(vm.Chapters[0].Items[0].ElementProgressHistory).UniqueId);
+        using (var book = new XLWorkbook(new MemoryStream(File.ReadAllBytes(path))))
+        {
+            var cell = book.Worksheet("Presupuesto").CellsUsed().First(c => c.GetString().EndsWith("Pinturas"));
+            cell.Value = cell.GetString().Replace("Pinturas", "Otra");
+            using var fs = File.Create(path);
+            book.SaveAs(fs);
+        }
+        var reopened = new BudgetViewModel(null!);
+        reopened.OpenLinkedFile(path);
+        Assert.StartsWith(string.Format(L10n.Get(ChapterIdSheet.ClaveAviso), 1, 4), reopened.StatusMessage);
 
         using var wb = new XLWorkbook(new MemoryStream(File.ReadAllBytes(path)));
         wb.Worksheet("_ElementProgressHistory").Cell(2, 4).Value = "60";
@@ -404,7 +436,8 @@ public class ExportTests
         bl.Entries.Add(entry);
         var edp = new PaymentState { Number = 1, Date = new DateTime(2026, 6, 1), Lines = { new PaymentStateLine { ItemCode = "1.1", AccumulatedPercent = 50, FrozenQuantity = 10 } } };
         new ExportService().SaveToFile(Budget(), path, new ExportService.BudgetFileMetadata(), paymentStates: new[] { edp }, baselines: new[] { bl },
-            progressHistory: new[] { new ProgressSnapshot { Date = new DateTime(2026, 5, 1), ByItemCode = { ["1.1"] = 140 } } },
+            progressHistory: new[] { new ProgressSnapshot { Date = new DateTime(2026, 5, 1), ByItemCode = { ["1.1"] = 140 } },
+                new ProgressSnapshot { Date = new DateTime(2026, 5, 8), ByRowId = { [3] = 40 }, RowCode = { [3] = "1.1" }, RowWorkers = { [3] = 2 } } },
             diaryEntries: new[] { new DiaryEntry { DateUtc = "2026-05-02", Text = new string('x', 30001) } });
         using (var wb = new XLWorkbook(new MemoryStream(File.ReadAllBytes(path))))
         {
@@ -417,9 +450,14 @@ public class ExportTests
         var e = Assert.Single(read.Entries);
         Assert.Equal((200.0, "c0"), (e.Total, e.ChapterPath));
         Assert.Equal(("Ladrillo", true), (e.Resources.Single().Name, e.Resources.Single().IsCalculated));
-        // Opened through the view-model and saved again, the file keeps them.
-        Assert.True(OpenAndSave(path).HasBaselines);
+        // Opened through the view-model and saved again, the file keeps them, the diary and the history.
+        OpenAndSave(path);
+        var vm = OpenAndSave(path);
+        Assert.True(vm.HasBaselines);
         Assert.Equal("Ladrillo", new ExportService().ReadBaselines(path).Single().Entries.Single().Resources.Single().Name);
+        Assert.Equal(("2026-05-02", 30000), (vm.DiaryEntries.Single().DateUtc, vm.DiaryEntries.Single().Text!.Length));
+        Assert.Equal((100.0, 40.0, "1.1", 2), (vm.ProgressHistory[0].ByItemCode["1.1"], vm.ProgressHistory[1].ByRowId[3],
+            vm.ProgressHistory[1].RowCode[3], vm.ProgressHistory[1].RowWorkers[3]));
         Assert.Empty(new ExportService().ReadBaselines(Tmp("none.qtk")));
     }
 
