@@ -76,6 +76,7 @@ public partial class BudgetViewModel
             () => { if (SelectedBudgetItem != null) SelectedBudgetItem.IsExpanded = !SelectedBudgetItem.IsExpanded; },
             () => SelectedBudgetItem != null);
         FocusSearchCommand = new RelayCommand(() => FocusSearchRequested?.Invoke());
+        CustomFactors.CollectionChanged += (_, _) => RefreshCoefficientTotals();
 
         _chapters.Add(new BudgetChapter { Code = "01", Name = "General" });
         _selectedChapter = _chapters[0];
@@ -370,9 +371,15 @@ public partial class BudgetViewModel
     public double TaxAmount { get; private set; }
     public double GrandTotal { get; private set; }
 
+    // Partidas cuyo costo se sigue: una edición en una celda también rehace los totales.
+    private List<BudgetItem> _itemsSeguidos = new();
+
     /// <summary>Recalcula el costo directo y sus desgloses; luego los montos de los coeficientes.</summary>
     private void RefreshBudgetTotals()
     {
+        foreach (var i in _itemsSeguidos) i.PropertyChanged -= OnItemCostChanged;
+        _itemsSeguidos = Chapters.SelectMany(c => c.GetAllItems()).ToList();
+        foreach (var i in _itemsSeguidos) i.PropertyChanged += OnItemCostChanged;
         DirectCost = Chapters.Sum(c => c.Subtotal);
         MaterialTotal = Chapters.Sum(c => c.MaterialSubtotal);
         LaborTotal = Chapters.Sum(c => c.LaborSubtotal);
@@ -382,9 +389,15 @@ public partial class BudgetViewModel
         RefreshCoefficientTotals();
     }
 
+    private void OnItemCostChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(BudgetItem.TotalCost)) RefreshBudgetTotals();
+    }
+
     /// <summary>
     /// Gastos generales y utilidad sobre el costo directo, factores antes y después del IVA, e IVA
-    /// con las categorías afectas (el mismo cálculo que el guardado usa para el libro).
+    /// como lo calcula el libro guardado: con alguna categoría exenta, sobre las categorías
+    /// afectas; si no, sobre todo el neto (gastos generales y utilidad solo si el IVA los incluye).
     /// </summary>
     private void RefreshCoefficientTotals()
     {
@@ -392,11 +405,12 @@ public partial class BudgetViewModel
         ProfitAmount = DirectCost * _profitPercent / 100.0;
         CustomFactorsBeforeTaxTotal = CustomFactors.Where(f => f.AppliesBeforeTax).Sum(f => DirectCost * f.Percent / 100.0);
         CustomFactorsAfterTaxTotal = CustomFactors.Where(f => !f.AppliesBeforeTax).Sum(f => DirectCost * f.Percent / 100.0);
-        TaxAmount = IvaCalculator.Compute(DirectCost, MaterialTotal, LaborTotal, EquipmentTotal, SubcontractTotal,
+        TaxAmount = IvaHasExemptions ? IvaCalculator.Compute(DirectCost, MaterialTotal, LaborTotal, EquipmentTotal, SubcontractTotal,
             IvaApplyMaterial, IvaApplyLabor, IvaApplyEquipment, IvaApplySubcontract,
             overheadAmount: OverheadAmount, profitAmount: ProfitAmount,
             factorsBeforeTaxTotal: CustomFactorsBeforeTaxTotal, taxPercent: _taxPercent,
-            includeOverheadProfit: IvaIncludeOverheadProfit).Monto;
+            includeOverheadProfit: IvaIncludeOverheadProfit).Monto
+            : (DirectCost + CustomFactorsBeforeTaxTotal + (IvaIncludeOverheadProfit ? OverheadAmount + ProfitAmount : 0)) * _taxPercent / 100.0;
         GrandTotal = DirectCost + OverheadAmount + ProfitAmount + CustomFactorsBeforeTaxTotal + TaxAmount
                      + CustomFactorsAfterTaxTotal;
         foreach (var n in new[] { nameof(OverheadAmount), nameof(ProfitAmount), nameof(CustomFactorsBeforeTaxTotal),
@@ -551,11 +565,17 @@ public partial class BudgetViewModel
            : Chapters.SelectMany(c => c.GetAllChapters()).FirstOrDefault(c => c.SubChapters.Contains(chapter))?.SubChapters
              ?? Chapters;
 
-    /// <summary>Numera las partidas del capítulo como código del capítulo + correlativo.</summary>
+    /// <summary>
+    /// Numera las partidas del capítulo como código del capítulo + correlativo, a continuación de
+    /// sus subcapítulos (así ningún código se repite); su fila de planificación sigue al código.
+    /// </summary>
     private void RenumberChapter(BudgetChapter chapter)
     {
         for (int i = 0; i < chapter.Items.Count; i++)
-            chapter.Items[i].Code = $"{chapter.Code}.{i + 1:00}";
+        {
+            chapter.Items[i].Code = $"{chapter.Code}.{chapter.SubChapters.Count + i + 1:00}";
+            if (chapter.Items[i].PlanningData is { } plan) plan.ItemCode = chapter.Items[i].Code;
+        }
     }
 
     /// <summary>Recodifica los capítulos hermanos por posición (01, 02… o padre.01…).</summary>
@@ -568,10 +588,6 @@ public partial class BudgetViewModel
             RenumberSiblings(siblings[i].SubChapters, siblings[i].Code);
         }
     }
-
-    private string PrefixOf(ObservableCollection<BudgetChapter> siblings)
-        => ReferenceEquals(siblings, Chapters) ? ""
-           : Chapters.SelectMany(c => c.GetAllChapters()).First(c => ReferenceEquals(c.SubChapters, siblings)).Code;
 
     /// <summary>
     /// Crea una partida en el capítulo: tras <paramref name="after"/> si está en él, si no al final.
@@ -619,7 +635,7 @@ public partial class BudgetViewModel
         var nuevo = new BudgetChapter { Name = L10n.Get("L_Hierarchy_NewChapterName"), IsRoot = ReferenceEquals(siblings, Chapters) };
         int idx = target == null ? -1 : siblings.IndexOf(target);
         siblings.Insert(idx >= 0 ? idx + 1 : siblings.Count, nuevo);
-        RenumberSiblings(siblings, PrefixOf(siblings));
+        RenumberSiblings(Chapters, "");
         SelectedBudgetItem = null;
         SelectedChapter = nuevo;
         RefreshBudgetTotals();
@@ -636,6 +652,7 @@ public partial class BudgetViewModel
             Name = L10n.Get("L_Hierarchy_NewSubChapterName")
         };
         chapter.SubChapters.Add(sub);
+        RenumberChapter(chapter);
         chapter.IsExpanded = true;
         SelectedBudgetItem = null;
         SelectedChapter = sub;
@@ -745,6 +762,29 @@ public partial class BudgetViewModel
             int actual = PlanningEntries.IndexOf(ordenadas[i]);
             if (actual != i) PlanningEntries.Move(actual, i);
         }
+    }
+
+    /// <summary>
+    /// Una edición del árbol hecha desde la ventana (mover, soltar, borrar) con los pasos de los
+    /// comandos propios: deshacer, códigos, orden de la planificación y totales. False si no cambió.
+    /// </summary>
+    public bool ApplyTreeEdit(Func<bool> edit)
+    {
+        SaveUndoState();
+        if (!edit()) return false;
+        RenumberSiblings(Chapters, "");
+        SyncPlanningOrderToBudget();
+        RefreshBudgetTotals();
+        return true;
+    }
+
+    /// <summary>Agrega un recurso a la partida (en <paramref name="index"/>, o al final), con deshacer, código y costos.</summary>
+    public void AddResourceToItem(BudgetItem item, BudgetResource res, int index = -1)
+    {
+        SaveUndoState();
+        AssignResourceCodeIfNeeded(res);
+        item.Resources.Insert(index < 0 || index > item.Resources.Count ? item.Resources.Count : index, res);
+        item.RefreshCosts();
     }
 
     // ── Códigos de recurso ────────────────────────────────────────────

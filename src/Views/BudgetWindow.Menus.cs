@@ -319,10 +319,8 @@ namespace Bribenia.Views
                 case BudgetItem item:
                     var owner = vm.Chapters.Select(c => c.FindChapterContaining(item)).FirstOrDefault(c => c != null);
                     if (owner == null) return;
-                    vm.SaveUndoState();
-                    owner.Items.Remove(item);
+                    vm.ApplyTreeEdit(() => owner.Items.Remove(item));
                     if (vm.SelectedBudgetItem == item) vm.SelectedBudgetItem = null;
-                    vm.HasUnsavedChanges = true;
                     break;
                 case BudgetResource res when res.Parent is { } parent:
                     vm.SaveUndoState();

@@ -150,10 +150,7 @@ namespace Bribenia.Views
 
             // The new resource takes quantity 1 and the averaged price of the chosen key.
             var newRes = new BudgetResource { Name = pick.Name, Unit = pick.Unit, ResourceType = pick.ResourceType, Quantity = 1, UnitPrice = pick.UnitPrice };
-            vm.AssignResourceCodeIfNeeded(newRes);
-            owner.Resources.Add(newRes);
-            // Costs are recomputed after the add so the item totals include the new row.
-            owner.RefreshCosts();
+            vm.AddResourceToItem(owner, newRes);
             // Recurso nuevo: realinear las alturas de las filas.
             RealignAfterResourceAdd(owner, newRes);
             vm.StatusMessage = string.Format(L10n.Get("L_Txt_ResourceAdded"), newRes.Name, pick.Unit, pick.UnitPrice.ToString("N2"), owner.CustomName);
@@ -330,12 +327,7 @@ namespace Bribenia.Views
         {
             if (item == null || !(DataContext is BudgetViewModel vm)) return null;
             var newRes = Services.ResourceRowFactory.CreateEmpty();
-            vm.AssignResourceCodeIfNeeded(newRes);
-            // The undo snapshot is taken before the row is added, so undo restores the item
-            // without it.
-            vm.SaveUndoState();
-            item.Resources.Add(newRes);
-            item.RefreshCosts();
+            vm.AddResourceToItem(item, newRes);
             // The item is expanded so the new row exists in the tree before the row heights are
             // realigned.
             item.IsExpanded = true;
@@ -360,9 +352,7 @@ namespace Bribenia.Views
             // An empty unit defaults to "und".
             string unit = !string.IsNullOrWhiteSpace(item.Unit) ? item.Unit : "und";
             var newRes = new BudgetResource { Name = name, Unit = unit, ResourceType = ResourceType.Subcontract, Quantity = 1, UnitPrice = unitPrice };
-            vm.AssignResourceCodeIfNeeded(newRes);
-            item.Resources.Add(newRes);
-            item.RefreshCosts();
+            vm.AddResourceToItem(item, newRes);
             RealignAfterResourceAdd(item, newRes);
             vm.StatusMessage = string.Format(Helpers.L10n.Get("L_Txt_ResourceCreatedWithPrice"), name, item.DisplayName, unitPrice.ToString("N2"));
         }
@@ -446,15 +436,10 @@ namespace Bribenia.Views
 
             var owner = res.Parent;
             var newRes = Services.ResourceRowFactory.CreateEmpty();
-            vm.AssignResourceCodeIfNeeded(newRes);
-            // The undo state is saved before the insert, so undo removes the new row.
-            vm.SaveUndoState();
             int idx = owner.Resources.IndexOf(res);
             // The new row goes right after the clicked resource. If that resource is no longer in
             // the list (-1), it is appended instead.
-            if (idx >= 0) owner.Resources.Insert(idx + 1, newRes);
-            else          owner.Resources.Add(newRes);
-            owner.RefreshCosts();
+            vm.AddResourceToItem(owner, newRes, idx >= 0 ? idx + 1 : -1);
             RealignAfterResourceAdd(owner, newRes);
             vm.StatusMessage = string.Format(Helpers.L10n.Get("L_Txt_ResourceAddedToItem"), owner.CustomName);
             FocusNewResourceName(newRes);

@@ -39,6 +39,8 @@ namespace Bribenia.Views
         public BudgetWindow(BudgetViewModel vm)
         {
             InitializeComponent();
+            // Las celdas leen y muestran los números en la cultura del usuario (coma decimal incluida).
+            Language = System.Windows.Markup.XmlLanguage.GetLanguage(CultureInfo.CurrentCulture.IetfLanguageTag);
             L10n.Attach(this);
             DataContext = vm;
             WindowStateRestoreHelper.Track(this);
@@ -359,10 +361,7 @@ namespace Bribenia.Views
         {
             var plan = DropPlan(e);
             e.Handled = true;
-            if (plan == null) return;
-            Vm.SaveUndoState();
-            if (!plan.Apply()) return;
-            Vm.HasUnsavedChanges = true;
+            if (plan == null || !Vm.ApplyTreeEdit(plan.Apply)) return;
             SelectShortcutTarget(Vm, plan.Anchor);
         }
 
@@ -371,8 +370,7 @@ namespace Bribenia.Views
             CommitFocusedEdit();
             var nodes = SelectedNodes();
             if (nodes.Count == 0 || !BudgetTreeBatchMoveService.CanMove(Vm.Chapters, nodes, direction)) return;
-            Vm.SaveUndoState();
-            if (BudgetTreeBatchMoveService.Move(Vm.Chapters, nodes, direction)) Vm.HasUnsavedChanges = true;
+            Vm.ApplyTreeEdit(() => BudgetTreeBatchMoveService.Move(Vm.Chapters, nodes, direction));
         }
 
         private void MoveUp_Click(object sender, RoutedEventArgs e) => MoveTree(TreeMoveDirection.Up);

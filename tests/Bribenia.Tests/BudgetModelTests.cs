@@ -2,6 +2,7 @@ using System.Globalization;
 using Bribenia.Helpers;
 using Bribenia.Models;
 using Bribenia.Services;
+using Bribenia.ViewModels;
 using Xunit;
 
 namespace Bribenia.Tests;
@@ -41,6 +42,19 @@ public class BudgetModelTests
         Assert.Equal(new[] { manual, wall }, root.GetAllItems());
         Assert.Same(sub, root.FindChapterContaining(wall));
         Assert.Equal(("Capítulo", "Subcapítulo", "01.01"), (root.Nivel, sub.Nivel, sub.CodigoPresupuesto));
+
+        // The view-model's totals follow a quantity typed in a cell, resources added and an item
+        // deleted from the window.
+        var vm = new BudgetViewModel(null!);
+        var cell = vm.CreateChildInChapter(vm.Chapters[0])!;
+        cell.Quantity = 10;
+        var brick = Res("Brick", ResourceType.Material, 2, 5);
+        vm.AddResourceToItem(cell, brick);
+        vm.AddResourceToItem(cell, Res("Mason", ResourceType.Labor, 0.5, 20));
+        brick.Quantity = 4;
+        Assert.Equal((300.0, 200.0, 100.0), (vm.DirectCost, vm.MaterialTotal, vm.LaborTotal));
+        Assert.True(vm.ApplyTreeEdit(() => vm.Chapters[0].Items.Remove(cell)));
+        Assert.Equal((0.0, 0.0), (vm.DirectCost, vm.MaterialTotal));
     }
 
     [Fact]

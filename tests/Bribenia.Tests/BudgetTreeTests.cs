@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using Bribenia.Models;
 using Bribenia.Services;
+using Bribenia.ViewModels;
 using Xunit;
 using static Bribenia.Tests.BudgetModelTests;
 
@@ -16,21 +17,27 @@ public class BudgetTreeTests
     }
 
     // B2: items cut from two branches land after the destination in tree order; resources move
-    // between items and both items are repriced.
+    // between items and both items are repriced. Dropped in the window, codes (and the planning row's)
+    // follow the new places and the totals the moved resource.
     [Fact]
     public void CutMovesItemsAcrossBranchesAndResourcesBetweenItems()
     {
-        BudgetItem a = Item("a", 1), b = Item("b", 1), c = Item("c", 1), d = Item("d", 1);
+        BudgetItem a = Item("a", 1), b = Item("b", 1), c = Item("c", 1), d = Item("d", 2);
         var one = Chapter("01", a, b);
         var sub = Chapter("01.01", c);
         one.SubChapters.Add(sub);
         var two = Chapter("02", d);
         var roots = new ObservableCollection<BudgetChapter> { one, two };
+        var vm = new BudgetViewModel(null!) { Chapters = roots };
+        var row = new PlanningEntry { ItemCode = "b", BudgetReference = b };
+        b.PlanningData = row;
+        vm.PlanningEntries.Add(row);
 
         var plan = BudgetTreeCutService.CreatePlan(roots, new object[] { b, c }, d);
         Assert.NotNull(plan);
-        Assert.True(plan!.Apply());
+        Assert.True(vm.ApplyTreeEdit(plan!.Apply));
         Assert.Equal(new[] { d, c, b }, two.Items);   // c comes before b in the tree walk
+        Assert.Equal(new[] { "01.02", "02.01", "02.02", "02.03", "02.03" }, new[] { a.Code, d.Code, c.Code, b.Code, row.ItemCode });
         Assert.Equal(new[] { a }, one.Items);
         Assert.Empty(sub.Items);
         Assert.False(plan.Apply());
@@ -38,8 +45,8 @@ public class BudgetTreeTests
         var brick = Res("Brick", ResourceType.Material, 1, 10);
         a.Resources.Add(brick);
         Assert.Null(BudgetTreeCutService.CreatePlan(roots, new object[] { brick, d }, a));   // mixed selection
-        Assert.True(BudgetTreeCutService.CreatePlan(roots, new object[] { brick }, d)!.Apply());
-        Assert.Equal((0.0, 10.0), (a.ComputedUnitCost, d.ComputedUnitCost));
+        Assert.True(vm.ApplyTreeEdit(BudgetTreeCutService.CreatePlan(roots, new object[] { brick }, d)!.Apply));
+        Assert.Equal((0.0, 10.0, 20.0), (a.ComputedUnitCost, d.ComputedUnitCost, vm.DirectCost));
         Assert.Same(d, brick.Parent);
     }
 
@@ -54,7 +61,8 @@ public class BudgetTreeTests
         Assert.Equal(new[] { a }, roots[0].Items);
     }
 
-    // B3: a block moves up as a unit; in/out change the level; a stale plan changes nothing.
+    // B3: a block moves up as a unit; in/out change the level; a stale plan changes nothing. Moved in
+    // the window, chapters and items are recoded by their new places.
     [Fact]
     public void BatchMoveUpInAndOut()
     {
@@ -62,15 +70,18 @@ public class BudgetTreeTests
         var one = Chapter("01", a, b, c, d);
         var two = Chapter("02");
         var roots = new ObservableCollection<BudgetChapter> { one, two };
+        var vm = new BudgetViewModel(null!) { Chapters = roots };
 
-        Assert.True(BudgetTreeBatchMoveService.Move(roots, new object[] { d, b }, TreeMoveDirection.Up));
+        Assert.True(vm.ApplyTreeEdit(() => BudgetTreeBatchMoveService.Move(roots, new object[] { d, b }, TreeMoveDirection.Up)));
         Assert.Equal(new[] { b, a, d, c }, one.Items);
+        Assert.Equal(new[] { "01.01", "01.02", "01.03", "01.04" }, one.Items.Select(i => i.Code));
         Assert.False(BudgetTreeBatchMoveService.CanMove(roots, new object[] { b }, TreeMoveDirection.Up));
         Assert.False(BudgetTreeBatchMoveService.CanMove(roots, new object[] { b, two }, TreeMoveDirection.Down));
 
-        Assert.True(BudgetTreeBatchMoveService.Move(roots, new object[] { two }, TreeMoveDirection.In));
+        Assert.True(vm.ApplyTreeEdit(() => BudgetTreeBatchMoveService.Move(roots, new object[] { two }, TreeMoveDirection.In)));
         Assert.Equal(new[] { one }, roots);
         Assert.False(two.IsRoot);
+        Assert.Equal(("01.01", "01.02"), (two.Code, b.Code));
         Assert.True(BudgetTreeBatchMoveService.Move(roots, new object[] { a, c }, TreeMoveDirection.In));
         Assert.Equal(new[] { a, c }, two.Items);
         Assert.True(BudgetTreeBatchMoveService.Move(roots, new object[] { two }, TreeMoveDirection.Out));

@@ -65,7 +65,9 @@ public class ViewModelTests
         Assert.Null(new BudgetViewModel(other, otherUi).FindLinkedFile());
     }
 
-    // S3 + S5: inserting, converting a resource into an item, moving; a reused resource takes its twin's code.
+    // S3 + S5: inserting, converting a resource into an item, moving; a reused resource takes its twin's code;
+    // a sub-chapter takes a code no item has; a resource added and an item deleted from the window take
+    // the commands' steps (undo, codes, totals).
     [Fact]
     public void TreeEditsKeepCodesAndTotals()
     {
@@ -94,10 +96,21 @@ public class ViewModelTests
         var sub = vm.CreateSubChapterInside(vm.Chapters[0]);
         var nuevo = vm.CreateChapterAfter(vm.Chapters[0]);
         Assert.Equal(("01.01", "02"), (sub.Code, nuevo.Code));
+        Assert.Equal(new[] { "01.02", "01.03", "01.04" }, vm.Chapters[0].Items.Select(i => i.Code));
         vm.SelectedChapter = vm.Chapters[0];
         vm.SelectedBudgetItem = losa;
         vm.MoveItemUpCommand.Execute(null);
-        Assert.Equal(("01.02", "01.03"), (losa.Code, vm.Chapters[0].Items[2].Code));
+        Assert.Equal(("01.03", "01.04"), (losa.Code, vm.Chapters[0].Items[2].Code));
+
+        vm.HasUnsavedChanges = false;
+        losa.Quantity = 2;
+        var arena = new BudgetResource { Name = "Arena", Unit = "m3", ResourceType = ResourceType.Material, Quantity = 1, UnitPrice = 300 };
+        vm.AddResourceToItem(losa, arena);
+        Assert.Equal((100000.0 + 600, true, "MA"), (vm.DirectCost, vm.HasUnsavedChanges, arena.CodePrefix));
+        vm.UndoCommand.Execute(null);
+        Assert.Equal(100000, vm.DirectCost);
+        Assert.True(vm.ApplyTreeEdit(() => vm.Chapters[0].Items.Remove(vm.Chapters[0].Items[0])));
+        Assert.Equal(new[] { "01.02", "01.03" }, vm.Chapters[0].Items.Select(i => i.Code));
     }
 
     // S4: undo after a tree edit restores the tree (planning follows the restored item); redo brings the edit back.
@@ -194,6 +207,14 @@ public class ViewModelTests
         Assert.Equal((1000.0, 100.0, 50.0, 20.0), (vm.DirectCost, vm.OverheadAmount, vm.ProfitAmount, vm.CustomFactorsBeforeTaxTotal));
         Assert.Equal(vm.DirectCost + 170 + vm.TaxAmount, vm.GrandTotal, 6);
         Assert.Equal((600 + 20) * 0.19, vm.TaxAmount, 6);   // labour exempt: IVA on the material and the pre-tax factor
+
+        // None exempt: IVA on the direct cost and pre-tax factors, as the saved sheet has it, so an item
+        // priced without resources counts; a factor added from the window moves the total at once.
+        vm.IvaApplyLabor = true;
+        Partida(vm, "Flete", 1, 1000);
+        Assert.Equal((2000 + 40) * 0.19, vm.TaxAmount, 6);
+        vm.CustomFactors.Add(new BudgetCustomFactor { Name = "Imprevistos", Percent = 5, AppliesBeforeTax = false });
+        Assert.Equal(2000 * 1.17 + vm.TaxAmount + 100, vm.GrandTotal, 6);
     }
 
     // S12: the linked-models audit reads the model's RVT links and the items' schedule links.
