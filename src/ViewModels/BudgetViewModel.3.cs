@@ -451,6 +451,38 @@ public partial class BudgetViewModel
         _cover3DImageBytes = meta.Cover3DImageBytes; _coverLogoOverrideBytes = meta.CoverLogoOverrideBytes;
     }
 
+    /// <summary>
+    /// El reporte Excel del presupuesto (Exportar): análisis y portada con los totales al día, el
+    /// IVA con las opciones que aplica el guardado y la portada con sus colores.
+    /// </summary>
+    public void ExportReport(string path, string level, bool includeAnalysis, bool includeCover,
+        double currencyFactor, string currencyName)
+    {
+        RefreshBudgetTotals();
+        bool convertir = currencyFactor > 0;
+        var analysis = includeAnalysis ? new ExportService.AnalysisExportData
+        {
+            ProjectSquareMeters = ProjectSquareMeters,
+            TotalMaterial = MaterialTotal, TotalLabor = LaborTotal, TotalEquipment = EquipmentTotal,
+            TotalSubcontract = SubcontractTotal,
+            TotalUnclassified = Math.Max(0, DirectCost - MaterialTotal - LaborTotal - EquipmentTotal - SubcontractTotal),
+            SubtotalBeforeFactors = DirectCost, OverheadAmount = OverheadAmount, ProfitAmount = ProfitAmount,
+            TaxAmount = TaxAmount, GrandTotal = GrandTotal,
+            ConversionCurrencyName = ConversionCurrencyName, ConversionCurrencyFactor = ConversionCurrencyFactor,
+            ShowInConversionCurrency = ShowInConversionCurrency
+        } : null;
+        var meta = BuildMetadata();
+        meta.ProjectName = ProjectDocTitle;
+        meta.StatusDate = StatusDate?.ToString("d", System.Globalization.CultureInfo.CurrentCulture);
+        var cover = includeCover ? CoverPageService.BuildCoverData(meta, CoverPageService.LoadCompanyProfile(), CoverLogoOverrideBytes,
+            Cover3DImageBytes, CoverShowTotal, CoverCompanyOverride, CoverContactOverride) : null;
+        var (iva, nota, sobreCostoDirecto) = IvaCalculator.DelLibro(Chapters, meta);
+        _exportService.ExportToExcel(Chapters, ProjectDocTitle, path, _overheadPercent, _profitPercent, _taxPercent, level,
+            iva, nota, analysis, moneyDivisor: convertir ? currencyFactor : 1.0, bodyCurrencySymbol: convertir ? currencyName : "$",
+            customFactors: CustomFactors, budgetNotes: BudgetNotes.Select(n => n.Text), taxOnDirectCostFormula: sobreCostoDirecto,
+            cover: cover);
+    }
+
     // ── Licencia y límites de prueba ───────────────────────────────────
 
     /// <summary>Partidas que admite un presupuesto en modo prueba.</summary>

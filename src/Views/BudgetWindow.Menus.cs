@@ -36,35 +36,7 @@ namespace Bribenia.Views
             {
                 // Un reporte nunca se escribe sobre el presupuesto abierto ni sobre otro presupuesto editable.
                 WorkbookExportTargetGuard.AssertCanExport(save.FileName, vm.CurrentFilePath);
-                bool convertir = dlg.ExportCurrencyFactor > 0;
-                var analysis = dlg.IncludeAnalysis ? new ExportService.AnalysisExportData
-                {
-                    ProjectSquareMeters = vm.ProjectSquareMeters,
-                    TotalMaterial = vm.MaterialTotal, TotalLabor = vm.LaborTotal, TotalEquipment = vm.EquipmentTotal,
-                    TotalSubcontract = vm.SubcontractTotal,
-                    TotalUnclassified = Math.Max(0, vm.DirectCost - vm.MaterialTotal - vm.LaborTotal - vm.EquipmentTotal - vm.SubcontractTotal),
-                    SubtotalBeforeFactors = vm.DirectCost, OverheadAmount = vm.OverheadAmount, ProfitAmount = vm.ProfitAmount,
-                    TaxAmount = vm.TaxAmount, GrandTotal = vm.GrandTotal,
-                    ConversionCurrencyName = vm.ConversionCurrencyName, ConversionCurrencyFactor = vm.ConversionCurrencyFactor,
-                    ShowInConversionCurrency = vm.ShowInConversionCurrency
-                } : null;
-                CoverPageService.CoverData? cover = null;
-                if (dlg.IncludeCover)
-                {
-                    var meta = new ExportService.BudgetFileMetadata
-                    {
-                        ProjectName = vm.ProjectDocTitle, ClientName = vm.ClientName, ProjectStatus = vm.ProjectStatus,
-                        StatusDate = vm.StatusDate?.ToString("d", CultureInfo.CurrentCulture), CurrencyCode = vm.CurrencyCode,
-                        GrandTotalCached = vm.GrandTotal
-                    };
-                    cover = CoverPageService.BuildCoverData(meta, CoverPageService.LoadCompanyProfile(), vm.CoverLogoOverrideBytes,
-                        vm.Cover3DImageBytes, vm.CoverShowTotal, vm.CoverCompanyOverride, vm.CoverContactOverride);
-                }
-                new ExportService().ExportToExcel(vm.Chapters, vm.ProjectDocTitle, save.FileName,
-                    vm.OverheadPercent, vm.ProfitPercent, vm.TaxPercent, dlg.Level, analysis: analysis,
-                    moneyDivisor: convertir ? dlg.ExportCurrencyFactor : 1.0,
-                    bodyCurrencySymbol: convertir ? dlg.ExportCurrencyName : "$",
-                    customFactors: vm.CustomFactors, budgetNotes: vm.BudgetNotes.Select(n => n.Text), cover: cover);
+                vm.ExportReport(save.FileName, dlg.Level, dlg.IncludeAnalysis, dlg.IncludeCover, dlg.ExportCurrencyFactor, dlg.ExportCurrencyName);
                 vm.StatusMessage = string.Format(L10n.Get("L_Sta_Exportado"), System.IO.Path.GetFileName(save.FileName));
             }
             catch (Exception ex)

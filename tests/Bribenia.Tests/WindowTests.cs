@@ -52,13 +52,51 @@ public class WindowTests
         var vm = Budget();
         string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "p.xlsx");
         Assert.True(PriceInput.TryParse("1.520", out double rate));
-        new ExportService().ExportToExcel(vm.Chapters, vm.ProjectDocTitle, path, level: "Chapters",
-            moneyDivisor: rate, bodyCurrencySymbol: "USD", customFactors: vm.CustomFactors);
+        vm.ExportReport(path, "Chapters", includeAnalysis: false, includeCover: false, rate, "USD");
         using var wb = new XLWorkbook(path);
         var cells = wb.Worksheet(1).CellsUsed().Select(x => x.GetString()).ToList();
         Assert.DoesNotContain(cells, t => t.Contains("Muro") || t.Contains("Cemento"));
         Assert.Contains(cells, t => t.Contains($"1 USD = {1520:N0} CLP"));
         Assert.Contains(wb.Worksheet(1).CellsUsed(), x => x.DataType == XLDataType.Number && Math.Abs(x.GetDouble() - 1900.0 / 1520) < 1e-9);
+    }
+
+    // S10 + S9: the report shows the window's IVA and grand total, as the saved budget does, with a
+    // category exempt and without; the analysis and the cover follow a quantity typed in a cell, and the
+    // cover keeps its band colour.
+    [Fact]
+    public void ReportMatchesTheWindowAndTheSavedBudget()
+    {
+        var vm = Budget();
+        var muro = vm.Chapters[0].Items[0];
+        vm.AddResourceToItem(muro, new BudgetResource { Name = "Maestro", Unit = "h", ResourceType = ResourceType.Labor, Quantity = 1, UnitPrice = 100 });
+        vm.OverheadPercent = 10;
+        vm.TaxPercent = 19;
+        vm.ProjectSquareMeters = 100;
+        vm.CoverBandColorOverride = "#112233";
+        string dir = Directory.CreateTempSubdirectory().FullName, report = Path.Combine(dir, "r.xlsx");
+        vm.CurrentFilePath = Path.Combine(dir, "Casa.xlsx");
+        foreach (bool laborExempt in new[] { true, false })
+        {
+            vm.IvaApplyLabor = !laborExempt;
+            muro.Quantity += 10;
+            vm.ExportReport(report, "All", includeAnalysis: true, includeCover: true, 0, "");
+            vm.SaveBudgetCommand.Execute(null);
+            Assert.Equal(laborExempt ? 0.19 * 190 * muro.Quantity : 0.19 * vm.DirectCost, vm.TaxAmount, 6);
+            foreach (var file in new[] { report, vm.CurrentFilePath })
+            {
+                using var wb = new XLWorkbook(new MemoryStream(File.ReadAllBytes(file)));
+                var sheet = wb.Worksheet("Presupuesto").Column(4).CellsUsed().ToList();
+                Assert.Equal(vm.TaxAmount, sheet.First(c => c.GetString().StartsWith("IVA (")).CellRight(3).GetDouble(), 6);
+                Assert.Equal(vm.GrandTotal, sheet.First(c => c.GetString() == "TOTAL PRESUPUESTO").CellRight(3).GetDouble(), 6);
+            }
+            using var book = new XLWorkbook(report);
+            var analysis = book.Worksheet("Presupuesto").Column(4).CellsUsed().ToList();
+            Assert.Equal(vm.TaxAmount, analysis.First(c => c.GetString() == "IVA").CellRight(2).GetDouble(), 6);
+            Assert.Equal(vm.GrandTotal, analysis.First(c => c.GetString() == "TOTAL").CellRight(2).GetDouble(), 6);
+            var cover = book.Worksheet(CoverPageService.SheetName);
+            Assert.Equal(vm.GrandTotal, cover.Column(2).CellsUsed().First(c => c.GetString() == "Total").CellRight(2).GetDouble(), 6);
+            Assert.Equal(XLColor.FromHtml("#112233"), cover.Cell(1, 1).Style.Fill.BackgroundColor);
+        }
     }
 
     // S11: the schedule export writes the current alternative in the exchange format, which reads back.
