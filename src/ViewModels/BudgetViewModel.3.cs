@@ -560,6 +560,7 @@ public partial class BudgetViewModel
             {
                 e.BudgetReference = restaurada;
                 restaurada.PlanningData = e;
+                e.ItemCode = restaurada.Code;
             }
         SelectedBudgetItem = null;
         SelectedChapter = Chapters.FirstOrDefault();

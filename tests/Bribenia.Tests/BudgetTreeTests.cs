@@ -48,6 +48,9 @@ public class BudgetTreeTests
         Assert.True(vm.ApplyTreeEdit(BudgetTreeCutService.CreatePlan(roots, new object[] { brick }, d)!.Apply));
         Assert.Equal((0.0, 10.0, 20.0), (a.ComputedUnitCost, d.ComputedUnitCost, vm.DirectCost));
         Assert.Same(d, brick.Parent);
+        vm.UndoCommand.Execute(null);
+        vm.UndoCommand.Execute(null);
+        Assert.Equal("b", row.ItemCode);
     }
 
     [Fact]
