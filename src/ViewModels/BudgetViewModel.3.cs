@@ -44,6 +44,7 @@ public partial class BudgetViewModel
         try { _projectGuid = doc?.ProjectInformation?.UniqueId ?? ""; } catch { _projectGuid = ""; }
         _templateService = new TemplateService(_exportService);
         _scheduleService = new ScheduleService();
+        _eventoDeLectura = ExternalEvent.Create(_lectorDeIdentidad);
 
         var licencia = LicenseService.Comprobar();
         _isTrialMode = !licencia.Valid;

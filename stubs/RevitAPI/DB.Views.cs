@@ -270,6 +270,17 @@ public sealed class ViewSchedule : View
         return rows;
     }
 
+    /// <summary>Writes the schedule as tab-separated text in the folder under the name: the title line when asked,
+    /// the column headings, a blank line when asked, then the body rows; every cell in double quotes.</summary>
+    public void Export(string folder, string name, ViewScheduleExportOptions options)
+    {
+        var cells = Cells(SectionType.Body)!;
+        var lines = cells.Select(r => string.Join("\t", r.Select(c => "\"" + c.Replace("\"", "\"\"") + "\""))).ToList();
+        if (options.HeadersFootersBlanks) lines.Insert(1, "");
+        if (options.Title) lines.Insert(0, "\"" + Name + "\"");
+        File.WriteAllText(Path.Combine(folder, name), string.Join("\r\n", lines) + "\r\n");
+    }
+
     private string Text(Element e, ScheduleField field)
     {
         var p = e.Parameters.FirstOrDefault(x => x.Id == field.ParameterId)
@@ -283,6 +294,12 @@ public sealed class ViewSchedule : View
         copy.Definition.CopyFrom(Definition);
         return copy;
     }
+}
+
+public sealed class ViewScheduleExportOptions
+{
+    public bool Title { get; set; } = true;
+    public bool HeadersFootersBlanks { get; set; } = true;
 }
 
 public sealed class ImageExportOptions

@@ -1,8 +1,12 @@
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
 using Bribenia.Helpers;
 using Bribenia.Models;
 using Bribenia.Services;
 using Bribenia.Services.Pertenencia;
+using Bribenia.ViewModels;
 using Xunit;
+using App = Autodesk.Revit.ApplicationServices.Application;
 
 namespace Bribenia.Tests;
 
@@ -14,7 +18,18 @@ public class PertenenciaTests
     internal const string U2 = "1a2b3c4d-0000-4000-8000-000000000002-00000102";
     const string U3 = "1a2b3c4d-0000-4000-8000-000000000003-00000103";
     static readonly ClaveDeTabla Tabla = ClaveDeTabla.Crear(Model, Suid)!;
-    static readonly EstadoDelDocumento Doc = new(Guid.NewGuid(), 1);
+    // The schedule's elements in a stand-in model, read by the program's element query.
+    static readonly Document Modelo = CrearModelo();
+    static EstadoDelDocumento Doc => RevitDocumentContext.Read(Modelo);
+    static IConsultaDeElementos Consulta() => new ConsultaDeElementos(Modelo, Model);
+
+    static Document CrearModelo()
+    {
+        var doc = new Document(new App(), "M", "/m.rvt");
+        foreach (var uid in new[] { U1, U2, U3 }) doc.Add(new Element(), uid);
+        RevitDocumentContext.EnsureOpenInApiContext(doc);
+        return doc;
+    }
 
     // A grouped schedule: field 10 is the level it groups by, field 30 the volume.
     internal static VistaDeTabla Vista(string[][]? filas = null, bool itemizada = false, int[]? agrupadores = null,
@@ -41,19 +56,12 @@ public class PertenenciaTests
         PlanningData = new PlanningEntry(),
     };
 
-    sealed class Consulta : IConsultaDeElementos
-    {
-        public string ModelKey => Model;
-        public EstadoDelDocumento Documento => Doc;
-        public ConsultaDeElemento Consultar(string uniqueId) => new(EstadoDeConsulta.Vivo, 100 + uniqueId[^1] - '0', "Muro");
-    }
-
     static (SesionDeComprobacion Sesion, ContextoVigente Contexto, CapturaDeTabla Captura) Capturar(
         BudgetItem item, SesionDeComprobacion? sesion = null)
     {
         sesion ??= new SesionDeComprobacion();
         var leidas = PlanDeLectura.Crear([item]).Ejecutar(sesion,
-            (t, pasada) => pasada.RecibirCaptura(t, Vista(), Cuerpo(), Doc, Doc, new Consulta(), true));
+            (t, pasada) => pasada.RecibirCaptura(t, Vista(), Cuerpo(), Doc, Doc, Consulta(), true));
         return (sesion, sesion.Ahora(new Dictionary<string, EstadoDelDocumento> { [Model] = Doc }), leidas[Tabla].Captura!);
     }
 
@@ -184,12 +192,12 @@ public class PertenenciaTests
         Assert.Equal([Tabla], plan.Tablas);
         var sesion = new SesionDeComprobacion();
         var pasada = sesion.NuevaPasada();
-        Assert.NotNull(pasada.RecibirCaptura(Tabla, Vista(), Cuerpo(), Doc, Doc, new Consulta(), true).Captura);
-        Assert.Equal(MotivoDePertenencia.CapturaRepetida, pasada.RecibirCaptura(Tabla, Vista(), Cuerpo(), Doc, Doc, new Consulta(), true).Motivo);
+        Assert.NotNull(pasada.RecibirCaptura(Tabla, Vista(), Cuerpo(), Doc, Doc, Consulta(), true).Captura);
+        Assert.Equal(MotivoDePertenencia.CapturaRepetida, pasada.RecibirCaptura(Tabla, Vista(), Cuerpo(), Doc, Doc, Consulta(), true).Motivo);
         Assert.Equal(MotivoDePertenencia.ContextoCambio, sesion.NuevaPasada()
-            .RecibirCaptura(Tabla, Vista(), Cuerpo(), Doc, Doc with { Generacion = 2 }, new Consulta(), true).Motivo);
+            .RecibirCaptura(Tabla, Vista(), Cuerpo(), Doc, Doc with { Generacion = 2 }, Consulta(), true).Motivo);
         Assert.Equal(MotivoDePertenencia.CapturaIncompleta, sesion.NuevaPasada()
-            .RecibirCaptura(Tabla, Vista(), Cuerpo() with { CeldasNoLeidas = 1 }, Doc, Doc, new Consulta(), true).Motivo);
+            .RecibirCaptura(Tabla, Vista(), Cuerpo() with { CeldasNoLeidas = 1 }, Doc, Doc, Consulta(), true).Motivo);
         Assert.Equal(MotivoDePertenencia.ConsultaFallida, plan.Ejecutar(sesion, (_, _) => throw new IOException())[Tabla].Motivo);
     }
 
@@ -204,7 +212,7 @@ public class PertenenciaTests
         Assert.Equal(12.5, r.CantidadViva);
         Assert.True(sesion.Publicar([r], contexto, () => { }));
         Assert.Equal([U1, U2], item.LinkedElementUniqueIds);
-        Assert.Equal([101L, 102L], item.LinkedElementIds);
+        Assert.Equal([Modelo.GetElement(U1)!.Id.Value, Modelo.GetElement(U2)!.Id.Value], item.LinkedElementIds);
         Assert.True(item.IdentityResolved);
         var otroDocumento = sesion.Ahora(new Dictionary<string, EstadoDelDocumento> { [Model] = Doc with { Generacion = 2 } });
         Assert.Equal(MotivoDePertenencia.ContextoCambio, sesion.Verificar(item, captura, otroDocumento).Motivo);
@@ -243,5 +251,95 @@ public class PertenenciaTests
         item.PlanningData!.ProgressPercent = 10;
         Assert.False(autorizado.TryValidar([capitulo], out bloqueos));
         Assert.Equal(MotivoDePertenencia.AvanceDesalineado, Assert.Single(bloqueos).Motivo);
+    }
+
+    /// <summary>
+    /// A model with three walls and an itemized schedule of their Marca (field 0) and Volumen (field 1), and a
+    /// budget with one line linked to each wall's row (volumes 5, 7.5 and 12).
+    /// </summary>
+    sealed class Obra
+    {
+        public readonly Document Doc;
+        public readonly UIApplication Ui;
+        public readonly List<Element> Muros = new();
+        public readonly ViewSchedule Tabla;
+        public readonly BudgetViewModel Vm;
+        public readonly List<BudgetItem> Partidas = new();
+
+        public Obra()
+        {
+            var app = new App();
+            Doc = new Document(app, "Obra", Path.Combine(Directory.CreateTempSubdirectory().FullName, "obra.rvt"));
+            var categoria = new Category(-2000011, "Muros");
+            var marca = new InternalDefinition("Marca", SpecTypeId.String.Text);
+            var volumen = new InternalDefinition("Volumen", SpecTypeId.String.Text);
+            var campos = new[] { Doc.Add(new ParameterElement(marca)).Id, Doc.Add(new ParameterElement(volumen)).Id };
+            foreach (var (nombre, cantidad) in new[] { ("M1", "5"), ("M2", "7.5"), ("M3", "12") })
+            {
+                var muro = Doc.Add(new Element { Category = categoria });
+                muro.AddParameter(marca, nombre);
+                muro.AddParameter(volumen, cantidad);
+                Muros.Add(muro);
+            }
+            Tabla = Doc.Add(new ViewSchedule(categoria.Id) { Name = "Muros" });
+            using (var t = new Transaction(Doc, "campos"))
+            {
+                t.Start();
+                foreach (var campo in campos) Tabla.Definition.AddField(new SchedulableField(ScheduleFieldType.Instance, campo));
+                t.Commit();
+            }
+            app.ActiveUIDocument = new UIDocument(Doc, Doc.Add(new View3D()));
+            Ui = new UIApplication(app);
+            Vm = new BudgetViewModel(Doc, Ui);
+            foreach (var muro in Muros) Partidas.Add(Vincular(muro, Tabla.UniqueId));
+            Vm.HasUnsavedChanges = false;
+        }
+
+        public BudgetItem Vincular(Element muro, string tabla)
+        {
+            var item = Vm.CreateChildInChapter(Vm.Chapters[0])!;
+            var sello = SelloDeEnlace.NoAgrupada(NaturalezaDelVinculo.FilaIndividual, ClaveDeTabla.Crear(Doc.ProjectInformation.UniqueId, tabla)!);
+            item.CustomName = muro.LookupParameter("Marca")!.AsString()!;
+            item.Quantity = item.LinkedBaseQuantity = double.Parse(muro.LookupParameter("Volumen")!.AsString()!, System.Globalization.CultureInfo.InvariantCulture);
+            item.SourceModelKey = Doc.ProjectInformation.UniqueId;
+            item.SourceScheduleUniqueId = tabla;
+            item.SourceColumnFieldId = 1;
+            item.SourceLinkSeal = ((CreacionDeSello.Creado)sello).Sello.Serializar();
+            item.LinkedElementUniqueIds = [muro.UniqueId];
+            return item;
+        }
+
+        public void Cambiar(Element muro, string volumen)
+        {
+            using var t = new Transaction(Doc, "volumen");
+            t.Start();
+            muro.LookupParameter("Volumen")!.Set(volumen);
+            t.Commit();
+        }
+
+        // The host runs the queued read at its next idle moment.
+        public void Sincronizar(IEnumerable<BudgetItem>? partidas = null)
+        {
+            Assert.True(Vm.SincronizarCantidades(partidas));
+            Vm.EventoDeLectura.Run(Ui);
+        }
+    }
+
+    // R6 through "Sincronizar cantidades": a wall's volume changes in the model, the sync takes it into its line
+    // as one undoable edit and publishes the line's member; the other lines keep theirs.
+    [Fact]
+    public void SyncTakesTheModelsQuantityIntoTheLine()
+    {
+        var o = new Obra();
+        o.Cambiar(o.Muros[0], "6.25");
+        o.Sincronizar();
+        var item = o.Partidas[0];
+        Assert.Equal((6.25, 6.25), (item.Quantity, item.LinkedBaseQuantity));
+        Assert.Equal([o.Muros[0].Id.Value], item.LinkedElementIds);
+        Assert.True(item.IdentityResolved && o.Vm.HasUnsavedChanges);
+        Assert.Equal([7.5, 12], o.Partidas.Skip(1).Select(p => p.Quantity));
+        Assert.Empty(o.Vm.DiagnosticoDeLectura);
+        o.Vm.UndoCommand.Execute(null);
+        Assert.Equal(5, o.Vm.Chapters[0].Items[0].Quantity);
     }
 }
