@@ -442,7 +442,6 @@ namespace Bribenia.Views
         private void SeleccionCliente_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void CargarBaseCompras_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void BancoDeCompras_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
-        private void ShowSyncDiagnostic_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void FixLinksIdentity_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void ActualizarElementosLote_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void ActualizarElementosGuardados_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);

@@ -1,5 +1,5 @@
 using System.Windows;
-using Bribenia.ViewModels;
+using Bribenia.Helpers;
 
 namespace Bribenia.Views
 {
@@ -10,5 +10,10 @@ namespace Bribenia.Views
         // =====================================================================
 
         private void RefreshSchedules_Click(object sender, RoutedEventArgs e) => Vm.SincronizarCantidades();
+
+        /// <summary>Lo que la última pasada no pudo leer, partida por partida.</summary>
+        private void ShowSyncDiagnostic_Click(object sender, RoutedEventArgs e)
+            => Dialogs.Show(Vm.DiagnosticoDeLectura.Count == 0 ? L10n.Get("L_Msg_DiagnosticoSinPendientes")
+                : string.Join("\n", Vm.DiagnosticoDeLectura), Label(sender), MessageBoxButton.OK, MessageBoxImage.Information);
     }
 }

@@ -342,4 +342,19 @@ public class PertenenciaTests
         o.Vm.UndoCommand.Execute(null);
         Assert.Equal(5, o.Vm.Chapters[0].Items[0].Quantity);
     }
+
+    // The sync's diagnostic: a row whose quantity cannot be read keeps the line's quantity and is listed with
+    // its failure; a line whose schedule is gone is listed with its abstention text.
+    [Fact]
+    public void LinesTheSyncCannotReadKeepTheirQuantityAndAreListed()
+    {
+        var o = new Obra();
+        o.Cambiar(o.Muros[1], "n/d");
+        var huerfana = o.Vincular(o.Muros[2], o.Muros[2].UniqueId);
+        o.Sincronizar();
+        Assert.Equal([5, 7.5, 12, 12], o.Partidas.Append(huerfana).Select(p => p.Quantity));
+        Assert.Equal([$"{o.Partidas[1].Code} M2: {MotivoDePertenencia.GrupoNoVerificable}",
+            $"{huerfana.Code} M3: {L10n.Get("L_Pert_Abst_SinCaptura")}"], o.Vm.DiagnosticoDeLectura);
+        Assert.True(o.Partidas[0].IdentityResolved);
+    }
 }
