@@ -443,8 +443,6 @@ namespace Bribenia.Views
         private void CargarBaseCompras_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void BancoDeCompras_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void FixLinksIdentity_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
-        private void ActualizarElementosLote_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
-        private void ActualizarElementosGuardados_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void ShowResourceDatabase_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void PullProgressFromEdP_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void ShowTutorial_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);

@@ -1,5 +1,7 @@
+using System.Linq;
 using System.Windows;
 using Bribenia.Helpers;
+using Bribenia.Models;
 
 namespace Bribenia.Views
 {
@@ -10,6 +12,17 @@ namespace Bribenia.Views
         // =====================================================================
 
         private void RefreshSchedules_Click(object sender, RoutedEventArgs e) => Vm.SincronizarCantidades();
+
+        /// <summary>Vuelve a leer del modelo los elementos guardados, y su cantidad, de las partidas que los tienen.</summary>
+        private void ActualizarElementosLote_Click(object sender, RoutedEventArgs e)
+            => Vm.SincronizarCantidades(Vm.Chapters.SelectMany(c => c.GetAllItems()).Where(Vm.PuedeActualizarElementosGuardados).ToList());
+
+        /// <summary>Lo mismo, para la partida del menú contextual.</summary>
+        private void ActualizarElementosGuardados_Click(object sender, RoutedEventArgs e)
+        {
+            if (GetContextMenuTarget<BudgetItem>(sender) is { } item && Vm.PuedeActualizarElementosGuardados(item))
+                Vm.SincronizarCantidades(new[] { item });
+        }
 
         /// <summary>Lo que la última pasada no pudo leer, partida por partida.</summary>
         private void ShowSyncDiagnostic_Click(object sender, RoutedEventArgs e)

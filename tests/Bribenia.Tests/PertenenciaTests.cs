@@ -357,4 +357,19 @@ public class PertenenciaTests
             $"{huerfana.Code} M3: {L10n.Get("L_Pert_Abst_SinCaptura")}"], o.Vm.DiagnosticoDeLectura);
         Assert.True(o.Partidas[0].IdentityResolved);
     }
+
+    // "Actualizar elementos registrados": the line's saved elements, and its quantity, are read again from the
+    // model; only the lines asked for are read.
+    [Fact]
+    public void UpdatingSavedElementsRereadsOnlyTheLinesAsked()
+    {
+        var o = new Obra();
+        o.Partidas[0].LinkedElementIds = [999];
+        o.Cambiar(o.Muros[0], "5.5");
+        o.Cambiar(o.Muros[1], "8");
+        Assert.True(o.Vm.PuedeActualizarElementosGuardados(o.Partidas[0]));
+        o.Sincronizar([o.Partidas[0]]);
+        Assert.Equal([o.Muros[0].Id.Value], o.Partidas[0].LinkedElementIds);
+        Assert.Equal((5.5, 7.5), (o.Partidas[0].Quantity, o.Partidas[1].Quantity));
+    }
 }
