@@ -79,4 +79,36 @@ public partial class BudgetViewModel
         StatusMessage = string.Format(L10n.Get("L_Sta_CantidadesLeidas"), frescas.Count, cambiadas, DiagnosticoDeLectura.Count);
         return contexto;
     }
+
+    /// <summary>
+    /// Avance físico de la partida medido sobre sus elementos: con la partida ya comprobada contra su tabla se
+    /// abre un ticket, cada elemento recibe el porcentaje y el cambio se prepara y aplica contra una lectura
+    /// fresca, que luego se publica para el avance. Deshacer el avance físico aplica 0 %.
+    /// </summary>
+    public bool AvanceFisico(BudgetItem item, double porcentaje)
+        => Encolar(lector => AplicarAvanceFisico(lector, item, porcentaje));
+
+    private void AplicarAvanceFisico(IScheduleIdentityReader lector, BudgetItem item, double porcentaje)
+    {
+        var contexto = LeerYPublicar(lector, new[] { item });
+        var ticket = _sesionDeComprobacion.AbrirAvance(item, contexto, out var motivo);
+        if (ticket != null)
+        {
+            var fresca = Leer(lector, new[] { item }, out _).Single();
+            var entradas = ticket.CrearEntradas();
+            foreach (var entrada in entradas) entrada.ProgressPercent = porcentaje;
+            motivo = fresca.Fallo;
+            var cambio = fresca.Resultado is null ? null
+                : _sesionDeComprobacion.PrepararAvance(ticket, item, entradas, fresca.Resultado, contexto, out motivo);
+            if (cambio != null &&
+                _sesionDeComprobacion.AplicarAvance(cambio, item, contexto, () => { SavePlanningUndoState(); SaveUndoState(); }) &&
+                _sesionDeComprobacion.PublicarParaAvance(new[] { fresca.Resultado! }, contexto, () => { }))
+            {
+                StatusMessage = string.Format(L10n.Get("L_Sta_AvanceFisico"), item.DisplayName, cambio.Porcentaje);
+                return;
+            }
+        }
+        StatusMessage = string.Format(L10n.Get("L_Sta_AvanceNoAplicado"), item.DisplayName,
+            motivo ?? MotivoDePertenencia.ContextoCambio);
+    }
 }

@@ -463,8 +463,6 @@ namespace Bribenia.Views
         private void SaveBaselineVersion_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void CompareBaseline_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void ShowItemHistory_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
-        private void LinkQuantity_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
-        private void UnlinkQuantity_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
     }
 
     /// <summary>El cronograma de la alternativa en curso, escrito en el formato de intercambio elegido.</summary>

@@ -372,4 +372,27 @@ public class PertenenciaTests
         Assert.Equal([o.Muros[0].Id.Value], o.Partidas[0].LinkedElementIds);
         Assert.Equal((5.5, 7.5), (o.Partidas[0].Quantity, o.Partidas[1].Quantity));
     }
+
+    // R7 through "Avance físico: vincular a 4D": the line's element takes the percentage through a progress
+    // ticket, and "Deshacer avance físico (0 %)" brings it back to 0 %.
+    [Fact]
+    public void PhysicalProgressGoesThroughATicketAndIsUndoneToZero()
+    {
+        var o = new Obra();
+        var item = o.Partidas[1];
+        item.PlanningData = new PlanningEntry();
+        foreach (var porcentaje in new[] { 40.0, 0 })
+        {
+            Assert.True(o.Vm.AvanceFisico(item, porcentaje));
+            o.Vm.EventoDeLectura.Run(o.Ui);
+            Assert.Equal(porcentaje, item.PlanningData.ProgressPercent);
+            Assert.Equal(porcentaje, Assert.Single(item.ElementProgressHistory).ProgressPercent);
+            Assert.Equal(porcentaje, item.ElementProgress[o.Muros[1].Id.Value]);
+        }
+        // Without planning no ticket opens, and nothing is written.
+        o.Partidas[0].PlanningData = null;
+        o.Vm.AvanceFisico(o.Partidas[0], 50);
+        o.Vm.EventoDeLectura.Run(o.Ui);
+        Assert.Empty(o.Partidas[0].ElementProgressHistory);
+    }
 }
