@@ -273,6 +273,8 @@ namespace Bribenia.Services
                 linksWs.Cell(1, 23).Value = "IdentityResolved";     // 1 = identidad del enlace resuelta
                 linksWs.Cell(1, 24).Value = "ModelKey";             // clave del modelo de origen del vínculo
                 linksWs.Cell(1, 25).Value = "RefModelKeys";
+                linksWs.Cell(1, 26).Value = "LinkSeal";             // sello del vínculo con su tabla (SelloDeEnlace)
+                linksWs.Cell(1, 27).Value = "ColumnFieldId";        // campo de la tabla que da la cantidad
 
                 int linkRow = 2;
                 // The same chapter order is used by every recursive pass below. That keeps the
@@ -368,6 +370,8 @@ namespace Bribenia.Services
                         linksWs.Cell(linkRow, 24).Value = item.SourceModelKey ?? "";
                         // JSON {claveInterna → claveDeModelo}: qué modelo aportó cada cantidad del receipt.
                         linksWs.Cell(linkRow, 25).Value = Cap(SerializeRefModelKeys(item.RefModelKeys));
+                        linksWs.Cell(linkRow, 26).Value = item.SourceLinkSeal ?? "";
+                        linksWs.Cell(linkRow, 27).Value = item.SourceColumnFieldId?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "";
                         linkRow++;
                     }
                 }

@@ -522,6 +522,8 @@ namespace Bribenia.Services
                 item.IdentityResolved = S(23) == "1";
                 item.SourceModelKey = S(24);
                 item.RefModelKeys = Json<Dictionary<string, string>>(S(25));
+                item.SourceLinkSeal = S(26);
+                item.SourceColumnFieldId = int.TryParse(S(27), NumberStyles.Integer, CultureInfo.InvariantCulture, out var campo) ? campo : null;
             }
         }
 

@@ -166,6 +166,7 @@ public partial class BudgetViewModel
             if (!ids.SequenceEqual(item.LinkedElementIds)) { item.LinkedElementIds.Clear(); item.LinkedElementIds.AddRange(ids); cambiadas++; }
         }
         Logger.Log($"[Recaptura] {motivo}: {cambiadas} partida(s) con Ids actualizados de {items.Count}.");
+        PasadaDeApertura();
     }
 
     /// <summary>Partidas que fusionan tablas que ya no están en el modelo.</summary>

@@ -30,10 +30,12 @@ public partial class BudgetViewModel
     /// </summary>
     public bool SincronizarCantidades(IEnumerable<BudgetItem>? partidas = null)
     {
-        var items = (partidas ?? Chapters.SelectMany(c => c.GetAllItems()))
-            .Where(i => ContextoDelVinculo.DesdePartida(i).Origen != OrigenDelVinculo.SinVinculo).ToList();
+        var items = (partidas ?? Chapters.SelectMany(c => c.GetAllItems())).Where(VinculadaATabla).ToList();
         return Encolar(lector => LeerYPublicar(lector, items));
     }
+
+    private static bool VinculadaATabla(BudgetItem item)
+        => ContextoDelVinculo.DesdePartida(item).Origen != OrigenDelVinculo.SinVinculo;
 
     /// <summary>Cada pasada lee las tablas de nuevo: el lector olvida los cuerpos guardados.</summary>
     private bool Encolar(Action<IScheduleIdentityReader> pasada)
@@ -49,6 +51,10 @@ public partial class BudgetViewModel
         => LecturaDelModelo.Leer(_sesionDeComprobacion, items,
             DocumentosPorModelo(items.Select(i => i.SourceModelKey)), lector, out contexto);
 
+    private void Diagnosticar(IReadOnlyList<LecturaDePartida> lecturas)
+        => DiagnosticoDeLectura = lecturas.Where(l => l.Resultado is null).Select(l => $"{l.Partida.Code} {l.Partida.DisplayName}: " +
+            (l.Abstencion is { } a ? L10n.Get(TextoDePertenencia.Clave(a)) : l.Fallo.ToString())).ToList();
+
     /// <summary>
     /// Lee, lleva a cada partida su cantidad viva y publica sus miembros. La base cambia la huella del vínculo,
     /// así que una partida cambiada se verifica otra vez contra la misma captura antes de publicar.
@@ -56,8 +62,7 @@ public partial class BudgetViewModel
     private ContextoVigente LeerYPublicar(IScheduleIdentityReader lector, IReadOnlyList<BudgetItem> items)
     {
         var lecturas = Leer(lector, items, out var contexto);
-        DiagnosticoDeLectura = lecturas.Where(l => l.Resultado is null).Select(l => $"{l.Partida.Code} {l.Partida.DisplayName}: " +
-            (l.Abstencion is { } a ? L10n.Get(TextoDePertenencia.Clave(a)) : l.Fallo.ToString())).ToList();
+        Diagnosticar(lecturas);
         bool guardado = false;
         void AntesDeEscribir() { if (!guardado) SaveUndoState(); guardado = true; }
         var frescas = new List<ResultadoDeVerificacion>();
@@ -110,5 +115,41 @@ public partial class BudgetViewModel
         }
         StatusMessage = string.Format(L10n.Get("L_Sta_AvanceNoAplicado"), item.DisplayName,
             motivo ?? MotivoDePertenencia.ContextoCambio);
+    }
+
+    internal SesionDeComprobacion SesionDeComprobacion => _sesionDeComprobacion;
+
+    private long _aperturas;
+
+    /// <summary>
+    /// La pasada de apertura: las partidas ligadas a tablas pierden la comprobación que tuvieran y se encola una
+    /// lectura ligada a este documento y a esta apertura. Si al llegar su turno la apertura sigue en pie, cada
+    /// partida leída se publica para la apertura; lo que no se leyó queda en el diagnóstico.
+    /// </summary>
+    private void PasadaDeApertura()
+    {
+        foreach (var item in OpeningRecaptureRequest.ItemsToInvalidate(Chapters)) _sesionDeComprobacion.Invalidar(item);
+        if (!EsDocumentoVivo(_doc)) return;
+        long numero = ++_aperturas;
+        var pedido = new OpeningRecaptureRequest(_doc, CurrentFilePath, Chapters, numero);
+        IScheduleIdentityReader? lector = null;
+        _ = pedido.RunAsync(
+            trabajo =>
+            {
+                var hecho = new TaskCompletionSource<bool>();
+                if (!Encolar(l => { lector = l; hecho.SetResult(trabajo()); })) hecho.SetResult(false);
+                return hecho.Task;
+            },
+            () => pedido.IsCurrent(_doc, CurrentFilePath, Chapters, false, numero),
+            () => PublicarApertura(lector!));
+    }
+
+    private void PublicarApertura(IScheduleIdentityReader lector)
+    {
+        var lecturas = Leer(lector, Chapters.SelectMany(c => c.GetAllItems()).Where(VinculadaATabla).ToList(), out var contexto);
+        Diagnosticar(lecturas);
+        foreach (var r in lecturas.Select(l => l.Resultado).OfType<ResultadoDeVerificacion>())
+            if (_sesionDeComprobacion.PublicarParaApertura(new[] { r }, contexto, () => { }, out var persistidos) && persistidos)
+                HasUnsavedChanges = true;
     }
 }

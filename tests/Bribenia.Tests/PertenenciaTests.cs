@@ -303,6 +303,7 @@ public class PertenenciaTests
             item.Quantity = item.LinkedBaseQuantity = double.Parse(muro.LookupParameter("Volumen")!.AsString()!, System.Globalization.CultureInfo.InvariantCulture);
             item.SourceModelKey = Doc.ProjectInformation.UniqueId;
             item.SourceScheduleUniqueId = tabla;
+            item.SourceScheduleIdValue = Doc.GetElement(tabla)?.Id.Value ?? -1;
             item.SourceColumnFieldId = 1;
             item.SourceLinkSeal = ((CreacionDeSello.Creado)sello).Sello.Serializar();
             item.LinkedElementUniqueIds = [muro.UniqueId];
@@ -394,5 +395,32 @@ public class PertenenciaTests
         o.Vm.AvanceFisico(o.Partidas[0], 50);
         o.Vm.EventoDeLectura.Run(o.Ui);
         Assert.Empty(o.Partidas[0].ElementProgressHistory);
+    }
+
+    // R8 after opening: a budget saved with a line's physical progress is opened again; once the host runs the
+    // opening pass, the line's check is published for the opening and its progress is authorized.
+    [Fact]
+    public void OpeningPassAuthorizesTheSavedProgress()
+    {
+        var o = new Obra();
+        var item = o.Partidas[1];
+        var plan = new PlanningEntry { ItemCode = item.Code, BudgetReference = item };
+        item.PlanningData = plan;
+        o.Vm.PlanningEntries.Add(plan);
+        o.Vm.AvanceFisico(item, 40);
+        o.Vm.EventoDeLectura.Run(o.Ui);
+        o.Vm.CurrentFilePath = Path.Combine(Path.GetDirectoryName(o.Doc.PathName)!, "obra.xlsx");
+        o.Vm.SaveBudgetCommand.Execute(null);
+
+        var abierto = new BudgetViewModel(o.Doc.NewWrapper(), o.Ui);
+        abierto.OpenLinkedFile(o.Vm.CurrentFilePath);
+        var modelo = new Dictionary<string, EstadoDelDocumento> { [o.Doc.ProjectInformation.UniqueId] = RevitDocumentContext.Read(o.Doc) };
+        AvanceAutorizado? Autorizado(out IReadOnlyList<BloqueoDeAvance> bloqueos) => AvanceAutorizado.Prevalidar(abierto.Chapters,
+            abierto.SesionDeComprobacion, () => abierto.SesionDeComprobacion.Ahora(modelo), out bloqueos);
+        Assert.Null(Autorizado(out var bloqueos));
+        Assert.Equal(MotivoDePertenencia.Pendiente, Assert.Single(bloqueos).Motivo);
+        abierto.EventoDeLectura.Run(o.Ui);
+        Assert.Equal(40, Autorizado(out bloqueos)!.Porcentajes[item.Id], 9);
+        Assert.Empty(abierto.DiagnosticoDeLectura);
     }
 }
