@@ -1,5 +1,6 @@
 // Stand-in for the host's API (Autodesk.Revit.DB): views, schedules whose cells come from their elements'
 // parameters, graphic overrides and image export, for tests. It is not the host's API.
+using System.Globalization;
 using System.IO.Compression;
 
 namespace Autodesk.Revit.DB;
@@ -170,13 +171,27 @@ public sealed class ScheduleField
     public ElementId ParameterId { get; }
     public bool IsHidden { get; set; }
     public string ColumnHeading { get; set; } = "";
+    /// <summary>Every stand-in field reads a parameter: none is a formula.</summary>
+    public bool IsCalculatedField => false;
+    /// <summary>Totals: the grouped row of a not itemized schedule shows the sum of its elements' values.</summary>
+    public ScheduleFieldDisplayType DisplayType { get; set; }
     public string GetName() => _name;
+}
+
+public enum ScheduleFieldDisplayType { Standard, Totals }
+
+/// <summary>A field the schedule sorts its rows by; a not itemized schedule shows one row per value.</summary>
+public sealed class ScheduleSortGroupField
+{
+    public ScheduleSortGroupField(ScheduleFieldId fieldId) => FieldId = fieldId;
+    public ScheduleFieldId FieldId { get; }
 }
 
 public sealed class ScheduleDefinition
 {
     private readonly ViewSchedule _owner;
     internal readonly List<ScheduleField> Fields = new();
+    internal readonly List<ScheduleSortGroupField> SortGroupFields = new();
     private bool _itemized = true;
     internal ScheduleDefinition(ViewSchedule owner, ElementId categoryId) { _owner = owner; CategoryId = categoryId; }
     public ElementId CategoryId { get; }
@@ -191,6 +206,13 @@ public sealed class ScheduleDefinition
     public ScheduleField GetField(int index) => Fields[index];
     public ScheduleField GetField(ScheduleFieldId id) => Fields.First(f => f.FieldId.Equals(id));
     public IList<ScheduleFieldId> GetFieldOrder() => Fields.Select(f => f.FieldId).ToList();
+    public int GetSortGroupFieldCount() => SortGroupFields.Count;
+    public ScheduleSortGroupField GetSortGroupField(int index) => SortGroupFields[index];
+    public void AddSortGroupField(ScheduleSortGroupField field)
+    {
+        _owner.Document?.Modify(() => SortGroupFields.Remove(field));
+        SortGroupFields.Add(field);
+    }
 
     /// <summary>Every parameter the schedule's elements carry.</summary>
     public IList<SchedulableField> GetSchedulableFields()
@@ -213,6 +235,7 @@ public sealed class ScheduleDefinition
     {
         Fields.AddRange(other.Fields.Select(f => new ScheduleField(f.FieldId, f.ParameterId, f.GetName()) { IsHidden = f.IsHidden, ColumnHeading = f.ColumnHeading }));
         _itemized = other._itemized;
+        SortGroupFields.AddRange(other.SortGroupFields);
         IsMaterialTakeoff = other.IsMaterialTakeoff;
     }
 }
@@ -264,7 +287,13 @@ public sealed class ViewSchedule : View
         if (section == SectionType.Header) return new List<string[]> { fields.Select((_, i) => i == 0 ? Name : "").ToArray() };
         if (section != SectionType.Body) return null;
         var rows = ElementsShown().Where(e => e is not Material).Select(e => fields.Select(f => Text(e, f)).ToArray()).ToList();
-        if (!Definition.IsItemized)
+        var sorted = Definition.SortGroupFields.Select(g => fields.FindIndex(f => f.FieldId.Equals(g.FieldId))).Where(c => c >= 0).ToList();
+        if (sorted.Count > 0)
+            rows = rows.OrderBy(r => string.Join("\u0001", sorted.Select(c => r[c])), StringComparer.Ordinal).ToList();
+        if (!Definition.IsItemized && sorted.Count > 0)
+            rows = rows.GroupBy(r => string.Join("\u0001", sorted.Select(c => r[c])))
+                .Select(g => fields.Select((f, c) => GroupCell(f, g.Select(r => r[c]).ToList())).ToArray()).ToList();
+        else if (!Definition.IsItemized)
             rows = rows.GroupBy(r => string.Join("\u0001", r)).Select(g => g.First()).ToList();
         rows.Insert(0, fields.Select(f => string.IsNullOrEmpty(f.ColumnHeading) ? f.GetName() : f.ColumnHeading).ToArray());
         return rows;
@@ -279,6 +308,15 @@ public sealed class ViewSchedule : View
         if (options.HeadersFootersBlanks) lines.Insert(1, "");
         if (options.Title) lines.Insert(0, "\"" + Name + "\"");
         File.WriteAllText(Path.Combine(folder, name), string.Join("\r\n", lines) + "\r\n");
+    }
+
+    /// <summary>A grouped row's cell: the sum for a totals field, the shared value, or blank when it varies.</summary>
+    private static string GroupCell(ScheduleField field, List<string> values)
+    {
+        var numbers = values.Select(v => double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : (double?)null).ToList();
+        if (field.DisplayType == ScheduleFieldDisplayType.Totals && numbers.All(n => n.HasValue))
+            return numbers.Sum()!.Value.ToString("0.###", CultureInfo.InvariantCulture);
+        return values.Distinct().Count() == 1 ? values[0] : "";
     }
 
     private string Text(Element e, ScheduleField field)

@@ -423,4 +423,29 @@ public class PertenenciaTests
         Assert.Equal(40, Autorizado(out bloqueos)!.Porcentajes[item.Id], 9);
         Assert.Empty(abierto.DiagnosticoDeLectura);
     }
+
+    // R3 through the sync: a schedule grouped by Marca (not itemized, Volumen totalled) gives a line sealed to
+    // the group "A" the group's live total, and its members are the group's walls.
+    [Fact]
+    public void SyncTakesAGroupedRowsTotal()
+    {
+        var o = new Obra();
+        using (var t = new Transaction(o.Doc, "agrupar"))
+        {
+            t.Start();
+            o.Muros[1].LookupParameter("Marca")!.Set("M1");
+            var def = o.Tabla.Definition;
+            def.IsItemized = false;
+            def.AddSortGroupField(new ScheduleSortGroupField(def.GetField(0).FieldId));
+            def.GetField(1).DisplayType = ScheduleFieldDisplayType.Totals;
+            t.Commit();
+        }
+        var item = o.Partidas[0];
+        item.SourceLinkSeal = ((CreacionDeSello.Creado)SelloDeEnlace.FilaAgrupada(ClaveDeTabla.Crear(item.SourceModelKey, o.Tabla.UniqueId)!,
+            [ValorDeAgrupador.Crear(0, "M1")!])).Sello.Serializar();
+        o.Cambiar(o.Muros[0], "6");
+        o.Sincronizar([item]);
+        Assert.Equal(13.5, item.Quantity);
+        Assert.Equal(o.Muros.Take(2).Select(m => m.UniqueId).Order(), item.LinkedElementUniqueIds.Order());
+    }
 }

@@ -50,8 +50,10 @@ public static class LecturaDelModelo
         var antes = consulta.Documento;
         var def = tablaViva.Definition;
         var campos = def.GetFieldOrder().Select(def.GetField).Where(f => !f.IsHidden).ToList();
-        // La configuración de agrupación no se lee: una fila agrupada se abstiene como no verificada.
-        if (DefinicionViva.Crear(def.IsItemized, false, campos.Select(f => f.FieldId.IntegerValue), [], null)
+        // Una tabla sin desglosar junta las filas por sus campos de orden: esos son los agrupadores.
+        var agrupadores = Enumerable.Range(0, def.GetSortGroupFieldCount()).Select(i => def.GetSortGroupField(i).FieldId.IntegerValue);
+        if (DefinicionViva.Crear(def.IsItemized, false, campos.Select(f => f.FieldId.IntegerValue), agrupadores,
+                campos.Where(f => f.IsCalculatedField).Select(f => f.FieldId.IntegerValue))
             is not CreacionDeDefinicion.Creada { Definicion: var definicion }) return null;
         var carpeta = Directory.CreateTempSubdirectory("bribenia-tabla").FullName;
         string texto;
