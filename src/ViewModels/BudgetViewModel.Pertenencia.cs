@@ -16,6 +16,9 @@ public partial class BudgetViewModel
     private readonly SesionDeComprobacion _sesionDeComprobacion = new();
     private readonly StableCellEventHandler _lectorDeIdentidad = new();
     private readonly ExternalEvent _eventoDeLectura;
+    private long _aperturas;
+
+    internal SesionDeComprobacion SesionDeComprobacion => _sesionDeComprobacion;
 
     /// <summary>El evento externo de las lecturas: el anfitrión lo ejecuta cuando puede.</summary>
     internal ExternalEvent EventoDeLectura => _eventoDeLectura;
@@ -116,10 +119,6 @@ public partial class BudgetViewModel
         StatusMessage = string.Format(L10n.Get("L_Sta_AvanceNoAplicado"), item.DisplayName,
             motivo ?? MotivoDePertenencia.ContextoCambio);
     }
-
-    internal SesionDeComprobacion SesionDeComprobacion => _sesionDeComprobacion;
-
-    private long _aperturas;
 
     /// <summary>
     /// La pasada de apertura: las partidas ligadas a tablas pierden la comprobación que tuvieran y se encola una
