@@ -454,11 +454,7 @@ namespace Bribenia.Views
         private void SeleccionCliente_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void CargarBaseCompras_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void BancoDeCompras_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
-        private void ShowSyncDiagnostic_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
-        private void RefreshSchedules_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void FixLinksIdentity_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
-        private void ActualizarElementosLote_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
-        private void ActualizarElementosGuardados_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void ShowResourceDatabase_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void PullProgressFromEdP_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void ShowTutorial_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
@@ -477,8 +473,6 @@ namespace Bribenia.Views
         private void ShowApuBank_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void ShowDiary_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void ShowItemHistory_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
-        private void LinkQuantity_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
-        private void UnlinkQuantity_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
     }
 
     /// <summary>El cronograma de la alternativa en curso, escrito en el formato de intercambio elegido.</summary>

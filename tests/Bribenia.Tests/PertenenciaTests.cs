@@ -1,8 +1,12 @@
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
 using Bribenia.Helpers;
 using Bribenia.Models;
 using Bribenia.Services;
 using Bribenia.Services.Pertenencia;
+using Bribenia.ViewModels;
 using Xunit;
+using App = Autodesk.Revit.ApplicationServices.Application;
 
 namespace Bribenia.Tests;
 
@@ -14,7 +18,18 @@ public class PertenenciaTests
     internal const string U2 = "1a2b3c4d-0000-4000-8000-000000000002-00000102";
     const string U3 = "1a2b3c4d-0000-4000-8000-000000000003-00000103";
     static readonly ClaveDeTabla Tabla = ClaveDeTabla.Crear(Model, Suid)!;
-    static readonly EstadoDelDocumento Doc = new(Guid.NewGuid(), 1);
+    // The schedule's elements in a stand-in model, read by the program's element query.
+    static readonly Document Modelo = CrearModelo();
+    static EstadoDelDocumento Doc => RevitDocumentContext.Read(Modelo);
+    static IConsultaDeElementos Consulta() => new ConsultaDeElementos(Modelo, Model);
+
+    static Document CrearModelo()
+    {
+        var doc = new Document(new App(), "M", "/m.rvt");
+        foreach (var uid in new[] { U1, U2, U3 }) doc.Add(new Element(), uid);
+        RevitDocumentContext.EnsureOpenInApiContext(doc);
+        return doc;
+    }
 
     // A grouped schedule: field 10 is the level it groups by, field 30 the volume.
     internal static VistaDeTabla Vista(string[][]? filas = null, bool itemizada = false, int[]? agrupadores = null,
@@ -41,19 +56,12 @@ public class PertenenciaTests
         PlanningData = new PlanningEntry(),
     };
 
-    sealed class Consulta : IConsultaDeElementos
-    {
-        public string ModelKey => Model;
-        public EstadoDelDocumento Documento => Doc;
-        public ConsultaDeElemento Consultar(string uniqueId) => new(EstadoDeConsulta.Vivo, 100 + uniqueId[^1] - '0', "Muro");
-    }
-
     static (SesionDeComprobacion Sesion, ContextoVigente Contexto, CapturaDeTabla Captura) Capturar(
         BudgetItem item, SesionDeComprobacion? sesion = null)
     {
         sesion ??= new SesionDeComprobacion();
         var leidas = PlanDeLectura.Crear([item]).Ejecutar(sesion,
-            (t, pasada) => pasada.RecibirCaptura(t, Vista(), Cuerpo(), Doc, Doc, new Consulta(), true));
+            (t, pasada) => pasada.RecibirCaptura(t, Vista(), Cuerpo(), Doc, Doc, Consulta(), true));
         return (sesion, sesion.Ahora(new Dictionary<string, EstadoDelDocumento> { [Model] = Doc }), leidas[Tabla].Captura!);
     }
 
@@ -184,12 +192,12 @@ public class PertenenciaTests
         Assert.Equal([Tabla], plan.Tablas);
         var sesion = new SesionDeComprobacion();
         var pasada = sesion.NuevaPasada();
-        Assert.NotNull(pasada.RecibirCaptura(Tabla, Vista(), Cuerpo(), Doc, Doc, new Consulta(), true).Captura);
-        Assert.Equal(MotivoDePertenencia.CapturaRepetida, pasada.RecibirCaptura(Tabla, Vista(), Cuerpo(), Doc, Doc, new Consulta(), true).Motivo);
+        Assert.NotNull(pasada.RecibirCaptura(Tabla, Vista(), Cuerpo(), Doc, Doc, Consulta(), true).Captura);
+        Assert.Equal(MotivoDePertenencia.CapturaRepetida, pasada.RecibirCaptura(Tabla, Vista(), Cuerpo(), Doc, Doc, Consulta(), true).Motivo);
         Assert.Equal(MotivoDePertenencia.ContextoCambio, sesion.NuevaPasada()
-            .RecibirCaptura(Tabla, Vista(), Cuerpo(), Doc, Doc with { Generacion = 2 }, new Consulta(), true).Motivo);
+            .RecibirCaptura(Tabla, Vista(), Cuerpo(), Doc, Doc with { Generacion = 2 }, Consulta(), true).Motivo);
         Assert.Equal(MotivoDePertenencia.CapturaIncompleta, sesion.NuevaPasada()
-            .RecibirCaptura(Tabla, Vista(), Cuerpo() with { CeldasNoLeidas = 1 }, Doc, Doc, new Consulta(), true).Motivo);
+            .RecibirCaptura(Tabla, Vista(), Cuerpo() with { CeldasNoLeidas = 1 }, Doc, Doc, Consulta(), true).Motivo);
         Assert.Equal(MotivoDePertenencia.ConsultaFallida, plan.Ejecutar(sesion, (_, _) => throw new IOException())[Tabla].Motivo);
     }
 
@@ -204,7 +212,7 @@ public class PertenenciaTests
         Assert.Equal(12.5, r.CantidadViva);
         Assert.True(sesion.Publicar([r], contexto, () => { }));
         Assert.Equal([U1, U2], item.LinkedElementUniqueIds);
-        Assert.Equal([101L, 102L], item.LinkedElementIds);
+        Assert.Equal([Modelo.GetElement(U1)!.Id.Value, Modelo.GetElement(U2)!.Id.Value], item.LinkedElementIds);
         Assert.True(item.IdentityResolved);
         var otroDocumento = sesion.Ahora(new Dictionary<string, EstadoDelDocumento> { [Model] = Doc with { Generacion = 2 } });
         Assert.Equal(MotivoDePertenencia.ContextoCambio, sesion.Verificar(item, captura, otroDocumento).Motivo);
@@ -243,5 +251,201 @@ public class PertenenciaTests
         item.PlanningData!.ProgressPercent = 10;
         Assert.False(autorizado.TryValidar([capitulo], out bloqueos));
         Assert.Equal(MotivoDePertenencia.AvanceDesalineado, Assert.Single(bloqueos).Motivo);
+    }
+
+    /// <summary>
+    /// A model with three walls and an itemized schedule of their Marca (field 0) and Volumen (field 1), and a
+    /// budget with one line linked to each wall's row (volumes 5, 7.5 and 12).
+    /// </summary>
+    sealed class Obra
+    {
+        public readonly Document Doc;
+        public readonly UIApplication Ui;
+        public readonly List<Element> Muros = new();
+        public readonly ViewSchedule Tabla;
+        public readonly BudgetViewModel Vm;
+        public readonly List<BudgetItem> Partidas = new();
+
+        public Obra()
+        {
+            var app = new App();
+            Doc = new Document(app, "Obra", Path.Combine(Directory.CreateTempSubdirectory().FullName, "obra.rvt"));
+            var categoria = new Category(-2000011, "Muros");
+            var marca = new InternalDefinition("Marca", SpecTypeId.String.Text);
+            var volumen = new InternalDefinition("Volumen", SpecTypeId.String.Text);
+            var campos = new[] { Doc.Add(new ParameterElement(marca)).Id, Doc.Add(new ParameterElement(volumen)).Id };
+            foreach (var (nombre, cantidad) in new[] { ("M1", "5"), ("M2", "7.5"), ("M3", "12") })
+            {
+                var muro = Doc.Add(new Element { Category = categoria });
+                muro.AddParameter(marca, nombre);
+                muro.AddParameter(volumen, cantidad);
+                Muros.Add(muro);
+            }
+            Tabla = Doc.Add(new ViewSchedule(categoria.Id) { Name = "Muros" });
+            using (var t = new Transaction(Doc, "campos"))
+            {
+                t.Start();
+                foreach (var campo in campos) Tabla.Definition.AddField(new SchedulableField(ScheduleFieldType.Instance, campo));
+                t.Commit();
+            }
+            app.ActiveUIDocument = new UIDocument(Doc, Doc.Add(new View3D()));
+            Ui = new UIApplication(app);
+            Vm = new BudgetViewModel(Doc, Ui);
+            foreach (var muro in Muros) Partidas.Add(Vincular(muro, Tabla.UniqueId));
+            Vm.HasUnsavedChanges = false;
+        }
+
+        public BudgetItem Vincular(Element muro, string tabla)
+        {
+            var item = Vm.CreateChildInChapter(Vm.Chapters[0])!;
+            var sello = SelloDeEnlace.NoAgrupada(NaturalezaDelVinculo.FilaIndividual, ClaveDeTabla.Crear(Doc.ProjectInformation.UniqueId, tabla)!);
+            item.CustomName = muro.LookupParameter("Marca")!.AsString()!;
+            item.Quantity = item.LinkedBaseQuantity = double.Parse(muro.LookupParameter("Volumen")!.AsString()!, System.Globalization.CultureInfo.InvariantCulture);
+            item.SourceModelKey = Doc.ProjectInformation.UniqueId;
+            item.SourceScheduleUniqueId = tabla;
+            item.SourceScheduleIdValue = Doc.GetElement(tabla)?.Id.Value ?? -1;
+            item.SourceColumnFieldId = 1;
+            item.SourceLinkSeal = ((CreacionDeSello.Creado)sello).Sello.Serializar();
+            item.LinkedElementUniqueIds = [muro.UniqueId];
+            return item;
+        }
+
+        public void Cambiar(Element muro, string volumen)
+        {
+            using var t = new Transaction(Doc, "volumen");
+            t.Start();
+            muro.LookupParameter("Volumen")!.Set(volumen);
+            t.Commit();
+        }
+
+        // The host runs the queued read at its next idle moment.
+        public void Sincronizar(IEnumerable<BudgetItem>? partidas = null)
+        {
+            Assert.True(Vm.SincronizarCantidades(partidas));
+            Vm.EventoDeLectura.Run(Ui);
+        }
+    }
+
+    // R6 through "Sincronizar cantidades": a wall's volume changes in the model, the sync takes it into its line
+    // as one undoable edit and publishes the line's member; the other lines keep theirs.
+    [Fact]
+    public void SyncTakesTheModelsQuantityIntoTheLine()
+    {
+        var o = new Obra();
+        o.Cambiar(o.Muros[0], "6.25");
+        o.Sincronizar();
+        var item = o.Partidas[0];
+        Assert.Equal((6.25, 6.25), (item.Quantity, item.LinkedBaseQuantity));
+        Assert.Equal([o.Muros[0].Id.Value], item.LinkedElementIds);
+        Assert.True(item.IdentityResolved && o.Vm.HasUnsavedChanges);
+        Assert.Equal([7.5, 12], o.Partidas.Skip(1).Select(p => p.Quantity));
+        Assert.Empty(o.Vm.DiagnosticoDeLectura);
+        o.Vm.UndoCommand.Execute(null);
+        Assert.Equal(5, o.Vm.Chapters[0].Items[0].Quantity);
+    }
+
+    // The sync's diagnostic: a row whose quantity cannot be read keeps the line's quantity and is listed with
+    // its failure; a line whose schedule is gone is listed with its abstention text.
+    [Fact]
+    public void LinesTheSyncCannotReadKeepTheirQuantityAndAreListed()
+    {
+        var o = new Obra();
+        o.Cambiar(o.Muros[1], "n/d");
+        var huerfana = o.Vincular(o.Muros[2], o.Muros[2].UniqueId);
+        o.Sincronizar();
+        Assert.Equal([5, 7.5, 12, 12], o.Partidas.Append(huerfana).Select(p => p.Quantity));
+        Assert.Equal([$"{o.Partidas[1].Code} M2: {MotivoDePertenencia.GrupoNoVerificable}",
+            $"{huerfana.Code} M3: {L10n.Get("L_Pert_Abst_SinCaptura")}"], o.Vm.DiagnosticoDeLectura);
+        Assert.True(o.Partidas[0].IdentityResolved);
+    }
+
+    // "Actualizar elementos registrados": the line's saved elements, and its quantity, are read again from the
+    // model; only the lines asked for are read.
+    [Fact]
+    public void UpdatingSavedElementsRereadsOnlyTheLinesAsked()
+    {
+        var o = new Obra();
+        o.Partidas[0].LinkedElementIds = [999];
+        o.Cambiar(o.Muros[0], "5.5");
+        o.Cambiar(o.Muros[1], "8");
+        Assert.True(o.Vm.PuedeActualizarElementosGuardados(o.Partidas[0]));
+        o.Sincronizar([o.Partidas[0]]);
+        Assert.Equal([o.Muros[0].Id.Value], o.Partidas[0].LinkedElementIds);
+        Assert.Equal((5.5, 7.5), (o.Partidas[0].Quantity, o.Partidas[1].Quantity));
+    }
+
+    // R7 through "Avance físico: vincular a 4D": the line's element takes the percentage through a progress
+    // ticket, and "Deshacer avance físico (0 %)" brings it back to 0 %.
+    [Fact]
+    public void PhysicalProgressGoesThroughATicketAndIsUndoneToZero()
+    {
+        var o = new Obra();
+        var item = o.Partidas[1];
+        item.PlanningData = new PlanningEntry();
+        foreach (var porcentaje in new[] { 40.0, 0 })
+        {
+            Assert.True(o.Vm.AvanceFisico(item, porcentaje));
+            o.Vm.EventoDeLectura.Run(o.Ui);
+            Assert.Equal(porcentaje, item.PlanningData.ProgressPercent);
+            Assert.Equal(porcentaje, Assert.Single(item.ElementProgressHistory).ProgressPercent);
+            Assert.Equal(porcentaje, item.ElementProgress[o.Muros[1].Id.Value]);
+        }
+        // Without planning no ticket opens, and nothing is written.
+        o.Partidas[0].PlanningData = null;
+        o.Vm.AvanceFisico(o.Partidas[0], 50);
+        o.Vm.EventoDeLectura.Run(o.Ui);
+        Assert.Empty(o.Partidas[0].ElementProgressHistory);
+    }
+
+    // R8 after opening: a budget saved with a line's physical progress is opened again; once the host runs the
+    // opening pass, the line's check is published for the opening and its progress is authorized.
+    [Fact]
+    public void OpeningPassAuthorizesTheSavedProgress()
+    {
+        var o = new Obra();
+        var item = o.Partidas[1];
+        var plan = new PlanningEntry { ItemCode = item.Code, BudgetReference = item };
+        item.PlanningData = plan;
+        o.Vm.PlanningEntries.Add(plan);
+        o.Vm.AvanceFisico(item, 40);
+        o.Vm.EventoDeLectura.Run(o.Ui);
+        o.Vm.CurrentFilePath = Path.Combine(Path.GetDirectoryName(o.Doc.PathName)!, "obra.xlsx");
+        o.Vm.SaveBudgetCommand.Execute(null);
+
+        var abierto = new BudgetViewModel(o.Doc.NewWrapper(), o.Ui);
+        abierto.OpenLinkedFile(o.Vm.CurrentFilePath);
+        var modelo = new Dictionary<string, EstadoDelDocumento> { [o.Doc.ProjectInformation.UniqueId] = RevitDocumentContext.Read(o.Doc) };
+        AvanceAutorizado? Autorizado(out IReadOnlyList<BloqueoDeAvance> bloqueos) => AvanceAutorizado.Prevalidar(abierto.Chapters,
+            abierto.SesionDeComprobacion, () => abierto.SesionDeComprobacion.Ahora(modelo), out bloqueos);
+        Assert.Null(Autorizado(out var bloqueos));
+        Assert.Equal(MotivoDePertenencia.Pendiente, Assert.Single(bloqueos).Motivo);
+        abierto.EventoDeLectura.Run(o.Ui);
+        Assert.Equal(40, Autorizado(out bloqueos)!.Porcentajes[item.Id], 9);
+        Assert.Empty(abierto.DiagnosticoDeLectura);
+    }
+
+    // R3 through the sync: a schedule grouped by Marca (not itemized, Volumen totalled) gives a line sealed to
+    // the group "A" the group's live total, and its members are the group's walls.
+    [Fact]
+    public void SyncTakesAGroupedRowsTotal()
+    {
+        var o = new Obra();
+        using (var t = new Transaction(o.Doc, "agrupar"))
+        {
+            t.Start();
+            o.Muros[1].LookupParameter("Marca")!.Set("M1");
+            var def = o.Tabla.Definition;
+            def.IsItemized = false;
+            def.AddSortGroupField(new ScheduleSortGroupField(def.GetField(0).FieldId));
+            def.GetField(1).DisplayType = ScheduleFieldDisplayType.Totals;
+            t.Commit();
+        }
+        var item = o.Partidas[0];
+        item.SourceLinkSeal = ((CreacionDeSello.Creado)SelloDeEnlace.FilaAgrupada(ClaveDeTabla.Crear(item.SourceModelKey, o.Tabla.UniqueId)!,
+            [ValorDeAgrupador.Crear(0, "M1")!])).Sello.Serializar();
+        o.Cambiar(o.Muros[0], "6");
+        o.Sincronizar([item]);
+        Assert.Equal(13.5, item.Quantity);
+        Assert.Equal(o.Muros.Take(2).Select(m => m.UniqueId).Order(), item.LinkedElementUniqueIds.Order());
     }
 }
