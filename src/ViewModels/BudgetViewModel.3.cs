@@ -392,7 +392,10 @@ public partial class BudgetViewModel
 
     private void OnItemCostChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == nameof(BudgetItem.TotalCost)) RefreshBudgetTotals();
+        if (e.PropertyName != nameof(BudgetItem.TotalCost)) return;
+        RefreshBudgetTotals();
+        // Una cantidad o un precio cambiados en una celda también dejan el presupuesto sin guardar.
+        if (!_cargandoArchivo) HasUnsavedChanges = true;
     }
 
     /// <summary>

@@ -43,16 +43,17 @@ public class BudgetModelTests
         Assert.Same(sub, root.FindChapterContaining(wall));
         Assert.Equal(("Capítulo", "Subcapítulo", "01.01"), (root.Nivel, sub.Nivel, sub.CodigoPresupuesto));
 
-        // The view-model's totals follow a quantity typed in a cell, resources added and an item
-        // deleted from the window.
+        // The view-model's totals (and its unsaved flag) follow a quantity typed in a cell, resources
+        // added and an item deleted from the window.
         var vm = new BudgetViewModel(null!);
         var cell = vm.CreateChildInChapter(vm.Chapters[0])!;
         cell.Quantity = 10;
         var brick = Res("Brick", ResourceType.Material, 2, 5);
         vm.AddResourceToItem(cell, brick);
         vm.AddResourceToItem(cell, Res("Mason", ResourceType.Labor, 0.5, 20));
+        vm.HasUnsavedChanges = false;
         brick.Quantity = 4;
-        Assert.Equal((300.0, 200.0, 100.0), (vm.DirectCost, vm.MaterialTotal, vm.LaborTotal));
+        Assert.Equal((300.0, 200.0, 100.0, true), (vm.DirectCost, vm.MaterialTotal, vm.LaborTotal, vm.HasUnsavedChanges));
         Assert.True(vm.ApplyTreeEdit(() => vm.Chapters[0].Items.Remove(cell)));
         Assert.Equal((0.0, 0.0), (vm.DirectCost, vm.MaterialTotal));
     }
