@@ -11,7 +11,7 @@ public sealed class AccountingAccount
     public double Cost { get; set; }
 }
 
-/// <summary>Factor propio del presupuesto (porcentaje sobre el costo directo).</summary>
+/// <summary>Factor propio del presupuesto: porcentaje del costo directo, o del neto más el IVA si va después del IVA.</summary>
 public sealed class BudgetCustomFactor
 {
     public string Name { get; set; } = "";

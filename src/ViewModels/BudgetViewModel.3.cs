@@ -398,6 +398,10 @@ public partial class BudgetViewModel
         if (!_cargandoArchivo) HasUnsavedChanges = true;
     }
 
+    /// <summary>La base de los factores posteriores al IVA, como en el libro: el neto más el IVA.</summary>
+    private double BaseDeFactoresPosteriores
+        => DirectCost + OverheadAmount + ProfitAmount + CustomFactorsBeforeTaxTotal + TaxAmount;
+
     /// <summary>
     /// Gastos generales y utilidad sobre el costo directo, factores antes y después del IVA, e IVA
     /// como lo calcula el libro guardado: con alguna categoría exenta, sobre las categorías
@@ -408,13 +412,13 @@ public partial class BudgetViewModel
         OverheadAmount = DirectCost * _overheadPercent / 100.0;
         ProfitAmount = DirectCost * _profitPercent / 100.0;
         CustomFactorsBeforeTaxTotal = CustomFactors.Where(f => f.AppliesBeforeTax).Sum(f => DirectCost * f.Percent / 100.0);
-        CustomFactorsAfterTaxTotal = CustomFactors.Where(f => !f.AppliesBeforeTax).Sum(f => DirectCost * f.Percent / 100.0);
         TaxAmount = IvaHasExemptions ? IvaCalculator.Compute(DirectCost, MaterialTotal, LaborTotal, EquipmentTotal, SubcontractTotal,
             IvaApplyMaterial, IvaApplyLabor, IvaApplyEquipment, IvaApplySubcontract,
             overheadAmount: OverheadAmount, profitAmount: ProfitAmount,
             factorsBeforeTaxTotal: CustomFactorsBeforeTaxTotal, taxPercent: _taxPercent,
             includeOverheadProfit: IvaIncludeOverheadProfit).Monto
             : (DirectCost + CustomFactorsBeforeTaxTotal + (IvaIncludeOverheadProfit ? OverheadAmount + ProfitAmount : 0)) * _taxPercent / 100.0;
+        CustomFactorsAfterTaxTotal = CustomFactors.Where(f => !f.AppliesBeforeTax).Sum(f => BaseDeFactoresPosteriores * f.Percent / 100.0);
         GrandTotal = DirectCost + OverheadAmount + ProfitAmount + CustomFactorsBeforeTaxTotal + TaxAmount
                      + CustomFactorsAfterTaxTotal;
         foreach (var n in new[] { nameof(OverheadAmount), nameof(ProfitAmount), nameof(CustomFactorsBeforeTaxTotal),

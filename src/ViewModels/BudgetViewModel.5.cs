@@ -14,7 +14,7 @@ public partial class BudgetViewModel
         var antes = CustomFactors.Where(f => f.AppliesBeforeTax)
             .Select(f => new HtmlFactorLine { Nombre = f.Name, Pct = f.Percent, Monto = DirectCost * f.Percent / 100.0 }).ToList();
         var despues = CustomFactors.Where(f => !f.AppliesBeforeTax)
-            .Select(f => new HtmlFactorLine { Nombre = f.Name, Pct = f.Percent, Monto = DirectCost * f.Percent / 100.0 }).ToList();
+            .Select(f => new HtmlFactorLine { Nombre = f.Name, Pct = f.Percent, Monto = BaseDeFactoresPosteriores * f.Percent / 100.0 }).ToList();
         return new BudgetMoneySnapshot
         {
             CostoDirecto = DirectCost, GgPct = _overheadPercent, Gg = OverheadAmount,

@@ -235,7 +235,7 @@ public class ViewModelTests
         Partida(vm, "Flete", 1, 1000);
         Assert.Equal((2000 + 40) * 0.19, vm.TaxAmount, 6);
         vm.CustomFactors.Add(new BudgetCustomFactor { Name = "Imprevistos", Percent = 5, AppliesBeforeTax = false });
-        Assert.Equal(2000 * 1.17 + vm.TaxAmount + 100, vm.GrandTotal, 6);
+        Assert.Equal((2000 * 1.17 + vm.TaxAmount) * 1.05, vm.GrandTotal, 6);   // after tax: 5 % of net plus IVA
     }
 
     // S12: the linked-models audit reads the model's RVT links and the items' schedule links.

@@ -60,8 +60,8 @@ public class WindowTests
         Assert.Contains(wb.Worksheet(1).CellsUsed(), x => x.DataType == XLDataType.Number && Math.Abs(x.GetDouble() - 1900.0 / 1520) < 1e-9);
     }
 
-    // S10 + S9: the report shows the window's IVA and grand total, as the saved budget does, with a
-    // category exempt and without; the analysis and the cover follow a quantity typed in a cell, and the
+    // S10 + S9: the report shows the window's IVA and grand total (an after-tax factor included), as the
+    // saved budget does, with a category exempt and without; the analysis and the cover follow a quantity typed in a cell, and the
     // cover keeps its band colour.
     [Fact]
     public void ReportMatchesTheWindowAndTheSavedBudget()
@@ -73,6 +73,7 @@ public class WindowTests
         vm.TaxPercent = 19;
         vm.ProjectSquareMeters = 100;
         vm.CoverBandColorOverride = "#112233";
+        vm.CustomFactors.Add(new BudgetCustomFactor { Name = "Seguro", Percent = 3, AppliesBeforeTax = false });
         string dir = Directory.CreateTempSubdirectory().FullName, report = Path.Combine(dir, "r.xlsx");
         vm.CurrentFilePath = Path.Combine(dir, "Casa.xlsx");
         foreach (bool laborExempt in new[] { true, false })
