@@ -309,9 +309,10 @@ public partial class BudgetViewModel : INotifyPropertyChanged
             // values are put back afterwards, even when the export fails. The dictionary is keyed
             // by item reference.
             var savedQuantities = new Dictionary<BudgetItem, double>();
+            bool sinGuardar = HasUnsavedChanges;
             foreach (var ch in Chapters) foreach (var item in ch.GetAllItems()) { savedQuantities[item] = item.Quantity; item.Quantity = 0; }
             try { _exportService.ExportToExcel(Chapters, _doc?.Title ?? "Plantilla", fileDialog.FileName, 0, 0, 0); }
-            finally { foreach (var kvp in savedQuantities) kvp.Key.Quantity = kvp.Value; }
+            finally { foreach (var kvp in savedQuantities) kvp.Key.Quantity = kvp.Value; HasUnsavedChanges = sinGuardar; }
             StatusMessage = string.Format(L10n.Get("L_Sta_PlantillaGuardada"), Path.GetFileName(fileDialog.FileName));
         }
         catch (Exception ex) { StatusMessage = string.Format(L10n.Get("L_Sta_ErrorGuardarPlantilla"), ex.Message); Bribenia.Helpers.Logger.LogError("[Template] Error saving", ex); }
@@ -428,7 +429,10 @@ public partial class BudgetViewModel : INotifyPropertyChanged
                 if (removed) break;
             }
         }
+        RenumberSiblings(Chapters, "");
+        SyncPlanningOrderToBudget();
         RefreshBudgetTotals();
+        HasUnsavedChanges = true;
         StatusMessage = string.Format(L10n.Get("L_Sta_CapituloEliminado"), name);
     }
 
@@ -445,6 +449,7 @@ public partial class BudgetViewModel : INotifyPropertyChanged
         SelectedChapter.Items.Insert(idx, clone);
         RenumberChapter(SelectedChapter);
         RefreshBudgetTotals();
+        HasUnsavedChanges = true;
         SelectedBudgetItem = clone;
         StatusMessage = string.Format(L10n.Get("L_Sta_PartidaDuplicada"), clone.DisplayName);
         // ItemMoved is raised for the clone as well, so listeners treat a duplicate like a move.

@@ -372,15 +372,20 @@ public partial class BudgetViewModel
     public double TaxAmount { get; private set; }
     public double GrandTotal { get; private set; }
 
-    // Partidas cuyo costo se sigue: una edición en una celda también rehace los totales.
-    private List<BudgetItem> _itemsSeguidos = new();
+    // Partidas cuyo costo se sigue, con lo que sumaba cada una: una edición en una celda corrige
+    // los totales con su diferencia, sin recorrer todo el presupuesto.
+    private Dictionary<BudgetItem, double[]> _itemsSeguidos = new(ReferenceEqualityComparer.Instance);
+
+    private static double[] Costos(BudgetItem i)
+        => new[] { i.TotalCost, i.MaterialTotal, i.LaborTotal, i.EquipmentTotal, i.SubcontractTotal };
 
     /// <summary>Recalcula el costo directo y sus desgloses; luego los montos de los coeficientes.</summary>
     private void RefreshBudgetTotals()
     {
-        foreach (var i in _itemsSeguidos) i.PropertyChanged -= OnItemCostChanged;
-        _itemsSeguidos = Chapters.SelectMany(c => c.GetAllItems()).ToList();
-        foreach (var i in _itemsSeguidos) i.PropertyChanged += OnItemCostChanged;
+        foreach (var i in _itemsSeguidos.Keys) i.PropertyChanged -= OnItemCostChanged;
+        _itemsSeguidos = new(ReferenceEqualityComparer.Instance);
+        foreach (var i in Chapters.SelectMany(c => c.GetAllItems())) _itemsSeguidos[i] = Costos(i);
+        foreach (var i in _itemsSeguidos.Keys) i.PropertyChanged += OnItemCostChanged;
         DirectCost = Chapters.Sum(c => c.Subtotal);
         MaterialTotal = Chapters.Sum(c => c.MaterialSubtotal);
         LaborTotal = Chapters.Sum(c => c.LaborSubtotal);
@@ -392,8 +397,16 @@ public partial class BudgetViewModel
 
     private void OnItemCostChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName != nameof(BudgetItem.TotalCost)) return;
-        RefreshBudgetTotals();
+        if (e.PropertyName != nameof(BudgetItem.TotalCost) || sender is not BudgetItem item
+            || !_itemsSeguidos.TryGetValue(item, out var antes)) return;
+        var ahora = _itemsSeguidos[item] = Costos(item);
+        DirectCost += ahora[0] - antes[0];
+        MaterialTotal += ahora[1] - antes[1];
+        LaborTotal += ahora[2] - antes[2];
+        EquipmentTotal += ahora[3] - antes[3];
+        SubcontractTotal += ahora[4] - antes[4];
+        OnPropertyChanged(nameof(DirectCost));
+        RefreshCoefficientTotals();
         // Una cantidad o un precio cambiados en una celda también dejan el presupuesto sin guardar.
         if (!_cargandoArchivo) HasUnsavedChanges = true;
     }
@@ -693,7 +706,7 @@ public partial class BudgetViewModel
             Name = L10n.Get("L_Hierarchy_NewSubChapterName")
         };
         chapter.SubChapters.Add(sub);
-        RenumberChapter(chapter);
+        RenumberSiblings(Chapters, "");
         chapter.IsExpanded = true;
         SelectedBudgetItem = null;
         SelectedChapter = sub;
@@ -795,6 +808,8 @@ public partial class BudgetViewModel
         if (PlanningEntries.Count == 0) return;
         var orden = Chapters.SelectMany(c => c.GetAllItems()).Select((item, i) => (item, i))
             .ToDictionary(p => (object)p.item, p => p.i, ReferenceEqualityComparer.Instance);
+        // La fila de una partida que ya no está suelta su código: no se pega a la que lo hereda.
+        foreach (var e in PlanningEntries) if (e.BudgetReference is BudgetItem b && !orden.ContainsKey(b)) e.ItemCode = "";
         var ordenadas = PlanningEntries
             .Select((e, i) => (e, pos: e.BudgetReference != null && orden.TryGetValue(e.BudgetReference, out var p) ? p : int.MaxValue, i))
             .OrderBy(x => x.pos).ThenBy(x => x.i).Select(x => x.e).ToList();

@@ -130,8 +130,20 @@ public class ViewModelTests
         Assert.Equal((100000.0 + 600, true, "MA"), (vm.DirectCost, vm.HasUnsavedChanges, arena.CodePrefix));
         vm.UndoCommand.Execute(null);
         Assert.Equal(100000, vm.DirectCost);
+        var rows = vm.Chapters[0].Items.Take(2).Select(i => i.PlanningData = new PlanningEntry { ItemCode = i.Code, BudgetReference = i }).ToList();
+        foreach (var row in rows) vm.PlanningEntries.Add(row);
         Assert.True(vm.ApplyTreeEdit(() => vm.Chapters[0].Items.Remove(vm.Chapters[0].Items[0])));
         Assert.Equal(new[] { "01.02", "01.03" }, vm.Chapters[0].Items.Select(i => i.Code));
+        Assert.Equal(("", "01.02"), (rows[0].ItemCode, rows[1].ItemCode));   // the deleted item's row lets go of its code
+
+        // A sub-chapter after a gap (01.02 alone) and a duplicated item keep every code unique; the duplicate marks the budget unsaved.
+        sub.Code = "01.02";
+        vm.CreateSubChapterInside(vm.Chapters[0]);
+        vm.HasUnsavedChanges = false;
+        (vm.SelectedChapter, vm.SelectedBudgetItem) = (vm.Chapters[0], losa);
+        vm.DuplicateItemCommand.Execute(null);
+        var codes = vm.Chapters[0].GetAllChapters().Select(c => c.Code).Concat(Items(vm).Select(i => i.Code)).ToList();
+        Assert.Equal((codes.Count, true), (codes.Distinct().Count(), vm.HasUnsavedChanges));
     }
 
     // S4: undo after a tree edit restores the tree (planning follows the restored item); redo brings the edit back.
