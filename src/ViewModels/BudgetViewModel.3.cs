@@ -933,6 +933,9 @@ public partial class BudgetViewModel
     /// </summary>
     public void GuardarLineaBase(string nombre)
     {
+        // Las hojas guardan las líneas base por nombre: dos con el mismo se fundirían al abrir.
+        string propio = nombre;
+        for (int n = 2; _baselines.Any(b => b.Name == nombre); n++) nombre = $"{propio} ({n})";
         var linea = new BudgetBaseline { Name = nombre, Timestamp = DateTime.Now };
         void Recorrer(BudgetChapter ch, string ruta)
         {

@@ -31,26 +31,28 @@ public partial class BudgetViewModel
     /// <summary>Mensaje «Abriendo…» mientras dura la apertura; al cerrar, el cursor vuelve.</summary>
     private IDisposable BeginOpeningFeedback(string filePath)
     {
-        StatusMessage = string.Format(L10n.Get("L_Sta_Abriendo"), Path.GetFileName(filePath));
+        string antes = StatusMessage, abriendo = StatusMessage = string.Format(L10n.Get("L_Sta_Abriendo"), Path.GetFileName(filePath));
+        // Una apertura que se detiene sin abrir nada deja el mensaje que había.
+        void AlCerrar() { if (StatusMessage == abriendo) StatusMessage = antes; }
         // Una ventana solo se muestra desde el hilo de la interfaz (STA); fuera de él queda el mensaje de estado.
-        return Thread.CurrentThread.GetApartmentState() == ApartmentState.STA ? MostrarAvisoDeApertura(StatusMessage) : new Fin(() => { });
+        return Thread.CurrentThread.GetApartmentState() == ApartmentState.STA ? MostrarAvisoDeApertura(abriendo, AlCerrar) : new Fin(AlCerrar);
     }
 
     // En método propio, como los diálogos: el resto del flujo no carga WPF.
-    private static IDisposable MostrarAvisoDeApertura(string mensaje)
+    private static IDisposable MostrarAvisoDeApertura(string mensaje, Action alCerrar)
     {
         var aviso = new System.Windows.Window
         {
             Title = "Bribenia", Content = new System.Windows.Controls.TextBlock { Text = mensaje, Margin = new Thickness(24, 16, 24, 16) },
             SizeToContent = SizeToContent.WidthAndHeight, WindowStyle = WindowStyle.ToolWindow, ResizeMode = ResizeMode.NoResize,
-            WindowStartupLocation = WindowStartupLocation.CenterScreen, ShowInTaskbar = false, ShowActivated = false, Topmost = true
+            WindowStartupLocation = WindowStartupLocation.CenterScreen, ShowInTaskbar = false, ShowActivated = false
         };
         new System.Windows.Interop.WindowInteropHelper(aviso).Owner = DialogOwner.ResolveOwnerHandle();
         System.Windows.Input.Mouse.OverrideCursor = System.Windows.Input.Cursors.Wait;
         aviso.Show();
         // La apertura ocupa el hilo de la interfaz: el aviso se dibuja antes de que empiece.
         aviso.Dispatcher.Invoke(() => { }, System.Windows.Threading.DispatcherPriority.Render);
-        return new Fin(() => { aviso.Close(); System.Windows.Input.Mouse.OverrideCursor = null; });
+        return new Fin(() => { aviso.Close(); System.Windows.Input.Mouse.OverrideCursor = null; alCerrar(); });
     }
 
     private sealed class Fin : IDisposable

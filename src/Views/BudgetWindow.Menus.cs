@@ -83,8 +83,11 @@ namespace Bribenia.Views
         private void OpenInNewWindow_Click(object sender, RoutedEventArgs e)
         {
             var vm = Vm.ParaElMismoModelo();
+            string antes = vm.StatusMessage;
             vm.ExecuteLoadBudgetPublic();
             if (vm.CurrentFilePath != null) ShowInNewWindow(vm);
+            // Lo que no se pudo abrir se cuenta en esta ventana: la nueva no llega a mostrarse.
+            else if (vm.StatusMessage != antes) Vm.StatusMessage = vm.StatusMessage;
         }
 
         private void NewWindow_Click(object sender, RoutedEventArgs e) => ShowInNewWindow(Vm.ParaElMismoModelo());

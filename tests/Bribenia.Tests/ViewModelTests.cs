@@ -84,6 +84,13 @@ public class ViewModelTests
         second.OpenLinkedFile(saved.CurrentFilePath);
         Assert.Equal(("Radier", "Casa", false), (Items(second).Single().DisplayName, second.ProjectDocTitle, second.IsModelMismatch));
         Assert.Equal("Muro", Items(first).Single().DisplayName);
+
+        // A workbook with no budget opens nothing and leaves the status as it was, not "opening…".
+        string empty = Path.Combine(folder, "Vacio.xlsx");
+        using (var wb = new ClosedXML.Excel.XLWorkbook()) { wb.AddWorksheet("Hoja1"); wb.SaveAs(empty); }
+        second.StatusMessage = "listo";
+        second.OpenLinkedFile(empty);
+        Assert.Equal(("listo", "Radier"), (second.StatusMessage, Items(second).Single().DisplayName));
     }
 
     // S3 + S5: inserting, converting a resource into an item, moving; a reused resource takes its twin's code;

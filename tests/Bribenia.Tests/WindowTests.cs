@@ -129,7 +129,7 @@ public class WindowTests
         Assert.False(vm.CompararConUltimaLineaBase());
         vm.GuardarLineaBase("Oferta");
         vm.Chapters[0].Items[0].Quantity = 20;
-        vm.GuardarLineaBase("Contrato");
+        vm.GuardarLineaBase("Oferta");   // a second version of the same name is saved under its own
         vm.CurrentFilePath = Path.Combine(Directory.CreateTempSubdirectory().FullName, "Casa.xlsx");
         vm.SaveBudgetCommand.Execute(null);
 
@@ -138,9 +138,9 @@ public class WindowTests
         reopened.Chapters[0].Items[0].Quantity = 30;
         Assert.True(reopened.CompararConUltimaLineaBase());
         var entry = reopened.ActiveBaseline!.Entries.Single();
-        Assert.Equal(("Contrato", "Muro", "01 General", 3800.0), (reopened.ActiveBaseline.Name, entry.Name, entry.ChapterPath, entry.Total));
+        Assert.Equal(("Oferta (2)", "Muro", "01 General", 3800.0), (reopened.ActiveBaseline.Name, entry.Name, entry.ChapterPath, entry.Total));
         Assert.Equal(("Cemento", "Material", 190.0), (entry.Resources.Single().Name, entry.Resources.Single().Type, entry.Resources.Single().Total));
-        Assert.Equal($"Contrato: {3800:N0} → {5700:N0}", reopened.BaselineComparisonSummary);
+        Assert.Equal($"Oferta (2): {3800:N0} → {5700:N0}", reopened.BaselineComparisonSummary);
     }
 
     // S14: the bounds captured when the window closes come back when it opens; an unreadable file gives none.

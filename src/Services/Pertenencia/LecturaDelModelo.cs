@@ -52,7 +52,7 @@ public static class LecturaDelModelo
         var campos = def.GetFieldOrder().Select(def.GetField).Where(f => !f.IsHidden).ToList();
         // Una tabla sin desglosar junta las filas por sus campos de orden: esos son los agrupadores.
         var agrupadores = Enumerable.Range(0, def.GetSortGroupFieldCount()).Select(i => def.GetSortGroupField(i).FieldId.IntegerValue);
-        if (DefinicionViva.Crear(def.IsItemized, false, campos.Select(f => f.FieldId.IntegerValue), agrupadores,
+        if (DefinicionViva.Crear(def.IsItemized, def.IsMaterialTakeoff, campos.Select(f => f.FieldId.IntegerValue), agrupadores,
                 campos.Where(f => f.IsCalculatedField).Select(f => f.FieldId.IntegerValue))
             is not CreacionDeDefinicion.Creada { Definicion: var definicion }) return null;
         var carpeta = Directory.CreateTempSubdirectory("bribenia-tabla").FullName;
