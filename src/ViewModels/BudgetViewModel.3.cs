@@ -432,8 +432,7 @@ public partial class BudgetViewModel
             includeOverheadProfit: IvaIncludeOverheadProfit).Monto
             : (DirectCost + CustomFactorsBeforeTaxTotal + (IvaIncludeOverheadProfit ? OverheadAmount + ProfitAmount : 0)) * _taxPercent / 100.0;
         CustomFactorsAfterTaxTotal = CustomFactors.Where(f => !f.AppliesBeforeTax).Sum(f => BaseDeFactoresPosteriores * f.Percent / 100.0);
-        GrandTotal = DirectCost + OverheadAmount + ProfitAmount + CustomFactorsBeforeTaxTotal + TaxAmount
-                     + CustomFactorsAfterTaxTotal;
+        GrandTotal = BaseDeFactoresPosteriores + CustomFactorsAfterTaxTotal;
         foreach (var n in new[] { nameof(OverheadAmount), nameof(ProfitAmount), nameof(CustomFactorsBeforeTaxTotal),
                      nameof(CustomFactorsAfterTaxTotal), nameof(TaxAmount), nameof(GrandTotal) })
             OnPropertyChanged(n);
