@@ -90,6 +90,7 @@ namespace Bribenia.Helpers
 
             // A retry reruns the whole pass with the same inputs. Any answer but Yes, including
             // closing the dialog, ends the loop.
+            int baseImages = sheet.Images.Count;
             while (true)
             {
                 try
@@ -101,6 +102,8 @@ namespace Bribenia.Helpers
                 catch (Exception ex)
                 {
                     Logger.LogError("[Ficha] Error generando la ficha técnica", ex);
+                    // Las capturas de la pasada fallida apuntan a PNG ya borrados.
+                    sheet.Images.RemoveRange(baseImages, sheet.Images.Count - baseImages);
                     _statusCallback?.Invoke("Error al generar la ficha: " + ex.Message);
 
                     // El PDF va al disco: casi siempre es el archivo abierto en otra
