@@ -159,10 +159,14 @@ public partial class ExportService
         {
             // Plan B: File.Replace no siempre puede; movemos el destino a bak y el temp al destino.
             string bak = targetPath + ".qtkbak";
-            try { if (System.IO.File.Exists(bak)) System.IO.File.Delete(bak); } catch { }
-            // If this move throws, the original stays in place and SaveToFile deletes the
-            // temporary copy.
-            System.IO.File.Move(targetPath, bak);
+            // If File.Replace already moved the original to the .qtkbak, it is kept there as is.
+            if (System.IO.File.Exists(targetPath))
+            {
+                try { if (System.IO.File.Exists(bak)) System.IO.File.Delete(bak); } catch { }
+                // If this move throws, the original stays in place and SaveToFile deletes the
+                // temporary copy.
+                System.IO.File.Move(targetPath, bak);
+            }
             try
             {
                 System.IO.File.Move(tempPath, targetPath);
