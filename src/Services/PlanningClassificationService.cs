@@ -93,7 +93,7 @@ public static class PlanningClassificationService
         var pending = changes.ToDictionary(c => c.StableId, StringComparer.Ordinal);
         // Summary rows keep their current values here, so a pending change naming a summary still
         // counts its current labels in the combined check rather than its proposed ones.
-        for (var i = 0; i < values.Length; i++) if (!values[i].e.IsSummary && pending.TryGetValue(values[i].e.StableId, out var c)) values[i] = (values[i].e, c.AfterZone, c.AfterStage);
+        for (var i = 0; i < values.Length; i++) if (!values[i].e.IsSummary && values[i].e.StableId is { } id && pending.TryGetValue(id, out var c)) values[i] = (values[i].e, c.AfterZone, c.AfterStage);
         ValidateValues(values);
         return valid;
     }
