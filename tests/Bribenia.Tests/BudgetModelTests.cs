@@ -19,7 +19,7 @@ public class BudgetModelTests
         return item;
     }
 
-    // B1: unit cost from resources, totals by type, chapter subtotals over sub-chapters.
+    // Unit cost from resources, totals by type, chapter subtotals over sub-chapters.
     [Fact]
     public void PricesItemsAndChaptersByResourceType()
     {
@@ -78,7 +78,7 @@ public class BudgetModelTests
         Assert.Same(copy, copy.Resources[2].Parent);
     }
 
-    // B6: reconcile, recode an account, names for a code, copy an account to the resource's twins.
+    // Reconcile, recode an account, names for a code, copy an account to the resource's twins.
     [Fact]
     public void ChartOfAccountsReconcilesRecodesResolvesAndPropagates()
     {
@@ -122,7 +122,7 @@ public class BudgetModelTests
         Assert.Equal(("100", "100"), (accounts[0].Code, r.AccountCode));
     }
 
-    // B10: figures of a shared-code proposal.
+    // Figures of a shared-code proposal.
     [Fact]
     public void SharedCodeProposalFigures()
     {
@@ -139,7 +139,7 @@ public class BudgetModelTests
         Assert.False(new CodigoCruzado { Caras = new[] { new CaraDeCodigo { Nombre = "Arena" }, new CaraDeCodigo { Nombre = "Grava" } } }.SoloDifiereLaUnidad);
     }
 
-    // B8: a typed formula (comma decimals too) becomes its value, a broken one is refused; thousands
+    // A typed formula (comma decimals too) becomes its value, a broken one is refused; thousands
     // only in groups of three, integer columns take no fraction, the keypad's decimal key types the
     // culture's separator.
     [Fact]

@@ -16,7 +16,7 @@ public class BudgetTreeTests
         return c;
     }
 
-    // B2: items cut from two branches land after the destination in tree order; resources move
+    // Items cut from two branches land after the destination in tree order; resources move
     // between items and both items are repriced. Dropped in the window, codes (and the planning row's)
     // follow the new places and the totals the moved resource.
     [Fact]
@@ -64,7 +64,7 @@ public class BudgetTreeTests
         Assert.Equal(new[] { a }, roots[0].Items);
     }
 
-    // B3: a block moves up as a unit; in/out change the level; a stale plan changes nothing. Moved in
+    // A block moves up as a unit; in/out change the level; a stale plan changes nothing. Moved in
     // the window, chapters and items are recoded by their new places.
     [Fact]
     public void BatchMoveUpInAndOut()
@@ -98,7 +98,7 @@ public class BudgetTreeTests
         Assert.Equal(new[] { d, b }, one.Items);
     }
 
-    // B4: the item is wrapped in a new chapter, under its old parent or as a new root after it.
+    // The item is wrapped in a new chapter, under its old parent or as a new root after it.
     [Fact]
     public void WrapItemInNewChapter()
     {
@@ -120,7 +120,7 @@ public class BudgetTreeTests
         Assert.Null(BudgetTreeGroupingService.WrapItem(roots, new BudgetItem(), true));
     }
 
-    // B5: outline levels open and close chapters and items.
+    // Outline levels open and close chapters and items.
     [Fact]
     public void OutlineLevels()
     {
@@ -143,7 +143,7 @@ public class BudgetTreeTests
         Assert.Equal(EsquemaDelArbol.ClaveTodo, EsquemaDelArbol.AClave(NivelDeEsquema.Todo));
     }
 
-    // B7: repeated or blank ids are found at any depth and regenerated; lookups refuse ambiguity.
+    // Repeated or blank ids are found at any depth and regenerated; lookups refuse ambiguity.
     [Fact]
     public void ChapterIdIntegrity()
     {

@@ -5,7 +5,7 @@ namespace Bribenia.Tests;
 
 public class UnsavedBudgetChangesTests
 {
-    // B9: save must succeed to go on, discard goes on, cancel stops; no changes never asks.
+    // Save must succeed to go on, discard goes on, cancel stops; no changes never asks.
     [Fact]
     public void GateAsksOnlyWithChangesAndHonoursTheDecision()
     {
