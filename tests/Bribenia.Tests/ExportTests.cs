@@ -49,7 +49,7 @@ public class ExportTests
         return new List<BudgetChapter> { gruesa, term };
     }
 
-    // E1 + the banner mend: the chapter subtotal sits under "Costo Total", like the items' totals.
+    // The chapter subtotal sits under "Costo Total", like the items' totals.
     [Fact]
     public void CsvPutsChapterSubtotalsUnderTheTotalColumn()
     {
@@ -63,7 +63,7 @@ public class ExportTests
         Assert.All(rows, r => Assert.Equal(rows[0].Length, r.Length));
     }
 
-    // E1: a chapter name holding a comma stays one field in its banner row.
+    // A chapter name holding a comma stays one field in its banner row.
     [Fact]
     public void CsvQuotesAChapterBannerHoldingAComma()
     {
@@ -78,7 +78,7 @@ public class ExportTests
         Assert.Equal("10.00", rows.Single(r => r[0] == "--- 02 Techumbre, hojalatería ---")[8]);
     }
 
-    // E2 + the SUBTOTAL mend: a chapter's live total covers its sub-chapters once, and a chapter
+    // A chapter's live total covers its sub-chapters once, and a chapter
     // holding only sub-chapters is no circular reference.
     [Fact]
     public void ExcelChapterTotalsCoverSubChaptersWithoutCircularReference()
@@ -103,7 +103,7 @@ public class ExportTests
         return wb.Worksheet("Presupuesto").Column(1).CellsUsed().First(c => c.GetString() == code).CellRight(6).GetDouble();
     }
 
-    // E2: at level "SubChapters" a chapter total keeps its own (unshown) items, and so does the project.
+    // At level "SubChapters" a chapter total keeps its own (unshown) items, and so does the project.
     [Fact]
     public void ExcelSubChaptersLevelKeepsTheChaptersOwnItems()
     {
@@ -114,7 +114,7 @@ public class ExportTests
         Assert.Equal(231, ExcelTotal(wb, "Casa"));
     }
 
-    // E2: opening the resources' "+" leaves the chapter total as it was.
+    // Opening the resources' "+" leaves the chapter total as it was.
     [Fact]
     public void ExcelChapterTotalLeavesOutShownResources()
     {
@@ -125,7 +125,7 @@ public class ExportTests
         Assert.Equal(221, ExcelTotal(wb, "01"));
     }
 
-    // E2: in a conversion currency the totals are not rounded to whole units of that currency.
+    // In a conversion currency the totals are not rounded to whole units of that currency.
     [Fact]
     public void ExcelInAConversionCurrencyKeepsTheCents()
     {
@@ -136,7 +136,7 @@ public class ExportTests
         Assert.Equal(2.31, ExcelTotal(wb, "Casa"), 9);
     }
 
-    // E3: the editable budget keeps its ".qtk" name and reopens with what it was saved with.
+    // The editable budget keeps its ".qtk" name and reopens with what it was saved with.
     [Fact]
     public void SavedQtkReopensWithTreeSidecarsAndMetadata()
     {
@@ -230,7 +230,7 @@ public class ExportTests
         Assert.Single(Directory.GetFiles(Path.GetDirectoryName(path)!));
     }
 
-    // E4 + the "12,5" mend: an .xls template with a comma-decimal price text, quantities cleared.
+    // An .xls template with a comma-decimal price text ("12,5"), quantities cleared.
     [Fact]
     public void XlsTemplateImportsChaptersItemsAndResources()
     {
@@ -287,7 +287,7 @@ public class ExportTests
             DiaryNotes = { new ProgressStatementDiaryNote { DateUtc = "2026-05-10", Text = "Hormigonado" } },
         };
 
-    // E5: the statement workbook needs System.Drawing (Windows only in .NET 8) for its chart;
+    // The statement workbook needs System.Drawing (Windows only in .NET 8) for its chart;
     // elsewhere the export fails before anything is written. Validation runs first everywhere.
     [Fact]
     public void StatementExcelHasItsSheetsOrFailsWithoutWriting()
@@ -309,7 +309,7 @@ public class ExportTests
         Assert.Equal("1.1", wb.Worksheet(2).Cell(2, 2).GetString());
     }
 
-    // E6: the PDF renders on this machine (MigraDocCore pages plus the curve page drawn with PdfSharpCore).
+    // The PDF renders on this machine (MigraDocCore pages plus the curve page drawn with PdfSharpCore).
     [Fact]
     public void StatementPdfHasSummaryAndCurvePages()
     {
@@ -320,7 +320,7 @@ public class ExportTests
         Assert.Single(Directory.GetFiles(Path.GetDirectoryName(path)!));
     }
 
-    // E7: issued statements are archived per project; recovery returns the ones the document lost,
+    // Issued statements are archived per project; recovery returns the ones the document lost,
     // and a tampered archive entry is refused.
     [Fact]
     public void ArchiveRecoversMissingIssuedStatementsAndRefusesTamperedEntries()
@@ -343,7 +343,7 @@ public class ExportTests
         Directory.Delete(Path.GetDirectoryName(file)!, true);
     }
 
-    // E7: a rectified statement, written by the save, is read back by recovery and later saves.
+    // A rectified statement, written by the save, is read back by recovery and later saves.
     [Fact]
     public void ArchiveReadsBackRectifiedStatements()
     {
@@ -355,7 +355,7 @@ public class ExportTests
         Directory.Delete(CarpetaDeDatos.En("progress-statements", Guid.Parse(project).ToString("N")), true);
     }
 
-    // E8: chapter ids and the per-element progress history come back through the saved workbook;
+    // Chapter ids and the per-element progress history come back through the saved workbook;
     // an edited history row is refused.
     [Fact]
     public void ChapterIdsAndElementProgressHistoryRoundTrip()
@@ -398,7 +398,7 @@ public class ExportTests
         Assert.Equal(1, result.CapitulosConIdentidadNueva);
     }
 
-    // E9: an editable budget, the open document or a workbook with unknown declared data is never
+    // An editable budget, the open document or a workbook with unknown declared data is never
     // overwritten by a report; a plain report is.
     [Fact]
     public void ExportTargetGuardRefusesEditableBudgetsAndUnknownData()
@@ -424,7 +424,7 @@ public class ExportTests
         Assert.Equal("UnreadableTarget", Assert.Throws<WorkbookExportTargetException>(() => WorkbookExportTargetGuard.AssertCanExport(report)).Reason);
     }
 
-    // E10: baselines with their frozen resources are read back from the saved budget (saved beside
+    // Baselines with their frozen resources are read back from the saved budget (saved beside
     // payment states, a clamped progress history and a capped diary text).
     [Fact]
     public void BaselinesReadBackWithTheirResources()
@@ -461,7 +461,7 @@ public class ExportTests
         Assert.Empty(new ExportService().ReadBaselines(Tmp("none.qtk")));
     }
 
-    // E11: a lock held elsewhere is not taken (nothing may be written); the disk seal tells a
+    // A lock held elsewhere is not taken (nothing may be written); the disk seal tells a
     // missing file from a readable one.
     [Fact]
     public void SharedFileLockIsExclusiveAndDiskSealReadsContent()
