@@ -31,7 +31,7 @@ public class CashflowTests
         Lines = { new PaymentStateLine { ItemCode = "A", StableId = id, AccumulatedPercent = percent, FrozenMaterial = 600, FrozenLabor = 400 } }
     };
 
-    // P18: the monthly cashflow and a statement's accumulated, previous and period amounts.
+    // The monthly cashflow and a statement's accumulated, previous and period amounts.
     [Fact]
     public void CashflowSpreadsByWorkDaysAndStatementsSplitIntoPeriods()
     {
@@ -65,7 +65,7 @@ public class CashflowTests
         Assert.Equal(804, result.Period.GrossTotal, 6);
     }
 
-    // P13, and the budget split by resource type with the undistributed rest.
+    // The planning scope summary, and the budget split by resource type with the undistributed rest.
     [Fact]
     public void ScopeSplitsMoneyByResourceTypeWithTheUndistributedRest()
     {
@@ -98,7 +98,7 @@ public class CashflowTests
         Assert.Equal(PlanningCertificateStatus.IneligibleSelection, draft.Certification.Status);
     }
 
-    // P15: planned and observed curves by cost, the contractual cashflow and the certified statements.
+    // Planned and observed curves by cost, the contractual cashflow and the certified statements.
     [Fact]
     public void CurvesFollowPlanSnapshotsCashflowAndIssuedStatements()
     {
@@ -116,7 +116,7 @@ public class CashflowTests
         Assert.Equal(536, series["certified-gross"].Samples.Single().Value!.Value, 6);
     }
 
-    // P15: the certified curve's reference is the latest statement's contract, here grown from 1000 to 1600 direct.
+    // The certified curve's reference is the latest statement's contract, here grown from 1000 to 1600 direct.
     [Fact]
     public void CertifiedCurveTakesTheLatestStatementsContract()
     {

@@ -30,7 +30,7 @@ public class PlanningExchangeTests
     private static PlanningReviewSnapshot Snapshot(List<PlanningEntry> rows, WorkCalendar cal) =>
         PlanningRevisionService.CaptureForHorizon("p1", rows, cal, null, Mon, Mon.AddDays(60));
 
-    // P2: two summary rows are captured; the fingerprint follows content and the bad links become diagnostics.
+    // Two summary rows are captured; the fingerprint follows content and the bad links become diagnostics.
     [Fact]
     public void SnapshotFingerprintFollowsContent()
     {
@@ -45,7 +45,7 @@ public class PlanningExchangeTests
         Assert.NotEqual(hash, PlanningRevisionService.Compute(Snapshot(rows, cal)).Sha256);
     }
 
-    // P3 and P4: the exchange document validates; an edited copy previews its differences as patches.
+    // The exchange document validates; an edited copy previews its differences as patches.
     [Fact]
     public void ExchangeDocumentValidatesAndImportPreviewReportsDifferences()
     {
@@ -65,7 +65,7 @@ public class PlanningExchangeTests
         Assert.Contains(preview.Diagnostics, d => d.Kind == PlanningExchangeDiagnosticKind.DerivedDateMismatch);
     }
 
-    // P5: a third-party CSV mapped to tasks; a column the options do not name is listed as ignored.
+    // A third-party CSV mapped to tasks; a column the options do not name is listed as ignored.
     [Fact]
     public void ExternalCsvPreviewsMappedRowsAndListsUnknownColumns()
     {
@@ -87,7 +87,7 @@ public class PlanningExchangeTests
         Assert.Contains(bad.Diagnostics, d => d.Kind == PlanningExchangeDiagnosticKind.InvalidMapping);
     }
 
-    // P6: the connector's calendar change becomes a validated patch; a stale revision is refused.
+    // The connector's calendar change becomes a validated patch; a stale revision is refused.
     [Fact]
     public void CalendarChangeFromConnectorBuildsAPatchAndRefusesStaleRevision()
     {
@@ -109,7 +109,7 @@ public class PlanningExchangeTests
         Assert.Equal((409, "stale_calendar"), (refused.Status, refused.Code));
     }
 
-    // P8: a patch is simulated on a clone and the engine moves the successor; the source rows stay.
+    // A patch is simulated on a clone and the engine moves the successor; the source rows stay.
     [Fact]
     public void PatchSimulationRecalculatesACloneOnly()
     {
@@ -128,7 +128,7 @@ public class PlanningExchangeTests
         Assert.False(PlanningPatchApplier.ApplyToClone(snapshot, new[] { cycle }).IsValid);
     }
 
-    // P16: edit, structure and calendar snapshots tell a change and put the old values back.
+    // Edit, structure and calendar snapshots tell a change and put the old values back.
     [Fact]
     public void UndoSnapshotsRestoreEntryAndCalendar()
     {
@@ -150,7 +150,7 @@ public class PlanningExchangeTests
         Assert.True(structure.DiffersFrom(rows));
     }
 
-    // P17: view preferences are saved to the data folder and read back; a later schema is not overwritten.
+    // View preferences are saved to the data folder and read back; a later schema is not overwritten.
     [Fact]
     public void ViewPreferencesRoundTripAndKeepAFutureFile()
     {
@@ -167,7 +167,7 @@ public class PlanningExchangeTests
         Assert.False(CronogramaViewPreferencesService.Save(prefs, folder));
     }
 
-    // P3: the exchange file is written as xlsx and csv and read back to the same tasks and links.
+    // The exchange file is written as xlsx and csv and read back to the same tasks and links.
     [Fact]
     public void ExchangeFileIsWrittenAndReadBack()
     {
@@ -186,7 +186,7 @@ public class PlanningExchangeTests
         Assert.True(PlanningExchangeValidator.ValidateCsv(fromCsv).IsValid);
     }
 
-    // P12: zones, stages, constraints and deadlines go to hidden sheets beside _Planning and come back;
+    // Zones, stages, constraints and deadlines go to hidden sheets beside _Planning and come back;
     // a record whose row identity no longer matches is refused.
     [Fact]
     public void ClassificationAndConstraintSheetsRoundTrip()

@@ -19,7 +19,7 @@ public class PlanningTests
         return list;
     }
 
-    // P1: early dates, float and the critical path; the summary spans its rows.
+    // Early dates, float and the critical path; the summary spans its rows.
     [Fact]
     public void CpmGivesDatesFloatAndCriticalPath()
     {
@@ -72,7 +72,7 @@ public class PlanningTests
         Assert.Equal(Mon, p[3].StartDate);
     }
 
-    // P11: a zone assigned to two tasks; a change prepared against old values is refused.
+    // A zone assigned to two tasks; a change prepared against old values is refused.
     [Fact]
     public void ZoneAssignmentAppliesAndRefusesStaleChanges()
     {
@@ -89,7 +89,7 @@ public class PlanningTests
         Assert.Throws<InvalidOperationException>(() => PlanningClassificationService.Apply(rows, stale));
     }
 
-    // P14: a critical-only filter keeps the matching task and the summary above it.
+    // A critical-only filter keeps the matching task and the summary above it.
     [Fact]
     public void WindowFilterKeepsMatchesAndTheirSummaries()
     {

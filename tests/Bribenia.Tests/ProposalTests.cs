@@ -55,7 +55,7 @@ public class ProposalTests
         return (alternative, comparison, new PlanningReviewToken(alternative.BaseRevision, "p1", column.AcceptedPatchHash!, column.PreviewHash!));
     }
 
-    // P7: an AI proposal row becomes a patch on the task's stable id; a target that is gone resolves to nothing.
+    // An AI proposal row becomes a patch on the task's stable id; a target that is gone resolves to nothing.
     [Fact]
     public void ProposalResolvesToStablePatchesAndRefusesAGoneTarget()
     {
@@ -75,7 +75,7 @@ public class ProposalTests
         Assert.Equal((true, "TargetNotFound"), (plan.Rejected, plan.ReasonCode));
     }
 
-    // P9: the proposal's column next to the current plan: finish shift, overhead and billing peak.
+    // The proposal's column next to the current plan: finish shift, overhead and billing peak.
     [Fact]
     public void ScenarioComparisonShowsShiftOverheadAndPeak()
     {
@@ -91,7 +91,7 @@ public class ProposalTests
         Assert.Equal("+4", new PlanningScenarioColumnView(longer).DeltaText);
     }
 
-    // P10, with a stale review refused and the same proposal applied twice.
+    // A reviewed proposal is applied through the journal, with a stale review refused and the same proposal applied twice.
     [Fact]
     public void ReviewedProposalIsAppliedOnceThroughTheJournal()
     {
