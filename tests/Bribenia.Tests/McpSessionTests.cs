@@ -6,7 +6,7 @@ namespace Bribenia.Tests;
 
 public class McpSessionTests
 {
-    // M1: the bridge is found beside the plug-in, then in its tools folder, else the placeholder.
+    // The bridge is found beside the plug-in, then in its tools folder, else the placeholder.
     [Fact]
     public void BridgeLocationPrefersAssemblyFolderThenTools()
     {
@@ -19,7 +19,7 @@ public class McpSessionTests
         Assert.Equal(McpConnectorLocation.MissingPath, McpConnectorLocation.Resolve(null, dir));
     }
 
-    // M2: a published record is read back as live while its writer runs, finished when it stops.
+    // A published record is read back as live while its writer runs, finished when it stops.
     [Fact]
     public void PublishedSessionIsLiveUntilItsProcessEnds()
     {
@@ -52,7 +52,7 @@ public class McpSessionTests
             McpSesionesVivas.Decidir(json, id + ".json", DateTime.UtcNow, 1, _ => unknown));
     }
 
-    // M10: catalog, invalidate, preview and publish run in that order; a repeated identity stops it.
+    // Catalog, invalidate, preview and publish run in that order; a repeated identity stops it.
     [Fact]
     public void ScheduleRefreshRunsItsStepsInOrder()
     {

@@ -10,7 +10,7 @@ namespace Bribenia.Tests;
 
 public class McpTests
 {
-    // M3: a request passes only with the session's token and id; server options take an absolute folder.
+    // A request passes only with the session's token and id; server options take an absolute folder.
     [Fact]
     public void RequestNeedsTheSessionTokenAndId()
     {
@@ -26,7 +26,7 @@ public class McpTests
     }
 
 
-    // M4: a window's token resolves only in its own session and generation.
+    // A window's token resolves only in its own session and generation.
     [Fact]
     public void WindowTokenResolvesOnlyInItsSessionAndGeneration()
     {
@@ -60,7 +60,7 @@ public class McpTests
         Assert.True(state.Capture().Available);
     }
 
-    // M5: a proposal is sealed by its window's owner and classified against the current one.
+    // A proposal is sealed by its window's owner and classified against the current one.
     [Fact]
     public void ProposalSealNamesItsOwner()
     {
@@ -76,7 +76,7 @@ public class McpTests
         Assert.Equal(McpProposalOwnershipClass.Invalid, McpProposalOwnership.Classify(proposal, owner));
     }
 
-    // M6: the budget summary is a finite read model whose revision follows its content.
+    // The budget summary is a finite read model whose revision follows its content.
     [Fact]
     public void BudgetSummaryRevisionFollowsItsContent()
     {
@@ -98,7 +98,7 @@ public class McpTests
             () => McpBudgetSummaryReader.Build(Money(119), "CLP", context with { AlternativeCurrencyFactor = 0 })).Field);
     }
 
-    // M7: a budget line is addressed by its path, or by a code only one line has.
+    // A budget line is addressed by its path, or by a code only one line has.
     [Fact]
     public void BudgetLineIsAddressedByPathOrUniqueCode()
     {
@@ -115,7 +115,7 @@ public class McpTests
         Assert.Null(McpBudgetTarget.Resolve([root], "c0.i0", "", b.Id));
     }
 
-    // M8: a selected cell must still be the cell of the table it was read from.
+    // A selected cell must still be the cell of the table it was read from.
     [Fact]
     public void CellSelectionMustMatchTheTableItWasReadFrom()
     {
@@ -143,7 +143,7 @@ public class McpTests
         Assert.False(McpCoherentSelectionPolicy.Matches(copy, [10, 30], vista, Model, Suid));
     }
 
-    // M9: a grouped row resolves to the elements under its key.
+    // A grouped row resolves to the elements under its key.
     [Fact]
     public void GroupedRowResolvesToTheElementsUnderItsKey()
     {
@@ -155,7 +155,7 @@ public class McpTests
             McpGroupedRowIdentityResolver.Resolve(Cuerpo() with { CeldasNoLeidas = 1 }, Vista(), 0).Motivo);
     }
 
-    // M11: an AI link writes its provenance, seal and a formula on the taken cell.
+    // An AI link writes its provenance, seal and a formula on the taken cell.
     [Fact]
     public void AiLinkWritesProvenanceAndTokenFormula()
     {
@@ -172,7 +172,7 @@ public class McpTests
         Assert.Equal("=5", item.QuantityFormula);
     }
 
-    // M12: an assistant delete row captures its target; the guard refuses it once the target moved.
+    // An assistant delete row captures its target; the guard refuses it once the target moved.
     [Fact]
     public void AssistantDeleteRowCapturesItsTargetForTheGuard()
     {
@@ -200,7 +200,7 @@ public class McpTests
         Assert.Null(FilasDelAsistenteEmbebido.FilaDeBaja(roots, "1.2", "sobra"));
     }
 
-    // M13: scheduling changes in a batch must name existing tasks by unique codes.
+    // Scheduling changes in a batch must name existing tasks by unique codes.
     [Fact]
     public void PlanningBatchNeedsExistingUniqueCodes()
     {
