@@ -55,7 +55,7 @@ public class HostTests
     private static BudgetItem Partida(params Element[] elementos)
         => new() { CustomName = "Muro", LinkedElementUniqueIds = elementos.Select(e => e.UniqueId).ToList() };
 
-    // H1: the probe counts each element's triangles once, and a family instance empty at coarse is
+    // The probe counts each element's triangles once, and a family instance empty at coarse is
     // recovered at fine.
     [Fact]
     public void GeometryProbeCountsTrianglesOnceAndRecoversFineGeometry()
@@ -76,7 +76,7 @@ public class HostTests
         Assert.Null(GeometryProbe.Run(o.Doc, new[] { ("1.1", Partida(viga)) }, ViewDetailLevel.Fine).Reintento);
     }
 
-    // H2: the sheet takes the schedule's rows, groups the item's elements by a field with their
+    // The sheet takes the schedule's rows, groups the item's elements by a field with their
     // lengths, captures two isometric views, writes the PDF and leaves the model as it was.
     [Fact]
     public void TechnicalSheetIsWrittenAsPdfAndTheModelIsLeftUntouched()
@@ -115,7 +115,7 @@ public class HostTests
         finally { File.Delete(pdf); }
     }
 
-    // H3: wrappers of one open model share its generation; a change advances it, a temporary read's
+    // Wrappers of one open model share its generation; a change advances it, a temporary read's
     // own transactions do not, and a closed and reopened document starts a new lifetime.
     [Fact]
     public void DocumentGenerationFollowsChangesClosingAndReopening()
@@ -147,7 +147,7 @@ public class HostTests
         Assert.Throws<InvalidOperationException>(() => RevitDocumentContext.BeginTemporaryRead(o.Doc));
     }
 
-    // H4: the user's selection comes back after a temporary read, but never over a new selection
+    // The user's selection comes back after a temporary read, but never over a new selection
     // nor after the document changed.
     [Fact]
     public void SelectionIsRestoredAfterATemporaryReadOnlyWhenNothingMoved()
@@ -188,7 +188,7 @@ public class HostTests
         return body;
     }
 
-    // H5: the identity read returns each row with its element's UniqueId and the columns' field ids,
+    // The identity read returns each row with its element's UniqueId and the columns' field ids,
     // and rolls everything back: no parameter, binding, schedule or value is left, and the user's
     // shared-parameter file setting is restored.
     [Fact]
@@ -282,7 +282,7 @@ public class HostTests
         File.Delete(file);
     }
 
-    // H6: a stable cell token survives the formula text, and the read policy finds the cell's value by
+    // A stable cell token survives the formula text, and the read policy finds the cell's value by
     // field and element, in the order of its checks.
     [Fact]
     public void StableCellTokenResolvesToTheLiveValueByFieldAndElement()
@@ -309,7 +309,7 @@ public class HostTests
         Assert.False(StableCellFormulaPolicy.CanStore("=1", new Dictionary<string, double> { ["a"] = double.NaN }, null));
     }
 
-    // H7: the measurement snapshot sees any progress change; the opening recapture runs only while
+    // The measurement snapshot sees any progress change; the opening recapture runs only while
     // the same document and opening hold when its turn comes; the fix report tallies per item.
     [Fact]
     public async Task MeasurementSnapshotRecaptureRequestAndIdentityFixReport()

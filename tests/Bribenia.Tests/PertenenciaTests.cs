@@ -83,7 +83,7 @@ public class PertenenciaTests
         return (item, sesion, contexto, ticket, entradas, fresca, cambio);
     }
 
-    // R1: a seal is written in one canonical form and read back equal.
+    // A seal is written in one canonical form and read back equal.
     [Fact]
     public void SealRoundTripsInItsCanonicalForm()
     {
@@ -113,7 +113,7 @@ public class PertenenciaTests
             Assert.Equal(motivo, Assert.IsType<LecturaDeSello.NoCotejable>(LecturaDeSello.Leer(cambiado)).Motivo);
     }
 
-    // R2: the line's link is classified from its seal, its table and a leading stable cell.
+    // The line's link is classified from its seal, its table and a leading stable cell.
     [Fact]
     public void LinkIsClassifiedBySealTableAndStableCell()
     {
@@ -135,7 +135,7 @@ public class PertenenciaTests
             Assert.IsType<ClasificacionDelVinculo.NoAgrupado>(ClasificadorDeVinculo.Clasificar(conCelda, new LecturaDeSello.Ausente(), null)).Delegacion);
     }
 
-    // R3: re-sync publishes the located group row with its live quantity.
+    // Re-sync publishes the located group row with its live quantity.
     [Fact]
     public void GroupResyncPublishesTheLocatedRow()
     {
@@ -166,7 +166,7 @@ public class PertenenciaTests
         Assert.Equal(MotivoDeAbstencion.AgrupadorOculto, Motivo(Vista([["12.5"]], visibles: [30])));
     }
 
-    // R4: a snapshot is one reading, copied, and refused whole when a row does not fit.
+    // A snapshot is one reading, copied, and refused whole when a row does not fit.
     [Fact]
     public void ScheduleSnapshotIsACopyOfOneReading()
     {
@@ -184,7 +184,7 @@ public class PertenenciaTests
         Assert.NotEqual(ValorDeAgrupador.Crear(10, "nivel 1"), ValorDeAgrupador.Crear(10, "Nivel 1"));
     }
 
-    // R5: the plan reads each sealed table once; a pass takes one capture per table.
+    // The plan reads each sealed table once; a pass takes one capture per table.
     [Fact]
     public void ReadingPlanTakesOneCapturePerTable()
     {
@@ -201,7 +201,7 @@ public class PertenenciaTests
         Assert.Equal(MotivoDePertenencia.ConsultaFallida, plan.Ejecutar(sesion, (_, _) => throw new IOException())[Tabla].Motivo);
     }
 
-    // R6: verified members of the located group are published into the line.
+    // Verified members of the located group are published into the line.
     [Fact]
     public void VerifiedMembersArePublishedIntoTheLine()
     {
@@ -219,7 +219,7 @@ public class PertenenciaTests
         Assert.False(sesion.Publicar([r], otroDocumento, () => { }));
     }
 
-    // R7: a ticket's change writes the weighted per-element progress, once.
+    // A ticket's change writes the weighted per-element progress, once.
     [Fact]
     public void ProgressTicketAppliesTheWeightedPercentOnce()
     {
@@ -233,7 +233,7 @@ public class PertenenciaTests
         Assert.Null(sesion.PrepararAvance(ticket, item, entradas, fresca, contexto, out _));
     }
 
-    // R8: progress is authorized for every line or for none.
+    // Progress is authorized for every line or for none.
     [Fact]
     public void ProgressAuthorizationCoversEveryLineOrNone()
     {
@@ -326,7 +326,7 @@ public class PertenenciaTests
         }
     }
 
-    // R6 through "Sincronizar cantidades": a wall's volume changes in the model, the sync takes it into its line
+    // Through "Sincronizar cantidades": a wall's volume changes in the model, the sync takes it into its line
     // as one undoable edit and publishes the line's member; the other lines keep theirs.
     [Fact]
     public void SyncTakesTheModelsQuantityIntoTheLine()
@@ -374,7 +374,7 @@ public class PertenenciaTests
         Assert.Equal((5.5, 7.5), (o.Partidas[0].Quantity, o.Partidas[1].Quantity));
     }
 
-    // R7 through "Avance físico: vincular a 4D": the line's element takes the percentage through a progress
+    // Through "Avance físico: vincular a 4D": the line's element takes the percentage through a progress
     // ticket, and "Deshacer avance físico (0 %)" brings it back to 0 %.
     [Fact]
     public void PhysicalProgressGoesThroughATicketAndIsUndoneToZero()
@@ -397,7 +397,7 @@ public class PertenenciaTests
         Assert.Empty(o.Partidas[0].ElementProgressHistory);
     }
 
-    // R8 after opening: a budget saved with a line's physical progress is opened again; once the host runs the
+    // After opening: a budget saved with a line's physical progress is opened again; once the host runs the
     // opening pass, the line's check is published for the opening and its progress is authorized.
     [Fact]
     public void OpeningPassAuthorizesTheSavedProgress()
@@ -424,7 +424,7 @@ public class PertenenciaTests
         Assert.Empty(abierto.DiagnosticoDeLectura);
     }
 
-    // R3 through the sync: a schedule grouped by Marca (not itemized, Volumen totalled) gives a line sealed to
+    // Through the sync: a schedule grouped by Marca (not itemized, Volumen totalled) gives a line sealed to
     // the group "A" the group's live total, and its members are the group's walls.
     [Fact]
     public void SyncTakesAGroupedRowsTotal()
