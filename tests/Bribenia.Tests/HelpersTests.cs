@@ -31,7 +31,7 @@ public class HelpersTests
 [Collection("L10n")]
 public class L10nLanguageSwitchTests
 {
-    // S8: switching the language raises LanguageChanged once and Get follows it.
+    // Switching the language raises LanguageChanged once and Get follows it.
     [Fact]
     public void SwitchingLanguageNotifiesAndChangesTexts()
     {

@@ -30,7 +30,7 @@ public class ViewModelTests
 
     private static IEnumerable<BudgetItem> Items(BudgetViewModel vm) => vm.Chapters.SelectMany(c => c.GetAllItems());
 
-    // S1 + S2 (+ S10 cover fields): the start finds the budget saved for the model and opens it whole;
+    // The start finds the budget saved for the model and opens it whole (cover fields too);
     // another model finds none.
     [Fact]
     public void StartOpensTheBudgetSavedForTheModel()
@@ -65,7 +65,7 @@ public class ViewModelTests
         Assert.Null(new BudgetViewModel(other, otherUi).FindLinkedFile());
     }
 
-    // S2 in a second window: "Nueva ventana" gives a view-model of the same model with a new budget;
+    // In a second window, "Nueva ventana" gives a view-model of the same model with a new budget;
     // "Abrir en nueva ventana" opens a saved budget in it (ExecuteLoadBudget's OpenLinkedFile), and
     // the first window keeps its own.
     [Fact]
@@ -93,7 +93,7 @@ public class ViewModelTests
         Assert.Equal(("listo", "Radier"), (second.StatusMessage, Items(second).Single().DisplayName));
     }
 
-    // S3 + S5: inserting, converting a resource into an item, moving; a reused resource takes its twin's code;
+    // Inserting, converting a resource into an item, moving; a reused resource takes its twin's code;
     // a sub-chapter takes a code no item has; a resource added and an item deleted from the window take
     // the commands' steps (undo, codes, totals).
     [Fact]
@@ -153,7 +153,7 @@ public class ViewModelTests
         Assert.Equal((codes.Count, true), (codes.Distinct().Count(), vm.HasUnsavedChanges));
     }
 
-    // S4: undo after a tree edit restores the tree (planning follows the restored item); redo brings the edit back.
+    // Undo after a tree edit restores the tree (planning follows the restored item); redo brings the edit back.
     [Fact]
     public void UndoRestoresTheTreeAndRedoReappliesIt()
     {
@@ -173,7 +173,7 @@ public class ViewModelTests
         Assert.False(vm.RedoCommand.CanExecute(null));
     }
 
-    // S6: the built-in template replaces the tree (coded by position) and can be undone.
+    // The built-in template replaces the tree (coded by position) and can be undone.
     [Fact]
     public void BuiltInTemplateLoadsAndUndoes()
     {
@@ -187,7 +187,7 @@ public class ViewModelTests
         Assert.Equal("General", Assert.Single(vm.Chapters).Name);
     }
 
-    // S7: the licence server stand-in refuses every key, so the add-in runs in trial mode: no premium,
+    // The licence server stand-in refuses every key, so the add-in runs in trial mode: no premium,
     // duplication stops at the trial limit and the 5D columns do not reopen.
     [Fact]
     public void LicenceRefusedSoTrialLimitsHold()
@@ -228,7 +228,7 @@ public class ViewModelTests
         Assert.Equal((BudgetViewModel.LimiteDePartidasEnPrueba, false), (reopened.Chapters[0].ItemCount, reopened.Show5DCols));
     }
 
-    // S9: overhead, profit, IVA with an exempt category and custom factors give the totals.
+    // Overhead, profit, IVA with an exempt category and custom factors give the totals.
     [Fact]
     public void CoefficientsExemptionsAndFactorsMakeTheTotal()
     {
@@ -257,7 +257,7 @@ public class ViewModelTests
         Assert.Equal((2000 * 1.17 + vm.TaxAmount) * 1.05, vm.GrandTotal, 6);   // after tax: 5 % of net plus IVA
     }
 
-    // S12: the linked-models audit reads the model's RVT links and the items' schedule links.
+    // The linked-models audit reads the model's RVT links and the items' schedule links.
     [Fact]
     public void AuditListsLinksAndLinkedItems()
     {
@@ -281,7 +281,7 @@ public class ViewModelTests
         Assert.Single(vm.CoberturaDeModelosParaExport().Con3D);
     }
 
-    // S12 at the start: with no budget for the active model, the budgets that link a model open in
+    // At the start, with no budget for the active model, the budgets that link a model open in
     // the session are offered, and the offered one opens.
     [Fact]
     public void StartOffersTheBudgetOfAnotherOpenModel()
@@ -301,7 +301,7 @@ public class ViewModelTests
         Assert.Equal("Tabiques", Items(start).Single().DisplayName);
     }
 
-    // S13: the interactive HTML export carries the tree to the chosen depth, with the 3D badge
+    // The interactive HTML export carries the tree to the chosen depth, with the 3D badge
     // for items whose elements are in an open model.
     [Fact]
     public void InteractiveHtmlHoldsTheTreeToItsDepth()

@@ -28,7 +28,7 @@ public class WindowTests
         return vm;
     }
 
-    // S5: the resource search matches every term, accents and case aside.
+    // The resource search matches every term, accents and case aside.
     [Fact]
     public void ResourceSearchMatchesAllTerms()
     {
@@ -44,7 +44,7 @@ public class WindowTests
         Assert.Equal(3, BudgetElementCatalog.SearchResources(hits, " ").Count);
     }
 
-    // S10: the export dialog's choices (chapters only, another currency at a typed rate) drive the
+    // The export dialog's choices (chapters only, another currency at a typed rate) drive the
     // Excel export; the dialog reads the rate with PriceInput, where "1.520" is 1520.
     [Fact]
     public void ExportOptionsShapeTheWorkbook()
@@ -60,7 +60,7 @@ public class WindowTests
         Assert.Contains(wb.Worksheet(1).CellsUsed(), x => x.DataType == XLDataType.Number && Math.Abs(x.GetDouble() - 1900.0 / 1520) < 1e-9);
     }
 
-    // S10 + S9: the report shows the window's IVA and grand total (an after-tax factor included), as the
+    // The report shows the window's IVA and grand total (an after-tax factor included), as the
     // saved budget does, with a category exempt and without; the analysis and the cover follow a quantity typed in a cell, and the
     // cover keeps its band colour.
     [Fact]
@@ -100,7 +100,7 @@ public class WindowTests
         }
     }
 
-    // S11: the schedule export writes the current alternative in the exchange format, which reads back.
+    // The schedule export writes the current alternative in the exchange format, which reads back.
     [Fact]
     public void ScheduleExportWritesTheExchangeFiles()
     {
@@ -143,7 +143,7 @@ public class WindowTests
         Assert.Equal($"Oferta (2): {3800:N0} → {5700:N0}", reopened.BaselineComparisonSummary);
     }
 
-    // S14: the bounds captured when the window closes come back when it opens; an unreadable file gives none.
+    // The bounds captured when the window closes come back when it opens; an unreadable file gives none.
     [Fact]
     public void WindowBoundsComeBackOnOpen()
     {
