@@ -425,7 +425,7 @@ public class PertenenciaTests
     }
 
     // Through the sync: a schedule grouped by Marca (not itemized, Volumen totalled) gives a line sealed to
-    // the group "A" the group's live total, and its members are the group's walls.
+    // the group "M1" the group's live total, and its members are the group's walls.
     [Fact]
     public void SyncTakesAGroupedRowsTotal()
     {
