@@ -7,7 +7,7 @@ using Bribenia.Helpers;
 
 namespace Bribenia.Services
 {
-    // PORTAL-6 H7 — lector del UniqueId de cada fila de una tabla, con el
+    // Lector del UniqueId de cada fila de una tabla, con el
     // PARÁMETRO COMPARTIDO TEMPORAL del sellado.
     //
     // ─── Por qué es COMPARTIDO y no proyecto ─────────────────────────────
@@ -35,7 +35,7 @@ namespace Bribenia.Services
             if (!string.IsNullOrEmpty(scheduleUniqueId)) _cache.Remove(scheduleUniqueId);
         }
 
-        /// <summary>PORTAL-6-3: ¿hay en el cache una lectura REUTILIZABLE?
+        /// <summary>¿Hay en el cache una lectura REUTILIZABLE?
         /// La clave tiene que existir Y la entrada tiene que servir para el
         /// pedido concreto (ver `IdentityBodyCachePolicy`).</summary>
         public bool TieneEnCache(string scheduleUniqueId, int elementosDeLaTabla,
@@ -69,7 +69,7 @@ namespace Bribenia.Services
             OlvidarCacheSiCambioElDocumento(doc);
             if (_cache.TryGetValue(schedule.UniqueId, out var cached))
             {
-                // PORTAL-6-1: cache revalidado por tamaño y por lo que pide el
+                // Cache revalidado por tamaño y por lo que pide el
                 // llamador. Una entrada sin cuerpo recuerda que la tabla no se
                 // deja leer.
                 if (IdentityBodyCachePolicy.SigueValido(cached.Elementos,

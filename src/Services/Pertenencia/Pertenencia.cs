@@ -7,12 +7,12 @@ using Bribenia.Models;
 namespace Bribenia.Services.Pertenencia;
 
 /// <summary>
-/// Una partida que no se admitió en una operación (R4).
+/// Una partida que no se admitió en una operación.
 /// </summary>
 public sealed record BloqueoDeAvance(BudgetItem Partida, MotivoDePertenencia Motivo);
 
 /// <summary>
-/// La comprobación previa al desalineado (R4-02).
+/// La comprobación previa al desalineado.
 ///
 /// Registra la huella del vínculo y del historial de cada partida, de modo que el vínculo
 /// presentado se contrasta con el que se registró. La rama de avance derivado exige además
@@ -66,7 +66,7 @@ public sealed class AvanceAutorizado
         !string.IsNullOrEmpty(item.ElementProgressMedidoSobre);
 
     /// <summary>
-    /// Prevalida el avance del presupuesto que se registrará (R4-02). Si alguna partida queda
+    /// Prevalida el avance del presupuesto que se registrará. Si alguna partida queda
     /// bloqueada no se devuelve autorización: el lote se ejecuta completo o no se ejecuta.
     ///
     /// <paramref name="sesion"/> y <paramref name="contextoActual"/> gobiernan el avance

@@ -16,8 +16,8 @@ namespace Bribenia.Services.Pertenencia;
 public sealed record FilaCruda(IReadOnlyList<string> Celdas, BudgetItem Parseada);
 
 /// <summary>
-/// Lo que una tabla contiene respecto a una operación, con la ocultación ya resuelta
-/// (R3-01). Inmutable: no retiene la tabla viva ni mantiene contacto con ella, de modo que
+/// Lo que una tabla contiene respecto a una operación, con la ocultación ya resuelta.
+/// Inmutable: no retiene la tabla viva ni mantiene contacto con ella, de modo que
 /// un solo valor basta mientras el lote se ejecuta.
 /// </summary>
 public sealed class DefinicionViva
@@ -25,7 +25,7 @@ public sealed class DefinicionViva
     /// <summary>True cuando la maqueta tiene su campo de unidad de decisión visible.</summary>
     public bool Itemizada { get; }
 
-    /// <summary>True cuando algún campo visible es de escala material (R7-05).</summary>
+    /// <summary>True cuando algún campo visible es de escala material.</summary>
     public bool ComputoDeMateriales { get; }
     /// <summary>
     /// Position c in this list is column c of every row in VistaDeTabla.
@@ -55,7 +55,7 @@ public sealed class DefinicionViva
 
     /// <summary>
     /// Construye la definición y rechaza la ausencia de campos. Es la única forma de
-    /// obtenerla (R5-02a): los campos visibles deben existir, no ser negativos ni repetirse,
+    /// obtenerla: los campos visibles deben existir, no ser negativos ni repetirse,
     /// y los agrupadores deben existir sin negativos ni repeticiones.
     /// </summary>
     public static CreacionDeDefinicion Crear(
@@ -91,7 +91,7 @@ public sealed class DefinicionViva
 }
 
 /// <summary>
-/// La creación de una definición, como tipo en vez de un retorno nulo (R5-02a): quien posee
+/// La creación de una definición, como tipo en vez de un retorno nulo: quien posee
 /// una definición la ha recibido sin ambigüedad posible.
 /// </summary>
 public abstract record CreacionDeDefinicion
@@ -106,7 +106,7 @@ public abstract record CreacionDeDefinicion
 }
 
 /// <summary>
-/// La maqueta y el contenido de una tabla tomados juntos (R3-01): el valor de una
+/// La maqueta y el contenido de una tabla tomados juntos: el valor de una
 /// operación, no una superficie que pueda mutarse por separado.
 ///
 /// No existe un constructor público que pueda combinar una maqueta de una lectura con filas
@@ -117,7 +117,7 @@ public abstract record CreacionDeDefinicion
 /// </summary>
 public sealed class VistaDeTabla
 {
-    // Inmutables tras la construcción: la vista es un valor tomado (R3-01).
+    // Inmutables tras la construcción: la vista es un valor tomado.
     private readonly string[][] _celdas;
     /// <summary>
     /// These are clones made in Desde, so changes to the caller's BudgetItem after capture do not
