@@ -493,12 +493,12 @@ namespace Bribenia.Services
             int n = sec.NumberOfRows;
             // The short path needs the identifier column inside the table and a caller that did
             // not ask for every cell.
-            bool soloArisapilegues = myCol >= 0 && myCol < cols && !conCeldasDeFilasDeDatos;
+            bool soloElIdentificador = myCol >= 0 && myCol < cols && !conCeldasDeFilasDeDatos;
             for (int r = 0; r < n; r++)
             {
                 // Cells left unread stay null, not empty.
                 var v = new string[cols];
-                if (soloArisapilegues)
+                if (soloElIdentificador)
                 {
                     // Si la celda del identificador trae un UniqueId, el
                     // resto de la fila no se lee.
