@@ -5,8 +5,8 @@ namespace Bribenia.Helpers;
 /// <summary>
 /// Raised while assembling the planning facet from the private snapshot.
 /// Propagates out of the read cycle so the batch is answered as a whole
-/// response-internal failure with no partial row data (plan §10.56/§10.59,
-/// mirrors <see cref="McpProgressReadException"/>).
+/// response-internal failure with no partial row data
+/// (mirrors <see cref="McpProgressReadException"/>).
 /// </summary>
 public sealed class McpPlanningReadException : Exception
 {

@@ -5,8 +5,8 @@ using Bribenia.Services;
 namespace Bribenia.Helpers;
 
 /// <summary>
-/// Revision-bound planning facet carried inside <see cref="McpExecutionProjection"/>
-/// (plan §10.56).  Every field is a DERIVED view over the snapshot — nothing
+/// Revision-bound planning facet carried inside <see cref="McpExecutionProjection"/>.
+/// Every field is a DERIVED view over the snapshot — nothing
 /// here is stored, mutated, or re-read from Revit (architecture invariant).
 /// </summary>
 public sealed record McpPlanningClassification(string Id, string Label);
