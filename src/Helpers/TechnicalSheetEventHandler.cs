@@ -159,12 +159,9 @@ namespace Bribenia.Helpers
                     // deletion.
                     if (include3D || viewIds.Count > 0 || !string.IsNullOrWhiteSpace(colorByField))
                     {
-                        string baseDir = System.IO.Path.GetTempPath();
-                        string child = "BribeniaFichas";
-                        Guid id = Guid.NewGuid();
                         // Example: %TEMP%\BribeniaFichas\ followed by the first 8 hex characters of
                         // a new GUID, unique per pass.
-                        tempDir = System.IO.Path.Combine(baseDir, child, id.ToString("N").Substring(0, 8));
+                        tempDir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "BribeniaFichas", Guid.NewGuid().ToString("N").Substring(0, 8));
                         System.IO.Directory.CreateDirectory(tempDir);
 
                         // Filas de la tabla -> elementos que cuentan. Además se anota
