@@ -170,7 +170,7 @@ namespace Bribenia.Helpers
                         // A material takeoff collects materials or elements that are not its rows.
                         // Filtering by it would drop valid partida elements, so any takeoff among
                         // the tables turns the filter off.
-                        bool scheduleIsCutPlan = false;
+                        bool anyMaterialTakeoff = false;
                         if (scheduleId != null && scheduleId != ElementId.InvalidElementId)
                         {
                             try
@@ -180,7 +180,7 @@ namespace Bribenia.Helpers
                                         .WhereElementIsNotElementType().ToElementIds()
                                         .Select(i => i.Value));
                                 if (ItemElementResolver.EsComputoDeMateriales(_doc, scheduleId))
-                                    scheduleIsCutPlan = true;
+                                    anyMaterialTakeoff = true;
                             }
                             catch (Exception ex) { Logger.LogWarning("[Ficha] No pude listar la tabla para filtrar: " + ex.Message); }
                         }
@@ -195,7 +195,7 @@ namespace Bribenia.Helpers
                                     if (_doc.GetElement(s) is ViewSchedule)
                                     {
                                         if (ItemElementResolver.EsComputoDeMateriales(_doc, s))
-                                            scheduleIsCutPlan = true;
+                                            anyMaterialTakeoff = true;
 
                                         foreach (var eid in new FilteredElementCollector(_doc, s)
                                             .WhereElementIsNotElementType().ToElementIds())
@@ -210,7 +210,7 @@ namespace Bribenia.Helpers
                         }
                         // En un cómputo de materiales el colector no son las filas, así que
                         // el filtro por tabla se APAGA con un aviso en el log, sin diálogo.
-                        if (scheduleIsCutPlan && inSchedule != null)
+                        if (anyMaterialTakeoff && inSchedule != null)
                         {
                             Logger.LogWarning(
                                 "[Ficha] El filtro por tabla se APAGA (" + inSchedule.Count + " elementos): " +
@@ -465,7 +465,7 @@ namespace Bribenia.Helpers
                 ? null : FindField(doc, scheduleId, sumFieldName);
             // (elemento, valor del campo de agrupacion, valor del campo a sumar,
             //  si el valor es una longitud en metros, unidad del campo a sumar)
-            var items = new List<(long Id, string Label, double? Num, bool Sigue, string Unit)>();
+            var items = new List<(long Id, string Label, double? Num, bool IsLength, string Unit)>();
             foreach (ElementId id in elemIds)
             {
                 Element el = doc.GetElement(id);
@@ -474,14 +474,14 @@ namespace Bribenia.Helpers
                 // Blank labels fall into the same "(sin dato)" group as missing parameters.
                 if (string.IsNullOrWhiteSpace(label)) label = "(sin dato)";
                 double? num = null;
-                bool sigue = false;
+                bool isLength = false;
                 string readUnit = string.Empty;
                 if (sumField != null)
                 {
                     var r = ReadFieldNumeric(doc, el, sumField);
-                    if (r != null) { num = r.Item1; sigue = r.Item2; readUnit = r.Item3; }
+                    if (r != null) { num = r.Item1; isLength = r.Item2; readUnit = r.Item3; }
                 }
-                items.Add((id.Value, label, num, sigue, readUnit));
+                items.Add((id.Value, label, num, isLength, readUnit));
             }
             if (items.Count == 0) return result;
 
@@ -523,7 +523,7 @@ namespace Bribenia.Helpers
         /// total es la suma simple de los valores. Sin suma activa: solo conteo.
         /// </summary>
         private static TechnicalSheetBreakdownGroup MakeGroup(string label,
-            List<(long Id, string Label, double? Num, bool Sigue, string Unit)> items, Color color,
+            List<(long Id, string Label, double? Num, bool IsLength, string Unit)> items, Color color,
             bool hasSum)
         {
             var g = new TechnicalSheetBreakdownGroup
@@ -549,7 +549,7 @@ namespace Bribenia.Helpers
             // Only values read as lengths and above 0.0001 m make rows. Zero lengths and
             // non-length numbers are left out of the total whenever at least one length is
             // present.
-            var trusted = withVal.Where(x => x.Sigue && x.Num.Value > 0.0001).ToList();
+            var trusted = withVal.Where(x => x.IsLength && x.Num.Value > 0.0001).ToList();
             if (trusted.Count > 0)
             {
                 // Rounding to two decimals merges near-equal pieces: 2.996 and 3.004 both become
