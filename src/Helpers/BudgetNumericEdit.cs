@@ -80,9 +80,9 @@ namespace Bribenia.Helpers
             // The exponent is cut off before the grouping check, so "1,234e3" checks only "1,234".
             int e = resto.IndexOfAny(['e', 'E']);
             if (e >= 0) resto = resto[..e];
-            int dentroDeCabeza = resto.IndexOf(dec, StringComparison.Ordinal);
-            string cabeza = dentroDeCabeza < 0 ? resto : resto[..dentroDeCabeza];
-            string decimales = dentroDeCabeza < 0 ? string.Empty : resto[(dentroDeCabeza + dec.Length)..];
+            int finDeCabeza = resto.IndexOf(dec, StringComparison.Ordinal);
+            string cabeza = finDeCabeza < 0 ? resto : resto[..finDeCabeza];
+            string decimales = finDeCabeza < 0 ? string.Empty : resto[(finDeCabeza + dec.Length)..];
             if (!SoloDigitos(decimales))
                 return false;
 
