@@ -245,10 +245,9 @@ namespace Bribenia.Services.Pertenencia
         {
             // Whitespace-only text is treated as an empty cell, not as a foreign text.
             if (string.IsNullOrWhiteSpace(textoPersistido)) return new LecturaDeSello.Ausente();
-            var texto = textoPersistido;
-            if (!texto.StartsWith(SelloDeEnlace.Prefijo, StringComparison.Ordinal))
+            if (!textoPersistido.StartsWith(SelloDeEnlace.Prefijo, StringComparison.Ordinal))
                 return new LecturaDeSello.NoCotejable(MotivoNoCotejable.NoEsUnSello);
-            var resto = texto.Substring(SelloDeEnlace.Prefijo.Length);
+            var resto = textoPersistido.Substring(SelloDeEnlace.Prefijo.Length);
             int puntoYComa = resto.IndexOf(';');
             // A result of 0 means "qtk-link/;" with an empty version, and -1 means there is no
             // separator. Both count as malformed rather than as an unknown version.
@@ -259,7 +258,7 @@ namespace Bribenia.Services.Pertenencia
                 return new LecturaDeSello.NoCotejable(MotivoNoCotejable.Malformado);
             // The full text is passed along with the body so that LeerV1 can run the canonical
             // comparison against everything, prefix and version included.
-            if (versionTexto == "1") return SelloDeEnlace.LeerV1(texto, resto.Substring(puntoYComa + 1));
+            if (versionTexto == "1") return SelloDeEnlace.LeerV1(textoPersistido, resto.Substring(puntoYComa + 1));
             return new LecturaDeSello.NoCotejable(MotivoNoCotejable.VersionDesconocida);
         }
 
