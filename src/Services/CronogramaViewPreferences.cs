@@ -7,8 +7,8 @@ using Bribenia.Helpers;
 
 namespace Bribenia.Services;
 
-// QT-CRON-02: preferencias visuales del cronograma, nunca parte del JSON de proyecto.
-// QT-CRON-05B añade la elección de curva (interpretación P vs S) y la posición/estado
+// Preferencias visuales del cronograma, nunca parte del JSON de proyecto.
+// Incluyen la elección de curva (interpretación P vs S) y la posición/estado
 // del panel de análisis. Las claves nuevas son opcionales y su ausencia usa un
 // valor seguro; el esquema posterior se respeta al leer y se conserva en un reemplazo
 // autorizado. Una versión posterior registrada nunca se modifica sin esa autorización.

@@ -105,7 +105,7 @@ namespace Bribenia.Services
         }
 
         // ════════════════════════════════════════════════════════
-        // IMPORTAR PLANTILLA OFICIAL (QTO-030)
+        // IMPORTAR PLANTILLA OFICIAL
         // Soporta .xlsm/.xlsx (ClosedXML) y .xls (NPOI/HSSF)
         // ════════════════════════════════════════════════════════
 
@@ -296,7 +296,7 @@ namespace Bribenia.Services
                             Unit = unit,
                             Quantity = clearQuantities ? 0 : canPres,
                             UnitCost = prPres,
-                            Category = "Plantilla" // QTO-030 §7.2
+                            Category = "Plantilla"
                         };
                         currentChapter.Items.Add(currentPartida);
                     }
