@@ -24,7 +24,7 @@ public static class EscritorDeEnlaceIa
         // link below gives none.
         item.QuantityFormula = "";
         item.LinkedBaseQuantity = cell.Value;
-        // This is only provisional: line 107 always replaces it with the computed quantity.
+        // This is only provisional: the computed quantity set further down always replaces it.
         item.Quantity = cell.Value;
         item.SourceScheduleIdValue = preparado.ScheduleId;
         item.SourceScheduleName = cell.ScheduleName;
