@@ -68,8 +68,8 @@ public static class EscritorDeEnlaceIa
             // The token is prefixed only when the link formula does not start with "=". For
             // example, token "K1" with formula "*1.05" gives "=K1*1.05", and a null formula gives
             // "=K1".
-            bool llevaFormula = !(link.QuantityFormula ?? "").TrimStart().StartsWith("=");
-            if (llevaFormula)
+            bool anteponerToken = !(link.QuantityFormula ?? "").TrimStart().StartsWith("=");
+            if (anteponerToken)
             {
                 // La base aceptada se guarda bajo la clave de la celda tomada y la fórmula
                 // se refiere a ella, con el resto de la fórmula del enlace detrás.
