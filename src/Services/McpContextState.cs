@@ -33,14 +33,14 @@ namespace Bribenia.Services
             {
                 // Visual safety needs at least one open scope, and every open scope must be a Save
                 // with no pending replacement of saved work.
-                var visivoSafe = !_blocked && _stack.Count > 0;
-                for (var i = 0; visivoSafe && i < _stack.Count; i++)
-                    visivoSafe = _stack[i].Kind == McpContextScopeKind.Save
+                var soloGuardado = !_blocked && _stack.Count > 0;
+                for (var i = 0; soloGuardado && i < _stack.Count; i++)
+                    soloGuardado = _stack[i].Kind == McpContextScopeKind.Save
                         && !_stack[i].PendingSavedWorkReplacement;
                 return new McpContextVisual(
                     _generation,
                     !_blocked && _stack.Count == 0,
-                    visivoSafe);
+                    soloGuardado);
             }
         }
 
