@@ -21,7 +21,7 @@ internal static class CapturaDeDestino
 
         // Dos partidas con el mismo Id no dicen bien cuál designa: se rechaza en vez de
         // tomar la primera.
-        var repetidas = McpBudgetTarget.Enumerate(roots, "").Count(x => string.Equals(x.Item2.Id, item.Id, StringComparison.Ordinal));
+        var repetidas = McpBudgetTarget.Enumerate(roots, "").Count(x => string.Equals(x.Item.Id, item.Id, StringComparison.Ordinal));
         if (repetidas != 1)
             return "la identidad de esa partida está repetida en el presupuesto: no designa a una sola. No se propone.";
 

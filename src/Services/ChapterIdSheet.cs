@@ -346,7 +346,7 @@ public static class ChapterIdSheet
         // Each chapter object is counted once, by reference, even if the walk yields the same
         // instance more than once. This total feeds the warning and does not depend on whether the
         // sheet could be used.
-        var capitulos = recorrido.Select(x => x.Item2).Distinct<object>(ReferenceEqualityComparer.Instance).Count();
+        var capitulos = recorrido.Select(x => x.Capitulo).Distinct<object>(ReferenceEqualityComparer.Instance).Count();
         var identidades = new Dictionary<BudgetChapter, string>(ReferenceEqualityComparer.Instance);
         var motivos = new List<string>();
 
@@ -372,7 +372,7 @@ public static class ChapterIdSheet
         else
         {
             // Paths are compared ordinally, so "x.03" and "X.03" are different chapters.
-            var rutasDelArbol = new HashSet<string>(recorrido.Select(x => x.Item1), StringComparer.Ordinal);
+            var rutasDelArbol = new HashSet<string>(recorrido.Select(x => x.Ruta), StringComparer.Ordinal);
             var filasPorRuta = tabla!.Filas
                 .GroupBy(f => f.Ruta, StringComparer.Ordinal)
                 .ToDictionary(g => g.Key, g => g.ToList(), StringComparer.Ordinal);
@@ -382,7 +382,7 @@ public static class ChapterIdSheet
 
             var huerfanas = tabla.Filas.Count(f => !rutasDelArbol.Contains(f.Ruta));
             var rutasRepetidas = filasPorRuta.Count(kv => kv.Value.Count > 1);
-            var sinFila = recorrido.Count(x => !filasPorRuta.ContainsKey(x.Item1));
+            var sinFila = recorrido.Count(x => !filasPorRuta.ContainsKey(x.Ruta));
             // A single orphan row, a repeated path or a chapter with no row is enough to discard
             // the whole table. A partly matching table could otherwise hand an Id to the wrong
             // chapter.
