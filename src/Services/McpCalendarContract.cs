@@ -12,7 +12,7 @@ public static class McpCalendarContract
     /// <summary>
     /// Cap on explicit holidays, applied both to each incoming list and to the final merged list.
     /// </summary>
-    public const int MaxHolidays = 2_978;
+    public const int MaxHolidays = AiCalendarChangeService.MaxCustomHolidays;
     /// <summary>
     /// Whitelist of accepted input keys; anything else, including echoed output-only keys such as
     /// feriados_automaticos, is rejected by Parse.
