@@ -41,7 +41,7 @@ namespace Bribenia.Services
             // Una celda que supera el límite de Excel se deja vacía de forma explícita:
             // sin rescate implícito, un valor derramado no vuelve solo.
             static string? Cap(string? s) =>
-                s != null && s.Length > 32760
+                ItemIdentitySheet.ExcedeCelda(s)
                     ? ""
                     : s;
 
@@ -261,8 +261,8 @@ namespace Bribenia.Services
                             ? string.Join(",", item.LinkedElementUniqueIds) : "";
                         // Si alguna de las dos listas excede la celda, ambas van completas a
                         // `_ItemIdentity` (ItemIdentitySheet) y sus celdas quedan vacías.
-                        if (eids.Length > 32760 ||
-                            uids.Length > 32760)
+                        if (ItemIdentitySheet.ExcedeCelda(eids) ||
+                            ItemIdentitySheet.ExcedeCelda(uids))
                         {
                             // Both lists move together even if only one is too long. This keeps
                             // the pairing between ids and UniqueIds on a single sheet. 32760 stays
