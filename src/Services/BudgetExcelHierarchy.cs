@@ -35,8 +35,7 @@ namespace Bribenia.Services
                     int endRow = 0;
                     if (containsChapter)
                     {
-                        string chapterFormulaText = sheet.Cell(row, totalColumn).FormulaA1.Trim().TrimStart('=');
-                        var total = chapterFormula.Match(chapterFormulaText);
+                        var total = chapterFormula.Match(sheet.Cell(row, totalColumn).FormulaA1.Trim().TrimStart('='));
                         var price = chapterFormula.Match(sheet.Cell(row, priceColumn).FormulaA1.Trim().TrimStart('='));
                         if (total.Success && price.Success && total.Groups[1].Value == price.Groups[1].Value) eligibleChapters++;
                         // A valid range ends below the chapter row, within the sheet, and on a row

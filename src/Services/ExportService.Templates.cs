@@ -45,16 +45,14 @@ namespace Bribenia.Services
 
                 var startRaw = planWs.Cell(r, 7).GetString();
                 var endRaw = planWs.Cell(r, 8).GetString();
-                var sD = startRaw;
-                var eD = endRaw;
                 var bsRaw = planWs.Cell(r, 9).GetString();
                 var beRaw = planWs.Cell(r, 10).GetString();
                 DateTime d;
                 // The dates are stored as text and parsed with the current culture. Text that is
                 // empty or unparsable leaves the property as the class default.
-                if (DateTime.TryParse(sD, out d))
+                if (DateTime.TryParse(startRaw, out d))
                     e.StartDate = d;
-                if (DateTime.TryParse(eD, out d))
+                if (DateTime.TryParse(endRaw, out d))
                     e.EndDate = d;
                 if (DateTime.TryParse(bsRaw, out d))
                     e.BaselineStart = d;

@@ -492,8 +492,7 @@ namespace Bribenia.Services
                 List<long> Ids(string s) => s.Split(',', StringSplitOptions.RemoveEmptyEntries)
                     .Select(x => long.TryParse(x.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var n) ? (long?)n : null)
                     .Where(n => n.HasValue).Select(n => n!.Value).ToList();
-                var idSchedule = (long)GetCellDouble(ws.Cell(r, 2));
-                item.SourceScheduleIdValue = idSchedule;
+                item.SourceScheduleIdValue = (long)GetCellDouble(ws.Cell(r, 2));
                 item.SourceScheduleName = S(3);
                 item.SourceRowValues = S(4).Length > 0 ? S(4).Split('\t') : Array.Empty<string>();
                 if (S(5).Length > 0) item.TypeName = S(5);
