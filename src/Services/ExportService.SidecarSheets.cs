@@ -224,16 +224,16 @@ namespace Bribenia.Services
                 var identidadDesbordada = new List<ItemIdentitySheet.OverflowValue>();
 
                 // Recorre TODOS los capítulos y sus subcapítulos.
-                void SaveLinksRecursive(BudgetChapter chs, string parentPath)
+                void SaveLinksRecursive(BudgetChapter chapter, string parentPath)
                 {
                     // Subchapters are visited before the chapter's own items, so rows come out
                     // depth-first. Each path segment still uses its own index. For example, the
                     // third item of the second subchapter of chapter 0 is "c0.s1.i2".
-                    for (int s = 0; s < chs.SubChapters.Count; s++)
-                        SaveLinksRecursive(chs.SubChapters[s], parentPath + ".s" + s);
-                    for (int i = 0; i < chs.Items.Count; i++)
+                    for (int s = 0; s < chapter.SubChapters.Count; s++)
+                        SaveLinksRecursive(chapter.SubChapters[s], parentPath + ".s" + s);
+                    for (int i = 0; i < chapter.Items.Count; i++)
                     {
-                        var item = chs.Items[i];
+                        var item = chapter.Items[i];
                         // Only items with a source schedule get a row. Unlinked items appear in
                         // none of the link columns.
                         if (item.SourceScheduleIdValue == null) continue;
@@ -349,13 +349,13 @@ namespace Bribenia.Services
                 // Historial de avance por elemento: columnas del índice y hoja propia.
                 ElementProgressHistorySheet.Write(wb, chapList);
 
-                void SaveProgressRecursive(BudgetChapter div, string parentPath)
+                void SaveProgressRecursive(BudgetChapter chapter, string parentPath)
                 {
-                    for (int s = 0; s < div.SubChapters.Count; s++)
-                        SaveProgressRecursive(div.SubChapters[s], parentPath + ".s" + s);
-                    for (int i = 0; i < div.Items.Count; i++)
+                    for (int s = 0; s < chapter.SubChapters.Count; s++)
+                        SaveProgressRecursive(chapter.SubChapters[s], parentPath + ".s" + s);
+                    for (int i = 0; i < chapter.Items.Count; i++)
                     {
-                        var item = div.Items[i];
+                        var item = chapter.Items[i];
                         if (item.ElementProgress == null || item.ElementProgress.Count == 0) continue;
                         progWs.Cell(progRow, 1).Value = item.Code;
                         // Keys and Values of the same dictionary enumerate in the same order, so
@@ -565,13 +565,13 @@ namespace Bribenia.Services
                     codesWs.Cell(1, 7).Value = "Grupo";
                     codesWs.Cell(1, 8).Value = "FechaPrecio";
                     int codeRow = 2;
-                    void SaveResourceCodesRecursive(BudgetChapter end, string parentPath)
+                    void SaveResourceCodesRecursive(BudgetChapter chapter, string parentPath)
                     {
-                        for (int s = 0; s < end.SubChapters.Count; s++)
-                            SaveResourceCodesRecursive(end.SubChapters[s], parentPath + ".s" + s);
-                        for (int i = 0; i < end.Items.Count; i++)
+                        for (int s = 0; s < chapter.SubChapters.Count; s++)
+                            SaveResourceCodesRecursive(chapter.SubChapters[s], parentPath + ".s" + s);
+                        for (int i = 0; i < chapter.Items.Count; i++)
                         {
-                            var item = end.Items[i];
+                            var item = chapter.Items[i];
                             string path = parentPath + ".i" + i;
                             for (int r2 = 0; r2 < item.Resources.Count; r2++)
                             {
@@ -619,18 +619,18 @@ namespace Bribenia.Services
                     // Kind is "C" for a chapter, "I" for an item and "R" for a resource. ResIdx is
                     // -1 for every row that is not a resource.
                     var noteRows = new List<(string Kind, string Path, int Res, string Text)>();
-                    void CollectNotesRecursive(BudgetChapter div, string parentPath)
+                    void CollectNotesRecursive(BudgetChapter chapter, string parentPath)
                     {
                         // A chapter's own note is collected before its subchapters, so parents
                         // precede children in the sheet.
-                        if (!string.IsNullOrWhiteSpace(div.Note))
-                            noteRows.Add(("C", parentPath, -1, div.Note));
-                        for (int s = 0; s < div.SubChapters.Count; s++)
-                            CollectNotesRecursive(div.SubChapters[s], parentPath + ".s" + s);
-                        for (int i = 0; i < div.Items.Count; i++)
+                        if (!string.IsNullOrWhiteSpace(chapter.Note))
+                            noteRows.Add(("C", parentPath, -1, chapter.Note));
+                        for (int s = 0; s < chapter.SubChapters.Count; s++)
+                            CollectNotesRecursive(chapter.SubChapters[s], parentPath + ".s" + s);
+                        for (int i = 0; i < chapter.Items.Count; i++)
                         {
                             string path = parentPath + ".i" + i;
-                            var item = div.Items[i];
+                            var item = chapter.Items[i];
                             // La nota propia de la partida se persiste junto a las de
                             // agrupador y recurso.
                             if (!string.IsNullOrWhiteSpace(item.Notes))
