@@ -583,11 +583,11 @@ namespace Bribenia.Services
                                 // The group is normalized before the skip test, so a group that
                                 // normalizes to empty does not by itself produce a row.
                                 string grp = GrupoDeRecurso.Normalizar(res.Grupo);
-                                string hecha = (res.FechaDelPrecio ?? "").Trim();
+                                string fecha = (res.FechaDelPrecio ?? "").Trim();
                                 // Resources carrying none of the five values are skipped. A
                                 // resource with only a price date still gets a row.
                                 if (res.CodeNumber <= 0 && string.IsNullOrEmpty(res.AccountCode)
-                                    && !esReferencia && grp.Length == 0 && hecha.Length == 0)
+                                    && !esReferencia && grp.Length == 0 && fecha.Length == 0)
                                     continue;
                                 codesWs.Cell(codeRow, 1).Value = item.Code;
                                 // ResourceIndex is the position within item.Resources. Reordering
@@ -601,7 +601,7 @@ namespace Bribenia.Services
                                 // base left on a non-calculated resource is not saved.
                                 codesWs.Cell(codeRow, 6).Value = esReferencia ? res.CalculationBase : "";
                                 codesWs.Cell(codeRow, 7).Value = grp;
-                                codesWs.Cell(codeRow, 8).Value = hecha;
+                                codesWs.Cell(codeRow, 8).Value = fecha;
                                 codeRow++;
                             }
                         }
