@@ -917,7 +917,7 @@ namespace Bribenia.Services
                                     {
                                         wsP.Cell(hr, 1).Value = snap.Date.ToString("yyyy-MM-dd");
                                         wsP.Cell(hr, 2).Value = snap.RowCode.TryGetValue(kv.Key, out string? c) ? c : "";
-                                        wsP.Cell(hr, 3).Value = San(kv.Value);
+                                        wsP.Cell(hr, 3).Value = ClampPercent(kv.Value);
                                         wsP.Cell(hr, 4).Value = kv.Key;
                                         wsP.Cell(hr, 5).Value = snap.RowStableId.TryGetValue(kv.Key, out string? sid) ? sid : "";
                                         wsP.Cell(hr, 6).Value = snap.RowWorkers.TryGetValue(kv.Key, out int wKv) ? wKv : 0;
@@ -934,7 +934,7 @@ namespace Bribenia.Services
                                     if (string.IsNullOrEmpty(kv.Key)) continue;
                                     wsP.Cell(hr, 1).Value = snap.Date.ToString("yyyy-MM-dd");
                                     wsP.Cell(hr, 2).Value = kv.Key;
-                                    wsP.Cell(hr, 3).Value = San(kv.Value);
+                                    wsP.Cell(hr, 3).Value = ClampPercent(kv.Value);
                                     hr++;
                                 }
                             }
@@ -985,7 +985,7 @@ namespace Bribenia.Services
             }
 
             // El porcentaje de avance es 0–100: NaN/Infinity → 0, fuera de rango → clamp.
-            double San(double imp) => double.IsFinite(imp) ? Math.Clamp(imp, 0, 100) : 0;
+            double ClampPercent(double percent) => double.IsFinite(percent) ? Math.Clamp(percent, 0, 100) : 0;
 
             // El texto de una entrada es libre y puede rebasar el límite de celda de
             // Excel: se recorta a 30000 caracteres.
