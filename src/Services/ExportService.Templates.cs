@@ -591,10 +591,10 @@ namespace Bribenia.Services
                 {
                     foreach (var sub in chapter.SubChapters)
                     {
-                        int subResM = WriteChapter(sub, ref r, isRoot: false);
+                        int subSubtotalRow = WriteChapter(sub, ref r, isRoot: false);
                         // Each written subchapter contributes its own subtotal row to this
                         // chapter's sum.
-                        if (subResM > 0) itemResultRows.Add(subResM);
+                        if (subSubtotalRow > 0) itemResultRows.Add(subSubtotalRow);
                     }
                 }
 
@@ -608,7 +608,7 @@ namespace Bribenia.Services
 
                         if (showResources)
                         {
-                            int resStartRes = r;
+                            int firstResourceRow = r;
                             foreach (var res in it.Resources)
                             {
                                 string tipo = res.ResourceType switch
@@ -652,14 +652,14 @@ namespace Bribenia.Services
                             // SUBTOTAL: suma de los recursos
                             ws.Cell(r, 4).Value = it.Code;
                             ws.Cell(r, 5).Value = it.Quantity;
-                            // resStartRes < r holds only when at least one resource row was
+                            // firstResourceRow < r holds only when at least one resource row was
                             // written. Otherwise F keeps the static computed unit cost.
-                            if (it.Resources.Count > 0 && resStartRes < r)
+                            if (it.Resources.Count > 0 && firstResourceRow < r)
                             {
                                 // F is the unit cost, the sum of the resource totals, and G is
                                 // quantity times unit cost. For example, resources totalling 1200
                                 // and 300 give F=1500, and a quantity of 4 gives G=6000.
-                                ws.Cell(r, 6).FormulaA1 = $"SUM(G{resStartRes}:G{r - 1})";
+                                ws.Cell(r, 6).FormulaA1 = $"SUM(G{firstResourceRow}:G{r - 1})";
                             }
                             else
                             {
