@@ -281,9 +281,9 @@ namespace Bribenia.Services
                     // IVA: % sobre el subtotal neto, sobre el costo directo, o el monto fijado.
                     if (taxOnDirectCostFormula)
                     {
-                        string latentExpr = $"G{subtotalRow}";
-                        foreach (var r in cfBeforeTaxRows) latentExpr += $"+G{r}";
-                        ws.Cell(row, 7).FormulaA1 = $"({latentExpr})*{FmtPct(taxPercent / 100)}";
+                        string taxBaseExpr = $"G{subtotalRow}";
+                        foreach (var r in cfBeforeTaxRows) taxBaseExpr += $"+G{r}";
+                        ws.Cell(row, 7).FormulaA1 = $"({taxBaseExpr})*{FmtPct(taxPercent / 100)}";
                     }
                     else if (overrideTaxAmount.HasValue) ws.Cell(row, 7).Value = overrideTaxAmount.Value;
                     else ws.Cell(row, 7).FormulaA1 = $"G{subNetRow}*{FmtPct(taxPercent / 100)}";
@@ -435,7 +435,7 @@ namespace Bribenia.Services
             int WriteExcelChapter(BudgetChapter chapter, ref int row, bool isTopLevel)
             {
                 int chapterRow = row;
-                bool noChildrenYet = chapter.SubChapters.Count == 0;
+                bool noSubChapters = chapter.SubChapters.Count == 0;
                 ws.Cell(row, 1).Value = chapter.CodigoPresupuesto;
                 ws.Cell(row, 2).Value = chapter.Nivel; ws.Cell(row, 3).Value = "gl";
                 ws.Cell(row, 4).Value = chapter.DisplayName;
@@ -498,7 +498,7 @@ namespace Bribenia.Services
 
                 // Chapters with items written below them get a live formula so edits propagate;
                 // the others keep the static value, which holds their own items too.
-                int firstOverallChildRow = noChildrenYet ? firstChildRow : chapterRow + 1;
+                int firstOverallChildRow = noSubChapters ? firstChildRow : chapterRow + 1;
                 // True only when at least one row was written below the chapter. An empty chapter
                 // keeps the static Subtotal written on its own row.
                 if (showItems && row > firstOverallChildRow)
