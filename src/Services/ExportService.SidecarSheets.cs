@@ -41,7 +41,7 @@ namespace Bribenia.Services
             // Una celda que supera el límite de Excel se deja vacía de forma explícita:
             // sin rescate implícito, un valor derramado no vuelve solo.
             static string? Cap(string? s) =>
-                s != null && s.Length > 32760
+                ItemIdentitySheet.ExcedeCelda(s)
                     ? ""
                     : s;
 
@@ -224,16 +224,16 @@ namespace Bribenia.Services
                 var identidadDesbordada = new List<ItemIdentitySheet.OverflowValue>();
 
                 // Recorre TODOS los capítulos y sus subcapítulos.
-                void SaveLinksRecursive(BudgetChapter chs, string parentPath)
+                void SaveLinksRecursive(BudgetChapter chapter, string parentPath)
                 {
                     // Subchapters are visited before the chapter's own items, so rows come out
                     // depth-first. Each path segment still uses its own index. For example, the
                     // third item of the second subchapter of chapter 0 is "c0.s1.i2".
-                    for (int s = 0; s < chs.SubChapters.Count; s++)
-                        SaveLinksRecursive(chs.SubChapters[s], parentPath + ".s" + s);
-                    for (int i = 0; i < chs.Items.Count; i++)
+                    for (int s = 0; s < chapter.SubChapters.Count; s++)
+                        SaveLinksRecursive(chapter.SubChapters[s], parentPath + ".s" + s);
+                    for (int i = 0; i < chapter.Items.Count; i++)
                     {
-                        var item = chs.Items[i];
+                        var item = chapter.Items[i];
                         // Only items with a source schedule get a row. Unlinked items appear in
                         // none of the link columns.
                         if (item.SourceScheduleIdValue == null) continue;
@@ -261,8 +261,8 @@ namespace Bribenia.Services
                             ? string.Join(",", item.LinkedElementUniqueIds) : "";
                         // Si alguna de las dos listas excede la celda, ambas van completas a
                         // `_ItemIdentity` (ItemIdentitySheet) y sus celdas quedan vacías.
-                        if (eids.Length > 32760 ||
-                            uids.Length > 32760)
+                        if (ItemIdentitySheet.ExcedeCelda(eids) ||
+                            ItemIdentitySheet.ExcedeCelda(uids))
                         {
                             // Both lists move together even if only one is too long. This keeps
                             // the pairing between ids and UniqueIds on a single sheet. 32760 stays
@@ -349,13 +349,13 @@ namespace Bribenia.Services
                 // Historial de avance por elemento: columnas del índice y hoja propia.
                 ElementProgressHistorySheet.Write(wb, chapList);
 
-                void SaveProgressRecursive(BudgetChapter div, string parentPath)
+                void SaveProgressRecursive(BudgetChapter chapter, string parentPath)
                 {
-                    for (int s = 0; s < div.SubChapters.Count; s++)
-                        SaveProgressRecursive(div.SubChapters[s], parentPath + ".s" + s);
-                    for (int i = 0; i < div.Items.Count; i++)
+                    for (int s = 0; s < chapter.SubChapters.Count; s++)
+                        SaveProgressRecursive(chapter.SubChapters[s], parentPath + ".s" + s);
+                    for (int i = 0; i < chapter.Items.Count; i++)
                     {
-                        var item = div.Items[i];
+                        var item = chapter.Items[i];
                         if (item.ElementProgress == null || item.ElementProgress.Count == 0) continue;
                         progWs.Cell(progRow, 1).Value = item.Code;
                         // Keys and Values of the same dictionary enumerate in the same order, so
@@ -565,13 +565,13 @@ namespace Bribenia.Services
                     codesWs.Cell(1, 7).Value = "Grupo";
                     codesWs.Cell(1, 8).Value = "FechaPrecio";
                     int codeRow = 2;
-                    void SaveResourceCodesRecursive(BudgetChapter end, string parentPath)
+                    void SaveResourceCodesRecursive(BudgetChapter chapter, string parentPath)
                     {
-                        for (int s = 0; s < end.SubChapters.Count; s++)
-                            SaveResourceCodesRecursive(end.SubChapters[s], parentPath + ".s" + s);
-                        for (int i = 0; i < end.Items.Count; i++)
+                        for (int s = 0; s < chapter.SubChapters.Count; s++)
+                            SaveResourceCodesRecursive(chapter.SubChapters[s], parentPath + ".s" + s);
+                        for (int i = 0; i < chapter.Items.Count; i++)
                         {
-                            var item = end.Items[i];
+                            var item = chapter.Items[i];
                             string path = parentPath + ".i" + i;
                             for (int r2 = 0; r2 < item.Resources.Count; r2++)
                             {
@@ -583,11 +583,11 @@ namespace Bribenia.Services
                                 // The group is normalized before the skip test, so a group that
                                 // normalizes to empty does not by itself produce a row.
                                 string grp = GrupoDeRecurso.Normalizar(res.Grupo);
-                                string hecha = (res.FechaDelPrecio ?? "").Trim();
+                                string fecha = (res.FechaDelPrecio ?? "").Trim();
                                 // Resources carrying none of the five values are skipped. A
                                 // resource with only a price date still gets a row.
                                 if (res.CodeNumber <= 0 && string.IsNullOrEmpty(res.AccountCode)
-                                    && !esReferencia && grp.Length == 0 && hecha.Length == 0)
+                                    && !esReferencia && grp.Length == 0 && fecha.Length == 0)
                                     continue;
                                 codesWs.Cell(codeRow, 1).Value = item.Code;
                                 // ResourceIndex is the position within item.Resources. Reordering
@@ -601,7 +601,7 @@ namespace Bribenia.Services
                                 // base left on a non-calculated resource is not saved.
                                 codesWs.Cell(codeRow, 6).Value = esReferencia ? res.CalculationBase : "";
                                 codesWs.Cell(codeRow, 7).Value = grp;
-                                codesWs.Cell(codeRow, 8).Value = hecha;
+                                codesWs.Cell(codeRow, 8).Value = fecha;
                                 codeRow++;
                             }
                         }
@@ -619,18 +619,18 @@ namespace Bribenia.Services
                     // Kind is "C" for a chapter, "I" for an item and "R" for a resource. ResIdx is
                     // -1 for every row that is not a resource.
                     var noteRows = new List<(string Kind, string Path, int Res, string Text)>();
-                    void CollectNotesRecursive(BudgetChapter div, string parentPath)
+                    void CollectNotesRecursive(BudgetChapter chapter, string parentPath)
                     {
                         // A chapter's own note is collected before its subchapters, so parents
                         // precede children in the sheet.
-                        if (!string.IsNullOrWhiteSpace(div.Note))
-                            noteRows.Add(("C", parentPath, -1, div.Note));
-                        for (int s = 0; s < div.SubChapters.Count; s++)
-                            CollectNotesRecursive(div.SubChapters[s], parentPath + ".s" + s);
-                        for (int i = 0; i < div.Items.Count; i++)
+                        if (!string.IsNullOrWhiteSpace(chapter.Note))
+                            noteRows.Add(("C", parentPath, -1, chapter.Note));
+                        for (int s = 0; s < chapter.SubChapters.Count; s++)
+                            CollectNotesRecursive(chapter.SubChapters[s], parentPath + ".s" + s);
+                        for (int i = 0; i < chapter.Items.Count; i++)
                         {
                             string path = parentPath + ".i" + i;
-                            var item = div.Items[i];
+                            var item = chapter.Items[i];
                             // La nota propia de la partida se persiste junto a las de
                             // agrupador y recurso.
                             if (!string.IsNullOrWhiteSpace(item.Notes))
@@ -917,7 +917,7 @@ namespace Bribenia.Services
                                     {
                                         wsP.Cell(hr, 1).Value = snap.Date.ToString("yyyy-MM-dd");
                                         wsP.Cell(hr, 2).Value = snap.RowCode.TryGetValue(kv.Key, out string? c) ? c : "";
-                                        wsP.Cell(hr, 3).Value = San(kv.Value);
+                                        wsP.Cell(hr, 3).Value = ClampPercent(kv.Value);
                                         wsP.Cell(hr, 4).Value = kv.Key;
                                         wsP.Cell(hr, 5).Value = snap.RowStableId.TryGetValue(kv.Key, out string? sid) ? sid : "";
                                         wsP.Cell(hr, 6).Value = snap.RowWorkers.TryGetValue(kv.Key, out int wKv) ? wKv : 0;
@@ -934,7 +934,7 @@ namespace Bribenia.Services
                                     if (string.IsNullOrEmpty(kv.Key)) continue;
                                     wsP.Cell(hr, 1).Value = snap.Date.ToString("yyyy-MM-dd");
                                     wsP.Cell(hr, 2).Value = kv.Key;
-                                    wsP.Cell(hr, 3).Value = San(kv.Value);
+                                    wsP.Cell(hr, 3).Value = ClampPercent(kv.Value);
                                     hr++;
                                 }
                             }
@@ -985,7 +985,7 @@ namespace Bribenia.Services
             }
 
             // El porcentaje de avance es 0–100: NaN/Infinity → 0, fuera de rango → clamp.
-            double San(double imp) => double.IsFinite(imp) ? Math.Clamp(imp, 0, 100) : 0;
+            double ClampPercent(double percent) => double.IsFinite(percent) ? Math.Clamp(percent, 0, 100) : 0;
 
             // El texto de una entrada es libre y puede rebasar el límite de celda de
             // Excel: se recorta a 30000 caracteres.

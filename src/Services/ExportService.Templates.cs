@@ -45,16 +45,14 @@ namespace Bribenia.Services
 
                 var startRaw = planWs.Cell(r, 7).GetString();
                 var endRaw = planWs.Cell(r, 8).GetString();
-                var sD = startRaw;
-                var eD = endRaw;
                 var bsRaw = planWs.Cell(r, 9).GetString();
                 var beRaw = planWs.Cell(r, 10).GetString();
                 DateTime d;
                 // The dates are stored as text and parsed with the current culture. Text that is
                 // empty or unparsable leaves the property as the class default.
-                if (DateTime.TryParse(sD, out d))
+                if (DateTime.TryParse(startRaw, out d))
                     e.StartDate = d;
-                if (DateTime.TryParse(eD, out d))
+                if (DateTime.TryParse(endRaw, out d))
                     e.EndDate = d;
                 if (DateTime.TryParse(bsRaw, out d))
                     e.BaselineStart = d;
@@ -105,7 +103,7 @@ namespace Bribenia.Services
         }
 
         // ════════════════════════════════════════════════════════
-        // IMPORTAR PLANTILLA OFICIAL (QTO-030)
+        // IMPORTAR PLANTILLA OFICIAL
         // Soporta .xlsm/.xlsx (ClosedXML) y .xls (NPOI/HSSF)
         // ════════════════════════════════════════════════════════
 
@@ -296,7 +294,7 @@ namespace Bribenia.Services
                             Unit = unit,
                             Quantity = clearQuantities ? 0 : canPres,
                             UnitCost = prPres,
-                            Category = "Plantilla" // QTO-030 §7.2
+                            Category = "Plantilla"
                         };
                         currentChapter.Items.Add(currentPartida);
                     }
@@ -593,10 +591,10 @@ namespace Bribenia.Services
                 {
                     foreach (var sub in chapter.SubChapters)
                     {
-                        int subResM = WriteChapter(sub, ref r, isRoot: false);
+                        int subSubtotalRow = WriteChapter(sub, ref r, isRoot: false);
                         // Each written subchapter contributes its own subtotal row to this
                         // chapter's sum.
-                        if (subResM > 0) itemResultRows.Add(subResM);
+                        if (subSubtotalRow > 0) itemResultRows.Add(subSubtotalRow);
                     }
                 }
 
@@ -610,7 +608,7 @@ namespace Bribenia.Services
 
                         if (showResources)
                         {
-                            int resStartRes = r;
+                            int firstResourceRow = r;
                             foreach (var res in it.Resources)
                             {
                                 string tipo = res.ResourceType switch
@@ -654,14 +652,14 @@ namespace Bribenia.Services
                             // SUBTOTAL: suma de los recursos
                             ws.Cell(r, 4).Value = it.Code;
                             ws.Cell(r, 5).Value = it.Quantity;
-                            // resStartRes < r holds only when at least one resource row was
+                            // firstResourceRow < r holds only when at least one resource row was
                             // written. Otherwise F keeps the static computed unit cost.
-                            if (it.Resources.Count > 0 && resStartRes < r)
+                            if (it.Resources.Count > 0 && firstResourceRow < r)
                             {
                                 // F is the unit cost, the sum of the resource totals, and G is
                                 // quantity times unit cost. For example, resources totalling 1200
                                 // and 300 give F=1500, and a quantity of 4 gives G=6000.
-                                ws.Cell(r, 6).FormulaA1 = $"SUM(G{resStartRes}:G{r - 1})";
+                                ws.Cell(r, 6).FormulaA1 = $"SUM(G{firstResourceRow}:G{r - 1})";
                             }
                             else
                             {
