@@ -48,8 +48,7 @@ public static class PlanningExchangeExcelCodec {
         });
         // Checked before returning so a written file is never larger than Read accepts.
         if (stream.Length > MaxFileBytes) throw Error(PlanningExchangeDiagnosticKind.LimitExceeded, "Workbook", "File size");
-        var bytes = PreserveLiteralText(stream.ToArray(), literalTexts);
-        return bytes;
+        return PreserveLiteralText(stream.ToArray(), literalTexts);
     }
 
     public static PlanningExchangeDocument Read(string path) {
@@ -78,9 +77,9 @@ public static class PlanningExchangeExcelCodec {
             if (manifest.Count != 1 || calendar.Count != 1) throw Error(PlanningExchangeDiagnosticKind.CountMismatch, "Workbook", "Manifest and Calendar require one row");
             var document = new PlanningExchangeDocument {
                 Manifest = manifest[0], Calendar = calendar[0],
-                Tasks = ReadTable<PlanningExchangeTask>(book, "Tasks", 100_000, rawStrings),
-                Dependencies = ReadTable<PlanningExchangeDependency>(book, "Dependencies", 500_000, rawStrings),
-                CalendarExceptions = ReadTable<PlanningExchangeCalendarException>(book, "CalendarExceptions", 100_000, rawStrings),
+                Tasks = ReadTable<PlanningExchangeTask>(book, "Tasks", PlanningExchangeValidator.MaxTasks, rawStrings),
+                Dependencies = ReadTable<PlanningExchangeDependency>(book, "Dependencies", PlanningExchangeValidator.MaxDependencies, rawStrings),
+                CalendarExceptions = ReadTable<PlanningExchangeCalendarException>(book, "CalendarExceptions", PlanningExchangeValidator.MaxExceptions, rawStrings),
                 Scope = ReadTable<PlanningExchangeScopeEntry>(book, "Scope", 1_000, rawStrings)
             };
             RequireValid(document);
@@ -334,7 +333,7 @@ public static class PlanningExchangeExcelCodec {
             _ => JsonSerializer.Serialize(value, Json)
         };
         // 32,767 characters is the Excel cell text limit.
-        if (text.Length > 32_767) throw Error(PlanningExchangeDiagnosticKind.LimitExceeded, cell.Address.ToString()!, "Cell text");
+        if (text.Length > PlanningExchangeValidator.MaxCellCharacters) throw Error(PlanningExchangeDiagnosticKind.LimitExceeded, cell.Address.ToString()!, "Cell text");
         cell.Style.NumberFormat.Format = "@";
         cell.Value = XLCellValue.FromObject(text);
     }
@@ -376,7 +375,7 @@ public static class PlanningExchangeExcelCodec {
         // a leading apostrophe or a carriage return exactly; numbers are formatted with "R" so
         // they round-trip.
         var text = rawText ?? (cell.DataType != XLDataType.Number ? cell.GetString() : cell.GetDouble().ToString("R", CultureInfo.InvariantCulture));
-        if (text.Length > 32_767) throw Error(PlanningExchangeDiagnosticKind.LimitExceeded, location, "Cell text");
+        if (text.Length > PlanningExchangeValidator.MaxCellCharacters) throw Error(PlanningExchangeDiagnosticKind.LimitExceeded, location, "Cell text");
         var nullable = Nullable.GetUnderlyingType(declaredType);
         if (nullable is not null && text.Length == 0) return null;
         var type = nullable ?? declaredType;
