@@ -34,7 +34,7 @@ public static class PlanningCalendarPatchService
     /// <summary>
     /// Sunday is 0 in the enum and becomes 7, for example Monday..Sunday = 1..6,0 → 1..7.
     /// </summary>
-    private static PlanningExchangeCalendar ToExchange(PlanningCalendarPatch patch) => new() { ProjectStart = patch.Target.ProjectStart, HoursPerDay = patch.Target.HoursPerDay, WorkWeek = patch.Target.WorkDays.Select(day => (int)day == 0 ? 7 : (int)day).ToArray(), AutoHolidayPolicy = patch.Target.AutoHolidayPolicy.ToString(), ExceptionRangeStart = patch.Target.HorizonStart, ExceptionRangeEnd = patch.Target.HorizonEnd, AutoHolidayRuleVersion = patch.AutoHolidayRuleVersion };
+    private static PlanningExchangeCalendar ToExchange(PlanningCalendarPatch patch) => new() { ProjectStart = patch.Target.ProjectStart, HoursPerDay = patch.Target.HoursPerDay, WorkWeek = patch.Target.WorkDays.Select(day => day == DayOfWeek.Sunday ? 7 : (int)day).ToArray(), AutoHolidayPolicy = patch.Target.AutoHolidayPolicy.ToString(), ExceptionRangeStart = patch.Target.HorizonStart, ExceptionRangeEnd = patch.Target.HorizonEnd, AutoHolidayRuleVersion = patch.AutoHolidayRuleVersion };
     /// <summary>
     /// The origin is written as "Explicit" or "Auto"; any other origin uses its enum name. This
     /// text takes part in the hash from ComputeHash.

@@ -48,7 +48,7 @@ public static class PlanningExchangeFactory
         {
             Manifest = new PlanningExchangeManifest
             {
-                SchemaVersion = 1,
+                SchemaVersion = PlanningExchangeValidator.SchemaVersion,
                 ProjectId = snapshot.ProjectId,
                 ExportId = exportId ?? Guid.NewGuid().ToString("D"),
                 SourceRevision = PlanningRevisionService.Compute(snapshot).Sha256,
@@ -167,7 +167,7 @@ public static class PlanningExchangeFactory
             CalendarId = "project",
             ProjectStart = calendar.ProjectStart,
             HoursPerDay = calendar.HoursPerDay,
-            WorkWeek = calendar.WorkDays.Select(day => (int)day == 0 ? 7 : (int)day).ToArray(),
+            WorkWeek = calendar.WorkDays.Select(day => day == DayOfWeek.Sunday ? 7 : (int)day).ToArray(),
             AutoHolidayPolicy = calendar.AutoHolidayPolicy.ToString(),
             ExceptionRangeStart = calendar.HorizonStart,
             ExceptionRangeEnd = calendar.HorizonEnd,
