@@ -290,7 +290,7 @@ public static class PlanningPatchApplier
     {
         // The snapshot must match engine contract 1, with hours per day from 1 to 24, a horizon
         // that contains the project start, at least one work day, and only non-working exceptions.
-        if (snapshot.EngineContractVersion != 1 ||
+        if (snapshot.EngineContractVersion != PlanningRevisionService.EngineContractVersion ||
             snapshot.Calendar.HoursPerDay is < 1 or > 24 ||
             snapshot.Calendar.HorizonEnd < snapshot.Calendar.HorizonStart ||
             snapshot.Calendar.ProjectStart < snapshot.Calendar.HorizonStart ||
