@@ -41,7 +41,7 @@ public static partial class PlanningImportService
                 // Only distinct explicit dates count toward the limit; automatic holidays are not
                 // counted.
                 if (calendarPatch.Target.Exceptions.Where(e => e.Origin == PlanningCalendarExceptionOrigin.Explicit)
-                    .Select(e => e.Date).Distinct().Count() > 2978)
+                    .Select(e => e.Date).Distinct().Count() > AiCalendarChangeService.MaxCustomHolidays)
                 {
                     // Appending a blocking diagnostic turns the validation result invalid, so the
                     // hash below falls back to empty and PreviewCore returns early.
@@ -233,8 +233,7 @@ public static partial class PlanningImportService
             // differences are listed as protected context only.
             Observe("DisplayCode", target.DisplayCode, task.DisplayCode, task, targetId);
             Observe("Name", target.DisplayName, task.Name, task, targetId);
-            var parent = Parent(target.HierarchyPath);
-            Observe("ParentPath", parent, task.ParentPath, task, targetId);
+            Observe("ParentPath", Parent(target.HierarchyPath), task.ParentPath, task, targetId);
             Observe("AnchorStableId", target.AnchorStableId, task.AnchorStableId, task, targetId);
             Observe("HH", target.HH, task.HH, task, targetId);
             Observe("ProgressPercent", target.ProgressPercent, task.ProgressPercent, task, targetId);
@@ -254,10 +253,10 @@ public static partial class PlanningImportService
         }
         // Patches are applied to a copy; current itself is not changed, and any patch error blocks
         // the whole import.
-        var patch = PlanningPatchApplier.ApplyToClone(current, patches, calendarPatch);
-        if (!patch.IsValid)
+        var applied = PlanningPatchApplier.ApplyToClone(current, patches, calendarPatch);
+        if (!applied.IsValid)
         {
-            diagnostics.AddRange(patch.Diagnostics.Select(value => new PlanningExchangeDiagnostic(
+            diagnostics.AddRange(applied.Diagnostics.Select(value => new PlanningExchangeDiagnostic(
                 PlanningExchangeDiagnosticKind.PatchInvalid,
                 $"Tasks[{value.StableId}]",
                 $"{value.Kind}: {value.Token}",
@@ -265,7 +264,7 @@ public static partial class PlanningImportService
             return Result();
         }
         // The entries dictionary covers every non-summary task, which the lookups below rely on.
-        var entriesById = patch.Entries.Where(entry => !entry.IsSummary)
+        var entriesById = applied.Entries.Where(entry => !entry.IsSummary)
             .ToDictionary(entry => entry.StableId, StringComparer.Ordinal);
         if (calendarPatch is not null)
         {
