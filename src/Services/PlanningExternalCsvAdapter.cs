@@ -70,7 +70,7 @@ public static partial class PlanningExternalCsvAdapter
         var fields = new List<string>();
         var cell = new StringBuilder();
         bool quoted = false, afterQuote = false, any = false;
-        int record = 1, row = 0;
+        int record = 1, position = 0;
         void Commit()
         {
             // This check runs before the field is added, so a record may hold at most MaxColumns
@@ -79,9 +79,9 @@ public static partial class PlanningExternalCsvAdapter
             fields.Add(cell.ToString()); cell.Clear();
         }
 
-        while (row < text.Length)
+        while (position < text.Length)
         {
-            var value = text[row]; any = true;
+            var value = text[position]; any = true;
             if (quoted)
             {
                 if (value == '"')
@@ -89,7 +89,7 @@ public static partial class PlanningExternalCsvAdapter
                     // Inside a quoted field a doubled quote stands for one literal quote, and the
                     // second quote is consumed here. A single quote closes the field, after which
                     // only a delimiter or a line break may follow.
-                    if (row + 1 < text.Length && text[row + 1] == '"') { Append('"'); row++; }
+                    if (position + 1 < text.Length && text[position + 1] == '"') { Append('"'); position++; }
                     else { quoted = false; afterQuote = true; }
                 }
                 else { Append(value); }
@@ -103,13 +103,13 @@ public static partial class PlanningExternalCsvAdapter
                 // A CR followed by LF counts as one line break. Without this skip the LF would
                 // produce an extra empty record, which would then fail the field count check
                 // against the header.
-                if (value == '\r' && row + 1 < text.Length && text[row + 1] == '\n') { row++; }
+                if (value == '\r' && position + 1 < text.Length && text[position + 1] == '\n') { position++; }
                 afterQuote = false; any = false; record++;
             }
             else if (value == '"' && cell.Length == 0 && !afterQuote) { quoted = true; }
             else if (value == '"' || afterQuote) { throw Invalid($"Rows[{record}].Columns[{fields.Count + 1}]", "Invalid quoting in CSV record.", PlanningExchangeDiagnosticKind.InvalidFormat); }
             else { Append(value); }
-            row++;
+            position++;
         }
         if (quoted) { throw Invalid($"Rows[{record}].Columns[{fields.Count + 1}]", "Unterminated quoted CSV field.", PlanningExchangeDiagnosticKind.InvalidFormat); }
         // The final record has no line break after it, so it is flushed here. A file ending in a
@@ -143,7 +143,7 @@ public static partial class PlanningExternalCsvAdapter
         // included.
         var mappings = explicitMappings?.ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.Ordinal) ?? new Dictionary<string, string>(StringComparer.Ordinal);
         try { ValidateOptions(options); ValidateColumns(options, table.Headers.Count); }
-        catch (PlanningExchangeException exception) { diagnostics.AddRange(exception.Diagnostics); return Fail(); }
+        catch (PlanningExchangeException exception) { diagnostics.AddRange(exception.Diagnostics); return Result(); }
         if (!options.UseCurrentCalendar) { diagnostics.Add(new(PlanningExchangeDiagnosticKind.CalendarMismatch, "Options.UseCurrentCalendar", "Review requires explicitly using the current project calendar and work days; the CSV provides no calendar.", true)); }
         if (table.Rows.Count == 0) { diagnostics.Add(new(PlanningExchangeDiagnosticKind.MissingValue, "Rows", "At least one source record is required.", true)); }
         // Summary tasks are excluded, so a mapping that points at a summary task is reported as
@@ -158,7 +158,7 @@ public static partial class PlanningExternalCsvAdapter
         { diagnostics.Add(new(PlanningExchangeDiagnosticKind.InvalidMapping, "Mapping", "Mappings must cover every CSV record once and target distinct existing tasks; names and codes are not identity.", true)); }
         // Nothing row-level is parsed until the mapping is complete, because each row below looks
         // up its target without a fallback.
-        if (diagnostics.Any(value => value.IsBlocking)) { return Fail(); }
+        if (diagnostics.Any(value => value.IsBlocking)) { return Result(); }
         var dependenciesByTarget = current.Dependencies.ToLookup(value => value.SuccessorId, StringComparer.Ordinal);
         var exposedColumns = options.Columns.Values.ToHashSet();
         foreach (var row in table.Rows)
@@ -223,7 +223,7 @@ public static partial class PlanningExternalCsvAdapter
             // patched.
             void ContextOnly<T>(string field, T before) { if (options.Columns.ContainsKey(field)) { differences.Add(new(row.SourceId, targetId, field, Display(before), Cell(row.Cells, options, field), false, "ProtectedContextNotImported")); } }
         }
-        if (diagnostics.Any(value => value.IsBlocking)) { return Fail(); }
+        if (diagnostics.Any(value => value.IsBlocking)) { return Result(); }
         // Patches are applied to a clone, so the preview never changes the current snapshot.
         var applied = PlanningPatchApplier.ApplyToClone(current, patches, null);
         var sourceByTarget = table.Rows.ToDictionary(row => mappings[row.SourceId], StringComparer.Ordinal);
@@ -232,7 +232,7 @@ public static partial class PlanningExternalCsvAdapter
             // Validation errors are reported against the CSV row when the task is mapped, and
             // against the task ID otherwise. This covers tasks affected only indirectly.
             diagnostics.AddRange(applied.Diagnostics.Select(value => new PlanningExchangeDiagnostic(PlanningExchangeDiagnosticKind.PatchInvalid, sourceByTarget.TryGetValue(value.StableId, out var row) ? $"Rows[{row.SourceRowNumber}]" : "Tasks[" + value.StableId + "]", $"{value.Kind}: {value.Token}", true)));
-            return Fail();
+            return Result();
         }
         // Recalculated dates are listed for every non-summary task that moved, including tasks not
         // in the file. Those tasks have an empty source ID.
@@ -243,10 +243,10 @@ public static partial class PlanningExternalCsvAdapter
             ExportDate("RecalculatedFinish", target.CalculatedFinish, calculated.EndDate);
             void ExportDate(string field, DateTime? oldDate, DateTime? newDate) { if (oldDate == newDate) { return; } differences.Add(new(sourceId, calculated.StableId, field, Display(oldDate), Display(newDate), false, "DerivedFromReviewedSchedule")); }
         }
-        return Fail();
+        return Result();
         // Every return goes through this one path. Any blocking diagnostic empties the patch list,
         // so a partial patch set is never returned.
-        PlanningImportPreview Fail() => new(revision, "", exportId, "", true, mappings, differences, diagnostics.Any(value => value.IsBlocking) ? new List<PlanningTaskPatch>() : patches, diagnostics);
+        PlanningImportPreview Result() => new(revision, "", exportId, "", true, mappings, differences, diagnostics.Any(value => value.IsBlocking) ? new List<PlanningTaskPatch>() : patches, diagnostics);
     }
 
     private static StableDependency[] ParseDependencies(string text, string format, IReadOnlyDictionary<string, string> mappings, string location)
