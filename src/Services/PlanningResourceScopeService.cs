@@ -71,18 +71,18 @@ public static class PlanningResourceScopeService
             }
             for(int ordinal=0;ordinal<row.Resources.Length;ordinal++)
             {
-                var r=row.Resources[ordinal]; string unitRaw=r.Unit??""; string unit=ResourceUnitCoherence.NormalizeUnit(unitRaw); string name=r.Name??""; string norm=ResourceUnitCoherence.NormalizeName(name);
-                bool percentage=r.IsCalculated||unit=="%"; double rq=Finite(r.Quantity,row.Path); double rp=Finite(r.UnitPrice,row.Path); double ct=Finite(quantity*r.TotalPrice,row.Path);
-                var occurrence=new PlanningResourceOccurrence(new(row.Id,row.Path,ordinal,row.Item,r),name,unitRaw,unit,r.ResourceType,r.IsCalculated,percentage,unit=="%"&&!r.IsCalculated,r.CodePrefix,r.CodeNumber,r.CodeNumber>0?r.DisplayCode:"",quantity,rq,rp,percentage?null:Finite(quantity*rq,row.Path),percentage?rq:null,r.CalculationBase??"",percentage?rp:null,ct);
+                var r=row.Resources[ordinal]; string unitRaw=r.Unit??""; string unit=ResourceUnitCoherence.NormalizeUnit(unitRaw); string name=r.Name??""; string normalizedName=ResourceUnitCoherence.NormalizeName(name);
+                bool percentage=r.IsCalculated||unit=="%"; double resourceQuantity=Finite(r.Quantity,row.Path); double unitPrice=Finite(r.UnitPrice,row.Path); double cost=Finite(quantity*r.TotalPrice,row.Path);
+                var occurrence=new PlanningResourceOccurrence(new(row.Id,row.Path,ordinal,row.Item,r),name,unitRaw,unit,r.ResourceType,r.IsCalculated,percentage,unit=="%"&&!r.IsCalculated,r.CodePrefix,r.CodeNumber,r.CodeNumber>0?r.DisplayCode:"",quantity,resourceQuantity,unitPrice,percentage?null:Finite(quantity*resourceQuantity,row.Path),percentage?resourceQuantity:null,r.CalculationBase??"",percentage?unitPrice:null,cost);
                 // Percentage lines and uncoded resources get the item id and ordinal in their key,
                 // so each stays its own group instead of merging by name.
-                bool aggregate=percentage||r.CodeNumber<=0; var key=new PlanningResourceGroupKey(r.CodePrefix,r.CodeNumber,r.ResourceType,r.IsCalculated,unit,norm,aggregate?row.Id:null,aggregate?ordinal:null);
+                bool keepSeparate=percentage||r.CodeNumber<=0; var key=new PlanningResourceGroupKey(r.CodePrefix,r.CodeNumber,r.ResourceType,r.IsCalculated,unit,normalizedName,keepSeparate?row.Id:null,keepSeparate?ordinal:null);
                 if(!groups.TryGetValue(key,out var list))groups[key]=list=new(); list.Add(occurrence);
             }
         }
         // Percentage groups have no quantity because their amount is a rate, not a consumable
         // quantity; summing rates across items would be meaningless.
-        var result=groups.Select(pair=>{var o=pair.Value[0];var k=pair.Key;string code=o.DisplayCode;string name=o.Name;string unit=o.Unit;return new PlanningResourceGroup(k,code,name,unit,o.IsPercentage?null:Finite(pair.Value.Sum(x=>x.BudgetQuantity!.Value),o.Navigation.ItemPath),Finite(pair.Value.Sum(x=>x.Cost),o.Navigation.ItemPath),pair.Key.CodeNumber>0&&variants[new Code(pair.Key.CodePrefix,pair.Key.CodeNumber)].Count>1,Array.AsReadOnly(pair.Value.ToArray()));}).ToArray();
+        var result=groups.Select(pair=>{var o=pair.Value[0];return new PlanningResourceGroup(pair.Key,o.DisplayCode,o.Name,o.Unit,o.IsPercentage?null:Finite(pair.Value.Sum(x=>x.BudgetQuantity!.Value),o.Navigation.ItemPath),Finite(pair.Value.Sum(x=>x.Cost),o.Navigation.ItemPath),pair.Key.CodeNumber>0&&variants[new Code(pair.Key.CodePrefix,pair.Key.CodeNumber)].Count>1,Array.AsReadOnly(pair.Value.ToArray()));}).ToArray();
         return new PlanningResourceScopeResult(Array.AsReadOnly(result),items.Count,visible,Array.AsReadOnly(identityIssues),Array.AsReadOnly(omitted.ToArray()),unknownTaskIds,Array.AsReadOnly(withoutBreakdown.ToArray()),Finite(result.Sum(g=>g.Cost),"scope"),Finite(omitted.Sum(o=>o.ResourceCost),"omissions"),Finite(withoutBreakdown.Sum(o=>o.Cost),"without resources"),monetary.IgnoredMilestoneIds);
     }
     static double Finite(double value,string path)=>double.IsFinite(value)?value:throw new InvalidOperationException("Non-finite resource amount at "+path+".");
