@@ -219,22 +219,22 @@ public static class PlanningScopeSummaryService
         var ignored = scoped.Where(i => !targetIds.Contains(i.ItemId)).Select(i => i.ItemId).Distinct(StringComparer.Ordinal)
             .OrderBy(id => id, StringComparer.Ordinal).ToArray();
         // This sums all rows, whatever their attribution.
-        var scope = SumCertificate(rows);
+        var document = SumCertificate(rows);
         // This sums only the rows attributed to scope, and its accumulated amount over its basis
         // gives the returned ratio.
-        var outside = SumCertificate(rows.Where(r => r.Attribution == PlanningCertificateAttribution.Scope));
-        var foreign = SumCertificate(rows.Where(r => r.Attribution == PlanningCertificateAttribution.OutsideScope));
-        var unidentified = SumCertificate(rows.Where(r => r.Attribution == PlanningCertificateAttribution.Unmatched));
-        if (new[] { scope, outside, foreign, unidentified }.Any(a => !Finite(a.Basis, a.Accumulated, a.Previous,
+        var scope = SumCertificate(rows.Where(r => r.Attribution == PlanningCertificateAttribution.Scope));
+        var outsideScope = SumCertificate(rows.Where(r => r.Attribution == PlanningCertificateAttribution.OutsideScope));
+        var unmatched = SumCertificate(rows.Where(r => r.Attribution == PlanningCertificateAttribution.Unmatched));
+        if (new[] { document, scope, outsideScope, unmatched }.Any(a => !Finite(a.Basis, a.Accumulated, a.Previous,
                 a.Period))) return Empty(
             PlanningCertificateStatus.InvalidNumericAmounts, doc);
         // Completeness here needs a known selection, no uncovered scoped items, and no unmatched
         // certificate rows.
         var complete = knownSelection && ignored.Length == 0 &&
                        !rows.Any(r => r.Attribution == PlanningCertificateAttribution.Unmatched);
-        return new(PlanningCertificateStatus.Verified, doc.Number, doc.Date.Date, scope, outside, foreign,
-            unidentified, Freeze(rows), Freeze(ignored),
-            complete, complete ? Ratio(outside.Accumulated, outside.Basis) : null);
+        return new(PlanningCertificateStatus.Verified, doc.Number, doc.Date.Date, document, scope, outsideScope,
+            unmatched, Freeze(rows), Freeze(ignored),
+            complete, complete ? Ratio(scope.Accumulated, scope.Basis) : null);
     }
     private static PlanningCertificateAmounts SumCertificate(IEnumerable<PlanningCertificateRow> source)
     {
