@@ -110,7 +110,7 @@ public static class PlanningScopeDistributionService
 
         foreach (var item in items)
         {
-            // Any identity other than Classified goes to UnknownIdentity before zone or stage is
+            // Any identity other than Unique goes to UnknownIdentity before zone or stage is
             // read. A null zone or stage on a classified item goes to Unassigned instead.
             Bucket bucket = item.Identity != PlanningScopeIdentity.Unique
                 ? ForKind(PlanningScopeDistributionKind.UnknownIdentity)

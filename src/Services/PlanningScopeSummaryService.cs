@@ -95,7 +95,7 @@ public static class PlanningScopeSummaryService
             : matches.Length != 1 ? PlanningScopeIdentity.DuplicatePlanningId
             : matches[0].IsSummary || matches[0].IsMilestone ? PlanningScopeIdentity.NotTask
             : PlanningScopeIdentity.Unique;
-        // Only a Matched item carries a task. Every other identity leaves both the scheduled and
+        // Only a Unique item carries a task. Every other identity leaves both the scheduled and
         // the recorded percent null.
         var task = identity == PlanningScopeIdentity.Unique ? planningIds[id][0] : null;
         // Scheduled progress is computed only for a task with a positive duration, both dates set,
@@ -197,7 +197,7 @@ public static class PlanningScopeSummaryService
                 : selected == null || selected.Contains(id) ? PlanningCertificateAttribution.Scope
                 : PlanningCertificateAttribution.OutsideScope;
             // A task is attached only to a matched row whose single planning entry is neither a
-            // summary nor a milestone. This mirrors the Matched rule in Read.
+            // summary nor a milestone. This mirrors the Unique rule in Read.
             var task = matched != null
                        && planningIds.TryGetValue(id, out var planningMatches)
                        && planningMatches.Length == 1
