@@ -108,8 +108,8 @@ public static class PlanningWindowFilterService
                 // Keeps only dated tasks whose end is on or after the status date and whose start
                 // is on or before the horizon end. A task with no dates, or one ending before it
                 // starts, is hidden.
-                visible = visible && entry.StartDate is { } start2 && entry.EndDate is { } end2
-                    && end2.Date >= start2.Date && end2.Date >= start && start2.Date <= end;
+                visible = visible && entry.StartDate is { } taskStart && entry.EndDate is { } taskEnd
+                    && taskEnd.Date >= taskStart.Date && taskEnd.Date >= start && taskStart.Date <= end;
             }
             if (allowed != null)
             {
