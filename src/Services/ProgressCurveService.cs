@@ -40,7 +40,7 @@ public static class ProgressCurveService
             })).ToList();
             // Zero-weight leaves are skipped so they cannot void a snapshot through a missing
             // percent. Negative amounts are kept.
-            var positive = quantities.Where(e => e.amount != 0.0).ToList();
+            var weighted = quantities.Where(e => e.amount != 0.0).ToList();
             // The reference is the sum over all leaves. It becomes null when that sum is not
             // positive and finite, so percentages cannot be normalised.
             var reference = PositiveReference(quantities.Sum(e => e.amount));
@@ -51,9 +51,9 @@ public static class ProgressCurveService
             observed.IsObserved = true;
             AddNote(planned, "L_Curves_NoteLiveWeights", meaningKey);
             AddNote(observed, "L_Curves_NoteLiveWeights", meaningKey, "L_Curves_NoteObservedDates");
-            if (positive.Count > 0)
+            if (weighted.Count > 0)
             {
-                planned.Samples = BuildNativePlan(positive, photos, calendar, statusDate, granularity);
+                planned.Samples = BuildNativePlan(weighted, photos, calendar, statusDate, granularity);
                 // Item codes shared by more than one leaf cannot identify a leaf on their own. The
                 // percent lookup refuses a code-only match for them.
                 var repeatedCodes = leaves.GroupBy(e => e.ItemCode, StringComparer.Ordinal)
@@ -63,7 +63,7 @@ public static class ProgressCurveService
                 {
                     double value = 0;
                     bool complete = true;
-                    foreach (var pair in positive)
+                    foreach (var pair in weighted)
                     {
                         // A single unresolved leaf turns the whole sample into a gap. A partial
                         // sum would understate progress.
@@ -101,8 +101,7 @@ public static class ProgressCurveService
         Native(CurveWeightBasis.HH, "hh", "HH", "HH",
             "L_Curves_ReferenceScheduledHH", "L_Curves_NoteBudgetedHH");
 
-        var chapterList = chapters.ToList();
-        result.Add(BuildContractual(chapterList, calendar, cashflowParams, finance));
+        result.Add(BuildContractual(chapters.ToList(), calendar, cashflowParams, finance));
         result.Add(BuildCertified(paymentStates, coefficients, statusDate));
         return result;
     }
