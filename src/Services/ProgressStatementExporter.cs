@@ -185,7 +185,7 @@ namespace Bribenia.Services
             identity.AddColumn(Unit.FromCentimeter(13.55));
             identity.TopPadding = identity.BottomPadding = Unit.FromPoint(3);
             identity.RightPadding = Unit.FromPoint(12);
-            (string A, string Av, string B, string Bv)[] rows =
+            (string LeftKey, string LeftValue, string RightKey, string RightValue)[] rows =
             {
                 ("Project", document.ProjectName, "Responsible", document.Responsible),
                 ("Cutoff", document.CutoffDate.ToString("yyyy-MM-dd"), "Issued", document.IssuedAtUtc?.ToString("yyyy-MM-dd HH:mm 'UTC'") ?? T(document, "Draft")),
@@ -196,8 +196,8 @@ namespace Bribenia.Services
             foreach (var item in rows)
             {
                 var row = identity.AddRow();
-                AddPair(row.Cells[0], item.A, item.Av);
-                AddPair(row.Cells[1], item.B, item.Bv);
+                AddPair(row.Cells[0], item.LeftKey, item.LeftValue);
+                AddPair(row.Cells[1], item.RightKey, item.RightValue);
             }
             // A tiny paragraph adds a small gap between the identity table and the KPI table.
             section.AddParagraph().Format.Font.Size = 3;
@@ -224,7 +224,7 @@ namespace Bribenia.Services
         private static void AppendCurvePages(PdfSharpCore.Pdf.PdfDocument pdf, ProgressStatement document)
         {
             var selected = SelectedCurves(document);
-            var observed = selected.Where(c => c.ReferenceTotal is > 0).ToList();
+            var charted = selected.Where(c => c.ReferenceTotal is > 0).ToList();
             // Notes are split per line, blanks are dropped, and duplicates are removed with
             // ordinal comparison. The numbering comes from the order of first appearance, and the
             // per-series note column refers to these numbers through IndexOf + 1.
@@ -278,7 +278,7 @@ namespace Bribenia.Services
                     // The colour index is the series' position among the charted series, so it
                     // matches the order DrawChart assigns palette colours in. A listed series that
                     // is not charted gets grey.
-                    var seriesIndex = observed.FindIndex(s => s.Id == series.Id);
+                    var seriesIndex = charted.FindIndex(s => s.Id == series.Id);
                     var color = seriesIndex < 0 ? System.Drawing.Color.Gray : System.Drawing.ColorTranslator.FromHtml("#" + Palette[seriesIndex % Palette.Length]);
                     graphics.DrawLine(new XPen(XColor.FromArgb(255, color.R, color.G, color.B), 2), 36, y + 6, 45, y + 6);
                     DrawLines(graphics, labels, font, XBrushes.Black, 50, y); DrawLines(graphics, referenceLines, font, XBrushes.DimGray, 227, y); DrawLines(graphics, noteLines, font, XBrushes.DimGray, 745, y);
