@@ -216,7 +216,7 @@ public static class PlanningScopeSummaryService
             .Select(r => r.StableId).ToHashSet(StringComparer.Ordinal);
         // These are scoped budget items that the certificate does not cover. Any such item makes
         // the certificate incomplete.
-        var ignored = scoped.Where(i => !targetIds.Contains(i.ItemId)).Select(i => i.ItemId).Distinct(StringComparer.Ordinal)
+        var uncovered = scoped.Where(i => !targetIds.Contains(i.ItemId)).Select(i => i.ItemId).Distinct(StringComparer.Ordinal)
             .OrderBy(id => id, StringComparer.Ordinal).ToArray();
         // This sums all rows, whatever their attribution.
         var document = SumCertificate(rows);
@@ -230,10 +230,10 @@ public static class PlanningScopeSummaryService
             PlanningCertificateStatus.InvalidNumericAmounts, doc);
         // Completeness here needs a known selection, no uncovered scoped items, and no unmatched
         // certificate rows.
-        var complete = knownSelection && ignored.Length == 0 &&
+        var complete = knownSelection && uncovered.Length == 0 &&
                        !rows.Any(r => r.Attribution == PlanningCertificateAttribution.Unmatched);
         return new(PlanningCertificateStatus.Verified, doc.Number, doc.Date.Date, document, scope, outsideScope,
-            unmatched, Freeze(rows), Freeze(ignored),
+            unmatched, Freeze(rows), Freeze(uncovered),
             complete, complete ? Ratio(scope.Accumulated, scope.Basis) : null);
     }
     private static PlanningCertificateAmounts SumCertificate(IEnumerable<PlanningCertificateRow> source)
