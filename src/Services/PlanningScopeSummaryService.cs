@@ -95,7 +95,7 @@ public static class PlanningScopeSummaryService
             : matches.Length != 1 ? PlanningScopeIdentity.DuplicatePlanningId
             : matches[0].IsSummary || matches[0].IsMilestone ? PlanningScopeIdentity.NotTask
             : PlanningScopeIdentity.Unique;
-        // Only a Matched item carries a task. Every other identity leaves both the scheduled and
+        // Only a Unique item carries a task. Every other identity leaves both the scheduled and
         // the recorded percent null.
         var task = identity == PlanningScopeIdentity.Unique ? planningIds[id][0] : null;
         // Scheduled progress is computed only for a task with a positive duration, both dates set,
@@ -197,7 +197,7 @@ public static class PlanningScopeSummaryService
                 : selected == null || selected.Contains(id) ? PlanningCertificateAttribution.Scope
                 : PlanningCertificateAttribution.OutsideScope;
             // A task is attached only to a matched row whose single planning entry is neither a
-            // summary nor a milestone. This mirrors the Matched rule in Read.
+            // summary nor a milestone. This mirrors the Unique rule in Read.
             var task = matched != null
                        && planningIds.TryGetValue(id, out var planningMatches)
                        && planningMatches.Length == 1
@@ -216,25 +216,25 @@ public static class PlanningScopeSummaryService
             .Select(r => r.StableId).ToHashSet(StringComparer.Ordinal);
         // These are scoped budget items that the certificate does not cover. Any such item makes
         // the certificate incomplete.
-        var ignored = scoped.Where(i => !targetIds.Contains(i.ItemId)).Select(i => i.ItemId).Distinct(StringComparer.Ordinal)
+        var uncovered = scoped.Where(i => !targetIds.Contains(i.ItemId)).Select(i => i.ItemId).Distinct(StringComparer.Ordinal)
             .OrderBy(id => id, StringComparer.Ordinal).ToArray();
         // This sums all rows, whatever their attribution.
-        var scope = SumCertificate(rows);
+        var document = SumCertificate(rows);
         // This sums only the rows attributed to scope, and its accumulated amount over its basis
         // gives the returned ratio.
-        var outside = SumCertificate(rows.Where(r => r.Attribution == PlanningCertificateAttribution.Scope));
-        var foreign = SumCertificate(rows.Where(r => r.Attribution == PlanningCertificateAttribution.OutsideScope));
-        var unidentified = SumCertificate(rows.Where(r => r.Attribution == PlanningCertificateAttribution.Unmatched));
-        if (new[] { scope, outside, foreign, unidentified }.Any(a => !Finite(a.Basis, a.Accumulated, a.Previous,
+        var scope = SumCertificate(rows.Where(r => r.Attribution == PlanningCertificateAttribution.Scope));
+        var outsideScope = SumCertificate(rows.Where(r => r.Attribution == PlanningCertificateAttribution.OutsideScope));
+        var unmatched = SumCertificate(rows.Where(r => r.Attribution == PlanningCertificateAttribution.Unmatched));
+        if (new[] { document, scope, outsideScope, unmatched }.Any(a => !Finite(a.Basis, a.Accumulated, a.Previous,
                 a.Period))) return Empty(
             PlanningCertificateStatus.InvalidNumericAmounts, doc);
         // Completeness here needs a known selection, no uncovered scoped items, and no unmatched
         // certificate rows.
-        var complete = knownSelection && ignored.Length == 0 &&
+        var complete = knownSelection && uncovered.Length == 0 &&
                        !rows.Any(r => r.Attribution == PlanningCertificateAttribution.Unmatched);
-        return new(PlanningCertificateStatus.Verified, doc.Number, doc.Date.Date, scope, outside, foreign,
-            unidentified, Freeze(rows), Freeze(ignored),
-            complete, complete ? Ratio(outside.Accumulated, outside.Basis) : null);
+        return new(PlanningCertificateStatus.Verified, doc.Number, doc.Date.Date, document, scope, outsideScope,
+            unmatched, Freeze(rows), Freeze(uncovered),
+            complete, complete ? Ratio(scope.Accumulated, scope.Basis) : null);
     }
     private static PlanningCertificateAmounts SumCertificate(IEnumerable<PlanningCertificateRow> source)
     {
