@@ -21,8 +21,7 @@ namespace Bribenia.ViewModels
             IReadOnlyList<(string Label, BudgetItem Item)> items)
         {
             // The counts from the split are discarded; callers only need the groups.
-            int vinculosSinLocalizar, cosechasSinGeometria;
-            return RepartirPartidasPorDocumento(items, out _, out _, out vinculosSinLocalizar, out cosechasSinGeometria);
+            return RepartirPartidasPorDocumento(items, out _, out _, out _, out _);
         }
 
         /// <summary>Devuelve el plan del documento, creándolo la primera vez. Orden de aparición = orden de las partidas.</summary>
