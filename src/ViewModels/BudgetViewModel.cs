@@ -181,7 +181,7 @@ namespace Bribenia.ViewModels
         {
             // If a depth throws, the depths measured before it stay in the result. Callers may get
             // fewer than three entries, or none.
-            var sello = new Dictionary<HtmlExportDepth, long>();
+            var pesos = new Dictionary<HtmlExportDepth, long>();
             try
             {
                 var ctx = ContextoDeMedicion();
@@ -197,7 +197,7 @@ namespace Bribenia.ViewModels
                         null,
                         null);
 
-                    sello[profundidad] = System.Text.Encoding.UTF8.GetByteCount(
+                    pesos[profundidad] = System.Text.Encoding.UTF8.GetByteCount(
                                              HtmlExportBundler.SerializePayload(payload))
                                          + bytesPlantilla
                                          // Los módulos JS que se agregan también pesan.
@@ -208,7 +208,7 @@ namespace Bribenia.ViewModels
             {
                 Logger.LogWarning("[HtmlInteractivo] no se pudo medir el documento base: " + ex.Message);
             }
-            return sello;
+            return pesos;
         }
 
         /// <summary>El peso de los módulos JS que se agregan según lo que lleva la carga útil.</summary>
