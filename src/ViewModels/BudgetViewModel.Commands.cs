@@ -322,8 +322,8 @@ public partial class BudgetViewModel : INotifyPropertyChanged
     {
         // Confirmation is asked only when some chapter has items; empty chapters are discarded
         // without asking.
-        bool hasChapters = Chapters.Sum(c => c.ItemCount) > 0;
-        if (hasChapters && Dialogs.Show(L10n.Get("L_Msg_PerderaPpto"), L10n.Get("L_Msg_NuevoPpto"),
+        bool hasItems = Chapters.Sum(c => c.ItemCount) > 0;
+        if (hasItems && Dialogs.Show(L10n.Get("L_Msg_PerderaPpto"), L10n.Get("L_Msg_NuevoPpto"),
                 MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
 
         // Nuevo presupuesto: se parte de cero (historial + avance reseteados)
@@ -471,10 +471,10 @@ public partial class BudgetViewModel : INotifyPropertyChanged
         // The dialog's owner is the handle from ResolveOwnerHandle, which keeps it attached to
         // that window.
         new System.Windows.Interop.WindowInteropHelper(dlg).Owner = DialogOwner.ResolveOwnerHandle();
-        var grid = new System.Windows.Controls.DockPanel { Margin = new Thickness(12) };
+        var dock = new System.Windows.Controls.DockPanel { Margin = new Thickness(12) };
         var label = new System.Windows.Controls.TextBlock { Text = string.Format(L10n.Get("L_Txt_MoverPartidaA"), SelectedBudgetItem.DisplayName), Margin = new Thickness(0, 0, 0, 8), TextWrapping = TextWrapping.Wrap };
         System.Windows.Controls.DockPanel.SetDock(label, System.Windows.Controls.Dock.Top);
-        grid.Children.Add(label);
+        dock.Children.Add(label);
 
         var searchPanel = new System.Windows.Controls.Grid { Margin = new Thickness(0, 0, 0, 6) };
         var searchBox = new System.Windows.Controls.TextBox { Padding = new Thickness(8, 5, 8, 5), FontSize = 12 };
@@ -482,11 +482,11 @@ public partial class BudgetViewModel : INotifyPropertyChanged
         searchPanel.Children.Add(searchBox);
         searchPanel.Children.Add(watermark);
         System.Windows.Controls.DockPanel.SetDock(searchPanel, System.Windows.Controls.Dock.Top);
-        grid.Children.Add(searchPanel);
+        dock.Children.Add(searchPanel);
 
         var btnMove = new System.Windows.Controls.Button { Content = L10n.Get("L_Btn_Mover"), Width = 90, HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 8, 0, 0), IsDefault = true };
         System.Windows.Controls.DockPanel.SetDock(btnMove, System.Windows.Controls.Dock.Bottom);
-        grid.Children.Add(btnMove);
+        dock.Children.Add(btnMove);
 
         var listBox = new System.Windows.Controls.ListBox { FontSize = 12 };
         // Rebuild reassigns this captured list. ListBox entries are added in the same order, so
@@ -527,9 +527,9 @@ public partial class BudgetViewModel : INotifyPropertyChanged
             Rebuild(searchBox.Text);
         };
 
-        grid.Children.Add(listBox);
+        dock.Children.Add(listBox);
         btnMove.Click += (s, e) => dlg.DialogResult = true;
-        dlg.Content = grid;
+        dlg.Content = dock;
 
         // The index checks cover a filter that matched nothing, where SelectedIndex is -1.
         if (dlg.ShowDialog() != true || listBox.SelectedIndex < 0 || listBox.SelectedIndex >= currentFiltered.Count) return;
