@@ -382,14 +382,14 @@ namespace Bribenia.Views
             if (res == null || res.IsCalculated) return; // los calculados no se marcan
             if (!(DataContext is BudgetViewModel vm)) return;
 
-            string cm = Services.MaterialSetTilde.Clave(res.Name);
+            string clave = Services.MaterialSetTilde.Clave(res.Name);
             // Names that normalize to an empty key cannot be marked; only a status message is
             // shown.
-            if (cm.Length == 0) { vm.StatusMessage = L10n.Get("L_Mat_SinNombre"); return; }
+            if (clave.Length == 0) { vm.StatusMessage = L10n.Get("L_Mat_SinNombre"); return; }
             // Si ya estaba marcado se desmarca; si no, se marca. Devuelve las instancias afectadas.
-            bool on = !Services.MaterialSetTilde.EstaTildado(vm.Chapters, cm);
+            bool on = !Services.MaterialSetTilde.EstaTildado(vm.Chapters, clave);
             // n is the number of resource instances whose mark was changed.
-            int n = Services.MaterialSetTilde.Aplicar(vm.Chapters, cm, on);
+            int n = Services.MaterialSetTilde.Aplicar(vm.Chapters, clave, on);
             vm.HasUnsavedChanges = true;
             vm.StatusMessage = string.Format(System.Globalization.CultureInfo.CurrentCulture, L10n.Get("L_Mat_Instancias"), n);
         }
