@@ -488,11 +488,11 @@ namespace Bribenia.Views
             if (!(DataContext is BudgetViewModel vm)) return;
 
             // Escape fuera de un editor de texto limpia la selección múltiple de recursos.
-            var focusedForEnter = Keyboard.FocusedElement as DependencyObject;
-            bool editingForEnter = IsShortcutTextEditor(focusedForEnter);
+            var focused = Keyboard.FocusedElement as DependencyObject;
+            bool editing = IsShortcutTextEditor(focused);
             // Escape clears the resource selection only outside text editors and only when
             // something is selected. Otherwise it continues to the shortcut resolver.
-            if (e.Key == Key.Escape && !editingForEnter && vm.SelectedResources.Count > 0)
+            if (e.Key == Key.Escape && !editing && vm.SelectedResources.Count > 0)
             {
                 vm.ClearResourceSelection();
                 e.Handled = true;
@@ -501,7 +501,7 @@ namespace Bribenia.Views
 
             // The editing flag lets the resolver return a different action, or none, while a text
             // editor has focus.
-            var accion = AtajosPresupuesto.Resolver(e.Key, Keyboard.Modifiers, editingForEnter);
+            var accion = AtajosPresupuesto.Resolver(e.Key, Keyboard.Modifiers, editing);
             if (accion == AccionAtajo.Ninguna) return;
 
             // Copiar/pegar/duplicar filas: SOLO si el foco pertenece al ÁRBOL del
@@ -512,8 +512,8 @@ namespace Bribenia.Views
             // combo, do its own copy and paste. Rows are only copied when focus is inside the
             // budget tree.
             if (filasBudget && (!BudgetTree.IsKeyboardFocusWithin
-                                || focusedForEnter is ComboBox
-                                || (focusedForEnter != null && FindParent<ComboBox>(focusedForEnter) != null)))
+                                || focused is ComboBox
+                                || (focused != null && FindParent<ComboBox>(focused) != null)))
                 return;
 
             // From here on the key is consumed even when the command cannot run, so the shortcut
