@@ -96,8 +96,7 @@ namespace Bribenia.Views
         private void ShowInNewWindow(BudgetViewModel vm)
         {
             var window = new BudgetWindow(vm);
-            var interop = new System.Windows.Interop.WindowInteropHelper(window);
-            interop.Owner = new System.Windows.Interop.WindowInteropHelper(this).Owner;
+            new System.Windows.Interop.WindowInteropHelper(window).Owner = new System.Windows.Interop.WindowInteropHelper(this).Owner;
             window.Show();
         }
 
