@@ -257,9 +257,9 @@ public partial class PlanningScopeDistributionPanel : UserControl
     }
     private static string Date(DateTime date) => date.ToString("d", CultureInfo.CurrentCulture);
     private static string Count(int count) => count.ToString("N0", CultureInfo.CurrentCulture);
-    private static string T(string suffix, params object[] args)
+    private static string T(string key, params object[] args)
     {
-        string text = L10n.Get(suffix);
+        string text = L10n.Get(key);
         // Text without arguments is returned as is, so braces inside plain strings are not parsed
         // as format items.
         return args.Length == 0 ? text : String.Format(CultureInfo.CurrentCulture, text, args);

@@ -534,9 +534,9 @@ namespace Bribenia.Controls
         private static bool Contains(string source, string value)
             => CultureInfo.CurrentCulture.CompareInfo.IndexOf(source, value,
                    CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace) >= 0;
-        private static string T(string suffix, params object[] args)
+        private static string T(string key, params object[] args)
         {
-            var text = L10n.Get(suffix);
+            var text = L10n.Get(key);
             // Formatting happens only when arguments are given, so a resource text containing
             // literal braces is safe when used without arguments.
             return args.Length == 0 ? text : string.Format(CultureInfo.CurrentCulture, text, args);
