@@ -83,7 +83,7 @@ public sealed record PlanningExternalCsvSourceOptions
 
             // Indexes are zero-based and capped, so 0 through 63 are valid; for example, 64 or -1
             // throws.
-            if (pair.Value < 0 || pair.Value >= 64)
+            if (pair.Value < 0 || pair.Value >= Services.PlanningExternalCsvAdapter.MaxColumns)
                 throw new InvalidDataException(
                     "CSV column index for " + pair.Key +
                     " is outside the supported range.");
