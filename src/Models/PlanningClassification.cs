@@ -3,10 +3,10 @@ namespace Bribenia.Models;
 using System;
 using System.Linq;
 
-/// <summary>정적 분류 식별자와 정규화된 표시명을 보유한다.</summary>
+/// <summary>Holds a fixed classification identifier and a normalized display name.</summary>
 public sealed record PlanningClassification
 {
-    /// <summary>현재 식별자를 유지하고 표시명만 변경한다.</summary>
+    /// <summary>Keeps the current identifier and changes only the display name.</summary>
     public PlanningClassification Rename(string label)
         => new(Id, label);
 

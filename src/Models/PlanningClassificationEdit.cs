@@ -2,7 +2,10 @@ namespace Bribenia.Models;
 
 using System;
 
-/// <summary>일반 계획값의 빈 값을 지우기로, 제공하지 않은 값을 유지하기로 바로 해석하지 않도록 분리한다.</summary>
+/// <summary>
+/// Keeps clear apart from keep, so an empty planning value is not read straight as a clear, nor a
+/// value not supplied as a keep.
+/// </summary>
 public readonly record struct PlanningClassificationEdit(bool IsSpecified, PlanningClassification? Value)
 {
     /// <summary>
