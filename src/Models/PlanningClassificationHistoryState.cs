@@ -2,14 +2,14 @@ using System.Collections.ObjectModel;
 
 namespace Bribenia.Models;
 
-/// <summary>Represents the classification planning change.</summary>
+/// <summary>Represents a planning classification change.</summary>
 public sealed record PlanningClassificationChange(
     string StableId,
     PlanningClassification BeforeZone,
     PlanningClassification BeforeStage,
     PlanningClassification AfterZone,
     PlanningClassification AfterStage);
-/// <summary>Represents the classification planning history state.</summary>
+/// <summary>Represents the planning classification history state.</summary>
 public sealed class PlanningClassificationHistoryState
 {
     /// <summary>Initializes a new instance of the <see cref="PlanningClassificationHistoryState" /> class.</summary>
@@ -25,8 +25,8 @@ public sealed class PlanningClassificationHistoryState
             new Dictionary<string, Assignment>(assignments, StringComparer.Ordinal));
     }
 
-    /// <summary>Gets the read only dictionary String Assignment By task identifier.</summary>
-    /// <value>The resulting Read only dictionary&lt; string, assignment&gt;.</value>
+    /// <summary>Gets the assignments by task identifier.</summary>
+    /// <value>A read-only dictionary of assignments keyed by task identifier.</value>
     public IReadOnlyDictionary<string, Assignment> ByTaskId { get; }
 
     /// <summary>Represents the assignment.</summary>
