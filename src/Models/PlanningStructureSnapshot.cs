@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 namespace Bribenia.Models;
 
 /// <summary>
-/// Cronton de todos los campos visibles de cada hito: orden, texto, miembros, totales y vínculos. Con eso
+/// Foto de todos los campos visibles de cada hito: orden, texto, miembros, totales y vínculos. Con eso
 /// el panel detecta cambios del hito que una señal nueva seguiría omitiendo y el sistema sabe qué pasos
 /// corresponden a cada hito al restaurarlo. Por qué no usa el PlanningEditPanelSnapshot del cableado:
 /// aquel se arma sólo con lo que el usuario toca, y crear o volver a entrar registra y resincroniza campos
