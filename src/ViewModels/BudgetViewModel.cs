@@ -21,8 +21,7 @@ namespace Bribenia.ViewModels
             IReadOnlyList<(string Label, BudgetItem Item)> items)
         {
             // The counts from the split are discarded; callers only need the groups.
-            int vinculosSinLocalizar, cosechasSinGeometria;
-            return RepartirPartidasPorDocumento(items, out _, out _, out vinculosSinLocalizar, out cosechasSinGeometria);
+            return RepartirPartidasPorDocumento(items, out _, out _, out _, out _);
         }
 
         /// <summary>Devuelve el plan del documento, creándolo la primera vez. Orden de aparición = orden de las partidas.</summary>
@@ -182,7 +181,7 @@ namespace Bribenia.ViewModels
         {
             // If a depth throws, the depths measured before it stay in the result. Callers may get
             // fewer than three entries, or none.
-            var sello = new Dictionary<HtmlExportDepth, long>();
+            var pesos = new Dictionary<HtmlExportDepth, long>();
             try
             {
                 var ctx = ContextoDeMedicion();
@@ -198,7 +197,7 @@ namespace Bribenia.ViewModels
                         null,
                         null);
 
-                    sello[profundidad] = System.Text.Encoding.UTF8.GetByteCount(
+                    pesos[profundidad] = System.Text.Encoding.UTF8.GetByteCount(
                                              HtmlExportBundler.SerializePayload(payload))
                                          + bytesPlantilla
                                          // Los módulos JS que se agregan también pesan.
@@ -209,7 +208,7 @@ namespace Bribenia.ViewModels
             {
                 Logger.LogWarning("[HtmlInteractivo] no se pudo medir el documento base: " + ex.Message);
             }
-            return sello;
+            return pesos;
         }
 
         /// <summary>El peso de los módulos JS que se agregan según lo que lleva la carga útil.</summary>

@@ -382,14 +382,14 @@ namespace Bribenia.Views
             if (res == null || res.IsCalculated) return; // los calculados no se marcan
             if (!(DataContext is BudgetViewModel vm)) return;
 
-            string cm = Services.MaterialSetTilde.Clave(res.Name);
+            string clave = Services.MaterialSetTilde.Clave(res.Name);
             // Names that normalize to an empty key cannot be marked; only a status message is
             // shown.
-            if (cm.Length == 0) { vm.StatusMessage = L10n.Get("L_Mat_SinNombre"); return; }
+            if (clave.Length == 0) { vm.StatusMessage = L10n.Get("L_Mat_SinNombre"); return; }
             // Si ya estaba marcado se desmarca; si no, se marca. Devuelve las instancias afectadas.
-            bool on = !Services.MaterialSetTilde.EstaTildado(vm.Chapters, cm);
+            bool on = !Services.MaterialSetTilde.EstaTildado(vm.Chapters, clave);
             // n is the number of resource instances whose mark was changed.
-            int n = Services.MaterialSetTilde.Aplicar(vm.Chapters, cm, on);
+            int n = Services.MaterialSetTilde.Aplicar(vm.Chapters, clave, on);
             vm.HasUnsavedChanges = true;
             vm.StatusMessage = string.Format(System.Globalization.CultureInfo.CurrentCulture, L10n.Get("L_Mat_Instancias"), n);
         }
@@ -488,11 +488,11 @@ namespace Bribenia.Views
             if (!(DataContext is BudgetViewModel vm)) return;
 
             // Escape fuera de un editor de texto limpia la selección múltiple de recursos.
-            var focusedForEnter = Keyboard.FocusedElement as DependencyObject;
-            bool editingForEnter = IsShortcutTextEditor(focusedForEnter);
+            var focused = Keyboard.FocusedElement as DependencyObject;
+            bool editing = IsShortcutTextEditor(focused);
             // Escape clears the resource selection only outside text editors and only when
             // something is selected. Otherwise it continues to the shortcut resolver.
-            if (e.Key == Key.Escape && !editingForEnter && vm.SelectedResources.Count > 0)
+            if (e.Key == Key.Escape && !editing && vm.SelectedResources.Count > 0)
             {
                 vm.ClearResourceSelection();
                 e.Handled = true;
@@ -501,7 +501,7 @@ namespace Bribenia.Views
 
             // The editing flag lets the resolver return a different action, or none, while a text
             // editor has focus.
-            var accion = AtajosPresupuesto.Resolver(e.Key, Keyboard.Modifiers, editingForEnter);
+            var accion = AtajosPresupuesto.Resolver(e.Key, Keyboard.Modifiers, editing);
             if (accion == AccionAtajo.Ninguna) return;
 
             // Copiar/pegar/duplicar filas: SOLO si el foco pertenece al ÁRBOL del
@@ -512,8 +512,8 @@ namespace Bribenia.Views
             // combo, do its own copy and paste. Rows are only copied when focus is inside the
             // budget tree.
             if (filasBudget && (!BudgetTree.IsKeyboardFocusWithin
-                                || focusedForEnter is ComboBox
-                                || (focusedForEnter != null && FindParent<ComboBox>(focusedForEnter) != null)))
+                                || focused is ComboBox
+                                || (focused != null && FindParent<ComboBox>(focused) != null)))
                 return;
 
             // From here on the key is consumed even when the command cannot run, so the shortcut
