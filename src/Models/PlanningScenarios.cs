@@ -8,8 +8,6 @@ using System.Security.AccessControl;
 using System.Security.Cryptography;
 using ClosedXML.Excel;
 using NPOI.SS.UserModel;
-using XlsxUn = NPOI.XSSF.UserModel;
-using CfbUn = NPOI.POIFS.FileSystem;
 
 namespace Bribenia.Models;
 

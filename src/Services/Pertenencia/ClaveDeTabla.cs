@@ -5,7 +5,7 @@ namespace Bribenia.Services.Pertenencia;
 /// <summary>
 /// Identificador completo de una tabla de planificación para correlacionar
 /// pertenencia por vista, nunca solo por GUID. El par conserva la procedencia
-/// del modelo emisor y el ElementIdentityImage.UniqueId de Revit reportado
+/// del modelo emisor y el Element.UniqueId de Revit reportado
 /// por la exportación; ninguno de los dos valores es reescrito aquí.
 /// </summary>
 public sealed record ClaveDeTabla
@@ -44,7 +44,7 @@ public sealed record ClaveDeTabla
     /// <summary>Procedencia del modelo emisor; auxiliar, no reemplaza el par.</summary>
     public string ModelKey => _modelKey;
 
-    /// <summary>ElementIdentityImage.UniqueId emitido por Revit.</summary>
+    /// <summary>Element.UniqueId emitido por Revit.</summary>
     public string ScheduleUniqueId => _scheduleUniqueId;
 
     /// <summary>Igualdad ordinal de ambas partes del par.</summary>
