@@ -64,6 +64,15 @@ public sealed class BudgetItem : INotifyPropertyChanged
     public string? ElementProgressMedidoSobre { get; set; }
     public bool HasElementProgress => ElementProgress.Count > 0;
 
+    /// <summary>
+    /// Avance físico registrado (el de su planificación, que fijan "Asignar progreso" y el avance
+    /// vinculado a 4D) como fracción 0..1, la que pinta la barra de la fila.
+    /// </summary>
+    public double AvanceFisico => (PlanningData?.ProgressPercent ?? 0) / 100.0;
+
+    /// <summary>Avisa a la fila que el avance de su planificación pudo cambiar.</summary>
+    public void NotifyAvanceFisico() => Notify(nameof(AvanceFisico));
+
     // Procedencia del enlace con la tabla de planificación.
     public string SourceModelKey { get; set; } = "";
     public string SourceScheduleUniqueId { get; set; } = "";

@@ -113,6 +113,7 @@ public partial class BudgetViewModel
                 _sesionDeComprobacion.PublicarParaAvance(new[] { fresca.Resultado! }, contexto, () => { }))
             {
                 StatusMessage = string.Format(L10n.Get("L_Sta_AvanceFisico"), item.DisplayName, cambio.Porcentaje);
+                PlanningDataChanged?.Invoke();
                 return;
             }
         }

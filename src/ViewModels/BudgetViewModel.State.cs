@@ -78,6 +78,8 @@ public partial class BudgetViewModel
             () => SelectedBudgetItem != null);
         FocusSearchCommand = new RelayCommand(() => FocusSearchRequested?.Invoke());
         CustomFactors.CollectionChanged += (_, _) => RefreshCoefficientTotals();
+        // Cada cambio de la planificación repinta la barra de avance físico de las partidas.
+        PlanningDataChanged += () => { foreach (var i in Chapters.SelectMany(c => c.GetAllItems())) i.NotifyAvanceFisico(); };
 
         _chapters.Add(new BudgetChapter { Code = "01", Name = "General" });
         _selectedChapter = _chapters[0];

@@ -404,10 +404,17 @@ namespace Bribenia.Views
             var hit = all.Skip(from).Concat(all.Take(from)).FirstOrDefault(i => terms.All(t =>
                 (i.Code + " " + i.DisplayName).Contains(t, StringComparison.CurrentCultureIgnoreCase)));
             if (hit == null) { Vm.StatusMessage = L10n.Get("L_Sta_SinDatos"); return; }
-            foreach (var ch in Vm.Chapters.SelectMany(c => c.GetAllChapters()).Where(c => c.GetAllItems().Contains(hit))) ch.IsExpanded = true;
-            SelectShortcutTarget(Vm, hit);
-            Dispatcher.BeginInvoke(() => { if (ContainerOf(hit) is { } t) { t.IsSelected = true; t.BringIntoView(); } }, System.Windows.Threading.DispatcherPriority.Loaded);
+            ShowItem(hit);
             e.Handled = true;
+        }
+
+        /// <summary>Selecciona la partida en el árbol, con sus capítulos desplegados, y la deja a la vista; false si ya no está.</summary>
+        private bool ShowItem(BudgetItem item)
+        {
+            if (!SelectShortcutTarget(Vm, item)) return false;
+            foreach (var ch in Vm.Chapters.SelectMany(c => c.GetAllChapters()).Where(c => c.GetAllItems().Contains(item))) ch.IsExpanded = true;
+            Dispatcher.BeginInvoke(() => { if (ContainerOf(item) is { } t) { t.IsSelected = true; t.BringIntoView(); } }, System.Windows.Threading.DispatcherPriority.Loaded);
+            return true;
         }
 
         // =====================================================================
@@ -519,11 +526,9 @@ namespace Bribenia.Views
         {
             PredAutocompletePopup.IsOpen = false;
             if ((PredAutocompleteList.SelectedItem as ListBoxItem)?.Tag is not PlanningEntry pred || Vm.SelectedBudgetItem?.PlanningData is not { } plan) return;
-            Vm.SavePlanningUndoState();
-            plan.Predecessors = string.IsNullOrWhiteSpace(plan.Predecessors)
+            Vm.ApplyPlanningEdit(() => plan.Predecessors = string.IsNullOrWhiteSpace(plan.Predecessors)
                 ? pred.RowId.ToString(CultureInfo.InvariantCulture)
-                : plan.Predecessors + ";" + pred.RowId.ToString(CultureInfo.InvariantCulture);
-            Vm.HasUnsavedChanges = true;
+                : plan.Predecessors + ";" + pred.RowId.ToString(CultureInfo.InvariantCulture));
         }
 
         private void PredAutocomplete_KeyDown(object sender, KeyEventArgs e)
