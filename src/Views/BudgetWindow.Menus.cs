@@ -79,6 +79,13 @@ namespace Bribenia.Views
 
         private void ShowCoverPage_Click(object sender, RoutedEventArgs e) => new CoverPageDialog(Vm) { Owner = this }.ShowDialog();
 
+        /// <summary>El cronograma de la planificación, en una ventana propia que sigue sus cambios.</summary>
+        private void ShowCronograma_Click(object sender, RoutedEventArgs e)
+        {
+            CommitFocusedEdit();
+            new CronogramaWindow(Vm, ShowItem) { Owner = this }.Show();
+        }
+
         /// <summary>Abre otro presupuesto del mismo modelo (el diálogo de abrir del view-model) en una ventana nueva.</summary>
         private void OpenInNewWindow_Click(object sender, RoutedEventArgs e)
         {
@@ -394,19 +401,15 @@ namespace Bribenia.Views
         private void RemovePredecessor_Click(object sender, RoutedEventArgs e)
         {
             if (GetContextMenuTarget<BudgetItem>(sender)?.PlanningData is not { } plan || string.IsNullOrEmpty(plan.Predecessors)) return;
-            Vm.SavePlanningUndoState();
-            plan.Predecessors = "";
-            Vm.HasUnsavedChanges = true;
+            Vm.ApplyPlanningEdit(() => plan.Predecessors = "");
         }
 
-        /// <summary>Pide un valor y lo escribe en la planificación de la partida del menú.</summary>
+        /// <summary>Pide un valor y lo escribe en la planificación de la partida del menú (con los pasos del view-model).</summary>
         private void AssignPlanning(object sender, Func<PlanningEntry, double> leer, Action<PlanningEntry, double> escribir, double max)
         {
             if (GetContextMenuTarget<BudgetItem>(sender)?.PlanningData is not { } plan) { Vm.StatusMessage = L10n.Get("L_Txt_SinPlanificacion"); return; }
             if (AskNumber(Label(sender), leer(plan)) is not { } v || v < 0 || v > max) return;
-            Vm.SavePlanningUndoState();
-            escribir(plan, v);
-            Vm.HasUnsavedChanges = true;
+            Vm.ApplyPlanningEdit(() => escribir(plan, v));
         }
 
         private void BatchAssignWorkers_Click(object sender, RoutedEventArgs e)
@@ -467,7 +470,6 @@ namespace Bribenia.Views
         private void CancelLinking_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void Simulate4D_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void Portfolio_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
-        private void ShowCronograma_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void ShowPaymentStates_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void ShowAiAssistant_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void CommentToAi_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
