@@ -258,6 +258,9 @@ namespace Bribenia.Views
             Dialogs.Show(json, Title, MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
+        /// <summary>La bitácora de obra, solo para leer; sigue al presupuesto de esta ventana.</summary>
+        private void ShowDiary_Click(object sender, RoutedEventArgs e) => new DiaryWindow(Vm, Label(sender)) { Owner = this }.Show();
+
         /// <summary>Resumen en texto de una fila, para pegarlo en una conversación con la IA.</summary>
         private static string ResumenTextual(object? node) => node switch
         {
@@ -473,7 +476,6 @@ namespace Bribenia.Views
         private void CommentToAi_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void ShowAiProposals_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void ShowApuBank_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
-        private void ShowDiary_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void ShowItemHistory_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
     }
 
