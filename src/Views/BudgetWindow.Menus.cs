@@ -226,6 +226,13 @@ namespace Bribenia.Views
                 Title, MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
+        /// <summary>Los estados de pago del presupuesto, solo para leer, con las filas y los totales del elegido.</summary>
+        private void ShowPaymentStates_Click(object sender, RoutedEventArgs e)
+        {
+            CommitFocusedEdit();
+            new PaymentStatesWindow(Vm, Label(sender)) { Owner = this }.Show();
+        }
+
         // =====================================================================
         // INTELIGENCIA ARTIFICIAL
         // =====================================================================
@@ -471,7 +478,6 @@ namespace Bribenia.Views
         private void Simulate4D_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void Portfolio_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void ShowCronograma_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
-        private void ShowPaymentStates_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void ShowAiAssistant_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void CommentToAi_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void ShowAiProposals_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);

@@ -143,6 +143,35 @@ public class WindowTests
         Assert.Equal($"Oferta (2): {3800:N0} → {5700:N0}", reopened.BaselineComparisonSummary);
     }
 
+    // "Estados de pago": a statement that froze its figures, read back from the saved budget, gives
+    // its rows against the statement before it and its totals at its frozen coefficients.
+    [Fact]
+    public void PaymentStateReadBackGivesItsRowsAndTotals()
+    {
+        var vm = Budget();
+        PaymentState Edp(int number, double percent) => new()
+        {
+            Number = number, Date = new DateTime(2026, number, 28), IsIssued = true, AmountsFrozen = true, CoefficientsFrozen = true,
+            FrozenOverheadPercent = 10, FrozenTaxPercent = 19,
+            Lines = { new PaymentStateLine { ItemCode = "01.01", AccumulatedPercent = percent, FrozenMaterial = 1000, FrozenItemName = "Muro (oferta)", FrozenQuantity = 5 } }
+        };
+        vm.PaymentStates.Add(Edp(1, 40));
+        vm.PaymentStates.Add(Edp(2, 100));
+        vm.CurrentFilePath = Path.Combine(Directory.CreateTempSubdirectory().FullName, "Casa.xlsx");
+        vm.SaveBudgetCommand.Execute(null);
+
+        var reopened = new BudgetViewModel(null!);
+        reopened.OpenLinkedFile(vm.CurrentFilePath);
+        var second = reopened.PaymentStates[1];
+        var previous = PaymentStateService.FindPrevious(reopened.PaymentStates, second);
+        Assert.Same(reopened.PaymentStates[0], previous);
+        Assert.True(PaymentStateService.HasFinancialSnapshot(second));
+        var row = Assert.Single(PaymentStateService.BuildDocumentRows(second, previous, reopened.Chapters));
+        Assert.Equal(("Muro (oferta)", (double?)5, 1000.0, 400.0, 600.0), (row.Name, row.Quantity, row.AccumulatedAmount, row.PreviousAmount, row.PeriodAmount));
+        // The frozen 1000 of material, not today's 1900: 600 + 10 % overhead + 19 % IVA on the material.
+        Assert.Equal(600 * 1.1 + 600 * 0.19, PaymentStateService.Calculate(second, previous, reopened.Chapters, new PaymentCoefficients()).Period.GrossTotal, 6);
+    }
+
     // The bounds captured when the window closes come back when it opens; an unreadable file gives none.
     [Fact]
     public void WindowBoundsComeBackOnOpen()
