@@ -405,6 +405,21 @@ namespace Bribenia.Services
             }
         }
 
+        /// <summary>Los metadatos (_BudgetMeta) de un archivo, leídos como al abrirlo; null si no se puede leer.</summary>
+        public static BudgetFileMetadata? ReadMetadata(string filePath)
+        {
+            try
+            {
+                using var wb = OpenWorkbook(filePath);
+                return ReadMetadataSheet(wb);
+            }
+            catch (Exception ex)
+            {
+                Logger.LogWarning($"[Metadatos] No se pudo leer '{filePath}': {ex.Message}");
+                return null;
+            }
+        }
+
         /// <summary>
         /// Abre lo que escribe SaveToFile: el árbol con sus partidas y recursos, y lo que guardan las
         /// hojas ocultas (metadatos, vínculos, avance, códigos, notas, identidades, cuentas,

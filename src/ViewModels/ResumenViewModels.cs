@@ -1,3 +1,5 @@
+using Bribenia.Services;
+
 namespace Bribenia.ViewModels
 {
     /// <summary>
@@ -39,6 +41,24 @@ namespace Bribenia.ViewModels
         public string TotalDisplay { get; set; } = "—";
         public string SavedDisplay { get; set; } = "";
         public bool IsMissing { get; set; }
+
+        /// <summary>
+        /// One row per budget of the linked-models index, with the figures its _BudgetMeta saved. A
+        /// file that is gone is marked missing; one that cannot be read keeps only its path.
+        /// </summary>
+        public static List<PortfolioRow> FromIndex(IEnumerable<IndiceModelosEnlazados.Ficha> fichas)
+            => fichas.Select(f =>
+            {
+                var row = new PortfolioRow { FilePath = f.Ruta, IsMissing = !File.Exists(f.Ruta) };
+                if (row.IsMissing || ExportService.ReadMetadata(f.Ruta) is not { } meta) return row;
+                row.ProjectName = meta.ProjectName;
+                row.ClientName = meta.ClientName;
+                row.StatusDisplay = meta.ProjectStatus;
+                // A cached total of 0 means "not cached": the row keeps its dash.
+                if (meta.GrandTotalCached != 0) row.TotalDisplay = meta.GrandTotalCached.ToString("N2");
+                row.SavedDisplay = meta.SavedAt;
+                return row;
+            }).ToList();
     }
 
     public class PortfolioStatusFilter

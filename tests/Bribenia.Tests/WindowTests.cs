@@ -172,6 +172,28 @@ public class WindowTests
         Assert.Equal(600 * 1.1 + 600 * 0.19, PaymentStateService.Calculate(second, previous, reopened.Chapters, new PaymentCoefficients()).Period.GrossTotal, 6);
     }
 
+    // "Portfolio de Proyectos": saving puts the budget in the index; each of this test's budgets is a
+    // row with the figures its file saved, and one removed from disk stays as a missing row.
+    [Fact]
+    public void PortfolioRowsComeFromTheIndexAndTheSavedFiles()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        var casa = Budget();
+        casa.ClientName = "Inmobiliaria Sur";
+        casa.CurrentFilePath = Path.Combine(dir, "Casa.xlsx");
+        casa.SaveBudgetCommand.Execute(null);
+        var bodega = Budget();
+        bodega.CurrentFilePath = Path.Combine(dir, "Bodega.xlsx");
+        bodega.SaveBudgetCommand.Execute(null);
+        File.Delete(bodega.CurrentFilePath);
+
+        var rows = PortfolioRow.FromIndex(IndiceModelosEnlazados.Fichas().Where(f => f.Ruta.StartsWith(dir))).OrderBy(r => r.FilePath).ToList();
+        Assert.Equal(new[] { bodega.CurrentFilePath, casa.CurrentFilePath }, rows.Select(r => r.FilePath));
+        Assert.Equal((true, "", "—"), (rows[0].IsMissing, rows[0].ProjectName, rows[0].TotalDisplay));
+        Assert.Equal((false, "Casa", "Inmobiliaria Sur", casa.GrandTotal.ToString("N2")), (rows[1].IsMissing, rows[1].ProjectName, rows[1].ClientName, rows[1].TotalDisplay));
+        Assert.NotEmpty(rows[1].SavedDisplay);
+    }
+
     // The bounds captured when the window closes come back when it opens; an unreadable file gives none.
     [Fact]
     public void WindowBoundsComeBackOnOpen()
