@@ -80,11 +80,14 @@ namespace Bribenia.Views
         private void ShowCoverPage_Click(object sender, RoutedEventArgs e) => new CoverPageDialog(Vm) { Owner = this }.ShowDialog();
 
         /// <summary>Abre otro presupuesto del mismo modelo (el diálogo de abrir del view-model) en una ventana nueva.</summary>
-        private void OpenInNewWindow_Click(object sender, RoutedEventArgs e)
+        private void OpenInNewWindow_Click(object sender, RoutedEventArgs e) => OpenInNewWindow(vm => vm.ExecuteLoadBudgetPublic());
+
+        /// <summary>Lo que <paramref name="abrir"/> carga en un view-model del mismo modelo se muestra en una ventana nueva.</summary>
+        private void OpenInNewWindow(Action<BudgetViewModel> abrir)
         {
             var vm = Vm.ParaElMismoModelo();
             string antes = vm.StatusMessage;
-            vm.ExecuteLoadBudgetPublic();
+            abrir(vm);
             if (vm.CurrentFilePath != null) ShowInNewWindow(vm);
             // Lo que no se pudo abrir se cuenta en esta ventana: la nueva no llega a mostrarse.
             else if (vm.StatusMessage != antes) Vm.StatusMessage = vm.StatusMessage;
@@ -225,6 +228,10 @@ namespace Bribenia.Views
             Dialogs.Show(Vm.CompararConUltimaLineaBase() ? Vm.BaselineComparisonSummary : L10n.Get("L_Msg_SinLineaBase"),
                 Title, MessageBoxButton.OK, MessageBoxImage.Information);
         }
+
+        /// <summary>Los presupuestos guardados (índice de modelos enlazados); "Abrir" abre el elegido en una ventana nueva.</summary>
+        private void Portfolio_Click(object sender, RoutedEventArgs e)
+            => new PortfolioWindow(Label(sender), ruta => OpenInNewWindow(vm => vm.OpenLinkedFile(ruta))) { Owner = this }.Show();
 
         /// <summary>Los estados de pago del presupuesto, solo para leer, con las filas y los totales del elegido.</summary>
         private void ShowPaymentStates_Click(object sender, RoutedEventArgs e)
@@ -476,7 +483,6 @@ namespace Bribenia.Views
         private void StartLinking_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void CancelLinking_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void Simulate4D_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
-        private void Portfolio_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void ShowCronograma_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void ShowAiAssistant_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void CommentToAi_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
