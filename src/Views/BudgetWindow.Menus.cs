@@ -79,6 +79,13 @@ namespace Bribenia.Views
 
         private void ShowCoverPage_Click(object sender, RoutedEventArgs e) => new CoverPageDialog(Vm) { Owner = this }.ShowDialog();
 
+        /// <summary>El cliente del presupuesto y, si se eligió, la plantilla (la de archivo sigue con su bloqueo de prueba).</summary>
+        private void SeleccionCliente_Click(object sender, RoutedEventArgs e)
+        {
+            var dlg = new ClientTemplateDialog(Vm, Label(sender)) { Owner = this };
+            if (dlg.ShowDialog() == true && dlg.Plantilla is { } plantilla) ExecuteShortcut(plantilla);
+        }
+
         /// <summary>Abre otro presupuesto del mismo modelo (el diálogo de abrir del view-model) en una ventana nueva.</summary>
         private void OpenInNewWindow_Click(object sender, RoutedEventArgs e) => OpenInNewWindow(vm => vm.ExecuteLoadBudgetPublic());
 
@@ -470,7 +477,6 @@ namespace Bribenia.Views
         // =====================================================================
 
         private void SetMateriales_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
-        private void SeleccionCliente_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void CargarBaseCompras_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void BancoDeCompras_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void FixLinksIdentity_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
