@@ -10,7 +10,15 @@ using RevitApp = Autodesk.Revit.ApplicationServices.Application;
 
 namespace Bribenia.Tests;
 
+/// <summary>
+/// Tests that read back the shared index of saved budgets run alone: a budget saved at the same time
+/// by another test rewrites the index and can drop the entry just written.
+/// </summary>
+[CollectionDefinition("Índice de presupuestos", DisableParallelization = true)]
+public class IndiceCollection { }
+
 /// <summary>The main window's jobs, through the code its handlers call (no window opens here).</summary>
+[Collection("Índice de presupuestos")]
 public class WindowTests
 {
     private static BudgetViewModel Budget()
