@@ -27,9 +27,9 @@ public sealed class PortfolioWindow : Window
         grid.Columns.Add(new DataGridCheckBoxColumn { Header = "Archivo no encontrado", Binding = new Binding(nameof(PortfolioRow.IsMissing)) });
 
         // Primera opción: todos los estados; luego cada estado hallado ("—" el vacío).
-        var filtro = new ComboBox { DisplayMemberPath = nameof(PortfolioStatusFilter.Display), MinWidth = 180, SelectedIndex = 0,
+        var filtro = new ComboBox { DisplayMemberPath = nameof(PortfolioStatusFilter.Display), MinWidth = 180,
             ItemsSource = filas.Select(f => f.StatusDisplay).Distinct().Select(s => new PortfolioStatusFilter(s, s.Length == 0 ? "—" : s))
-                .Prepend(new PortfolioStatusFilter("", "Todos")).ToList() };
+                .Prepend(new PortfolioStatusFilter("", "Todos")).ToList(), SelectedIndex = 0 };
         filtro.SelectionChanged += (_, _) => grid.ItemsSource = filtro.SelectedIndex <= 0 ? filas
             : filas.Where(f => f.StatusDisplay == ((PortfolioStatusFilter)filtro.SelectedItem).Value).ToList();
 
