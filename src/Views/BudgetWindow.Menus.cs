@@ -86,12 +86,22 @@ namespace Bribenia.Views
             new CronogramaWindow(Vm, ShowItem) { Owner = this }.Show();
         }
 
+        /// <summary>El cliente del presupuesto y, si se eligió, la plantilla (la de archivo sigue con su bloqueo de prueba).</summary>
+        private void SeleccionCliente_Click(object sender, RoutedEventArgs e)
+        {
+            var dlg = new ClientTemplateDialog(Vm, Label(sender)) { Owner = this };
+            if (dlg.ShowDialog() == true && dlg.Plantilla is { } plantilla) ExecuteShortcut(plantilla);
+        }
+
         /// <summary>Abre otro presupuesto del mismo modelo (el diálogo de abrir del view-model) en una ventana nueva.</summary>
-        private void OpenInNewWindow_Click(object sender, RoutedEventArgs e)
+        private void OpenInNewWindow_Click(object sender, RoutedEventArgs e) => OpenInNewWindow(vm => vm.ExecuteLoadBudgetPublic());
+
+        /// <summary>Lo que <paramref name="abrir"/> carga en un view-model del mismo modelo se muestra en una ventana nueva.</summary>
+        private void OpenInNewWindow(Action<BudgetViewModel> abrir)
         {
             var vm = Vm.ParaElMismoModelo();
             string antes = vm.StatusMessage;
-            vm.ExecuteLoadBudgetPublic();
+            abrir(vm);
             if (vm.CurrentFilePath != null) ShowInNewWindow(vm);
             // Lo que no se pudo abrir se cuenta en esta ventana: la nueva no llega a mostrarse.
             else if (vm.StatusMessage != antes) Vm.StatusMessage = vm.StatusMessage;
@@ -233,6 +243,17 @@ namespace Bribenia.Views
                 Title, MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
+        /// <summary>Los presupuestos guardados (índice de modelos enlazados); "Abrir" abre el elegido en una ventana nueva.</summary>
+        private void Portfolio_Click(object sender, RoutedEventArgs e)
+            => new PortfolioWindow(Label(sender), ruta => OpenInNewWindow(vm => vm.OpenLinkedFile(ruta))) { Owner = this }.Show();
+
+        /// <summary>Los estados de pago del presupuesto, solo para leer, con las filas y los totales del elegido.</summary>
+        private void ShowPaymentStates_Click(object sender, RoutedEventArgs e)
+        {
+            CommitFocusedEdit();
+            new PaymentStatesWindow(Vm, Label(sender)) { Owner = this }.Show();
+        }
+
         // =====================================================================
         // INTELIGENCIA ARTIFICIAL
         // =====================================================================
@@ -264,6 +285,9 @@ namespace Bribenia.Views
             Clipboard.SetText(json);
             Dialogs.Show(json, Title, MessageBoxButton.OK, MessageBoxImage.Information);
         }
+
+        /// <summary>La bitácora de obra, solo para leer; sigue al presupuesto de esta ventana.</summary>
+        private void ShowDiary_Click(object sender, RoutedEventArgs e) => new DiaryWindow(Vm, Label(sender)) { Owner = this }.Show();
 
         /// <summary>Resumen en texto de una fila, para pegarlo en una conversación con la IA.</summary>
         private static string ResumenTextual(object? node) => node switch
@@ -456,7 +480,6 @@ namespace Bribenia.Views
         // =====================================================================
 
         private void SetMateriales_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
-        private void SeleccionCliente_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void CargarBaseCompras_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void BancoDeCompras_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void FixLinksIdentity_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
@@ -469,13 +492,10 @@ namespace Bribenia.Views
         private void StartLinking_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void CancelLinking_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void Simulate4D_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
-        private void Portfolio_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
-        private void ShowPaymentStates_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void ShowAiAssistant_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void CommentToAi_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void ShowAiProposals_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void ShowApuBank_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
-        private void ShowDiary_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
         private void ShowItemHistory_Click(object sender, RoutedEventArgs e) => NotIncluded(sender);
     }
 

@@ -342,6 +342,7 @@ public sealed class CronogramaWindow : Window
                     documentos, _documento, origenes),
                 new PlanningScopePanelCallbacks(
                     SelectPaymentDocument: n => { _documento = n; MostrarAlcance(); },
+                    OpenPaymentDocument: n => new PaymentStatesWindow(_vm, "Estados de pago", n) { Owner = this }.Show(),
                     ViewBudgetItem: n => _verPartida(n.ItemReference),
                     Refresh: MostrarAlcance));
             var todo = tareas == null ? resumen

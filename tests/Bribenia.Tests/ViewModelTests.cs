@@ -8,6 +8,7 @@ using RevitApp = Autodesk.Revit.ApplicationServices.Application;
 
 namespace Bribenia.Tests;
 
+[Collection("Índice de presupuestos")]
 public class ViewModelTests
 {
     private static (Document Doc, UIApplication UiApp, string Folder) Modelo(string title = "Casa")

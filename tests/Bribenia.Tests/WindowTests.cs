@@ -10,7 +10,15 @@ using RevitApp = Autodesk.Revit.ApplicationServices.Application;
 
 namespace Bribenia.Tests;
 
+/// <summary>
+/// Tests that read back the shared index of saved budgets (WindowTests, ViewModelTests) run alone: a budget
+/// saved at the same time by another test rewrites the index and can drop the entry just written.
+/// </summary>
+[CollectionDefinition("Índice de presupuestos", DisableParallelization = true)]
+public class IndiceCollection { }
+
 /// <summary>The main window's jobs, through the code its handlers call (no window opens here).</summary>
+[Collection("Índice de presupuestos")]
 public class WindowTests
 {
     private static BudgetViewModel Budget()
@@ -141,6 +149,57 @@ public class WindowTests
         Assert.Equal(("Oferta (2)", "Muro", "01 General", 3800.0), (reopened.ActiveBaseline.Name, entry.Name, entry.ChapterPath, entry.Total));
         Assert.Equal(("Cemento", "Material", 190.0), (entry.Resources.Single().Name, entry.Resources.Single().Type, entry.Resources.Single().Total));
         Assert.Equal($"Oferta (2): {3800:N0} → {5700:N0}", reopened.BaselineComparisonSummary);
+    }
+
+    // "Estados de pago": a statement that froze its figures, read back from the saved budget, gives
+    // its rows against the statement before it and its totals at its frozen coefficients.
+    [Fact]
+    public void PaymentStateReadBackGivesItsRowsAndTotals()
+    {
+        var vm = Budget();
+        PaymentState Edp(int number, double percent) => new()
+        {
+            Number = number, Date = new DateTime(2026, number, 28), IsIssued = true, AmountsFrozen = true, CoefficientsFrozen = true,
+            FrozenOverheadPercent = 10, FrozenTaxPercent = 19,
+            Lines = { new PaymentStateLine { ItemCode = "01.01", AccumulatedPercent = percent, FrozenMaterial = 1000, FrozenItemName = "Muro (oferta)", FrozenQuantity = 5 } }
+        };
+        vm.PaymentStates.Add(Edp(1, 40));
+        vm.PaymentStates.Add(Edp(2, 100));
+        vm.CurrentFilePath = Path.Combine(Directory.CreateTempSubdirectory().FullName, "Casa.xlsx");
+        vm.SaveBudgetCommand.Execute(null);
+
+        var reopened = new BudgetViewModel(null!);
+        reopened.OpenLinkedFile(vm.CurrentFilePath);
+        var second = reopened.PaymentStates[1];
+        var previous = PaymentStateService.FindPrevious(reopened.PaymentStates, second);
+        Assert.Same(reopened.PaymentStates[0], previous);
+        Assert.True(PaymentStateService.HasFinancialSnapshot(second));
+        var row = Assert.Single(PaymentStateService.BuildDocumentRows(second, previous, reopened.Chapters));
+        Assert.Equal(("Muro (oferta)", (double?)5, 1000.0, 400.0, 600.0), (row.Name, row.Quantity, row.AccumulatedAmount, row.PreviousAmount, row.PeriodAmount));
+        // The frozen 1000 of material, not today's 1900: 600 + 10 % overhead + 19 % IVA on the material.
+        Assert.Equal(600 * 1.1 + 600 * 0.19, PaymentStateService.Calculate(second, previous, reopened.Chapters, new PaymentCoefficients()).Period.GrossTotal, 6);
+    }
+
+    // "Portfolio de Proyectos": saving puts the budget in the index; each of this test's budgets is a
+    // row with the figures its file saved, and one removed from disk stays as a missing row.
+    [Fact]
+    public void PortfolioRowsComeFromTheIndexAndTheSavedFiles()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        var casa = Budget();
+        casa.ClientName = "Inmobiliaria Sur";
+        casa.CurrentFilePath = Path.Combine(dir, "Casa.xlsx");
+        casa.SaveBudgetCommand.Execute(null);
+        var bodega = Budget();
+        bodega.CurrentFilePath = Path.Combine(dir, "Bodega.xlsx");
+        bodega.SaveBudgetCommand.Execute(null);
+        File.Delete(bodega.CurrentFilePath);
+
+        var rows = PortfolioRow.FromIndex(IndiceModelosEnlazados.Fichas().Where(f => f.Ruta.StartsWith(dir))).OrderBy(r => r.FilePath).ToList();
+        Assert.Equal(new[] { bodega.CurrentFilePath, casa.CurrentFilePath }, rows.Select(r => r.FilePath));
+        Assert.Equal((true, "", "—"), (rows[0].IsMissing, rows[0].ProjectName, rows[0].TotalDisplay));
+        Assert.Equal((false, "Casa", "Inmobiliaria Sur", casa.GrandTotal.ToString("N2")), (rows[1].IsMissing, rows[1].ProjectName, rows[1].ClientName, rows[1].TotalDisplay));
+        Assert.NotEmpty(rows[1].SavedDisplay);
     }
 
     // The bounds captured when the window closes come back when it opens; an unreadable file gives none.
