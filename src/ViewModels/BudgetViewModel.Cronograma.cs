@@ -19,6 +19,12 @@ public partial class BudgetViewModel
         SavePlanningUndoState();
         edit();
         HasUnsavedChanges = true;
+        RecalculatePlanning();
+    }
+
+    /// <summary>Las fechas se recalculan sobre el calendario, como al abrir, y las vistas de planificación se enteran.</summary>
+    private void RecalculatePlanning()
+    {
         new PlanningService(WorkCalendar).RecalculateDates(PlanningEntries);
         PlanningDataChanged?.Invoke();
     }

@@ -604,7 +604,8 @@ public partial class BudgetViewModel
     {
         if (_planningUndo.Count == 0) return;
         foreach (var (entry, snapshot) in _planningUndo.Pop()) snapshot.ApplyTo(entry);
-        PlanningDataChanged?.Invoke();
+        // La foto no guarda los términos: las fechas se recalculan como tras el ajuste.
+        RecalculatePlanning();
         HasUnsavedChanges = true;
     }
 

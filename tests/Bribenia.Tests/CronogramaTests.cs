@@ -31,7 +31,7 @@ public class CronogramaTests
     }
 
     // "Asignar duración" takes the view-model's steps: the successor's dates follow at once, the
-    // views are told, the budget is unsaved, and the planning undo brings the old duration back.
+    // views are told, the budget is unsaved, and the planning undo brings the old duration and dates back.
     [Fact]
     public void NewDurationMovesTheSuccessor()
     {
@@ -43,7 +43,7 @@ public class CronogramaTests
         vm.ApplyPlanningEdit(() => { a.Duration = 10; a.IsManualDuration = true; });
         Assert.Equal((Mon.AddDays(14), 1, true), (b.StartDate, told, vm.HasUnsavedChanges));
         vm.UndoPlanningCommand.Execute(null);
-        Assert.Equal(5, a.Duration);
+        Assert.Equal((5, Mon.AddDays(4), Mon.AddDays(7)), (a.Duration, a.EndDate, b.StartDate));
     }
 
     // The item row's physical-progress bar shows the progress its planning records, as a fraction, and is repainted when it changes.
