@@ -53,6 +53,8 @@ public sealed class CronogramaWindow : Window
         Title = "Cronograma";
         Width = 1100; Height = 720;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        // Fechas y números en la cultura del usuario, como en la ventana del presupuesto.
+        Language = System.Windows.Markup.XmlLanguage.GetLanguage(CultureInfo.CurrentCulture.IetfLanguageTag);
 
         Columna("Code", "Código", nameof(PlanningEntry.ItemCode));
         Columna("Name", "Nombre", nameof(PlanningEntry.Name));
@@ -97,13 +99,12 @@ public sealed class CronogramaWindow : Window
             filtro.Children.Add(c);
         }
 
-        var encabezado = new DockPanel { Margin = new Thickness(6, 0, 6, 4) };
-        DockPanel.SetDock(_tipoDeAnalisis, Dock.Left);
-        encabezado.Children.Add(_tipoDeAnalisis);
+        _tipoDeAnalisis.Margin = new Thickness(6, 0, 6, 4);
+        _tipoDeAnalisis.HorizontalAlignment = HorizontalAlignment.Left;
         var analisis = new DockPanel();
-        DockPanel.SetDock(encabezado, Dock.Top);
+        DockPanel.SetDock(_tipoDeAnalisis, Dock.Top);
         DockPanel.SetDock(_notas, Dock.Bottom);
-        analisis.Children.Add(encabezado);
+        analisis.Children.Add(_tipoDeAnalisis);
         analisis.Children.Add(_notas);
         analisis.Children.Add(_analisis);
         _panelAnalisis = analisis;
