@@ -702,8 +702,12 @@ namespace Bribenia.Services
                 if (itemResultRows.Count > 0)
                 {
                     // The referenced rows are not contiguous, so they are listed one by one, as in
-                    // SUM(G12,G20,G31).
+                    // SUM(G12,G20,G31). Hidden items or subchapters have no rows, so their static
+                    // totals are added as one figure.
                     var sumRefs = string.Join(",", itemResultRows.Select(pr => $"G{pr}"));
+                    double hidden = (showItems ? 0 : chapter.Items.Sum(i => i.TotalCost))
+                        + (showSubChapters ? 0 : chapter.SubChapters.Sum(c => c.Subtotal));
+                    if (hidden != 0) sumRefs += "," + hidden.ToString("R", CultureInfo.InvariantCulture);
                     ws.Cell(r, 7).FormulaA1 = $"SUM({sumRefs})";
                     ws.Cell(r, 6).FormulaA1 = $"G{r}";
                 }
